@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Float3 = RiversAndLakes.Core.Geometry.Float3;
-using Float2 = RiversAndLakes.Core.Geometry.Float2;
+using Float3 = RiversAndLakes.Core.Float3;
+using Float2 = RiversAndLakes.Core.Float2;
 
 namespace RiversAndLakes.Core
 {

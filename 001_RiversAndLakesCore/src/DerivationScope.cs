@@ -60,7 +60,7 @@ public sealed class DerivationScope {
 			}
 			// The key depends on order: the same members or contacts in another order give a
 			// different key.
-			var key=ContentKey(members,shared[g]??Array.Empty<LiquidContact>());
+			var key=ContentKey(members,(IReadOnlyList<LiquidContact>)shared[g]??Array.Empty<LiquidContact>());
 			var c=new Component(g,members,boxes,key,margin);
 			// Components with equal keys overwrite each other here, so ComponentOfKey reports the
 			// last of them.

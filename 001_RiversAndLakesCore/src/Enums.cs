@@ -117,4 +117,29 @@ namespace RiversAndLakes.Core
         LavaBubbling,
         LavaRumble,
     }
+
+    /// <summary>The outcome of placing one body through <see cref="Placement"/>.</summary>
+    public enum PlacementStatus : byte
+    {
+        /// <summary>
+        /// Placed is 0, so a default or unset status reads as placed; every refusal is nonzero.
+        /// </summary>
+        Placed,
+        Invalid,
+        TooLarge,
+        Overlaps,
+    }
+
+    /// <summary>What a <see cref="RegistryFollower"/> made of one registry payload.</summary>
+    public enum FollowOutcome : byte
+    {
+        /// <summary>The payload could not be decoded; a full catalogue is needed.</summary>
+        Malformed,
+        /// <summary>A delta that did not fit this registry's base; a full catalogue is needed.</summary>
+        Stale,
+        /// <summary>A delta was applied.</summary>
+        Delta,
+        /// <summary>A full catalogue replaced the registry.</summary>
+        Full,
+    }
 }

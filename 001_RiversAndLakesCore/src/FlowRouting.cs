@@ -1357,6 +1357,7 @@ namespace RiversAndLakes.Core
                 // A step that runs but carries nothing is still.
                 route.Still[i] = step != 0 && !(river.StepQ[k] > 0f);
             }
+            route.Gathered = Gathered(river.Document, route.KnotSamples, steps, river.Ring);
             IReadOnlyList<float> levels = river.Input.Levels;
             foreach (FlowRouting.RunState run in river.Runs)
             {
@@ -1483,6 +1484,38 @@ namespace RiversAndLakes.Core
         /// Width of the river near one end: twice the mean half-width over the samples
         /// within the approach length from that end.
         /// </summary>
+        /// <summary>
+        /// The water each knot gathered over its span to the next knot, spread evenly over that
+        /// span's samples in the route's own numbering. An open line's last knot has no span and
+        /// gathers nothing; a span whose knots share a sample puts its water on that sample. Knots
+        /// that were not mapped to samples give no water at all.
+        /// </summary>
+        private static float[] Gathered(PlanDocument document, int[] knotSamples, int steps, bool ring)
+        {
+            float[] gathered = new float[steps];
+            int knots = knotSamples.Length;
+            if (knots != document.Knots.Count) return gathered;
+            for (int k = 0; k < knots; k++)
+            {
+                float water = PlanDocument.ClampGatheredWater(document.Knots[k].GatheredWater);
+                if (!(water > 0f) || (!ring && k + 1 >= knots)) continue;
+                int from = knotSamples[k];
+                int to = knotSamples[(k + 1) % knots];
+                // A ring's span may wrap past its sample 0.
+                int count = ring ? ((to - from) % steps + steps) % steps : to - from;
+                if (count <= 0)
+                {
+                    gathered[from] += water;
+                    continue;
+                }
+                for (int i = 0; i < count; i++)
+                {
+                    gathered[(from + i) % steps] += water / count;
+                }
+            }
+            return gathered;
+        }
+
         private static float EndWidth(FlowRouting.RiverInput input, bool atStart)
         {
             int n = input.Samples.Count;
@@ -1572,6 +1605,8 @@ namespace RiversAndLakes.Core
             public bool Forced;
             public sbyte[] Orientation;
             public float[] Discharge;
+            /// <summary>Water the plan's knots gathered, per sample; see Gathered.</summary>
+            public float[] Gathered;
             public bool[] Still;
             public int[] KnotSamples;
             public FlowRouting.EndFlow Start;

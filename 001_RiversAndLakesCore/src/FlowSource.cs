@@ -625,7 +625,7 @@ namespace RiversAndLakes.Core
         }
 
         public bool Inside(float x, float z) {
-            if (rim == null) return false;
+            if (this.rim == null) return false;
             int band = RimBand(z, rimBandOrigin);
             if (band < 0 || band >= rimBands.Length) return false;
             Float2[] rim = this.rim; bool inside = false;

@@ -83,6 +83,10 @@ namespace RiversAndLakes.Core {
 
         private int hasSpray = -1;
 
+        // Upload data packed for the GPU, kept until ForgetUpload.
+        private float[] uploadPhase;
+        private Dictionary<float[], ushort[]> uploadBits;
+
         public FlowTexture(int originI, int originJ, int width, int height, int slices = 1) {
             if (width <= 0) throw new ArgumentOutOfRangeException(nameof(width));
             if (height <= 0) throw new ArgumentOutOfRangeException(nameof(height));
@@ -334,6 +338,32 @@ namespace RiversAndLakes.Core {
                 data[p + 3] = SetUp[k];
             }
             return data;
+        }
+
+        /// <summary>
+        /// The phase texels as the GPU upload takes them (see PhaseHeightTexels), packed once and
+        /// kept until ForgetUpload.
+        /// </summary>
+        public float[] UploadPhaseTexels() => uploadPhase = uploadPhase ?? PhaseHeightTexels();
+
+        /// <summary>
+        /// One of this texture's layers as half-float bits for the GPU upload (see HalfBits),
+        /// encoded once per layer and kept until ForgetUpload.
+        /// </summary>
+        public ushort[] UploadBits(float[] layer) {
+            if (layer == null) throw new ArgumentNullException(nameof(layer));
+            uploadBits = uploadBits ?? new Dictionary<float[], ushort[]>();
+            if (!uploadBits.TryGetValue(layer, out ushort[] bits)) {
+                bits = HalfBits(layer);
+                uploadBits.Add(layer, bits);
+            }
+            return bits;
+        }
+
+        /// <summary>Drops the packed upload data once the texture is on the GPU.</summary>
+        public void ForgetUpload() {
+            uploadPhase = null;
+            uploadBits = null;
         }
 
         /// <summary>One kind byte per texel: none, river, or lake.</summary>

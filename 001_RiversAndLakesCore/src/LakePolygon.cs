@@ -89,7 +89,7 @@ namespace RiversAndLakes.Core
                     // Parameter runs over s / steps for s = 1..steps-1, so both ends are left out
                     // here and come from the anchors themselves; with 4 steps the reads are at
                     // 0.25, 0.5 and 0.75.
-                    var p = SplineEval.EvaluateSegment(knots, i, (float)s / steps, isClosed: true, tau: RimTension);
+                    var p = SplineEval.EvaluateSegment(knots, i, (float)s / steps, closed: true, tension: RimTension);
                     step.Add(new Float2(p.X, p.Z));
                 }
                 step.Add(p1);
@@ -127,7 +127,7 @@ namespace RiversAndLakes.Core
             // Knots are rebuilt on every call, so walking many points this way costs one list per
             // point.
             var p = SplineEval.EvaluateSegment(RimKnots(anchors), segment, u,
-                isClosed: true, tau: RimTension);
+                closed: true, tension: RimTension);
             return new Float2(p.X, p.Z);
         }
 

@@ -620,11 +620,11 @@ namespace RiversAndLakes.Core
                 endWidths = new float[count];
                 for (int i = 0; i < count; i++)
                 {
-                    int next = (i + 1) % receiver.Samples.Count;
+                    int following = (i + 1) % receiver.Samples.Count;
                     start[i] = Xz(receiver.Samples[i]);
-                    end[i] = Xz(receiver.Samples[next]);
+                    end[i] = Xz(receiver.Samples[following]);
                     widths[i] = receiver.Widths[i];
-                    endWidths[i] = receiver.Widths[next];
+                    endWidths[i] = receiver.Widths[following];
                 }
             }
 

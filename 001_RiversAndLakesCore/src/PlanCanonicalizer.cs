@@ -678,9 +678,9 @@ namespace RiversAndLakes.Core
                         // The predicate marks sample pairs with either centre inside a stretch
                         // where the two liquids meet.
                         if (!SplineValidation.WaterOverlapsUnstacked(geometry.Water, WaterFor(other),
-                                (a, b) => meeting.Exists(c => c.InStretch(a.Centre) || c.InStretch(b.Centre))))
+                                (a, b) => meeting.Exists(c => c.InStretch(new Float2(a.Centre.X, a.Centre.Z)) || c.InStretch(new Float2(b.Centre.X, b.Centre.Z)))))
                             continue;
-                        return CommitResult.Reject(rejectedId, CommitStatus.RejectedOverlap,
+                        return CommitResult.Reject(rejectedId, CommitStatus.RejectedOverlapWithoutConnection,
                             prefix + "overlaps plan " + other.PlanId.ToString("N") + " away from where it ends in it");
                     }
                 }
@@ -696,12 +696,12 @@ namespace RiversAndLakes.Core
                 {
                     if (shared != null && !SplineValidation.WaterOverlapsUnstacked(geometry.Water, WaterFor(other), shared))
                         continue;
-                    return CommitResult.Reject(rejectedId, CommitStatus.RejectedOverlap,
+                    return CommitResult.Reject(rejectedId, CommitStatus.RejectedOverlapWithoutConnection,
                         prefix + "overlaps plan " + other.PlanId.ToString("N") + " without connecting");
                 }
 
                 if (SplineValidation.WaterOverlapsUnstacked(geometry.Water, WaterFor(other), shared))
-                    return CommitResult.Reject(rejectedId, CommitStatus.RejectedOverlap,
+                    return CommitResult.Reject(rejectedId, CommitStatus.RejectedOverlapWithoutConnection,
                         prefix + (overlap == SplineValidation.Overlap.Stacked
                             ? string.Format("passes within {0:0.0} m of plan ", 2.5f) + other.PlanId.ToString("N") + "'s water"
                             : "overlaps plan " + other.PlanId.ToString("N") + "'s water without connecting"));

@@ -378,10 +378,10 @@ namespace RiversAndLakes.Core
                     record.WriteFloat(KnotField.Tension, knot.Tension.Value);
                 record.WriteBoolIfNot(KnotField.PassFlow, knot.PassFlow, false);
                 record.WriteUIntIfNot(KnotField.SegmentFlow,
-                    (byte)((byte)knot.SegmentFlow > (byte)SegmentFlow.Down ? SegmentFlow.Auto : knot.SegmentFlow), 0);
+                    (byte)((byte)knot.SegmentFlow > (byte)SegmentFlow.Backward ? SegmentFlow.Auto : knot.SegmentFlow), 0);
                 record.WriteBoolIfNot(KnotField.Underground, knot.Underground, false);
                 record.WriteUIntIfNot(KnotField.Whitewater,
-                    (byte)((byte)knot.Whitewater > (byte)Whitewater.Falls ? Whitewater.Auto : knot.Whitewater), 0);
+                    (byte)((byte)knot.Whitewater > (byte)Whitewater.Calm ? Whitewater.Auto : knot.Whitewater), 0);
                 record.WriteFloatIfNot(KnotField.GatheredWater,
                     PlanDocument.ClampGatheredWater(knot.GatheredWater), 0.0f);
                 w.WriteRecord(PlanField.Knot, record, true);
@@ -418,7 +418,7 @@ namespace RiversAndLakes.Core
             w.WriteRecord(PlanField.Look, lookWriter, false);
             w.WriteFloatIfNot(PlanField.FlowScale, PlanDocument.ClampFlowScale(flowScale), DefaultFlowScale);
             w.WriteUIntIfNot(PlanField.FlowDirection,
-                (byte)((byte)flowDirection > (byte)FlowDirection.Flat ? FlowDirection.Auto : flowDirection), 0);
+                (byte)((byte)flowDirection > (byte)FlowDirection.EndToStart ? FlowDirection.Auto : flowDirection), 0);
             // Shoreline, hide-grass and paint-ground default to true, so only false is written,
             // and the reader refuses an explicit true.
             w.WriteBoolIfNot(PlanField.ShoreEnabled, shoreEnabled, true);
@@ -544,9 +544,9 @@ namespace RiversAndLakes.Core
                         NotDefault(document.Revision == 0, "revision");
                         break;
                     case PlanField.Kind:
-                        // The cap at Lake bounds the enum. River is the default and must be
+                        // The cap at RingRiver bounds the enum. River is the default and must be
                         // omitted.
-                        document.Kind = (PlanKind)(byte)r.ReadUInt((int)PlanKind.Lake);
+                        document.Kind = (PlanKind)(byte)r.ReadUInt((int)PlanKind.RingRiver);
                         NotDefault(document.Kind == PlanKind.River, "kind");
                         break;
                     case PlanField.HalfWidth:
@@ -606,7 +606,7 @@ namespace RiversAndLakes.Core
                             throw new InvalidOperationException("flow scale out of range");
                         break;
                     case PlanField.FlowDirection:
-                        document.FlowDirection = (FlowDirection)(byte)r.ReadUInt((int)FlowDirection.Flat);
+                        document.FlowDirection = (FlowDirection)(byte)r.ReadUInt((int)FlowDirection.EndToStart);
                         NotDefault(document.FlowDirection == FlowDirection.Auto, "flow direction");
                         break;
                     case PlanField.ShoreEnabled:
@@ -720,7 +720,7 @@ namespace RiversAndLakes.Core
                         NotDefault(passFlow == false, "pass flag");
                         break;
                     case KnotField.SegmentFlow:
-                        segmentFlow = (SegmentFlow)(byte)r.ReadUInt((int)SegmentFlow.Down);
+                        segmentFlow = (SegmentFlow)(byte)r.ReadUInt((int)SegmentFlow.Backward);
                         NotDefault(segmentFlow == SegmentFlow.Auto, "segment flow");
                         break;
                     case KnotField.Underground:
@@ -728,7 +728,7 @@ namespace RiversAndLakes.Core
                         NotDefault(underground == false, "underground flag");
                         break;
                     case KnotField.Whitewater:
-                        whitewater = (Whitewater)(byte)r.ReadUInt((int)Whitewater.Falls);
+                        whitewater = (Whitewater)(byte)r.ReadUInt((int)Whitewater.Calm);
                         NotDefault(whitewater == Whitewater.Auto, "whitewater");
                         break;
                     case KnotField.GatheredWater:
@@ -798,7 +798,7 @@ namespace RiversAndLakes.Core
                         NotDefault(other == Guid.Empty, "connection id");
                         break;
                     case ConnectionField.Kind:
-                        kind = (PlanConnectKind)(byte)r.ReadUInt((int)PlanConnectKind.Outlet);
+                        kind = (PlanConnectKind)(byte)r.ReadUInt((int)PlanConnectKind.Interior);
                         NotDefault(kind == PlanConnectKind.Knot, "connection kind");
                         break;
                     case ConnectionField.LocalX:
@@ -842,8 +842,8 @@ namespace RiversAndLakes.Core
                 switch (r.Field)
                 {
                     case LookField.Preset:
-                        // The preset is capped at Muddy, and 0 is the omitted default.
-                        preset = r.ReadUInt((int)WaterLookPreset.Muddy);
+                        // The preset is capped at Custom, and 0 is the omitted default.
+                        preset = r.ReadUInt((int)WaterLookPreset.Custom);
                         NotDefault(preset == 0, "look preset");
                         break;
                     case LookField.Deep:

@@ -23,6 +23,8 @@ namespace RiversAndLakes.Core
         public bool PaintGround { get; set; } = true;
         public Liquid Liquid { get; set; }
         public bool Fish { get; set; }
+        /// <summary>Circles reserved from carving, copied like the knots.</summary>
+        public List<CarveKeepOut> CarveKeepOuts { get; } = new List<CarveKeepOut>();
 
         public static PlanDraft FromDocument(PlanDocument document)
         {
@@ -44,6 +46,7 @@ namespace RiversAndLakes.Core
             };
             draft.Knots.AddRange(document.Knots);
             draft.Falls.AddRange(document.Falls);
+            draft.CarveKeepOuts.AddRange(document.CarveKeepOuts);
             return draft;
         }
     }

@@ -505,10 +505,10 @@ namespace RiversAndLakes.Core
             ? 1f : Math.Max(MinFlowScale, Math.Min(MaxFlowScale, scale));
         /// <summary>Only a river has a direction; lakes remain on the one level plane and invalid values are Auto.</summary>
         public static FlowDirection CanonicalFlowDirection(PlanKind kind, FlowDirection direction) =>
-            kind == PlanKind.Lake || direction > FlowDirection.Clockwise ? FlowDirection.Auto : direction;
+            kind == PlanKind.Lake || direction > FlowDirection.EndToStart ? FlowDirection.Auto : direction;
         /// <summary>A lake has no authored downstream current at all. A river's final segment has no valid destination.</summary>
         public static SegmentFlow CanonicalSegmentFlow(PlanKind kind, int knot, int knotCount, SegmentFlow flow) =>
-            kind == PlanKind.Lake || flow > SegmentFlow.TowardStart
+            kind == PlanKind.Lake || flow > SegmentFlow.Backward
             || (kind == PlanKind.River && knot >= knotCount - 1) ? SegmentFlow.Auto : flow;
         /// <summary>Lakes and a river's final knot cannot be underground.</summary>
         public static bool CanonicalUnderground(PlanKind kind, int knot, int knotCount, bool underground) =>
@@ -517,7 +517,7 @@ namespace RiversAndLakes.Core
 
         /// <summary>Lakes, non-water liquids, and a river's final knot have no breaking water.</summary>
         public static Whitewater CanonicalWhitewater(PlanKind kind, Liquid liquid, int knot, int knotCount, Whitewater whitewater) =>
-            kind == PlanKind.Lake || liquid != Liquid.Water || whitewater > Whitewater.Low
+            kind == PlanKind.Lake || liquid != Liquid.Water || whitewater > Whitewater.Calm
             || (kind == PlanKind.River && knot >= knotCount - 1) ? global::RiversAndLakes.Core.Whitewater.Auto : whitewater;
 
         /// <summary>Provenance is kept only on a water span with a destination.</summary>

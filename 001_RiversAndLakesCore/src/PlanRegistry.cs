@@ -215,8 +215,8 @@ namespace RiversAndLakes.Core
         {
             var points = new List<Float3>(document.Knots.Count);
             foreach (var knot in document.Knots) points.Add(knot.Pos);
-            // Every kind other than Path is treated as closed.
-            bool closed = document.Kind != PlanKind.Path;
+            // Every kind other than River is treated as closed.
+            bool closed = document.Kind != PlanKind.River;
             if (points.Count < (closed ? 3 : 2)) return null;
 
             var chain = document.Kind == PlanKind.Lake

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using PlanChunks;
+using static RiversAndLakes.Core.PlanChunks;
 
 namespace RiversAndLakes.Core
 {

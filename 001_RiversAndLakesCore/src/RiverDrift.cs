@@ -273,8 +273,8 @@ namespace RiversAndLakes.Core
             {
                 result = FlowField.Compute(
                     samples, halves, levels, closed, move,
-                    gravity: derivation.FallDrops,
-                    routed: derivation.RoutedOrientation,
+                    falls: derivation.FallDrops,
+                    orientations: derivation.RoutedOrientation,
                     liquid: document.Liquid);
             }
 

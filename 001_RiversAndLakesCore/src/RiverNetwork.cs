@@ -791,7 +791,7 @@ namespace RiversAndLakes.Core
                 var c = path[top];
                 var q = top > 0 ? path[top - 1] : p;
                 var w = top + 1 < path.Count ? path[top + 1] : to;
-                var i0 = q % g.Width, j0 = q / g.Width;
+                int i0 = q % g.Width, j0 = q / g.Width;
                 var di = w % g.Width - i0;
                 // The direction across the path is the perpendicular of the step from the top
                 // cell's predecessor to its successor, rounded to a grid step.
@@ -2767,7 +2767,7 @@ namespace RiversAndLakes.Core
                 else if (r.Source == NetworkSource.Distributary && r.SourceRiver >= 0)
                 {
                     var lead = all[r.SourceRiver];
-                    start = Math.Max(1, lead.Order[r.SourcePoint]);
+                    start = Math.Max(1, (int)lead.Order[r.SourcePoint]);
                 }
                 // Joins are taken in vertex order, ties by river id.
                 joins?.Sort((x, y) => x.Key == y.Key ? x.Value.CompareTo(y.Value) : x.Key.CompareTo(y.Key));

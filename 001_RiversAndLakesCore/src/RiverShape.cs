@@ -89,6 +89,15 @@ namespace RiversAndLakes.Core
                 knots, closed, knotTensions, headings, 2f);
         }
 
+        /// <summary>
+        /// The half-width a plan is drawn with: its own when positive and finite, otherwise
+        /// <see cref="RiverRibbon.DefaultHalfWidth"/>, the width the ribbon falls back to.
+        /// </summary>
+        public static float DrawnHalfWidth(float halfWidth)
+        {
+            return halfWidth > 0f && !float.IsInfinity(halfWidth) ? halfWidth : RiverRibbon.DefaultHalfWidth;
+        }
+
         public static List<Float3> KnotPositions(IReadOnlyList<PlanKnot> knots)
         {
             var positions = new List<Float3>(knots.Count);

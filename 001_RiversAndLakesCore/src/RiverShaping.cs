@@ -199,7 +199,7 @@ namespace RiversAndLakes.Core
             };
             foreach (Float2 item in rim)
             {
-                planDraft.Knots.Add(new PlanKnot(new Float3(item.X, level, item.Y)));
+                planDraft.Knots.Add(new PlanKnot(new Float3(item.X, level, item.Y), null));
             }
             if (!Placement.Fits(planDraft))
             {
@@ -211,7 +211,7 @@ namespace RiversAndLakes.Core
             {
                 list2.Add(new Float3(item2.X, 0f, item2.Y));
             }
-            return !SplineValidation.HasSelfIntersection(list2, includeWrap: true);
+            return !SplineValidation.HasSelfIntersection(list2, closed: true);
         }
         /// <summary>
         /// Returns ascending indices into loop. The point farthest from loop[0] splits the closed
@@ -340,7 +340,7 @@ namespace RiversAndLakes.Core
                         list3.Clear();
                         for (int l = 0; l <= num20; l++)
                         {
-                            Float3 vector2 = SplineEval.EvaluateSegment(list2, k, (float)l / (float)num20);
+                            Float3 vector2 = SplineEval.EvaluateSegment(list2, k, (float)l / (float)num20, false, SplineEval.DefaultTension);
                             list3.Add(new Float2(vector2.X, vector2.Z));
                         }
                         for (int m = 1; m + 1 < list4.Count && flag2; m++)

@@ -558,7 +558,7 @@ namespace RiversAndLakes.Core {
             // Only fine faces between different parents can become coarse links. Faces inside one
             // parent vanish.
             for (int f = 0; f < g.FaceCount; f++) {
-                if (g.FaceKind[f] != FlowGraph.Internal) {
+                if (g.FaceKind[f] != FlowGraph.FaceInterior) {
                     continue;
                 }
                 int a = cell[g.FaceLow[f]];
@@ -618,7 +618,7 @@ namespace RiversAndLakes.Core {
                     int f = g.CellFaces[c * 4 + k];
                     byte kind = g.FaceKind[f];
                     // Interior faces were handled as links, and walls need no coarse boundary.
-                    if (kind == FlowGraph.Internal || kind == FlowGraph.Wall) {
+                    if (kind == FlowGraph.FaceInterior || kind == FlowGraph.FaceWall) {
                         continue;
                     }
                     // Whether the child sits on its parent's outer edge on this side.
@@ -626,7 +626,7 @@ namespace RiversAndLakes.Core {
                         k == 1 ? (g.CellI[c] & 1) == 0 :
                         k == 2 ? (g.CellJ[c] & 1) == 1 : (g.CellJ[c] & 1) == 0;
                     int at = p * 4 + k;
-                    if (kind == FlowGraph.Inflow) {
+                    if (kind == FlowGraph.FaceInflow) {
                         // The fine inflow's discharge: its speed through the fine cell's depth and side.
                         double flow = g.FaceInflowSpeed[f] * Max(g.Depth[c], ShallowFlow.MinDepth) * fineSide;
                         // Inflow on an outer side with no coarse link there is kept for a coarse
@@ -640,9 +640,9 @@ namespace RiversAndLakes.Core {
                     } else if (!taken[at]) {
                         // A side already linked on the coarse graph cannot also be a boundary, so
                         // open and lip marks are recorded only on untaken sides.
-                        if (kind == FlowGraph.Open) {
+                        if (kind == FlowGraph.FaceOutflow) {
                             closed[at] = true;
-                        } else if (kind == FlowGraph.Lip && fallAt[at] < 0) {
+                        } else if (kind == FlowGraph.FaceLip && fallAt[at] < 0) {
                             fallAt[at] = g.FaceFall[f];
                         }
                     }
@@ -660,18 +660,18 @@ namespace RiversAndLakes.Core {
                     }
                     if (closed[at]) {
                         // An open side takes precedence; its inflow becomes a source.
-                        cg.SetBoundary(p, k, FlowGraph.Open, 0f, -1);
+                        cg.SetBoundary(p, k, FlowGraph.FaceOutflow, 0f, -1);
                         if (fallOut[at] > 0) {
                             coarseInflow[p] += fallOut[at];
                         }
                     } else if (fallAt[at] >= 0) {
-                        cg.SetBoundary(p, k, FlowGraph.Lip, 0f, fallAt[at]);
+                        cg.SetBoundary(p, k, FlowGraph.FaceLip, 0f, fallAt[at]);
                         if (fallOut[at] > 0) {
                             coarseInflow[p] += fallOut[at];
                         }
                     } else if (fallOut[at] > 0) {
                         // Back to a speed through the parent's depth and side.
-                        cg.SetBoundary(p, k, FlowGraph.Inflow, (float)(fallOut[at] / (parentDepth * parentSide)), -1);
+                        cg.SetBoundary(p, k, FlowGraph.FaceInflow, (float)(fallOut[at] / (parentDepth * parentSide)), -1);
                     }
                 }
                 // The source is per unit area of the parent, so a total discharge of 0.16 on a
@@ -852,9 +852,9 @@ namespace RiversAndLakes.Core {
                     this.kind[f] = g.FaceKind[f];
                     this.faceFall[f] = g.FaceFall[f];
                     byte fk = this.kind[f];
-                    this.free[f] = fk == FlowGraph.Internal || fk == FlowGraph.Open || fk == FlowGraph.Lip;
+                    this.free[f] = fk == FlowGraph.FaceInterior || fk == FlowGraph.FaceOutflow || fk == FlowGraph.FaceLip;
                     // A boundary face's water cell is whichever side exists.
-                    this.faceCell[f] = fk == FlowGraph.Internal ? -1 : (this.faceLow[f] >= 0 ? this.faceLow[f] : this.faceHigh[f]);
+                    this.faceCell[f] = fk == FlowGraph.FaceInterior ? -1 : (this.faceLow[f] >= 0 ? this.faceLow[f] : this.faceHigh[f]);
                 }
                 int nFree = 0;
                 int nInflow = 0;
@@ -862,7 +862,7 @@ namespace RiversAndLakes.Core {
                     if (this.free[f]) {
                         nFree++;
                     }
-                    if (this.kind[f] == FlowGraph.Inflow) {
+                    if (this.kind[f] == FlowGraph.FaceInflow) {
                         nInflow++;
                     }
                 }
@@ -878,7 +878,7 @@ namespace RiversAndLakes.Core {
                     } else {
                         this.fixedFaces[xi++] = f;
                     }
-                    if (this.kind[f] == FlowGraph.Inflow) {
+                    if (this.kind[f] == FlowGraph.FaceInflow) {
                         this.inflowFaces[ii++] = f;
                     }
                 }
@@ -906,7 +906,7 @@ namespace RiversAndLakes.Core {
                     cellLevel[c] = g.Level[c];
                 }
                 for (int f = 0; f < this.nf; f++) {
-                    if (this.kind[f] == FlowGraph.Inflow) {
+                    if (this.kind[f] == FlowGraph.FaceInflow) {
                         // Inflow discharge is fixed from the plan depth: speed times plan depth
                         // times side. SetInflowFaces later turns it back into a velocity through
                         // the current depth.
@@ -959,7 +959,7 @@ namespace RiversAndLakes.Core {
                 double[] fallWidth = new double[this.nFall];
                 int[] fallBedWidth = new int[this.nFall];
                 for (int f = 0; f < this.nf; f++) {
-                    if (this.kind[f] == FlowGraph.Lip) {
+                    if (this.kind[f] == FlowGraph.FaceLip) {
                         // Despite its name, fallWidth sums the level of each lip cell here, and
                         // the next loop turns the sum into the fall's mean lip level.
                         fallWidth[this.faceFall[f]] += cellLevel[this.faceCell[f]];
@@ -980,7 +980,7 @@ namespace RiversAndLakes.Core {
                         // Interior faces use a one-sided difference across the face, positive when
                         // the level rises toward the high cell.
                         this.faceDEta[f] = (cellLevel[hi] - cellLevel[lo]) * inv;
-                    } else if (this.kind[f] == FlowGraph.Lip) {
+                    } else if (this.kind[f] == FlowGraph.FaceLip) {
                         int c = this.faceCell[f];
                         // A lip's slope runs from its cell's level to the fall's mean lip level
                         // over one spacing. The sign is flipped when the water cell is on the high
@@ -1032,7 +1032,7 @@ namespace RiversAndLakes.Core {
                 int items = 0;
                 for (int f = 0; f < this.nf; f++) {
                     this.faceEdge[f] = -1;
-                    if (this.kind[f] == FlowGraph.Internal) {
+                    if (this.kind[f] == FlowGraph.FaceInterior) {
                         // Counts go into start[c + 1] so that the running sum below makes start[c]
                         // the count of edges of every cell before c.
                         start[Min(this.faceLow[f], this.faceHigh[f]) + 1]++;
@@ -1046,7 +1046,7 @@ namespace RiversAndLakes.Core {
                 this.edgeHi = new int[items];
                 int[] fill = new int[this.m];
                 for (int f = 0; f < this.nf; f++) {
-                    if (this.kind[f] != FlowGraph.Internal) {
+                    if (this.kind[f] != FlowGraph.FaceInterior) {
                         continue;
                     }
                     int lo = Min(this.faceLow[f], this.faceHigh[f]);
@@ -1070,11 +1070,11 @@ namespace RiversAndLakes.Core {
                     // a face's two cells then reduce to that cell's value.
                     this.fc0[f] = lo >= 0 ? lo : hi;
                     this.fc1[f] = hi >= 0 ? hi : lo;
-                    if (this.kind[f] == FlowGraph.Internal) {
+                    if (this.kind[f] == FlowGraph.FaceInterior) {
                         nIntF++;
-                    } else if (this.kind[f] == FlowGraph.Open) {
+                    } else if (this.kind[f] == FlowGraph.FaceOutflow) {
                         nOutF++;
-                    } else if (this.kind[f] == FlowGraph.Lip) {
+                    } else if (this.kind[f] == FlowGraph.FaceLip) {
                         nLipF++;
                     }
                 }
@@ -1095,20 +1095,20 @@ namespace RiversAndLakes.Core {
                 int ii2 = 0;
                 for (int f = 0; f < this.nf; f++) {
                     byte fk = this.kind[f];
-                    if (fk == FlowGraph.Internal) {
+                    if (fk == FlowGraph.FaceInterior) {
                         this.intFace[ia] = f;
                         this.intLo[ia] = this.faceLow[f];
                         this.intHi[ia] = this.faceHigh[f];
                         this.intEdge[ia] = this.faceEdge[f];
                         ia++;
-                    } else if (fk == FlowGraph.Open) {
+                    } else if (fk == FlowGraph.FaceOutflow) {
                         this.outFace[ik] = f;
                         this.outCell[ik] = this.faceCell[f];
                         // The sign is +1 when water lies on the low side. Sign times velocity is
                         // then the outward velocity at either orientation.
                         this.outSign[ik] = this.faceLow[f] >= 0 ? 1f : -1f;
                         ik++;
-                    } else if (fk == FlowGraph.Lip) {
+                    } else if (fk == FlowGraph.FaceLip) {
                         this.lipFace[ii2] = f;
                         this.lipCell[ii2] = this.faceCell[f];
                         this.lipSign[ii2] = this.faceLow[f] >= 0 ? 1f : -1f;
@@ -1160,7 +1160,7 @@ namespace RiversAndLakes.Core {
                 // Anchors: cells on open and lip faces, and the falls' nodes.
                 bool[] anchor = new bool[this.m];
                 for (int f = 0; f < this.nf; f++) {
-                    if (this.kind[f] == FlowGraph.Open || this.kind[f] == FlowGraph.Lip) {
+                    if (this.kind[f] == FlowGraph.FaceOutflow || this.kind[f] == FlowGraph.FaceLip) {
                         anchor[this.faceCell[f]] = true;
                     }
                 }
@@ -2162,17 +2162,17 @@ namespace RiversAndLakes.Core {
                 double source = 0;
                 for (int f = 0; f < this.nf; f++) {
                     // Inflow faces report their fixed discharge.
-                    if (this.kind[f] == FlowGraph.Inflow) {
+                    if (this.kind[f] == FlowGraph.FaceInflow) {
                         // Inflow faces report their fixed discharge with the same orientation as
                         // other face fluxes.
                         result.FaceFlux[f] = this.faceHigh[f] >= 0 ? this.inflowFlux[f] : -this.inflowFlux[f];
                         inflow += this.inflowFlux[f];
                     } else {
                         result.FaceFlux[f] = this.faceH[f] * this.u[f] * this.dx;
-                        if (this.kind[f] == FlowGraph.Open) {
+                        if (this.kind[f] == FlowGraph.FaceOutflow) {
                             // Outflow is summed outward whichever side the water cell is on.
                             outflow += this.faceLow[f] >= 0 ? result.FaceFlux[f] : -result.FaceFlux[f];
-                        } else if (this.kind[f] == FlowGraph.Lip) {
+                        } else if (this.kind[f] == FlowGraph.FaceLip) {
                             result.FallDischarge[this.faceFall[f]] += this.faceLow[f] >= 0 ? result.FaceFlux[f] : -result.FaceFlux[f];
                         }
                     }

@@ -159,12 +159,12 @@ namespace RiversAndLakes.Core
                 sumWater /= wsum;
             }
             site.Valid = true;
-            site.Amount = layer == ScatterLayer.Reed ? s.Reeds : (carved ? s.Pebbles : 0f);
+            site.Amount = layer == ScatterLayer.Reeds ? s.Reeds : (carved ? s.Pebbles : 0f);
             site.Level = sumWater;
             site.LevelSlope = LevelSlope(tile, ci, cj);
             // Unchecked so a large seed wraps rather than throwing.
             site.Clump = ShoreCarve.JutNoise(x, z, unchecked(s.Seed + ClumpSeedOffset),
-                layer == ScatterLayer.Reed ? ReedClumpCell : PebbleClumpCell);
+                layer == ScatterLayer.Reeds ? ReedClumpCell : PebbleClumpCell);
             // Both layers' gates need SEff ≥ −3 or more, so a site already below −3 before the jut
             // is returned early. The per-corner jut and riffle work is skipped, and Bend and
             // Riffle are left unset.
@@ -206,7 +206,7 @@ namespace RiversAndLakes.Core
         {
             // A NaN or non-positive amount holds nothing.
             if (!site.Valid || !(site.Amount > 0f)) return false;
-            return layer == ScatterLayer.Reed
+            return layer == ScatterLayer.Reeds
                 ? site.SEff >= ReedLandmost && site.SEff <= ReedWatermost
                 : !site.Lake && site.Riffle > PebbleRiffleFrom && site.SEff >= PebbleLandmost;
         }
@@ -217,7 +217,7 @@ namespace RiversAndLakes.Core
         {
             if (!site.Valid) return 0f;
             float delta = groundY - site.Level;
-            if (layer == ScatterLayer.Reed)
+            if (layer == ScatterLayer.Reeds)
             {
                 // The negated test makes a NaN normal reject the spot.
                 if (!(normalY >= ReedMinNormalY)) return 0f;
@@ -242,7 +242,7 @@ namespace RiversAndLakes.Core
             if (!site.Valid) return 0f;
             // Density multiplies this by height and slope factors that never exceed 1, so this
             // bounds it from above.
-            return layer == ScatterLayer.Reed ? ReedGroundFree(site) : PebbleGroundFree(site);
+            return layer == ScatterLayer.Reeds ? ReedGroundFree(site) : PebbleGroundFree(site);
         }
 
         static float ReedGroundFree(ScatterSite site)
@@ -284,7 +284,7 @@ namespace RiversAndLakes.Core
             Mix(ref h, (uint)cellZ);
             // Each slot shifts the layer salt by the golden-ratio constant so slots draw unrelated
             // values.
-            Mix(ref h, (layer == ScatterLayer.Reed ? 0x5EED5EEDu : 0x09EB61E5u) + (uint)slot * 0x9E3779B9u);
+            Mix(ref h, (layer == ScatterLayer.Reeds ? 0x5EED5EEDu : 0x09EB61E5u) + (uint)slot * 0x9E3779B9u);
             // A 0.001 margin keeps candidates off the cell edges.
             x = cellX + (0.001f + 0.998f * Unit(h, 1u));
             z = cellZ + (0.001f + 0.998f * Unit(h, 2u));
@@ -302,7 +302,7 @@ namespace RiversAndLakes.Core
             uint h = 0x811C9DC5u;
             Mix(ref h, (uint)keyX);
             Mix(ref h, (uint)keyZ);
-            Mix(ref h, layer == ScatterLayer.Reed ? 0x51A7F00Du : 0x2C1B3C6Du);
+            Mix(ref h, layer == ScatterLayer.Reeds ? 0x51A7F00Du : 0x2C1B3C6Du);
             // Fisher–Yates over the first min(count, Count) items only; the same key and layer
             // always give the same order.
             for (int i = Math.Min(count, items.Count) - 1; i > 0; i--)

@@ -157,7 +157,7 @@ namespace RiversAndLakes.Core
 
         /// <summary>
         /// What becomes of a nature vertex when the ground under it changes.  A vertex that does not
-        /// stand on the ground, or whose ground barely changed, is kept.  A water vertex whose new
+        /// stand on the ground, or whose ground barely changed, is kept.  A plant vertex whose new
         /// ground lies below the water level, or turned steeper, is removed.  Every other vertex moves.
         /// </summary>
         public static NatureFate NatureFateOf(NatureKind kind, float y, NatureGround ground)
@@ -170,7 +170,7 @@ namespace RiversAndLakes.Core
                 return NatureFate.Keep;
             }
 
-            if (kind == NatureKind.Water)
+            if (kind == NatureKind.Plant)
             {
                 // A NaN water level fails the depth test. Steep ground alone is not enough: it
                 // must also be steeper than before, so ground that was already steep and stays so

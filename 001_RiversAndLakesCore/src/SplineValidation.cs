@@ -358,6 +358,43 @@ namespace RiversAndLakes.Core
             return 0;
         }
 
+        /// <summary>How far under a lake's level a river's water may sit inside the lake before it counts as running under it.</summary>
+        public const float UnderLakeTolerance = 0.05f;
+
+        /// <summary>
+        /// Whether a river's water lies under a lake's surface: a centreline sample inside the
+        /// lake's rim (X–Z) whose level is below the lake's <paramref name="level"/> by more than
+        /// <see cref="UnderLakeTolerance"/>. Spans whose first knot is marked underground are
+        /// meant to run below and do not count. <paramref name="under"/> is the deepest such
+        /// sample, at its level.
+        /// </summary>
+        public static bool RunsUnderLake(RiverShape shape, IReadOnlyList<float> levels, IReadOnlyList<PlanKnot> knots,
+            bool closed, IReadOnlyList<Float2> polygon, float level, out Float3 under)
+        {
+            if (shape == null) throw new ArgumentNullException(nameof(shape));
+            if (levels == null || levels.Count != shape.Samples.Count)
+                throw new ArgumentException("levels must match the sample count", nameof(levels));
+            under = Float3.Zero;
+            // A rim needs three points to hold water, and a river two knots to have a course.
+            if (polygon == null || polygon.Count < 3 || knots == null || knots.Count < 2) return false;
+            int[] segments = LevelProfile.SampleSegmentsAlong(RiverShape.KnotPositions(knots), closed, shape.Samples, out _);
+            bool found = false;
+            float deepest = level - UnderLakeTolerance;
+            for (int i = 0; i < shape.Samples.Count; i++)
+            {
+                // Written as a negation so a NaN level never counts as under.
+                if (!(levels[i] < deepest)) continue;
+                int segment = segments[i];
+                if (segment >= 0 && segment < knots.Count && knots[segment].Underground) continue;
+                Float3 p = shape.Samples[i];
+                if (!LakePolygon.Contains(new Float2(p.X, p.Z), polygon)) continue;
+                deepest = levels[i];
+                under = new Float3(p.X, levels[i], p.Z);
+                found = true;
+            }
+            return found;
+        }
+
         /// <summary>Whether a body's disc — centre and radius — reaches the polygon's surface: inside, or its edges within the radius.</summary>
         public static bool DiscReaches(Float3 centre, float radius, IReadOnlyList<Float2> polygon)
             => LakePolygon.Contains(new Float2(centre.X, centre.Z), polygon)

@@ -14,7 +14,7 @@ namespace RiversAndLakes.Core
         /// related to every chart cell within four columns of it; texels outside those cells form
         /// its gutter.
         /// </summary>
-        public sealed class Chart
+        public sealed partial class Chart
         {
             public int Id { get; internal set; }
 
@@ -107,7 +107,7 @@ namespace RiversAndLakes.Core
         }
 
         /// A waterfall between two reaches of a river: its lip and foot on the centre line.
-        public sealed class FallBreak
+        public class FallBreak
         {
             public int Plan { get; internal set; }
             public int Segment { get; internal set; }
@@ -241,7 +241,7 @@ namespace RiversAndLakes.Core
         private readonly List<Chart> charts = new List<Chart>();
         private readonly List<PlanDocument> plans = new List<PlanDocument>();
         private readonly List<SurfaceContribution> contributions = new List<SurfaceContribution>();
-        private readonly List<FallBreak> breaks = new List<FallBreak>();
+        private readonly List<FallFrame> breaks = new List<FallFrame>();
         private readonly List<LiquidContact> contactList = new List<LiquidContact>();
         /// <summary>
         /// Reused by the private Blend so each multi-member cell does not allocate; not safe to
@@ -269,7 +269,7 @@ namespace RiversAndLakes.Core
 
         public IReadOnlyList<PlanDocument> Plans => plans;
         public IReadOnlyList<SurfaceContribution> Contributions => contributions;
-        public IReadOnlyList<FallBreak> Breaks => breaks;
+        public IReadOnlyList<FallFrame> Breaks => breaks;
         public IReadOnlyList<LiquidContact> Contacts => contactList;
 
         public int DroppedQuads { get; internal set; }
@@ -1523,23 +1523,9 @@ namespace RiversAndLakes.Core
             foreach (SurfaceContribution contribution in contributions)
             {
                 foreach (SurfaceContribution.FallSpan fall in contribution.Falls)
-                {
-                    SurfaceContribution.ReachProfile upper = contribution.Reaches[fall.Upper];
-                    SurfaceContribution.ReachProfile lower = contribution.Reaches[fall.Lower];
-                    Float2 lip = contribution.CentreAt(fall.Lip);
-                    Float2 foot = contribution.CentreAt(fall.Foot);
-                    breaks.Add(new FallBreak
-                    {
-                        Plan = contribution.Index,
-                        Segment = fall.Segment,
-                        LipStation = fall.Lip,
-                        FootStation = fall.Foot,
-                        Lip = new Float3(lip.X, upper.Height(upper.End), lip.Y),
-                        Foot = new Float3(foot.X, lower.Height(lower.Start), foot.Y),
-                        HalfWidth = contribution.HalfWidthAt(fall.Lip),
-                    });
-                }
+                    breaks.Add(Frame(contribution, fall));
             }
+            AttachFalls();
         }
 
         private int ColumnIndex(int i, int j)
@@ -1730,8 +1716,8 @@ namespace RiversAndLakes.Core
             // All corners wet means fully covered; otherwise the wet polygon decides.
             if (corners[0] >= 0f && corners[1] >= 0f && corners[2] >= 0f && corners[3] >= 0f)
                 return true;
-            SurfaceMesher.WetPolygon(i, j, corners, polygonX, polygonZ);
-            return SurfaceMesher.InConvex(polygonX, polygonZ, x, z);
+            bool notch = SurfaceMesher.WetPolygon(i, j, corners, chart, polygonX, polygonZ);
+            return notch ? SurfaceMesher.InFan(polygonX, polygonZ, x, z) : SurfaceMesher.InConvex(polygonX, polygonZ, x, z);
         }
 
         /// A texel's distance, -1 where the chart carries no texel.

@@ -11,6 +11,11 @@ namespace RiversAndLakes.Core
         /// The revision the edit was based on.
         /// </summary>
         public int ExpectedRevision { get; set; }
+        /// <summary>
+        /// The host's store revision the sender last saw, so the host can tell a sender whose
+        /// copy of the store has diverged; 0 when the sender makes no claim.
+        /// </summary>
+        public int ClaimedStoreRevision { get; set; }
         public PlanDraft Draft { get; set; }
     }
 

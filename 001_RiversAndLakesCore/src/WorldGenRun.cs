@@ -68,8 +68,8 @@ namespace RiversAndLakes.Core
             get
             {
                 int done = 0;
-                // Recounted on every access, and only the Done phase counts.
-                foreach (WorldGenGroupState group in Groups) done += group.Phase == WorldGenGroupPhase.Done ? 1 : 0;
+                // Recounted on every access, and only the Complete phase counts.
+                foreach (WorldGenGroupState group in Groups) done += group.Phase == WorldGenGroupPhase.Complete ? 1 : 0;
                 return done;
             }
         }

@@ -35,10 +35,10 @@ namespace RiversAndLakes.Core
         {
             get
             {
-                // Scans from the end, so if several runs are marked Generating, the most recent
+                // Scans from the end, so if several runs are marked Active, the most recent
                 // one is returned.
                 for (int i = Runs.Count - 1; i >= 0; i--)
-                    if (Runs[i].Phase == WorldGenRunPhase.Generating) return Runs[i];
+                    if (Runs[i].Phase == WorldGenRunPhase.Active) return Runs[i];
                 return null;
             }
         }
@@ -310,7 +310,7 @@ namespace RiversAndLakes.Core
                 {
                     Number = r.ReadInt32(),
                     Mode = ModeOf(r.ReadByte()),
-                    Phase = Checked<WorldGenRunPhase>(r.ReadByte(), (byte) WorldGenRunPhase.Interrupted),
+                    Phase = Checked<WorldGenRunPhase>(r.ReadByte(), (byte) WorldGenRunPhase.Removed),
                     Generator = r.ReadString(),
                     GeneratorVersion = r.ReadInt32(),
                     Summary = r.ReadString(),
@@ -321,7 +321,7 @@ namespace RiversAndLakes.Core
                     var group = new WorldGenGroupState
                     {
                         Key = r.ReadInt32(),
-                        Phase = Checked<WorldGenGroupPhase>(r.ReadByte(), (byte) WorldGenGroupPhase.Done),
+                        Phase = Checked<WorldGenGroupPhase>(r.ReadByte(), (byte) WorldGenGroupPhase.Complete),
                     };
                     // Statuses must be non-negative. A negative value fails the whole file.
                     for (int s = 0; s < StatusSlots; s++) group.Statuses[s] = NonNegative(r.ReadInt32());
@@ -354,13 +354,13 @@ namespace RiversAndLakes.Core
             if ((flags & HasFlowScale) != 0) spec.FlowScale = Finite(r.ReadSingle());
             if ((flags & HasLevel) != 0) spec.Level = Finite(r.ReadSingle());
             if ((flags & HasName) != 0) spec.Name = r.ReadString();
-            if ((flags & HasLiquid) != 0) spec.Liquid = Checked<Liquid>(r.ReadByte(), (byte) Liquid.HoneyLava);
-            if ((flags & HasLook) != 0) spec.Look = Checked<WaterLookPreset>(r.ReadByte(), (byte) WaterLookPreset.Night);
+            if ((flags & HasLiquid) != 0) spec.Liquid = Checked<Liquid>(r.ReadByte(), (byte) Liquid.Lava);
+            if ((flags & HasLook) != 0) spec.Look = Checked<WaterLookPreset>(r.ReadByte(), (byte) WaterLookPreset.Custom);
             if ((flags & HasShoreEnabled) != 0) spec.ShoreEnabled = Bool(r);
             if ((flags & HasPaintGround) != 0) spec.PaintGround = Bool(r);
             if ((flags & HasHideGrass) != 0) spec.HideGrass = Bool(r);
             if ((flags & HasFish) != 0) spec.Fish = Bool(r);
-            if ((flags & HasFlowDirection) != 0) spec.FlowDirection = Checked<FlowDirection>(r.ReadByte(), (byte) FlowDirection.Descending);
+            if ((flags & HasFlowDirection) != 0) spec.FlowDirection = Checked<FlowDirection>(r.ReadByte(), (byte) FlowDirection.EndToStart);
             if ((flags & HasShoreDepth) != 0) spec.ShoreDepth = Finite(r.ReadSingle());
             int knots = Count(r);
             for (int i = 0; i < knots; i++)
@@ -373,7 +373,7 @@ namespace RiversAndLakes.Core
                 spec.Knots.Add(new Float3(x, y, Finite(r.ReadSingle())));
             }
             ReadOptional(r, spec.KnotHalfWidths, knots, reader => Finite(reader.ReadSingle()));
-            ReadOptional(r, spec.KnotWhitewater, knots, reader => Checked<Whitewater>(reader.ReadByte(), (byte) Whitewater.On));
+            ReadOptional(r, spec.KnotWhitewater, knots, reader => Checked<Whitewater>(reader.ReadByte(), (byte) Whitewater.Calm));
             ReadOptional(r, spec.KnotGatheredWater, knots, reader =>
             {
                 float gathered = Finite(reader.ReadSingle());
@@ -413,7 +413,7 @@ namespace RiversAndLakes.Core
             return value == 1;
         }
 
-        private static WorldGenMode ModeOf(byte value) => Checked<WorldGenMode>(value, (byte) WorldGenMode.Fresh);
+        private static WorldGenMode ModeOf(byte value) => Checked<WorldGenMode>(value, (byte) WorldGenMode.Default);
 
         // A byte past the last member would mint an enum value this build has never heard of, so a damaged byte fails the file closed instead.
         private static T Checked<T>(byte value, byte max) where T : Enum

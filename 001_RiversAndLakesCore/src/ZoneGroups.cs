@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using PlanChunks;
-using PlanVolumes;
+using static RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanVolumes;
 
 namespace RiversAndLakes.Core {
     /// <summary>

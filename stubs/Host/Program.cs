@@ -5,16 +5,29 @@ namespace Host
 {
     public static class Program
     {
+        /// <summary>Starts a session, then runs one input line at a time until !quit or the end of the input.</summary>
         public static int Main(string[] args)
         {
-            Console.WriteLine("Host: started");
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            SessionOptions options;
+            try
             {
-                if (line.Trim() == "!quit")
-                    break;
+                options = SessionOptions.Parse(args);
             }
-            Console.WriteLine("Host: stopped");
+            catch (Exception e)
+            {
+                System.Console.Error.WriteLine("Host: " + e.Message);
+                System.Console.Error.WriteLine("usage: Host [world name] [--data DIR] [--server PORT] [--connect 127.0.0.1:PORT] [--plugin PATH] [--no-plugin] [--seed SEED]");
+                return 2;
+            }
+            Session session = Session.Start(options, System.Console.WriteLine);
+            System.Console.WriteLine("Host: ready");
+            string line;
+            while (!session.Ended && (line = System.Console.ReadLine()) != null)
+            {
+                foreach (string output in session.Execute(line)) System.Console.WriteLine(output);
+            }
+            session.Quit();
+            System.Console.WriteLine("Host: stopped");
             return 0;
         }
     }

@@ -713,7 +713,7 @@ namespace RiversAndLakes.Core.Waves
                 for (int i = 0; i < N; i++)
                 {
                     int k = j * N + i;
-                    float flux, bedA, ce, ny;
+                    float flux = 0f, bedA = 0f, ce, ny;
                     bool covered = statics.Mask[k] > 0f
                         && SampleLow(low, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out flux, out ce, out ny)
                         && SampleLow(statics.Target, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out bedA, out ny, out ce);

@@ -1,5 +1,4 @@
 using System;
-using RiversAndLakes.Core.Liquids;
 
 namespace RiversAndLakes.Core.Waves
 {

@@ -272,7 +272,7 @@ namespace RiversAndLakes.Gameplay
                     level = footprint.Levels[0];
                     return true;
                 }
-                if (drift.CourseOf(footprint.PlanId) >= 0 && drift.TryLocate(footprint.PlanId, new Float3(position.x, position.y, position.z), ref located, 0u))
+                if (drift.CourseOf(footprint.PlanId) >= 0 && drift.TryLocate(footprint.PlanId, new Float3(position.x, position.y, position.z), out located, 0u))
                 {
                     plan = footprint.PlanId; level = drift.PointOf(located).Y; return true;
                 }
@@ -325,7 +325,7 @@ namespace RiversAndLakes.Gameplay
                     position.y >= level - BelowSurface && position.y - level - offset <= AboveSurface)
                 {
                     move = PlanSurfaces.Instance.CoursesOf(plan);
-                    if (move == null || !move.TryLocate(plan, new Float3(position.x, level, position.z), ref start, seed))
+                    if (move == null || !move.TryLocate(plan, new Float3(position.x, level, position.z), out start, seed))
                         move = null;
                 }
                 if (move == null) { s_tracked.Remove(id); return; }

@@ -33,18 +33,23 @@ namespace RiversAndLakes.Gameplay
             return SampleMs(label, stopwatch.Elapsed.TotalMilliseconds, budgetMs);
         }
 
-        /// <summary>For slices that measure themselves; same rate limiting as <see cref="Sample"/>.</summary>
-        public static bool SampleMs(string label, double ms, double budgetMs)
+        /// <summary>Real time for background samples, which may come from a worker thread where the
+        /// engine's clock must not be read.</summary>
+        private static readonly Stopwatch s_clock = Stopwatch.StartNew();
+
+        /// <summary>For slices that measure themselves; same rate limiting as <see cref="Sample"/>.
+        /// A background slice ran off the main thread, so its overrun did not stall a frame.</summary>
+        public static bool SampleMs(string label, double ms, double budgetMs, bool background = false)
         {
             if (ms <= budgetMs) return false;
-            float now = UnityEngine.Time.realtimeSinceStartup;
+            float now = background ? (float)s_clock.Elapsed.TotalSeconds : UnityEngine.Time.realtimeSinceStartup;
             // An over-budget slice inside the quiet window still returns true, so callers see
             // every overrun even when it is not logged.
             if (s_nextWarnAt.TryGetValue(label, out float readyAt) && now < readyAt) return true;
             // The deadline is stored before logging. Two overruns 0.4 s apart therefore log once,
             // and a third at 1.1 s logs again.
             s_nextWarnAt[label] = now + WarnIntervalSeconds;
-            Plugin.Log.LogDebug($"[RiversAndLakes] perf: {label} took {ms:0.##} ms (budget {budgetMs:0.#} ms)");
+            Plugin.Log.LogDebug($"[RiversAndLakes] perf: {label} took {ms:0.##} ms (budget {budgetMs:0.#} ms){(background ? " in the background" : "")}");
             return true;
         }
     }

@@ -9,11 +9,12 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
-using Terrain = RiversAndLakes.Terrain.ShoreTerrain;
 using Vector3 = UnityEngine.Vector3;
 
 namespace RiversAndLakes.Gameplay
 {
+    using Terrain = RiversAndLakes.Terrain.ShoreTerrain;
+
     /// <summary>
     /// Shoreline scatter: reeds down every carved channel and carved pond bed, pebbles on carved
     /// riffles, drawn with the game's instanced grass after the game's own clutter roll

@@ -88,8 +88,8 @@ namespace RiversAndLakes.Gameplay
                     int last = queued.Count - 1;
                     // every job carries the whole registry, so the last queued one is
                     // replaced unless a non-incremental one would be dropped for an incremental one
-                    if (last >= 0 && (queued[last].Change == PlanNetwork.RegistryChange.Incremental ||
-                                      job.Change != PlanNetwork.RegistryChange.Incremental)) queued[last] = job;
+                    if (last >= 0 && (queued[last].Change == PlanNetwork.RegistryChange.Commit ||
+                                      job.Change != PlanNetwork.RegistryChange.Commit)) queued[last] = job;
                     else queued.Add(job);
                 }
                 wake.Set();

@@ -130,7 +130,7 @@ namespace RiversAndLakes.Gameplay
                     ask.Areas.AddRange(held.Areas);
                 HashSet<ulong> covered = lastDerived;
                 var asked = new HashSet<ulong>();
-                var selected = scope.Select(ask, derived: covered.Contains);
+                var selected = scope.Select(ask, wasDerived: covered.Contains);
                 foreach (int i in selected) asked.Add(scope.Components[i].Key);
                 derived.HeldAreas = new List<(int, List<ReachBox>)>(commitAreas);
                 // a scoped pass asking for what is already derived has nothing to do
@@ -145,7 +145,7 @@ namespace RiversAndLakes.Gameplay
                 minimum.Areas.AddRange(ask.Areas);
                 minimum.Plans.AddRange(ask.Plans);
                 // Foci are cut to UrgentRadius, so a 1100 peer focus reaches only 300 here.
-                var urgent = new HashSet<int>(scope.Select(minimum, derived: covered.Contains));
+                var urgent = new HashSet<int>(scope.Select(minimum, wasDerived: covered.Contains));
                 foreach (int i in selected)
                 {
                     if (urgent.Contains(i)) continue;

@@ -220,7 +220,7 @@ namespace RiversAndLakes.Gameplay
             var zNet = ZNet.instance;
             // Generated zones are gathered only for an incremental change on a server; Compute
             // uses them to find the commit areas.
-            if (change == PlanNetwork.RegistryChange.Incremental && zNet != null &&
+            if (change == PlanNetwork.RegistryChange.Commit && zNet != null &&
                 zNet.IsServer() && ZoneSystem.instance != null)
             {
                 job.Generated = new HashSet<ShoreZone>();
@@ -332,7 +332,7 @@ namespace RiversAndLakes.Gameplay
             foreach ((int Stamp, List<ReachBox> Areas) held in heldAreas)
                 if (held.Stamp > released) copy.Areas.AddRange(held.Areas);
             RiversAndLakes.Core.DerivationScope scope = Scope;
-            var selected = scope.Select(copy, derived: derivedKeys.Contains);
+            var selected = scope.Select(copy, wasDerived: derivedKeys.Contains);
             var asked = new List<ulong>(selected.Count);
             foreach (int i in selected) asked.Add(scope.Components[i].Key);
             // Sorted so it can be compared element by element with the equally sorted lastAsked.
@@ -593,7 +593,7 @@ namespace RiversAndLakes.Gameplay
                 {
                     PlanVolumes.Derivation derivation;
                     if (!derived.Derivations.TryGetValue(element.PlanId, out derivation)
-                        || element.Liquid.Canonical() == Liquid.Lake) continue;
+                        || element.Liquid.Canonical() == Liquid.Lava) continue;
                     documents.Add(element);
                     derivations[element.PlanId] = derivation;
                     Entry surface;
@@ -606,7 +606,7 @@ namespace RiversAndLakes.Gameplay
                 }
                 try
                 {
-                    // A component of lakes only gets the empty courses.
+                    // A component of lava only gets the empty courses.
                     courseStore[component.Key] = documents.Count == 0 ? RiversAndLakes.Core.RiverDrift.Empty
                         : RiversAndLakes.Core.RiverDrift.Build(documents, derivations, ocean, inputs);
                 }

@@ -3,7 +3,6 @@ using HarmonyLib;
 using RiversAndLakes.Core;
 using RiversAndLakes.Rendering;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;

@@ -13,7 +13,7 @@ namespace RiversAndLakes.Gameplay {
         static bool s_patched;
         static Collider s_standIn;
         // only water counts, not the other liquid
-        static readonly Predicate<Guid> s_water = id => PlanSurfaces.Instance.LiquidOf(id) != Liquid.Tar;
+        static readonly Predicate<Guid> s_water = id => PlanSurfaces.Instance.LiquidOf(id) != Liquid.Lava;
 
         internal static void Apply(Harmony harmony) {
             try {

@@ -334,7 +334,7 @@ namespace RiversAndLakes.Networking
             {
                 if (job.Results[i] == null)
                 {
-                    job.Results[i] = new PlaceResult(status ?? PlaceStatus.Invalid, reason ?? "not placed");
+                    job.Results[i] = new PlaceResult(status ?? PlaceStatus.Invalid, reason ?? "not placed", null);
                 }
                 else if (job.Results[i].Placed)
                 {

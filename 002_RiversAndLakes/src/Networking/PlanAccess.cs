@@ -67,7 +67,7 @@ namespace RiversAndLakes.Networking
 
             // A missing Access setting reads as the mode's zero value.
             AccessMode mode = (AccessMode)(ServerSettings.Access == null ? 0 : (int)ServerSettings.Access.Value);
-            if (mode == AccessMode.Open) return true;
+            if (mode == AccessMode.Everyone) return true;
 
             // Admins may always sculpt.
             string host = HostNameOf(peerId);

@@ -434,7 +434,7 @@ namespace RiversAndLakes.PlanMode
             SplineDraft draft = Draft;
             // A river end dragged sideways over other water settles on that water's level,
             // unless the two levels already connect.
-            if (!s_dragLake && draft.Kind == PlanKind.River && s_extraKnots.Count == 0
+            if (!s_dragLake && draft.Kind == SplineDraft.DraftKind.River && s_extraKnots.Count == 0
                 && (knotIndex == 0 || knotIndex == draft.Knots.Count - 1))
             {
                 // The water-level snap applies only to a single, unselected-group river end in a
@@ -1521,7 +1521,7 @@ namespace RiversAndLakes.PlanMode
             Func<float, float, float> ground = GroundAlong(from, to);
             Float2 lip = default, footXZ = default;
             if (!CliffKnots.TryFind(new Float2(from.x, from.z), new Float2(to.x, to.z), ground,
-                ref lip, ref footXZ))
+                out lip, out footXZ))
                 return false;
             lipKnot = KnotOnGround(lip, draft, ground);
             foot = KnotOnGround(footXZ, draft, ground);
@@ -1536,7 +1536,7 @@ namespace RiversAndLakes.PlanMode
         {
             // The run is measured with both points flattened to y = 0, so only horizontal distance
             // feeds ChordRun. The drop is passed separately as b.y - a.y.
-            int run = FallDetector.ChordRun(new Float3(a.x, 0f, a.z), new Float3(b.x, 0f, b.z));
+            float run = FallDetector.ChordRun(new Float3(a.x, 0f, a.z), new Float3(b.x, 0f, b.z));
             return FallDetector.IsFreeFall(run, b.y - a.y);
         }
 
@@ -1777,7 +1777,7 @@ namespace RiversAndLakes.PlanMode
             // No ground inside the outline below the level: nothing to fit to.
             Float2 origin = default;
             // The negated comparison also treats NaN ground as "nothing below the level".
-            if (!BasinFill.LowestInside(grid, centres, ref origin) || !(grid.Sample(origin.X, origin.Y) < level))
+            if (!BasinFill.LowestInside(grid, centres, out origin) || !(grid.Sample(origin.X, origin.Y) < level))
             {
                 PlanUi.Toast("No water inside this outline at this level. Raise the level first.");
                 return;

@@ -3,7 +3,7 @@ namespace RiversAndLakes.PlanMode;
 using System;
 using System.Collections.Generic;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanVolumes;
+using static RiversAndLakes.Core.PlanVolumes;
 using RiversAndLakes.Rendering;
 using UnityEngine;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Jotunn.GUI.ColorPicker;
+using static Jotunn.GUI.ColorPicker;
 using Jotunn.Managers;
 using RiversAndLakes.Core;
 using RiversAndLakes.Gameplay;

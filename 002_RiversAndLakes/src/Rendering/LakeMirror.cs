@@ -4,7 +4,7 @@ using System.Globalization;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanVolumes;
+using static RiversAndLakes.Core.PlanVolumes;
 using RiversAndLakes.Gameplay;
 using UnityEngine;
 using UnityEngine.Rendering;

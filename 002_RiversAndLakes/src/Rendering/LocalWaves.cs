@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using BepInEx.Configuration;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanChunks;
 using RiversAndLakes.Core.Waves;
 using RiversAndLakes.Gameplay;
 using Unity.Collections;
@@ -2085,7 +2085,7 @@ namespace RiversAndLakes.Rendering
                 // Ocean contacts never make plunges.
                 if (contact.Ocean) continue;
                 uint seed = (uint)(Mathf.RoundToInt(contact.Point.X * 8f) * 83492791 ^ Mathf.RoundToInt(contact.Point.Z * 8f) * -1640531535);
-                FallImpacts.Plunge plunge = FallImpacts.OfContact(contact, seed, scale, ref level);
+                FallImpacts.Plunge plunge = FallImpacts.OfContact(contact, seed, scale, out level);
                 // Contacts must lie inside the domain [origin, origin + metres) on both axes, and
                 // within 0.75 m of the env level. OfContact sets level.
                 if (!(plunge.X < inputs.OriginX) && !(plunge.Z < inputs.OriginZ)
@@ -2330,7 +2330,7 @@ namespace RiversAndLakes.Rendering
             bool airborne = default;
             for (int i = 0; i < s_tracers.Count; i++)
             {
-                if (!s_tracers.Tracer(i, ref point, ref airborne)) continue;
+                if (!s_tracers.Tracer(i, out point, out airborne)) continue;
                 s_debugDots.Emit(new ParticleSystem.EmitParams
                 {
                     position = new Vector3(point.X, point.Y, point.Z),

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using HarmonyLib;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanChunks;
 using RiversAndLakes.Core.Waves;
 using RiversAndLakes.Gameplay;
 using RiversAndLakes.PlanMode;

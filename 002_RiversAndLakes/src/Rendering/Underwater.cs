@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanVolumes;
+using static RiversAndLakes.Core.PlanVolumes;
 using RiversAndLakes.Core.Waves;
 using RiversAndLakes.Gameplay;
 using RiversAndLakes.Networking;

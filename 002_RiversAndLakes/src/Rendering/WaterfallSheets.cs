@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanVolumes;
+using static RiversAndLakes.Core.PlanVolumes;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Waves = RiversAndLakes.Core.Waves;

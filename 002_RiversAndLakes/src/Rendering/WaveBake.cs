@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.FlowTexture;
-using RiversAndLakes.Core.PlanChunks;
-using RiversAndLakes.Core.PlanVolumes;
+using static RiversAndLakes.Core.FlowTexture;
+using static RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanVolumes;
 using RiversAndLakes.Core.Waves;
 using RiversAndLakes.Gameplay;
 using Rect = RiversAndLakes.Core.FlowTexture.Rect;
@@ -57,7 +57,7 @@ namespace RiversAndLakes.Rendering
         {
             // The raster mode must be exactly 2 for tessellation.
             return TessEdge > 0f && refined != null && Field != null && !IsLava(entry) &&
-                WaterSurfaceChannels.RasterMode(entry, Flow, tessellating: true) == 2f;
+                WaterSurfaceChannels.RasterMode(entry, Flow, refined: true) == 2f;
         }
 
         public static bool IsLava(PlanSurfaces.Entry entry)
@@ -234,7 +234,7 @@ namespace RiversAndLakes.Rendering
             LatticesOf(patches, entries, out lattices, out latticePlans);
             // Patches are tessellated only when the tessellation edge survived the texture check
             // above.
-            WaveGroupMeshes groups = WaveGroupMeshes.FromLattice(zone, patches, lattices, latticePlans, skipPatch, tessellate: bake.TessEdge > 0f);
+            WaveGroupMeshes groups = WaveGroupMeshes.FromLattice(zone, patches, lattices, latticePlans, skipPatch, tessellated: bake.TessEdge > 0f);
             bake.Meshes = groups.Meshes;
             bake.Spacing = groups.Spacing;
             // Warnings are queued rather than logged, so Finish never touches Plugin.Log itself;
@@ -473,7 +473,7 @@ namespace RiversAndLakes.Rendering
                 foreach (LiquidContact contact in lattice.Contacts)
                 {
                     Float3 a = default(Float3), b = default(Float3);
-                    contact.Line(ref a, ref b);
+                    contact.Line(out a, out b);
                     // This is a bounding-box reject: a contact segment entirely beyond one padded
                     // edge is skipped.
                     if (Math.Max(a.X, b.X) < loX || Math.Min(a.X, b.X) > hiX ||

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanChunks;
-using RiversAndLakes.Core.PlanVolumes;
+using static RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanVolumes;
 using RiversAndLakes.Core.Waves;
 using RiversAndLakes.Gameplay;
-using RiversAndLakes.Gameplay.PlanSurfaces;
+using static RiversAndLakes.Gameplay.PlanSurfaces;
 using UnityEngine;
 
 namespace RiversAndLakes.Rendering;

@@ -139,7 +139,7 @@ internal static class WaveCommands
             case "off":
                 // Off sets the simulation to Off, while "flow off" below only drops to Waves and
                 // keeps the ripples.
-                WaterQuality.Simulation.Value = sub == "on" ? WaterSimulation.Flow : WaterSimulation.Off;
+                WaterQuality.Simulation.Value = sub == "on" ? WaterSimulation.RipplesAndFlow : WaterSimulation.Off;
                 return $"[riversandlakes] local waves {(sub == "on" ? "enabled" : "disabled")} "
                     + "(saved to the config)";
             case "flow":
@@ -159,7 +159,7 @@ internal static class WaveCommands
 
                 if (args.Length < 4 || (args[3] != "on" && args[3] != "off"))
                     return "[riversandlakes] usage: riversandlakes_waves local flow on|off | flow amp <metres>";
-                WaterQuality.Simulation.Value = args[3] == "on" ? WaterSimulation.Flow : WaterSimulation.Waves;
+                WaterQuality.Simulation.Value = args[3] == "on" ? WaterSimulation.RipplesAndFlow : WaterSimulation.Ripples;
                 return $"[riversandlakes] local flow detail {(args[3] == "on" ? "on" : "off")} "
                     + "(saved to the config; the ripples stay)";
             // Spray tracer density ('local spray density <value>'), or the spray

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanChunks;
 using RiversAndLakes.Core.Waves;
 using RiversAndLakes.Gameplay;
 using RiversAndLakes.Networking;

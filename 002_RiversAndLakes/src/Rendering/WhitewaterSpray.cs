@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanChunks;
 using UnityEngine;
 
 namespace RiversAndLakes.Rendering

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Text;
 using System.Threading;
 using RiversAndLakes.Core;
-using RiversAndLakes.Core.PlanChunks;
+using static RiversAndLakes.Core.PlanChunks;
 using RiversAndLakes.Core.Waves;
 using RiversAndLakes.Gameplay;
 using RiversAndLakes.Networking;
@@ -54,7 +54,7 @@ namespace RiversAndLakes.Terrain
             // A missing carve, or a paint that fails while a mask exists, gives an unfolded stamp
             // that carries the key but no deltas, so Write restores the raw base. A null raw mask
             // skips the paint step.
-            if (ground == null || (rawMask != null && !world.PaintZone(zone, tileOf, ref delta)))
+            if (ground == null || (rawMask != null && !world.PaintZone(zone, tileOf, out delta)))
                 return new BuildStamp(raw, rawMask, false, key, null, null, null);
             // The stamp's Delta is the ground carve and its Paint is the dirt from PaintZone.
             // Splits are kept only while s_splitsLive is set.
@@ -571,7 +571,7 @@ namespace RiversAndLakes.Terrain
                         id, side, field.Signed[k], bend, seam));
                     continue;
                 }
-                float jut = ShoreCarve.Jut(field, k, settings, bend, ref tongue);
+                float jut = ShoreCarve.Jut(field, k, settings, bend, out tongue);
                 float inset = entry.Body.Body.Profile.Inset;
                 float effective = field.Signed[k] - jut - inset;
                 string riffle = effective > 0f && !field.FallFace[k]

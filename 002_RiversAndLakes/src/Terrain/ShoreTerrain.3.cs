@@ -637,11 +637,11 @@ namespace RiversAndLakes.Terrain
                 float reach;
                 NatureFate fate = NatureFateOf(zdo, zone, raw, delta, overlayDelta, overlay.Water, locations,
                     out position, out reach, applied.Splits, overlay.Splits);
-                if (fate == NatureFate.Moved)
+                if (fate == NatureFate.Move)
                 {
                     scan.Moved++;
                 }
-                if (fate != NatureFate.Removed)
+                if (fate != NatureFate.Remove)
                 {
                     continue;
                 }

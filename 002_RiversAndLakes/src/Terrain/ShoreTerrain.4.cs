@@ -557,7 +557,7 @@ namespace RiversAndLakes.Terrain
             s_latestStamp = publication.Stamp;
             if (publication.ScopeOnly) return;
             // A non-carve change or a client resets all comparison state to this world.
-            if (publication.Change != PublicationChange.Carve || !IsServer)
+            if (publication.Change != PlanNetwork.RegistryChange.Commit || !IsServer)
             {
                 ResetNature(world);
                 return;

@@ -88,7 +88,7 @@ namespace RiversAndLakes.Terrain
             objects.Clear();
         }
 
-        /// <summary>What the carve does to one nature instance; returns NatureFate.None for
+        /// <summary>What the carve does to one nature instance; returns NatureFate.Keep for
         /// everything that is not nature, lies outside the zone, or stands inside a location.</summary>
         private static NatureFate NatureFateOf(ZDO zdo, ShoreZone zone, float[] raw, float[] before, float[] after,
             float[] water, List<Vector4> locations, out Vector3 position, out float change,
@@ -97,17 +97,17 @@ namespace RiversAndLakes.Terrain
             position = Vector3.zero;
             change = 0f;
             if (zdo == null)
-                return NatureFate.None;
+                return NatureFate.Keep;
 
             NatureInfo nature = NatureOf(zdo);
             if (!nature.Nature)
-                return NatureFate.None;
+                return NatureFate.Keep;
 
             position = zdo.GetPosition();
             // Only instances whose position maps to this zone are judged, so each one is handled
             // by a single zone. Anything inside a placed location's ring is never touched.
             if (!ShoreZone.Of(position.x, position.z).Equals(zone) || InsideLocation(locations, position))
-                return NatureFate.None;
+                return NatureFate.Keep;
 
             // Only rocks are sampled over an area: the prefab footprint times the instance scale,
             // e.g. 2 m × 1.5 = 3 m. Trees and plants are sampled at a point.
@@ -283,9 +283,9 @@ namespace RiversAndLakes.Terrain
             NatureInfo nature = NatureOf(zdo);
             if (!nature.Nature)
                 return ClearKinds.None;
-            if (nature.Kind == NatureKind.Tree)
+            if (nature.Kind == NatureKind.Plant)
                 return ClearKinds.Trees;
-            // Pickables are classed as NatureKind.Tree, so plants fall under Trees here. Non-tree
+            // Pickables are classed as NatureKind.Plant, so plants fall under Trees here. Non-tree
             // nature is Ore when its drops include an ore item, else Stones.
             return nature.Ore ? ClearKinds.Ore : ClearKinds.Stones;
         }
@@ -377,7 +377,7 @@ namespace RiversAndLakes.Terrain
                 // off chopping, are rocks; everything else is a tree.
                 bool isRock = isOre || !isTree && !isPickable
                     && destructible != null && ChopProof(destructible.m_damages.m_chop);
-                info.Kind = isRock ? NatureKind.Rock : NatureKind.Tree;
+                info.Kind = isRock ? NatureKind.Rock : NatureKind.Plant;
                 Vector3 locals = prefab.transform.localScale;
                 info.Scale = Mathf.Max(Mathf.Abs(locals.x), Mathf.Abs(locals.z));
                 // Only rocks get boxes; other kinds keep Boxes null, which RockBoxes rejects.

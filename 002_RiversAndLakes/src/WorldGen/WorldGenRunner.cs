@@ -609,7 +609,7 @@ namespace RiversAndLakes.WorldGen
                     PlacementStatus status = PlacementStatus.Ok;
                     // A problem already given by the generator is taken as it stands. Only specs
                     // without one go through Validate, which may also set the status.
-                    if (problem == null) problem = Placement.Validate(spec, ref status);
+                    if (problem == null) problem = Placement.Validate(spec, out status);
                     if (problem != null)
                     {
                         // A BadSpec refusal counts in slot 5 and any other refusal in slot 3.

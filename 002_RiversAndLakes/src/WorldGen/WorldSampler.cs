@@ -353,7 +353,7 @@ namespace RiversAndLakes.WorldGen
             int nx = 0, nz = 0;
             foreach (var at in job.BuiltAt)
             {
-                grid.Nearest(at.x, at.y, ref nx, ref nz);
+                grid.Nearest(at.x, at.y, out nx, out nz);
                 // A piece outside the grid marks nothing. Checking bit 2 first counts each cell
                 // once in Built, however many pieces share it.
                 if (grid.InGrid(nx, nz) && (grid.Flags[grid.Index(nx, nz)] & 2) == 0)
@@ -531,7 +531,7 @@ namespace RiversAndLakes.WorldGen
                 foreach (string owner in patches.Owners)
                 {
                     // This plugin's own patches are left out of the list.
-                    if (owner != Plugin.Id) { owners.Add(owner); }
+                    if (owner != Plugin.PluginGuid) { owners.Add(owner); }
                 }
             }
             var line = new StringBuilder();

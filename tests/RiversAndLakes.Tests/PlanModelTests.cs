@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using RiversAndLakes.Core;
+using Xunit;
+
+namespace RiversAndLakes.Tests
+{
+    public class PlanModelTests
+    {
+        private static PlanDocument River(Guid id)
+        {
+            var document = new PlanDocument { PlanId = id, Revision = 3, Kind = PlanKind.River, HalfWidth = 3f, Name = "Mill race" };
+            document.Knots.Add(new PlanKnot(new Float3(0f, 12f, 0f), null));
+            document.Knots.Add(new PlanKnot(new Float3(20f, 12f, 0f), 4f, 0.3f, true));
+            document.Knots.Add(new PlanKnot(new Float3(24f, 6f, 2f), null));
+            document.Knots.Add(new PlanKnot(new Float3(50f, 6f, 10f), null));
+            document.Falls.Add(1);
+            document.Levels.Add(12f);
+            document.Levels.Add(6f);
+            document.Look = WaterLook.FromPreset(WaterLookPreset.Glacial).WithSpray(1.5f);
+            document.CarveKeepOuts.Add(new CarveKeepOut(5f, 5f, 2f));
+            return document;
+        }
+
+        [Fact]
+        public void CodecRoundTripsABatchAndRefusesDamagedBytes()
+        {
+            var documents = new List<PlanDocument> { River(new Guid("00000000-0000-0000-0000-000000000002")), River(new Guid("00000000-0000-0000-0000-000000000001")) };
+            documents[1].Kind = PlanKind.RingRiver;
+            byte[] batch = PlanCodec.EncodeBatch(documents);
+
+            Assert.True(PlanCodec.TryDecodeBatch(batch, out List<PlanDocument> read));
+            Assert.Equal(2, read.Count);
+            // The batch is sorted by id, so the ring river comes first.
+            Assert.True(read[0].SameContent(documents[1]));
+            Assert.True(read[1].SameContent(documents[0]));
+            Assert.Equal(PlanCodec.Digest(batch), PlanCodec.Digest(PlanCodec.EncodeBatch(read)));
+
+            Assert.False(PlanCodec.TryDecodeBatch(batch.AsSpan(0, batch.Length - 3).ToArray(), out _));
+            byte[] version = (byte[])batch.Clone();
+            version[4]++;
+            Assert.False(PlanCodec.TryDecodeBatch(version, out _));
+            // A look outside its range is clamped on write, so what is read back is in range.
+            documents[0].Look = documents[0].Look.WithMurk(float.NaN).WithSpray(9f);
+            Assert.True(PlanCodec.TryDecodeDocument(PlanCodec.EncodeDocument(documents[0]), out PlanDocument clamped));
+            Assert.True(clamped.Look.InRange);
+            Assert.Equal(WaterLook.MaxSpray, clamped.Look.Spray);
+        }
+
+        [Fact]
+        public void LevelsFollowTheReachesAndFeatherAcrossTheFall()
+        {
+            PlanDocument document = River(Guid.NewGuid());
+            RiverShape shape = RiverShape.FromDocument(document);
+            int[] segments = LevelProfile.SampleSegmentsAlong(RiverShape.KnotPositions(document.Knots), false, shape.Samples, out float[] t);
+            float[] levels = LevelProfile.SampleLevels(document, shape.Samples, segments, t, 0f);
+
+            Assert.Equal(0, segments[0]);
+            Assert.Equal(2, segments[segments.Length - 1]);
+            for (int i = 1; i < segments.Length; i++) Assert.True(segments[i] >= segments[i - 1]);
+            for (int i = 0; i < levels.Length; i++)
+            {
+                if (segments[i] == 0) Assert.Equal(12f, levels[i]);
+                else if (segments[i] == 2) Assert.Equal(6f, levels[i]);
+                else Assert.InRange(levels[i], 6f, 12f);
+            }
+            Assert.Equal(new[] { 12f, 12f, 6f, 6f }, LevelProfile.KnotLevels(document));
+            // A lower reach within the ocean band is the sea and does not flow.
+            Assert.Equal(new[] { false, true }, LevelProfile.SnappedReaches(document, 5.5f));
+            bool[] enabled = LevelProfile.FlowEnabled(document, segments, 5.5f);
+            Assert.True(enabled[0]);
+            Assert.False(enabled[enabled.Length - 1]);
+        }
+
+        [Fact]
+        public void SyncPartsReassembleInOrderAndDropAMalformedPart()
+        {
+            byte[] batch = new byte[25];
+            for (int i = 0; i < batch.Length; i++) batch[i] = (byte)(i * 7);
+            List<SyncPart> parts = SyncParts.Split(batch, 9, 10);
+            Assert.Equal(3, parts.Count);
+
+            var assembler = new SyncParts.Assembler(100, 10);
+            Assert.Equal(SyncParts.Outcome.Partial, assembler.Accept(parts[0], out _));
+            Assert.Equal(SyncParts.Outcome.Partial, assembler.Accept(parts[1], out _));
+            Assert.Equal(SyncParts.Outcome.Complete, assembler.Accept(parts[2], out byte[] whole));
+            Assert.Equal(batch, whole);
+
+            // A short part drops the open batch, and the rest of it no longer completes.
+            Assert.Equal(SyncParts.Outcome.Partial, assembler.Accept(parts[0], out _));
+            parts[1].Bytes = new byte[4];
+            Assert.Equal(SyncParts.Outcome.Dropped, assembler.Accept(parts[1], out _));
+            Assert.False(assembler.Pending);
+            Assert.Equal(SyncParts.Outcome.Dropped, assembler.Accept(parts[2], out _));
+        }
+    }
+}

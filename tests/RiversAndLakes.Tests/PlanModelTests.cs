@@ -93,5 +93,63 @@ namespace RiversAndLakes.Tests
             Assert.False(assembler.Pending);
             Assert.Equal(SyncParts.Outcome.Dropped, assembler.Accept(parts[2], out _));
         }
+            private static PlanDraft RiverDraft()
+        {
+            var draft = new PlanDraft { Kind = PlanKind.River, HalfWidth = 3f };
+            draft.Knots.Add(new PlanKnot(new Float3(0f, 10f, 0f), null));
+            draft.Knots.Add(new PlanKnot(new Float3(30f, 10f, 5f), null));
+            draft.Knots.Add(new PlanKnot(new Float3(60f, 10f, 0f), null));
+            return draft;
+        }
+
+        private static CommitResult Propose(IReadOnlyList<PlanDocument> registry, PlanDraft draft)
+        {
+            return PlanCanonicalizer.Process(new CanonicalizationContext
+            {
+                Intent = new WaterIntent { RequestId = Guid.NewGuid(), Kind = IntentKind.Propose, Draft = draft },
+                Registry = registry,
+                OceanLevel = -20f,
+                ProposeId = Guid.NewGuid(),
+            });
+        }
+
+        [Fact]
+        public void CanonicalizerAcceptsARiverAndRefusesOneLaidOverIt()
+        {
+            CommitResult first = Propose(new List<PlanDocument>(), RiverDraft());
+            Assert.True(first.Accepted, first.Reason);
+            Assert.Equal(new[] { 10f }, first.Document.Levels.ToArray());
+
+            // A river crossing it at the same level, with no knot near the other, braids.
+            var crossing = new PlanDraft { Kind = PlanKind.River, HalfWidth = 3f };
+            crossing.Knots.Add(new PlanKnot(new Float3(15f, 10f, -40f), null));
+            crossing.Knots.Add(new PlanKnot(new Float3(15f, 10f, 40f), null));
+            Assert.Equal(CommitStatus.RejectedOverlapWithoutConnection, Propose(first.NextRegistry, crossing).Status);
+            // Raised clear of the other's level it passes over instead.
+            crossing.Knots[0] = crossing.Knots[0].WithHeight(14f);
+            crossing.Knots[1] = crossing.Knots[1].WithHeight(14f);
+            Assert.True(Propose(first.NextRegistry, crossing).Accepted);
+        }
+
+        [Fact]
+        public void FollowerAppliesTheHostsDeltaAndRefusesAStaleOne()
+        {
+            var host = new PlanRegistry();
+            host.ReplaceAll(new List<PlanDocument> { River(Guid.NewGuid()) });
+            var mirror = new PlanRegistry();
+            var follower = new RegistryFollower(mirror);
+            Assert.Equal(FollowOutcome.Full, follower.Receive(host.EncodeBatch(), out _));
+
+            RegistryDelta delta = host.ReplaceAll(new List<PlanDocument>(host.Documents) { River(Guid.NewGuid()) });
+            byte[] payload = delta.Encode();
+            Assert.Equal(FollowOutcome.Delta, follower.Receive(payload, out _));
+            Assert.Equal(host.Digest(), mirror.Digest());
+            Assert.False(follower.NeedsFull);
+
+            // The same delta again no longer starts from this registry's state.
+            Assert.Equal(FollowOutcome.Stale, follower.Receive(payload, out _));
+            Assert.True(follower.NeedsFull);
+            Assert.Equal(FollowOutcome.Malformed, follower.Receive(new byte[] { 87, 87, 80, 68, 1 }, out _));
+        }
     }
 }

@@ -30,6 +30,7 @@ namespace RiversAndLakes.Core
     {
         Water,
         Lava,
+        Sea,
     }
 
     public enum NatureKind

@@ -184,7 +184,7 @@ namespace RiversAndLakes.Networking
             }
             if (!PlanTransport.SendRequest(intent))
             {
-                callback(CommitResult.Reject(intent.RequestId, CommitStatus.Failed, "not connected to a server"));
+                callback(CommitResult.Reject(intent.RequestId, CommitStatus.RejectedMalformed, "not connected to a server"));
                 return;
             }
             // Only registered after a successful send. A reused RequestId replaces the earlier
@@ -231,7 +231,7 @@ namespace RiversAndLakes.Networking
                 // A busy refusal is not cached, so the same RequestId can succeed when retried
                 // later.
                 PlanTransport.SendResponse(senderPeerId,
-                    CommitResult.Reject(intent.RequestId, CommitStatus.Rejected,
+                    CommitResult.Reject(intent.RequestId, CommitStatus.RejectedNotPermitted,
                         "the host is busy with your earlier changes — apply again in a moment"));
                 return;
             }
@@ -393,7 +393,7 @@ namespace RiversAndLakes.Networking
             {
                 Plugin.Log.LogInfo(
                     $"[RiversAndLakes] refused plan intent {intent.RequestId:N} from peer {senderPeerId}: not allowed by [Server] Access");
-                return CommitResult.Reject(intent.RequestId, CommitStatus.Rejected,
+                return CommitResult.Reject(intent.RequestId, CommitStatus.RejectedNotPermitted,
                     "this server does not let you shape rivers and lakes");
             }
             // Server [Features]: decided from the intent alone, before the
@@ -401,12 +401,12 @@ namespace RiversAndLakes.Networking
             // nothing behind.
             if (MakesLava(intent) && !ServerSettings.LavaAllowed)
             {
-                return CommitResult.Reject(intent.RequestId, CommitStatus.Rejected,
+                return CommitResult.Reject(intent.RequestId, CommitStatus.RejectedNotPermitted,
                     "lava is turned off on this server");
             }
             if (ChangesGround(intent) && !ServerSettings.GroundChangesAllowed)
             {
-                return CommitResult.Reject(intent.RequestId, CommitStatus.Rejected,
+                return CommitResult.Reject(intent.RequestId, CommitStatus.RejectedNotPermitted,
                     "shoreline carve and ground paint are turned off on this server");
             }
             try
@@ -420,8 +420,8 @@ namespace RiversAndLakes.Networking
                 // A hostile or malformed request must not kill the host loop.
                 Plugin.Log.LogWarning("[RiversAndLakes] canonicalization threw for intent " +
                                       $"{intent.RequestId:N}: {error}");
-                // Failed, not Rejected: the request passed every gate but could not be processed.
-                return CommitResult.Reject(intent.RequestId, CommitStatus.Failed, "intent failed canonicalization");
+                // Malformed, not NotPermitted: the request passed every gate but could not be processed.
+                return CommitResult.Reject(intent.RequestId, CommitStatus.RejectedMalformed, "intent failed canonicalization");
             }
         }
 
@@ -453,13 +453,13 @@ namespace RiversAndLakes.Networking
         {
             // Removals never make lava. An intent that is not a Replace is compared against no
             // committed body, so it makes lava whenever its draft is lava.
-            if (intent.Kind == IntentKind.Remove || intent.Draft == null ||
+            if (intent.Kind == IntentKind.Delete || intent.Draft == null ||
                 Liquids.Canonical(intent.Draft.Liquid) != Liquid.Lava)
             {
                 return false;
             }
             // A Replace whose target is not in the registry counts as new lava.
-            PlanDocument committed = intent.Kind == IntentKind.Replace
+            PlanDocument committed = intent.Kind == IntentKind.Edit
                 ? Registry.Find(intent.TargetPlanId) : null;
             return committed == null || Liquids.Canonical(committed.Liquid) != Liquid.Lava;
         }
@@ -470,12 +470,12 @@ namespace RiversAndLakes.Networking
         /// </summary>
         private static bool ChangesGround(WaterIntent intent)
         {
-            if (intent.Kind == IntentKind.Remove || intent.Draft == null ||
+            if (intent.Kind == IntentKind.Delete || intent.Draft == null ||
                 (!intent.Draft.ShoreEnabled && !intent.Draft.PaintGround))
             {
                 return false;
             }
-            PlanDocument committed = intent.Kind == IntentKind.Replace
+            PlanDocument committed = intent.Kind == IntentKind.Edit
                 ? Registry.Find(intent.TargetPlanId) : null;
             // Shore and paint are checked separately. Example: committed shore on with paint off,
             // and a draft with both on, changes ground because paint is new.
@@ -588,9 +588,9 @@ namespace RiversAndLakes.Networking
                 return; // only the host publishes, and only to us
             }
 
-            // Applied and Unchanged both mean this peer now matches the host.
+            // Full and Delta both mean this peer now matches the host.
             FollowOutcome outcome = s_follower.Receive(payload, out List<PlanDocument> result);
-            if (outcome == FollowOutcome.Applied || outcome == FollowOutcome.Unchanged)
+            if (outcome == FollowOutcome.Full || outcome == FollowOutcome.Delta)
             {
                 s_registrySynced = true;
                 // Re-arms the stale warning, so the next failure after a good sync is logged
@@ -599,7 +599,7 @@ namespace RiversAndLakes.Networking
                 RefreshConnectableGeometry();
                 MarkChanged(RegistryChange.Sync);
                 RegistryChanged?.Invoke();
-                if (outcome == FollowOutcome.Applied)
+                if (outcome == FollowOutcome.Full)
                 {
                     Plugin.Log.LogInfo(
                         $"[RiversAndLakes] registry sync: {result.Count} plan(s), digest {Registry.Digest().Substring(0, 12)}…");

@@ -641,14 +641,14 @@ namespace RiversAndLakes.Networking
             // The time is stamped for every accepted-route part, including ones the assembler then
             // rejects.
             s_lastPartTime = Time.realtimeSinceStartup;
-            // Any outcome other than Complete or Malformed needs nothing: the batch is still
+            // Any outcome other than Complete or Dropped needs nothing: the batch is still
             // waiting for parts.
             switch (s_assembler.Accept(part, out byte[] full))
             {
                 case SyncParts.Outcome.Complete:
                     PlanNetwork.HandleSync(senderPeerId, full);
                     break;
-                case SyncParts.Outcome.Malformed:
+                case SyncParts.Outcome.Dropped:
                     // One warning per dropped batch: a part stream that keeps
                     // losing alignment would otherwise flood the log.
                     if (part.BatchId != s_droppedBatch)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RiversAndLakes.Core;
 using RiversAndLakes.Networking;
-using RiversAndLakes.Placement;
-using RiversAndLakes.PlanEditor;
 using UnityEngine;
 
 namespace RiversAndLakes.PlanMode
@@ -820,7 +818,7 @@ namespace RiversAndLakes.PlanMode
         {
             // The body's own liquid supplies its chains, and the other liquid's chains are added
             // too, so water can find tar levels and tar can find water levels.
-            Liquid other = Liquids.Canonical(draft.Liquid) == Liquid.Tar ? Liquid.Water : Liquid.Tar;
+            Liquid other = Liquids.Canonical(draft.Liquid) == Liquid.Lava ? Liquid.Water : Liquid.Lava;
             s_levelChains.Clear();
             s_levelChains.AddRange(draft.Connectable.Chains);
             s_levelChains.AddRange(PlanModeSession.ConnectableFor(draft.Id, other).Chains);
@@ -1895,8 +1893,8 @@ namespace RiversAndLakes.PlanMode
             string words;
             switch (link.Kind)
             {
-                case PlanSchematic.LinkKind.A_flowsInto_B: words = me + " flows into " + other; break;
-                case PlanSchematic.LinkKind.B_drainsInto_A: words = me + " drains " + other; break;
+                case PlanSchematic.LinkKind.Inlet: words = me + " flows into " + other; break;
+                case PlanSchematic.LinkKind.Outlet: words = me + " drains " + other; break;
                 default: words = me + " joins " + other; break;
             }
             return "Link · " + words;

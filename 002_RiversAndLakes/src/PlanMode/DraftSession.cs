@@ -135,7 +135,7 @@ namespace RiversAndLakes.PlanMode
             if (!entry.IsNew || !entry.HasBody)
             {
                 onVerdict?.Invoke(CommitResult.Reject(
-                    Guid.Empty, CommitStatus.Incomplete, "nothing to apply — draw a river first"));
+                    Guid.Empty, CommitStatus.RejectedMalformed, "nothing to apply — draw a river first"));
                 return;
             }
 
@@ -150,7 +150,7 @@ namespace RiversAndLakes.PlanMode
             if (refusal != null)
             {
                 Plugin.Log.LogInfo("[RiversAndLakes] apply refused locally: " + refusal);
-                onVerdict?.Invoke(CommitResult.Reject(Guid.Empty, CommitStatus.Invalid, refusal));
+                onVerdict?.Invoke(CommitResult.Reject(Guid.Empty, CommitStatus.RejectedMalformed, refusal));
                 return;
             }
 
@@ -227,7 +227,7 @@ namespace RiversAndLakes.PlanMode
             return new WaterIntent
             {
                 RequestId = Guid.NewGuid(),
-                Kind = IntentKind.Create,
+                Kind = IntentKind.Propose,
                 Draft = inner
             };
         }
@@ -308,7 +308,7 @@ namespace RiversAndLakes.PlanMode
             // Host text names plans as "plan " followed by 32 lowercase hex digits (Guid "N"
             // format); each such id is replaced by a readable name.
             reason = PlanIdPattern.Replace(reason, match => NameOfPlan(match.Groups[1].Value));
-            if (result.Status != CommitStatus.Overlaps)
+            if (result.Status != CommitStatus.RejectedOverlapWithoutConnection)
                 return reason;
 
             // The three overlap texts are told apart by wording in the host's reason, so changing

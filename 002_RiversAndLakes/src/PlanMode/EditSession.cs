@@ -220,7 +220,7 @@ namespace RiversAndLakes.PlanMode
             {
                 // No entry-backed change in hand — or an answer still awaited: a second
                 // apply would overtake the first request's id.
-                onVerdict?.Invoke(CommitResult.Reject(Guid.Empty, CommitStatus.Rejected,
+                onVerdict?.Invoke(CommitResult.Reject(Guid.Empty, CommitStatus.RejectedNotPermitted,
                     entry != null && entry.SubmitInFlight
                         ? "the host has not answered the last request yet"
                         : "nothing to apply"));
@@ -233,7 +233,7 @@ namespace RiversAndLakes.PlanMode
             if (refusal != null)
             {
                 Plugin.Log.LogInfo("[RiversAndLakes] apply refused locally: " + refusal);
-                onVerdict?.Invoke(CommitResult.Reject(Guid.Empty, CommitStatus.Invalid, refusal));
+                onVerdict?.Invoke(CommitResult.Reject(Guid.Empty, CommitStatus.RejectedMalformed, refusal));
                 return;
             }
             var intent = BuildEditIntent(entry);
@@ -254,7 +254,7 @@ namespace RiversAndLakes.PlanMode
                 if (mine)
                     entry.OnVerdict = null;
                 // An EditStale refusal means the revision sent no longer matches the host's.
-                string stale = result.Status == CommitStatus.EditStale
+                string stale = result.Status == CommitStatus.RejectedStaleRevision
                     ? " (someone edited this water first — revert to see their version)" : string.Empty;
                 DraftSession.ShowVerdict(result.Accepted ? entry.Name + " applied" : entry.Name + " refused: " + summary + stale);
                 if (result.Accepted && mine)

@@ -72,7 +72,7 @@ internal static class HeaderBar
 
         s_crumbs = UiKit.Label(s_bar, string.Empty, 16, UiKit.Beige, bold: true);
         s_crumbs.verticalOverflow = VerticalWrapMode.Truncate;
-        UiKit.Layout(s_crumbs, flexible: 1f, preferredHeight: 30f);
+        UiKit.Layout(s_crumbs, height: 30f, flexibleWidth: 1f);
 
         s_parked = UiKit.Button(s_bar, "+0 changed", 112f, 30f, ToggleList, 13);
         s_parked.gameObject.SetActive(false);

@@ -34,7 +34,7 @@ internal static class HintBar
         s_toast = UiKit.Panel("RiversAndLakes_Toast", new Vector2(0.5f, 0f), new Vector2(0f, 60f), 400f, 40f);
         UiKit.HorizontalGroup(s_toast.gameObject, 0f, new RectOffset(16, 16, 9, 9), TextAnchor.MiddleCenter);
         _ = s_toast.gameObject.AddComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
-        s_toastText = UiKit.Label(s_toast, string.Empty, 14, UiKit.Beige, anchor: TextAnchor.MiddleCenter);
+        s_toastText = UiKit.Label(s_toast, string.Empty, 14, UiKit.Beige, alignment: TextAnchor.MiddleCenter);
         s_toastText.horizontalOverflow = HorizontalWrapMode.Overflow;
         s_toast.gameObject.SetActive(false);
         // Forces a rebuild on the first Tick after Show.
@@ -112,7 +112,7 @@ internal static class HintBar
             }
 
             // Key-less notes are muted and, below, italic.
-            Text label = UiKit.Label(row, action, 13, caps is null ? UiKit.Muted : UiKit.Beige, anchor: TextAnchor.MiddleLeft);
+            Text label = UiKit.Label(row, action, 13, caps is null ? UiKit.Muted : UiKit.Beige, alignment: TextAnchor.MiddleLeft);
             label.horizontalOverflow = HorizontalWrapMode.Overflow;
             if (caps is null)
             {

@@ -1061,13 +1061,13 @@ namespace RiversAndLakes.PlanMode
         /// <summary>Antialiased 48px glyphs over a disc with a dark ring.</summary>
         private static void CreateIcons()
         {
-            s_icons[(int)PlanSchematic.LinkKind.Confluence] = Icon(LinkColor, InkColor, (u, v) =>
+            s_icons[(int)PlanSchematic.LinkKind.Inlet] = Icon(LinkColor, InkColor, (u, v) =>
                 Max(Disk(u, v, 0.32f, 0f, 0.2f), Stroke(u, v, -0.62f, 0f, 0.02f, 0f), Stroke(u, v, 0.02f, 0f, -0.2f, 0.22f), Stroke(u, v, 0.02f, 0f, -0.2f, -0.22f)));
-            s_icons[(int)PlanSchematic.LinkKind.Split] = Icon(LinkColor, InkColor, (u, v) =>
+            s_icons[(int)PlanSchematic.LinkKind.Outlet] = Icon(LinkColor, InkColor, (u, v) =>
                 Max(Disk(u, v, -0.34f, 0f, 0.2f), Stroke(u, v, -0.04f, 0f, 0.62f, 0f), Stroke(u, v, 0.62f, 0f, 0.4f, 0.22f), Stroke(u, v, 0.62f, 0f, 0.4f, -0.22f)));
-            s_icons[(int)PlanSchematic.LinkKind.Pour] = Icon(LinkColor, InkColor, (u, v) =>
+            s_icons[(int)PlanSchematic.LinkKind.Join] = Icon(LinkColor, InkColor, (u, v) =>
                 Max(Stroke(u, v, -0.5f, 0.32f, 0.5f, 0.32f), Stroke(u, v, 0f, 0.32f, 0f, -0.52f), 0f, 0f));
-            s_icons[(int)PlanSchematic.LinkKind.Descent] = Icon(LinkColor, InkColor, (u, v) =>
+            s_icons[(int)PlanSchematic.LinkKind.Ocean] = Icon(LinkColor, InkColor, (u, v) =>
                 Max(Ring(u, v, 0f, 0.52f, 0.12f), Stroke(u, v, 0f, 0.4f, 0f, -0.55f), Stroke(u, v, -0.3f, 0.22f, 0.3f, 0.22f),
                     Max(Stroke(u, v, 0f, -0.55f, -0.45f, -0.2f), Stroke(u, v, 0f, -0.55f, 0.45f, -0.2f), 0f, 0f)));
             // The refusal reads as a warning sign: a white mark on the warning fill.

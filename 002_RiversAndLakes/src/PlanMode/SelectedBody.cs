@@ -36,13 +36,13 @@ namespace RiversAndLakes.PlanMode
             get
             {
                 var d = Draft;
-                if (d == null) return PlanKind.Water;
+                if (d == null) return PlanKind.River;
                 // A closed draft is a lake unless it is a ring river; the tool check applies only
                 // to open drafts.
                 if (d.Closed) return d.IsRingRiver ? PlanKind.RingRiver : PlanKind.Lake;
                 // A new body drawn with the lake-shore tool is a lake before it closes.
                 if (IsNew && BuildMode.CurrentTool == BuildMode.Tool.LakeShore) return PlanKind.Lake;
-                return PlanKind.Water;
+                return PlanKind.River;
             }
         }
         public static string DisplayName { get { return NameOr(Draft?.Name, Kind); } }
@@ -97,7 +97,7 @@ namespace RiversAndLakes.PlanMode
         {
             var draft = Draft;
             // An unknown knot reads as Suggested and is not stored.
-            if (draft == null || knot < 0 || knot >= draft.KnotSegmentFlow.Count) return SegmentFlow.Suggested;
+            if (draft == null || knot < 0 || knot >= draft.KnotSegmentFlow.Count) return SegmentFlow.Auto;
             return PlanDocument.CanonicalSegmentFlow(draft.PlanKind, knot, draft.Knots.Count, draft.KnotSegmentFlow[knot]);
         }
         // Every selected incoming segment gets one canonical value.
@@ -129,7 +129,7 @@ namespace RiversAndLakes.PlanMode
         public static Whitewater KnotWhitewater(int knot)
         {
             var draft = Draft;
-            if (draft == null || knot < 0 || knot >= draft.KnotWhitewater.Count) return Whitewater.Off;
+            if (draft == null || knot < 0 || knot >= draft.KnotWhitewater.Count) return Whitewater.Auto;
             return PlanDocument.CanonicalWhitewater(draft.PlanKind, draft.Liquid.Canonical(), knot, draft.Knots.Count, draft.KnotWhitewater[knot]);
         }
         public static void SetKnotWhitewater(System.Collections.Generic.IReadOnlyList<int> knots, Whitewater whitewater)

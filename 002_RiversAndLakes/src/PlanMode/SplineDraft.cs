@@ -668,9 +668,9 @@ namespace RiversAndLakes.PlanMode
             KnotWidths.Add(null);
             KnotTensions.Add(null);
             KnotPassFlow.Add(false);
-            KnotSegmentFlow.Add(SegmentFlow.NoChange);
+            KnotSegmentFlow.Add(SegmentFlow.Auto);
             KnotUnderground.Add(false);
-            KnotWhitewater.Add(Whitewater.None);
+            KnotWhitewater.Add(Whitewater.Auto);
             return false;
         }
 
@@ -805,9 +805,9 @@ namespace RiversAndLakes.PlanMode
             KnotWidths.Add(null);
             KnotTensions.Add(null);
             KnotPassFlow.Add(false);
-            KnotSegmentFlow.Add(SegmentFlow.NoChange);
+            KnotSegmentFlow.Add(SegmentFlow.Auto);
             KnotUnderground.Add(false);
-            KnotWhitewater.Add(Whitewater.None);
+            KnotWhitewater.Add(Whitewater.Auto);
         }
 
         public void ClearKnots()

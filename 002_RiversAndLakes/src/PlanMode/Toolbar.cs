@@ -59,7 +59,7 @@ namespace RiversAndLakes.PlanMode
                                              () => BuildMode.SetTool(info.Tool));
                 // Key name in the top-right corner of the button itself.
                 Text key = UiKit.Label(button.transform, "", 11, UiKit.Muted,
-                                       anchor: TextAnchor.UpperRight);
+                                       alignment: TextAnchor.UpperRight);
                 UiKit.Stretch(key.transform as RectTransform, 0f, 0f, 5f, 3f);
                 s_buttons[i] = button;
                 s_keys[i] = key;
@@ -68,7 +68,8 @@ namespace RiversAndLakes.PlanMode
             s_tip = UiKit.Panel("RiversAndLakes_ToolTip", new Vector2(0f, 1f), Vector2.zero, 280f, 58f);
             UiKit.VerticalGroup(s_tip.gameObject, 1f, new RectOffset(12, 12, 8, 8));
             s_tipTitle = UiKit.Label(s_tip, "", 14, UiKit.Orange, true);
-            s_tipText = UiKit.Label(s_tip, "", 12, UiKit.Beige, wrap: true);
+            s_tipText = UiKit.Label(s_tip, "", 12, UiKit.Beige);
+            s_tipText.horizontalOverflow = HorizontalWrapMode.Wrap;
             s_tip.gameObject.SetActive(false);
 
             // A re-shown bar starts from the sentinels again, so nothing from the previous panel

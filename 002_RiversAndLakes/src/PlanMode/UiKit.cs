@@ -203,7 +203,7 @@ namespace RiversAndLakes.PlanMode
             return button;
         }
 
-        public static Text ButtonText(Button button) => button.GetComponentInChildren<Text>(true);
+        public static Text ButtonText(this Button button) => button.GetComponentInChildren<Text>(true);
 
         public static Button ListRow(Transform parent, string title, string subtitle, string right, Color titleColor, Action onClick)
         {

@@ -219,7 +219,7 @@ namespace RiversAndLakes.Rendering
             foreach (PlanSurfaces.Entry entry in plan.Entries)
             {
                 // Only water volumes with a usable outline.
-                if (entry.Kind != PlanKind.Volume || entry.Liquid != Liquid.Water || entry.Polygon == null || entry.Polygon.Count < 3)
+                if (entry.Kind != PlanKind.Lake || entry.Liquid != Liquid.Water || entry.Polygon == null || entry.Polygon.Count < 3)
                 {
                     continue;
                 }

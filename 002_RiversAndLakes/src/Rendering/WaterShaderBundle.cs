@@ -411,6 +411,27 @@ namespace RiversAndLakes.Rendering
             return s_lavaTessMaterial;
         }
 
+        /// <summary>
+        /// The shared lava fall material (null when the lava fall shader didn't load): the
+        /// curtain, or with <paramref name="apron"/> its apron twin, the same shader with the
+        /// <see cref="LavaFallApronKeyword"/> variant on, which starts with the curtain's floats.
+        /// </summary>
+        public static Material AcquireLavaFallMaterial(bool apron)
+        {
+            if (!LavaFallAvailable) return null;
+            if (s_lavaFallMaterial == null)
+                s_lavaFallMaterial = NewLavaMaterial(s_lavaFallShader, "RiversAndLakesLavaFall (runtime)");
+            if (!apron) return s_lavaFallMaterial;
+            if (s_lavaFallApronMaterial == null)
+            {
+                s_lavaFallApronMaterial = NewLavaMaterial(s_lavaFallShader, "RiversAndLakesLavaFallApron (runtime)");
+                s_lavaFallApronMaterial.EnableKeyword(LavaFallApronKeyword);
+                // Later changes go through SetLavaFallFloat, which writes both materials.
+                CopyLavaFloats(s_lavaFallMaterial, s_lavaFallApronMaterial);
+            }
+            return s_lavaFallApronMaterial;
+        }
+
         // Copies every float and range property of the source shader that the target also declares.
         private static void CopyLavaFloats(Material source, Material target)
         {

@@ -223,7 +223,7 @@ internal static class WaveCommands
                 }
 
                 height = Mathf.Clamp(height, 0.01f, 2f);
-                LocalWaves.Splash(target.x, target.z, height, amplitude: 1.5f, radius: 0.25f);
+                LocalWaves.Splash(target.x, target.z, height, seconds: 1.5f, radius: 0.25f);
                 return $"[riversandlakes] local waves: test splash of "
                     + height.ToString("0.##", CultureInfo.InvariantCulture) + " m at ("
                     + target.x.ToString("0.#", CultureInfo.InvariantCulture) + ", "
@@ -304,9 +304,9 @@ internal static class WaveCommands
             return sb.Append(": no plan water here").ToString();
         var calm = WaveSurfaces.CalmWave(staticOwner, pos);
         var hasWave = WaveSurfaces.TryGetWaveDisplacement(staticOwner, pos, out var wave);
-        // The lift is capped at 1 m; when no surface is found, Format prints whatever value the
-        // out parameter holds.
-        _ = LocalLiquid.TryGetDynamicSurface(pos, maxLift: 1f, out var surface, out var owner);
+        // The full wave offset (factor 1) is added; when no surface is found, Format prints
+        // whatever value the out parameter holds.
+        _ = LocalLiquid.TryGetDynamicSurface(pos, waveFactor: 1f, out var surface, out var owner);
         WaterVolume volume = null;
         var callerSees = Floating.GetWaterLevel(pos, ref volume);
         _ = sb.Append("\n[riversandlakes]   plan ").Append(staticOwner.ToString("N"))

@@ -580,10 +580,7 @@ internal static class WaveDump
             Key(json, "drop").Append(Num(emitter.Drop)).Append(',');
             Key(json, "approach_speed").Append(Num(emitter.ApproachSpeed)).Append(',');
             Key(json, "foot_run").Append(Num(emitter.FootRun)).Append(',');
-            Key(json, "pool_level").Append(Num(emitter.PoolLevel)).Append(',');
-            Key(json, "pool_length").Append(Num(emitter.PoolLength)).Append(',');
-            Key(json, "pool_half_width").Append(Num(emitter.PoolHalfWidth)).Append(',');
-            Key(json, "pool_offset").Append(Num(emitter.PoolOffset)).Append("},\"ground\":{");
+            Key(json, "pool_level").Append(Num(emitter.PoolLevel)).Append("},\"ground\":{");
             Key(json, "x0").Append(Num(fallGround.X0)).Append(',');
             Key(json, "z0").Append(Num(fallGround.Z0)).Append(',');
             Key(json, "cell").Append(Num(fallGround.Cell)).Append(',');

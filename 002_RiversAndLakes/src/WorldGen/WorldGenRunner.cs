@@ -606,16 +606,16 @@ namespace RiversAndLakes.WorldGen
                     ValueTuple<PlacementSpec, string> given = raw[b];
                     PlacementSpec spec = given.Item1;
                     string problem = given.Item2;
-                    PlacementStatus status = PlacementStatus.Ok;
+                    PlacementStatus status = PlacementStatus.Placed;
                     // A problem already given by the generator is taken as it stands. Only specs
                     // without one go through Validate, which may also set the status.
                     if (problem == null) problem = Placement.Validate(spec, out status);
                     if (problem != null)
                     {
-                        // A BadSpec refusal counts in slot 5 and any other refusal in slot 3.
+                        // A TooLarge refusal counts in slot 5 and any other refusal in slot 3.
                         // Counts later prints the slots by PlaceStatus name. The target array must
                         // have at least the 8 slots of refusedHere.
-                        refusedHere[status == PlacementStatus.BadSpec ? 5 : 3]++;
+                        refusedHere[status == PlacementStatus.TooLarge ? 5 : 3]++;
                         // The counter goes up for every refusal, but only the first five (refused
                         // values 0 to 4) are logged.
                         if (refused++ < LoggedProblems)

@@ -121,5 +121,9 @@ namespace UnityEngine
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() =>
             string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
+        public string ToString(string format) =>
+            "(" + x.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", "
+            + y.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", "
+            + z.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ")";
     }
 }

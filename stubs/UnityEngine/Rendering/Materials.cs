@@ -234,6 +234,8 @@ namespace UnityEngine
         public int FindPass(string passName) => -1;
 
         public void SetShaderPassEnabled(string passName, bool enabled) => m_passEnabled[passName] = enabled;
+        private readonly HashSet<string> m_keywords = new HashSet<string>();
+        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
     }
 
     public sealed class MaterialPropertyBlock

@@ -1,0 +1,2 @@
+// The tests reach the plug-in's internal classes.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RiversAndLakes.Tests")]

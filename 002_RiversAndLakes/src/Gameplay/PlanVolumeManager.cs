@@ -306,6 +306,7 @@ namespace RiversAndLakes.Gameplay
         /// <summary>Whether the position's zone holds plan water whose volume is not built yet.</summary>
         public static bool ZoneWaterPending(Vector3 position)
         {
+            if (s_reindex || s_indexVersion != PlanSurfaces.Instance.Version) Reindex();
             ZoneKey zone = ZoneOf(position.x, position.z);
             if (!s_index.ContainsKey(zone)) return false;
             return !s_groups.TryGetValue(zone, out Group group) || group.Volume == null;

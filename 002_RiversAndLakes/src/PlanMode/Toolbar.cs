@@ -10,9 +10,6 @@ namespace RiversAndLakes.PlanMode
         const float ButtonWidth = 70f;
         const float ButtonHeight = 50f;
         static RectTransform s_panel;
-        static readonly Button[] s_buttons = new Button[Tools.Length];
-        // Shortcuts: the hotkey shown on each button.
-        static readonly Text[] s_keys = new Text[Tools.Length];
         /// <summary>
         /// The -1 sentinels here and below force the first Tick to write the keys, colors and tip.
         /// </summary>
@@ -41,6 +38,9 @@ namespace RiversAndLakes.PlanMode
             new ToolInfo { Tool = BuildMode.Tool.LakeShore, Name = "Lake", Title = "Lake shore",
                            Tip = "Draw a shore outline point by point" },
         };
+        static readonly Button[] s_buttons = new Button[Tools.Length];
+        // Shortcuts: the hotkey shown on each button.
+        static readonly Text[] s_keys = new Text[Tools.Length];
 
         public static void Show()
         {

@@ -358,15 +358,13 @@ namespace RiversAndLakes.Core
             return 0;
         }
 
-        /// <summary>How far under a lake's level a river's water may sit inside the lake before it counts as running under it.</summary>
-        public const float UnderLakeTolerance = 0.05f;
-
         /// <summary>
         /// Whether a river's water lies under a lake's surface: a centreline sample inside the
         /// lake's rim (X–Z) whose level is below the lake's <paramref name="level"/> by more than
-        /// <see cref="UnderLakeTolerance"/>. Spans whose first knot is marked underground are
-        /// meant to run below and do not count. <paramref name="under"/> is the deepest such
-        /// sample, at its level.
+        /// the stack clearance (within it the river hides at its meeting, <see cref="StackRules.Connects"/>).
+        /// Spans whose first knot is marked underground are meant to run below, and a fall's legs
+        /// (levels changing along the segment) drop over the rim, so neither counts.
+        /// <paramref name="under"/> is the deepest such sample, at its level.
         /// </summary>
         public static bool RunsUnderLake(RiverShape shape, IReadOnlyList<float> levels, IReadOnlyList<PlanKnot> knots,
             bool closed, IReadOnlyList<Float2> polygon, float level, out Float3 under)
@@ -379,13 +377,15 @@ namespace RiversAndLakes.Core
             if (polygon == null || polygon.Count < 3 || knots == null || knots.Count < 2) return false;
             int[] segments = LevelProfile.SampleSegmentsAlong(RiverShape.KnotPositions(knots), closed, shape.Samples, out _);
             bool found = false;
-            float deepest = level - UnderLakeTolerance;
+            float deepest = level - StackRules.StackClearance;
             for (int i = 0; i < shape.Samples.Count; i++)
             {
                 // Written as a negation so a NaN level never counts as under.
                 if (!(levels[i] < deepest)) continue;
                 int segment = segments[i];
                 if (segment >= 0 && segment < knots.Count && knots[segment].Underground) continue;
+                if (i > 0 && segments[i - 1] == segment && levels[i - 1] != levels[i]
+                    || i + 1 < levels.Count && segments[i + 1] == segment && levels[i + 1] != levels[i]) continue;
                 Float3 p = shape.Samples[i];
                 if (!LakePolygon.Contains(new Float2(p.X, p.Z), polygon)) continue;
                 deepest = levels[i];

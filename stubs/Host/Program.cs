@@ -27,6 +27,7 @@ namespace Host
                 foreach (string output in session.Execute(line)) System.Console.WriteLine(output);
             }
             session.Quit();
+            UnityEngine.StandIn.EngineLoop.Shutdown();
             System.Console.WriteLine("Host: stopped");
             return 0;
         }

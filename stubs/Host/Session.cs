@@ -91,6 +91,8 @@ namespace Host
             }
             Player player = GameScene.SpawnPlayer(Vector3.zero);
             global::Console.instance.m_lineAdded = m_consoleLines.Add;
+            // A session starts as the game does, with dev commands off (the plug-ins may stay loaded from an earlier one).
+            Terminal.m_cheat = false;
             // The ground is built on the terrain worker; frames run (up to 30 s) until the player's zone stands.
             var loading = System.Diagnostics.Stopwatch.StartNew();
             while (!ZNetScene.instance.IsAreaReady(player.transform.position) && loading.Elapsed.TotalSeconds < 30)
@@ -187,7 +189,8 @@ namespace Host
             {
                 if (!button.isActiveAndEnabled || !button.interactable) continue;
                 if (!string.Equals(LabelOf(button.gameObject), label.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
-                button.onClick.Invoke();
+                // The click is handled during the next frame, as the engine's event system does.
+                UiClicks.Queue(button);
                 Frames(1);
                 return true;
             }
@@ -233,14 +236,16 @@ namespace Host
             if (ZNet.instance != null && ZNet.instance.IsServer()) ZNet.instance.Save(true);
         }
 
-        /// <summary>Ends the session: the server saves its world, then every object (plug-ins included) is destroyed.</summary>
+        /// <summary>Ends the session: the server saves its world, then the world's scene is unloaded. The loaded
+        /// plug-ins stay, as in the game, for a next session in this process; <see cref="EngineLoop.Shutdown"/>
+        /// ends play.</summary>
         public void Quit()
         {
             if (m_quit) return;
             m_quit = true;
             if (ZNet.instance != null && Game.instance != null && !Game.instance.m_shuttingDown) Game.instance.Logout();
-            EngineLoop.Shutdown();
             GameScene.Unload();
+            EngineLoop.UnloadScene();
         }
 
         /// <summary>Runs one input line: a '!' line is the keyboard, mouse, clock or screen; any other line goes to
@@ -291,6 +296,28 @@ namespace Host
         }
 
         // ---- helpers -----------------------------------------------------------------------------
+
+        /// <summary>Clicks the queued buttons at the frame's update, as the engine's event system does.</summary>
+        private sealed class UiClicks : MonoBehaviour
+        {
+            private static readonly Queue<Button> s_queued = new Queue<Button>();
+            private static UiClicks s_instance;
+
+            public static void Queue(Button button)
+            {
+                if (s_instance == null) s_instance = new GameObject("HostUiClicks").AddComponent<UiClicks>();
+                s_queued.Enqueue(button);
+            }
+
+            private void Update()
+            {
+                while (s_queued.Count > 0)
+                {
+                    Button button = s_queued.Dequeue();
+                    if (button != null && button.isActiveAndEnabled && button.interactable) button.onClick.Invoke();
+                }
+            }
+        }
 
         private static bool InButton(Transform t)
         {

@@ -79,7 +79,8 @@ namespace RiversAndLakes.Tests
             request.Write((byte)IntentKind.Delete);
             request.Write(Guid.NewGuid().ToByteArray());
             request.Write(1);
-            request.Write(0);
+            // The store revision the player last saw.
+            request.Write(12);
             request.Write(Array.Empty<byte>());
             answers.Clear();
             player.Invoke(PlanTransport.RpcName, request);

@@ -36,7 +36,10 @@ namespace RiversAndLakes.Tests
             try
             {
                 Assert.Same(typeof(Plugin).Assembly, session.Plugin);
-                Assert.Contains("Rivers and Lakes 1.1.0 loaded.", output.ToString());
+                // The plug-ins stay loaded for the whole process: only the first session in it loads them.
+                Assert.NotNull(BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.PluginGuid].Instance);
+                if (output.ToString().Contains("Loading [Rivers and Lakes 1.1.0]"))
+                    Assert.Contains("Rivers and Lakes 1.1.0 loaded.", output.ToString());
                 // Both the attribute patches and the hand-applied ones are the plug-in's.
                 Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(ZNet), nameof(ZNet.SaveWorld))).Finalizers,
                     patch => patch.owner == Plugin.PluginGuid);

@@ -833,11 +833,11 @@ namespace RiversAndLakes.Gameplay
             if (!s_groups.TryGetValue(zone, out Group group))
             {
                 group = new Group { Zone = zone };
-                group.Go = new GameObject($"RiversAndLakes_Zone_{zone.X}_{zone.Z}");
+                group.Go = new GameObject($"zone_{zone.X}_{zone.Z}");
                 group.Go.transform.SetParent(EnsureRoot().transform, false);
                 // The volume sits at the zone's centre and covers the zone; the surfaces keep
                 // world coordinates under the group at the origin.
-                var volumeGo = new GameObject("volume");
+                var volumeGo = new GameObject("plan_volume");
                 volumeGo.transform.SetParent(group.Go.transform, false);
                 volumeGo.transform.position = new Vector3(Center(zone).x, water.Level, Center(zone).z);
                 group.Volume = volumeGo.AddComponent<WaterVolume>();

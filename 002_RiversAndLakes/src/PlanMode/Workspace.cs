@@ -484,6 +484,8 @@ namespace RiversAndLakes.PlanMode
                 Rebase();
             }
 
+            // Finished background derivations are delivered before the fold, which folds them in.
+            PreviewDerivations.Pump();
             WorkspaceFold.Refold(oceanLevel);
 
             foreach (BodyEntry entry in s_entries)

@@ -112,9 +112,12 @@ public static class GameScene
         GameObject tree = NewPrefab("Tree", "static_solid", true);
         Net<BoxCollider>(tree, true).size = new Vector3(1f, 8f, 1f);
         AddShape(tree, new Vector3(1f, 8f, 1f));
+        tree.AddComponent<TreeBase>();
         GameObject rock = NewPrefab("Rock", "static_solid", true);
         Net<BoxCollider>(rock, true).size = new Vector3(2f, 1.5f, 2f);
         AddShape(rock, new Vector3(2f, 1.5f, 2f));
+        // A rock is broken with a pickaxe; chopping does nothing to it.
+        rock.AddComponent<Destructible>().m_damages.m_chop = HitData.DamageModifier.Immune;
 
         GameObject wood = NewPrefab("Wood", "item", true);
         Net<ItemDrop>(wood, true);
@@ -258,6 +261,7 @@ public static class GameScene
         surface.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Water")) { name = "Water" };
 
         GameObject camera = Add("_GameMainCamera");
+        camera.tag = "MainCamera";
         camera.AddComponent<Camera>();
         camera.AddComponent<AudioListener>();
         GameObject sky = new GameObject("SkyCamera");

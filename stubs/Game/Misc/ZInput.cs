@@ -23,9 +23,6 @@ public static class ZInput
 
     private static readonly HashSet<string> s_reset = new HashSet<string>();
     private static int s_resetFrame = -1;
-    private static Vector3 s_lastMouse;
-    private static int s_mouseFrame = -1;
-    private static Vector2 s_mouseDelta;
 
     private static bool IsReset(string name)
     {
@@ -71,13 +68,6 @@ public static class ZInput
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Vector2 GetMouseDelta()
     {
-        if (s_mouseFrame != Time.frameCount)
-        {
-            Vector3 now = Input.mousePosition;
-            s_mouseDelta = s_mouseFrame < 0 ? Vector2.zero : new Vector2(now.x - s_lastMouse.x, now.y - s_lastMouse.y);
-            s_lastMouse = now;
-            s_mouseFrame = Time.frameCount;
-        }
-        return s_mouseDelta;
+        return new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y"));
     }
 }

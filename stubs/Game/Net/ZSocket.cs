@@ -29,7 +29,8 @@ public class ZSocket : ISocket
         m_client = client;
         m_client.NoDelay = true;
         m_stream = client.GetStream();
-        m_hostName = client.Client.RemoteEndPoint?.ToString() ?? "unknown";
+        // The account behind the connection, as adminlist.txt names it: the remote address, not its passing port.
+        m_hostName = (client.Client.RemoteEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "unknown";
         var reader = new Thread(ReadLoop) { IsBackground = true, Name = "ZSocket " + m_hostName };
         reader.Start();
     }

@@ -80,7 +80,9 @@ public class ClutterSystem : MonoBehaviour
             if (m_patches.ContainsKey(id)) continue;
             Vector3 at = GetVegPatchCenter(id);
             if (Vector2.Distance(new Vector2(at.x, at.z), new Vector2(center.x, center.z)) > m_distance) continue;
-            if (Heightmap.FindHeightmap(at) == null) continue;
+            // A patch is rolled on built ground only, not on a map waiting to be rebuilt.
+            Heightmap ground = Heightmap.FindHeightmap(at);
+            if (ground == null || !ground.HaveGround()) continue;
             PatchData patch = GenerateVegPatch(id, m_grassPatchSize);
             if (patch != null) m_patches[id] = patch;
         }

@@ -75,6 +75,16 @@ namespace UnityEngine
 
         public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
 
-        public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
+        /// <summary>Where the mouse was when the last frame ended.</summary>
+        internal static Vector3 LastFrameMousePosition;
+
+        /// <summary>An axis the Host set; "Mouse X" and "Mouse Y" are how far the mouse moved this frame, in pixels.</summary>
+        public static float GetAxis(string axisName)
+        {
+            if (Axes.TryGetValue(axisName, out float v)) return v;
+            if (axisName == "Mouse X") return mousePosition.x - LastFrameMousePosition.x;
+            if (axisName == "Mouse Y") return mousePosition.y - LastFrameMousePosition.y;
+            return 0f;
+        }
     }
 }

@@ -98,6 +98,16 @@ namespace UnityEngine.StandIn
             for (int i = 0; i < count; i++) RunFrame(deltaTime);
         }
 
+        /// <summary>Unloads the scene, as loading another scene does: destroys every game object not kept by
+        /// DontDestroyOnLoad (the loaded plug-ins stay).</summary>
+        public static void UnloadScene()
+        {
+            foreach (GameObject go in GameObject.AllLive())
+            {
+                if (go && go.transform.parent == null && !go.DontDestroyOnLoadSet) Object.DestroyNow(go);
+            }
+        }
+
         /// <summary>Ends play: destroys every game object (OnDisable, then OnDestroy) and stops playing.</summary>
         public static void Shutdown()
         {

@@ -69,6 +69,7 @@ namespace UnityEngine.StandIn
             Input.Down.Clear();
             Input.Up.Clear();
             Input.mouseScrollDelta = Vector2.zero;
+            Input.LastFrameMousePosition = Input.mousePosition;
             // A key tapped before this frame is released now, so GetKeyUp shows in the next frame.
             foreach (KeyCode k in s_tapped)
             {

@@ -797,6 +797,8 @@ namespace RiversAndLakes.Gameplay
         {
             var changed = new HashSet<ZoneKey>();
             TerrainRasterCache.CollectChangedZones(changed);
+            // A changed zone's tile keeps its first heights until it is forgotten.
+            foreach (ZoneKey zone in changed) TerrainRasterCache.ForgetZone(zone.X, zone.Z);
             if (changed.Count > 0) FallGrounds.Forget(changed);
             HashSet<ZoneKey> settled = FallGrounds.CollectNews(changed.Count > 0 ? changed : null);
             var active = new HashSet<ZoneKey>(s_groups.Keys);

@@ -78,11 +78,12 @@ namespace UnityEngine
         internal static Bounds WorldBounds(Transform t, Vector3 localCenter, Vector3 localSize)
         {
             Vector3 half = localSize * 0.5f;
-            Bounds b = new Bounds(t.TransformPoint(localCenter), Vector3.zero);
+            Matrix4x4 toWorld = t.localToWorldMatrix;
+            Bounds b = new Bounds(toWorld.MultiplyPoint3x4(localCenter), Vector3.zero);
             for (int i = 0; i < 8; i++)
             {
                 Vector3 corner = localCenter + new Vector3((i & 1) != 0 ? half.x : -half.x, (i & 2) != 0 ? half.y : -half.y, (i & 4) != 0 ? half.z : -half.z);
-                b.Encapsulate(t.TransformPoint(corner));
+                b.Encapsulate(toWorld.MultiplyPoint3x4(corner));
             }
             return b;
         }
@@ -192,6 +193,8 @@ namespace UnityEngine
     /// <summary>Ray tests against the triangles of sharedMesh placed by the transform.</summary>
     public class MeshCollider : Collider
     {
+        private TriangleGrid m_grid;
+
         public Mesh sharedMesh { get; set; }
 
         public override Bounds bounds => sharedMesh != null ? WorldBounds(transform, sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
@@ -208,36 +211,135 @@ namespace UnityEngine
             Vector3 d = toLocal.MultiplyVector(ray.direction);
             float scale = d.magnitude;
             if (scale < 1e-9f) return false;
-            Vector3[] v = mesh.vertices;
-            int[] tris = mesh.triangles;
-            float best = float.MaxValue;
-            Vector3 bestNormal = Vector3.zero;
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 a = v[tris[i]], b = v[tris[i + 1]], c = v[tris[i + 2]];
-                Vector3 e1 = b - a, e2 = c - a;
-                Vector3 p = Vector3.Cross(d, e2);
-                float det = Vector3.Dot(e1, p);
-                if (Math.Abs(det) < 1e-12f) continue;
-                float inv = 1f / det;
-                Vector3 s = o - a;
-                float u = Vector3.Dot(s, p) * inv;
-                if (u < 0f || u > 1f) continue;
-                Vector3 qv = Vector3.Cross(s, e1);
-                float w = Vector3.Dot(d, qv) * inv;
-                if (w < 0f || u + w > 1f) continue;
-                float t = Vector3.Dot(e2, qv) * inv;
-                if (t < 0f || t >= best) continue;
-                best = t;
-                bestNormal = Vector3.Cross(e1, e2);
-            }
-            if (best == float.MaxValue) return false;
+            TriangleGrid grid = TriangleGrid.Of(mesh, m_grid);
+            m_grid = grid;
+            if (!grid.Raycast(o, d, maxDistance / scale, out float best, out Vector3 bestNormal)) return false;
             float world = best * scale;
             if (world > maxDistance) return false;
             distance = world;
             Vector3 n = transform.TransformDirection(bestNormal).normalized;
             normal = Vector3.Dot(n, ray.direction) > 0f ? -n : n;
             return true;
+        }
+
+        /// <summary>
+        /// A mesh's triangles bucketed over its local x-z extent, so a ray tests only the triangles of the
+        /// cells it crosses; rebuilt when the mesh's arrays are replaced.
+        /// </summary>
+        private sealed class TriangleGrid
+        {
+            private Vector3[] m_vertices;
+            private int[][] m_sources;
+            private int[] m_triangles;
+            private int[][] m_cells;
+            private int m_n;
+            private float m_minX, m_minZ, m_maxX, m_maxZ, m_cellX, m_cellZ;
+
+            internal static TriangleGrid Of(Mesh mesh, TriangleGrid cached)
+            {
+                Vector3[] vertices = mesh.SharedVertices;
+                List<int[]> subMeshes = mesh.SharedSubMeshes;
+                if (cached != null && cached.m_vertices == vertices && cached.m_sources.Length == subMeshes.Count)
+                {
+                    bool same = true;
+                    for (int i = 0; i < subMeshes.Count && same; i++) same = cached.m_sources[i] == subMeshes[i];
+                    if (same) return cached;
+                }
+                var grid = new TriangleGrid { m_vertices = vertices, m_sources = subMeshes.ToArray() };
+                var all = new List<int>();
+                foreach (int[] s in grid.m_sources) all.AddRange(s);
+                grid.m_triangles = all.ToArray();
+                grid.Build();
+                return grid;
+            }
+
+            private void Build()
+            {
+                int count = m_triangles.Length / 3;
+                m_n = Math.Max(1, Math.Min(128, (int)Math.Ceiling(Math.Sqrt(count / 2.0))));
+                m_minX = m_minZ = float.MaxValue;
+                m_maxX = m_maxZ = float.MinValue;
+                foreach (Vector3 v in m_vertices)
+                {
+                    m_minX = Math.Min(m_minX, v.x); m_maxX = Math.Max(m_maxX, v.x);
+                    m_minZ = Math.Min(m_minZ, v.z); m_maxZ = Math.Max(m_maxZ, v.z);
+                }
+                if (m_vertices.Length == 0) m_minX = m_maxX = m_minZ = m_maxZ = 0f;
+                m_cellX = Math.Max((m_maxX - m_minX) / m_n, 1e-6f);
+                m_cellZ = Math.Max((m_maxZ - m_minZ) / m_n, 1e-6f);
+                var cells = new List<int>[m_n * m_n];
+                for (int t = 0; t + 2 < m_triangles.Length; t += 3)
+                {
+                    Vector3 a = m_vertices[m_triangles[t]], b = m_vertices[m_triangles[t + 1]], c = m_vertices[m_triangles[t + 2]];
+                    int x0 = Cell(Math.Min(a.x, Math.Min(b.x, c.x)), m_minX, m_cellX), x1 = Cell(Math.Max(a.x, Math.Max(b.x, c.x)), m_minX, m_cellX);
+                    int z0 = Cell(Math.Min(a.z, Math.Min(b.z, c.z)), m_minZ, m_cellZ), z1 = Cell(Math.Max(a.z, Math.Max(b.z, c.z)), m_minZ, m_cellZ);
+                    for (int z = z0; z <= z1; z++)
+                        for (int x = x0; x <= x1; x++)
+                            (cells[z * m_n + x] ??= new List<int>()).Add(t);
+                }
+                m_cells = new int[cells.Length][];
+                for (int i = 0; i < cells.Length; i++) m_cells[i] = cells[i]?.ToArray();
+            }
+
+            private int Cell(float value, float min, float size) => Math.Max(0, Math.Min(m_n - 1, (int)Math.Floor((value - min) / size)));
+
+            /// <summary>The nearest triangle along o + t d for t in [0, limit]: its t and (unnormalised) face normal.</summary>
+            internal bool Raycast(Vector3 o, Vector3 d, float limit, out float best, out Vector3 bestNormal)
+            {
+                best = float.MaxValue;
+                bestNormal = Vector3.zero;
+                // The part of the ray over the grid's x-z extent.
+                float t0 = 0f, t1 = limit;
+                if (!Slab(o.x, d.x, m_minX, m_maxX, ref t0, ref t1) || !Slab(o.z, d.z, m_minZ, m_maxZ, ref t0, ref t1)) return false;
+                int x = Cell(o.x + d.x * t0, m_minX, m_cellX), z = Cell(o.z + d.z * t0, m_minZ, m_cellZ);
+                int stepX = d.x > 0f ? 1 : -1, stepZ = d.z > 0f ? 1 : -1;
+                float nextX = Math.Abs(d.x) < 1e-12f ? float.MaxValue : (m_minX + (x + (stepX > 0 ? 1 : 0)) * m_cellX - o.x) / d.x;
+                float nextZ = Math.Abs(d.z) < 1e-12f ? float.MaxValue : (m_minZ + (z + (stepZ > 0 ? 1 : 0)) * m_cellZ - o.z) / d.z;
+                float deltaX = Math.Abs(d.x) < 1e-12f ? float.MaxValue : m_cellX / Math.Abs(d.x);
+                float deltaZ = Math.Abs(d.z) < 1e-12f ? float.MaxValue : m_cellZ / Math.Abs(d.z);
+                while (true)
+                {
+                    int[] cell = m_cells[z * m_n + x];
+                    if (cell != null)
+                        foreach (int t in cell) Test(o, d, t, ref best, ref bestNormal);
+                    float exit = Math.Min(nextX, nextZ);
+                    // A hit before the cell's far side is nearer than any a later cell can give.
+                    if (best <= exit || exit > t1) break;
+                    if (nextX < nextZ) { x += stepX; nextX += deltaX; } else { z += stepZ; nextZ += deltaZ; }
+                    if (x < 0 || x >= m_n || z < 0 || z >= m_n) break;
+                }
+                return best != float.MaxValue;
+            }
+
+            private static bool Slab(float o, float d, float min, float max, ref float t0, ref float t1)
+            {
+                if (Math.Abs(d) < 1e-12f) return o >= min && o <= max;
+                float a = (min - o) / d, b = (max - o) / d;
+                if (a > b) { float swap = a; a = b; b = swap; }
+                t0 = Math.Max(t0, a);
+                t1 = Math.Min(t1, b);
+                return t0 <= t1;
+            }
+
+            private void Test(Vector3 o, Vector3 d, int i, ref float best, ref Vector3 bestNormal)
+            {
+                Vector3 a = m_vertices[m_triangles[i]], b = m_vertices[m_triangles[i + 1]], c = m_vertices[m_triangles[i + 2]];
+                Vector3 e1 = b - a, e2 = c - a;
+                Vector3 p = Vector3.Cross(d, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Math.Abs(det) < 1e-12f) return;
+                float inv = 1f / det;
+                Vector3 s = o - a;
+                float u = Vector3.Dot(s, p) * inv;
+                if (u < 0f || u > 1f) return;
+                Vector3 qv = Vector3.Cross(s, e1);
+                float w = Vector3.Dot(d, qv) * inv;
+                if (w < 0f || u + w > 1f) return;
+                float t = Vector3.Dot(e2, qv) * inv;
+                if (t < 0f || t >= best) return;
+                best = t;
+                bestNormal = Vector3.Cross(e1, e2);
+            }
         }
     }
 

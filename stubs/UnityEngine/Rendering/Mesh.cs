@@ -36,6 +36,12 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
 
+        /// <summary>The vertex array itself (not a copy); every change replaces it.</summary>
+        internal Vector3[] SharedVertices => m_vertices;
+
+        /// <summary>The sub-meshes' index arrays themselves (not copies); every change replaces one.</summary>
+        internal List<int[]> SharedSubMeshes => m_subMeshes;
+
         public bool isReadable => true;
 
         public int vertexCount => m_vertices.Length;

@@ -66,13 +66,13 @@ namespace RiversAndLakes.Core
                         if (pond != null)
                         {
                             spec.Add(pond);
-                            AddAfter(generated, pond.Key);
+                            StandInShaper.AddAfter(generated, pond.Key);
                         }
                     }
-                    AddAfter(generated, river.SourceLake >= 0 ? GeneratedBody.LakeKey(river.SourceLake) : -1);
-                    AddAfter(generated, river.EndLake >= 0 ? GeneratedBody.LakeKey(river.EndLake) : -1);
-                    AddAfter(generated, river.Source == NetworkSource.Distributary && river.SourceRiver >= 0 ? GeneratedBody.RiverKey(river.SourceRiver) : -1);
-                    AddAfter(generated, river.End == NetworkEnd.Join && river.EndRiver >= 0 ? GeneratedBody.RiverKey(river.EndRiver) : -1);
+                    StandInShaper.AddAfter(generated, river.SourceLake >= 0 ? GeneratedBody.LakeKey(river.SourceLake) : -1);
+                    StandInShaper.AddAfter(generated, river.EndLake >= 0 ? GeneratedBody.LakeKey(river.EndLake) : -1);
+                    StandInShaper.AddAfter(generated, river.Source == NetworkSource.Distributary && river.SourceRiver >= 0 ? GeneratedBody.RiverKey(river.SourceRiver) : -1);
+                    StandInShaper.AddAfter(generated, river.End == NetworkEnd.Join && river.EndRiver >= 0 ? GeneratedBody.RiverKey(river.EndRiver) : -1);
                     rivers.Add(generated);
                     if (nr.IsIslandArm)
                     {
@@ -101,29 +101,12 @@ namespace RiversAndLakes.Core
             foreach (Float2 p in lake.Rim)
             {
                 var knot = new Float3(p.X, lake.Level, p.Y);
-                if (body.Knots.Count == 0 || DistanceXZ(body.Knots[body.Knots.Count - 1], knot) >= 0.5f) body.Knots.Add(knot);
+                if (body.Knots.Count == 0 || StandInShaper.DistanceXZ(body.Knots[body.Knots.Count - 1], knot) >= 0.5f) body.Knots.Add(knot);
             }
-            while (body.Knots.Count >= 2 && DistanceXZ(body.Knots[body.Knots.Count - 1], body.Knots[0]) < 0.5f) body.Knots.RemoveAt(body.Knots.Count - 1);
+            while (body.Knots.Count >= 2 && StandInShaper.DistanceXZ(body.Knots[body.Knots.Count - 1], body.Knots[0]) < 0.5f) body.Knots.RemoveAt(body.Knots.Count - 1);
             if (body.Knots.Count < 3 || body.Knots.Count > 1024) return null;
             body.CarveKeepOuts.AddRange(lake.CarveKeepOuts);
             return body;
-        }
-
-        private static void AddAfter(GeneratedBody body, int key)
-        {
-            // Negative keys, the body's own key and repeats are ignored; the list stays sorted.
-            if (key >= 0 && key != body.Key && !body.After.Contains(key))
-            {
-                body.After.Add(key);
-                body.After.Sort();
-            }
-        }
-
-        private static float DistanceXZ(Float3 a, Float3 b)
-        {
-            float dx = a.X - b.X;
-            float dz = a.Z - b.Z;
-            return (float)Math.Sqrt(dx * dx + dz * dz);
         }
     }
 }

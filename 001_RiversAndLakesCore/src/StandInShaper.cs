@@ -130,7 +130,7 @@ namespace RiversAndLakes.Core
             return WorldGenPlanner.WithoutOrphans(spec);
         }
 
-        private static void AddAfter(GeneratedBody body, int key)
+        internal static void AddAfter(GeneratedBody body, int key)
         {
             // Negative keys, the body's own key and duplicates are ignored, and the list stays
             // sorted in ascending order.
@@ -145,7 +145,7 @@ namespace RiversAndLakes.Core
         /// Horizontal distance only. Height is ignored, so knots at different levels still merge
         /// when they are close in plan.
         /// </summary>
-        private static float DistanceXZ(Float3 a, Float3 b)
+        internal static float DistanceXZ(Float3 a, Float3 b)
         {
             float dx = a.X - b.X;
             float dz = a.Z - b.Z;

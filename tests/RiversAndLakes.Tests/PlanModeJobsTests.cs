@@ -398,28 +398,36 @@ namespace RiversAndLakes.Tests
         public void TheBarsShowTheToolsTheStateAndTheKeysAsConfigured()
         {
             Session session = Start("captions");
-            var riverTool = (ConfigEntry<KeyboardShortcut>)BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.PluginGuid].Instance.Config
-                .First(pair => pair.Key.Section == "Keys" && pair.Key.Key == "RiverTool").Value;
+            ConfigFile config = BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.PluginGuid].Instance.Config;
+            Func<string, ConfigEntry<KeyboardShortcut>> keys = name => (ConfigEntry<KeyboardShortcut>)config.First(pair => pair.Key.Section == "Keys" && pair.Key.Key == name).Value;
+            ConfigEntry<KeyboardShortcut> riverTool = keys("RiverTool"), undo = keys("Undo");
             try
             {
                 riverTool.Value = new KeyboardShortcut(KeyCode.F2);
+                undo.Value = new KeyboardShortcut(KeyCode.U, KeyCode.LeftAlt);
                 Run(session, "riversandlakes", "!frames 2");
                 string screen = session.Screen();
                 foreach (string tool in new[] { "button: Select", "button: River", "button: Lake", "text: F2", "text: Leave plan mode" })
                     Assert.Contains(tool, screen);
                 Assert.DoesNotContain("text: 2\n", screen);
-                Run(session, "!hold ctrl", "!key z", "!release ctrl", "!frames 1");
-                Assert.Contains("text: Nothing to undo", session.Screen());
-                Run(session, "!button River");
+                Run(session, "!key 2", "!frames 1");
+                Assert.Contains("text: Nothing selected", session.Screen());
+                Run(session, "!key F2");
                 Run(session, ClickAt(960, 250));
                 screen = session.Screen();
+                Assert.Contains("text: River  ▸  Drawing · 1 knot", screen);
                 Assert.Contains("text: New · not applied", screen);
                 Assert.Contains("button: Apply  (Enter)", screen);
                 Assert.Contains("text: Remove last", screen);
+                Run(session, "!hold ctrl", "!key z", "!release ctrl", "!frames 1");
+                Assert.Contains("Drawing · 1 knot", session.Screen());
+                Run(session, "!hold alt", "!key u", "!release alt", "!frames 1");
+                Assert.Contains("Drawing · 0 knots", session.Screen());
             }
             finally
             {
                 riverTool.Value = new KeyboardShortcut(KeyCode.Alpha2);
+                undo.Value = new KeyboardShortcut(KeyCode.Z, KeyCode.LeftControl);
                 session.Quit();
             }
         }

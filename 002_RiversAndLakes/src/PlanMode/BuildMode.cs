@@ -167,25 +167,21 @@ namespace RiversAndLakes.PlanMode
 
         private static bool HandleGlobalKeys()
         {
-            bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
-            if (ctrl && Input.GetKeyDown(KeyCode.Z))
+            if (PlanKeys.Undo.Pressed())
             {
-                if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) Redo();
-                else Undo();
+                Undo();
                 return true;
             }
-            if (ctrl && Input.GetKeyDown(KeyCode.Y))
+            if (PlanKeys.Redo.Pressed())
             {
                 Redo();
                 return true;
             }
-            if (Input.GetKeyDown(KeyCode.Tab)) PlanOverlay.CycleMode();
-            // With Ctrl held, the digit keys are left to other bindings.
-            if (ctrl) return false;
-            // 1-3 (row or keypad) pick Select, River, Lake shore.
+            if (PlanKeys.OverlayView.Pressed()) PlanOverlay.CycleMode();
+            // The tool keys pick Select, River, Lake shore; being Ctrl-exclusive, they leave Ctrl chords to others.
             for (int i = 0; i <= 2; i++)
             {
-                if (Input.GetKeyDown(KeyCode.Alpha1 + i) || Input.GetKeyDown(KeyCode.Keypad1 + i))
+                if (PlanKeys.Tools[i].Pressed())
                 {
                     // The cast relies on Tool's order: 0 Select, 1 River, 2 LakeShore.
                     SetTool((Tool)i);
@@ -340,18 +336,15 @@ namespace RiversAndLakes.PlanMode
 
         private static void HandleSelectKeys()
         {
-            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl))
-            {
-                if (Input.GetKeyDown(KeyCode.A)) SelectAllKnots();
-            }
-            if (Input.GetKeyDown(KeyCode.Backspace) || Input.GetKeyDown(KeyCode.Delete)) DeleteSelectedKnot();
+            if (PlanKeys.SelectAllKnots.Pressed()) SelectAllKnots();
+            if (PlanKeys.DeleteKnot.Pressed()) DeleteSelectedKnot();
             // Width keys apply to rivers only: per selected knot when there is a selection,
             // otherwise the whole river, down to a 0.5 half-width floor.
-            if (Input.GetKeyDown(KeyCode.Minus) || Input.GetKeyDown(KeyCode.KeypadMinus)) AdjustWidth(-1f);
-            else if (Input.GetKeyDown(KeyCode.Equals) || Input.GetKeyDown(KeyCode.KeypadPlus)) AdjustWidth(1f);
-            if (Input.GetKeyDown(KeyCode.PageUp)) NudgeLevel(0.25f);
-            else if (Input.GetKeyDown(KeyCode.PageDown)) NudgeLevel(-0.25f);
-            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) ApplyFromUi(null);
+            if (PlanKeys.WidthDown.Pressed()) AdjustWidth(-1f);
+            else if (PlanKeys.WidthUp.Pressed()) AdjustWidth(1f);
+            if (PlanKeys.LevelUp.Pressed()) NudgeLevel(0.25f);
+            else if (PlanKeys.LevelDown.Pressed()) NudgeLevel(-0.25f);
+            if (PlanKeys.Apply.Pressed()) ApplyFromUi(null);
         }
 
         private static void TickGizmo(Camera camera, int knotIndex)
@@ -1035,7 +1028,7 @@ namespace RiversAndLakes.PlanMode
         }
 
         /// <summary>
-        /// Ctrl+A: select every knot of the open body, the focus one included.
+        /// Select all: select every knot of the open body, the focus one included.
         /// </summary>
         private static void SelectAllKnots()
         {
@@ -1258,18 +1251,18 @@ namespace RiversAndLakes.PlanMode
 
             if (keys)
             {
-                if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+                if (PlanKeys.FinishDrawing.Pressed())
                 {
                     FinishDrawing(false);
                     return;
                 }
-                if (Input.GetKeyDown(KeyCode.Backspace) && DraftSession.Draft.HasKnots)
+                if (PlanKeys.RemoveLastKnot.Pressed() && DraftSession.Draft.HasKnots)
                 {
-                    // A no-op backspace (before the first knot draws) must not bury the
+                    // A no-op remove (before the first knot draws) must not bury the
                     // previous change under a snapshot that restores nothing.
                     PlanUndo.Push(null, null);
                     DraftSession.UndoPoint();
-                    // Backspace removes the last knot, so the cached segment start no longer
+                    // The last knot goes, so the cached segment start no longer
                     // matches.
                     s_cliffsValid = false; // the preview line moved to a different knot
                 }
@@ -1300,7 +1293,7 @@ namespace RiversAndLakes.PlanMode
             s_lastClickScreen = mouse;
 
             // A double-click on a lake only eats the click. The shore is finished by closing it or
-            // by Enter, not by a double-click.
+            // by the Finish key, not by a double-click.
             if (second && DraftSession.Draft.HasKnots) { if (!lake) FinishDrawing(false); return; }
             if (closeShore) { CloseShore(); return; }
             AddDrawnKnot(point, lake);
@@ -1668,8 +1661,8 @@ namespace RiversAndLakes.PlanMode
 
         /// <summary>
         /// Extend mode's tick: keeps the last knot selected, previews the next segment and
-        /// adds a knot per click. Enter or a double-click stops extending; Backspace deletes
-        /// the last knot.
+        /// adds a knot per click. The Finish key or a double-click stops extending; Remove last
+        /// deletes the last knot.
         /// </summary>
         private static void TickExtend(Camera camera, bool keys)
         {
@@ -1683,15 +1676,15 @@ namespace RiversAndLakes.PlanMode
 
             if (keys)
             {
-                if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+                if (PlanKeys.FinishDrawing.Pressed())
                 {
                     StopExtending();
                     return;
                 }
-                if (Input.GetKeyDown(KeyCode.Backspace))
+                if (PlanKeys.RemoveLastKnot.Pressed())
                 {
                     DeleteSelectedKnot();
-                    // Backspace here deletes the focused knot, which is the last one, so the
+                    // Remove last here deletes the focused knot, which is the last one, so the
                     // preview now runs from a different knot.
                     s_cliffsValid = false; // the preview line moved with the plan's end
                     return;

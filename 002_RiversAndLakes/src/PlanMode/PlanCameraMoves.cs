@@ -64,14 +64,14 @@ namespace RiversAndLakes.PlanMode
             HoldsMouse = false;
         }
 
-        /// <summary>+1 or -1 for the glide, from E/Q — the same keys the game flies by; nothing while typing or while
+        /// <summary>+1 or -1 for the glide, from the Glide forward/back keys; nothing while typing or while
         /// the UI holds the mouse.</summary>
         internal static int GlideInput()
         {
             if (PlanUi.Typing || PlanModeMouse.UiBlocksLook()) return 0;
             var vertical = 0;
-            if (Input.GetKey(KeyCode.E)) vertical += 1;
-            if (Input.GetKey(KeyCode.Q)) vertical -= 1;
+            if (PlanKeys.GlideForward.Held()) vertical += 1;
+            if (PlanKeys.GlideBack.Held()) vertical -= 1;
             return vertical;
         }
 
@@ -110,7 +110,7 @@ namespace RiversAndLakes.PlanMode
 
         /// <summary>After the stock FixedUpdate has flown, in the same frame: with the glide on, the camera moves along
         /// its heading and holds its clearance over what is underneath; the orbit's pivot follows the camera's movement.</summary>
-        /// <param name="glide">E/Q input, +1, -1, or 0 for none.</param>
+        /// <param name="glide">Glide key input, +1, -1, or 0 for none.</param>
         internal static void AfterFly(GameCamera camera, int glide, float speed, float dt)
         {
             HoldsMouse = false;                                   // the game's turning stands for the next frame

@@ -15,6 +15,9 @@ namespace BepInEx
         /// <summary>The loader's own folder: &lt;data folder&gt;/BepInEx.</summary>
         public static string BepInExRootPath => s_root;
 
+        /// <summary>Where more plug-ins are found: &lt;data folder&gt;/BepInEx/plugins.</summary>
+        internal static string PluginPath => Path.Combine(s_root, "plugins");
+
         /// <summary>Where each plug-in's .cfg file is kept: &lt;data folder&gt;/BepInEx/config.</summary>
         internal static string ConfigPath => Path.Combine(s_root, "config");
 

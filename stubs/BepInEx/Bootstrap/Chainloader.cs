@@ -1,6 +1,8 @@
-// Stand-in for the plug-in loader: finds plug-in classes in given assemblies and starts them in dependency order.
+// Stand-in for the plug-in loader: finds plug-in classes in given assemblies and in the data folder's
+// BepInEx/plugins, and starts them in dependency order.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
@@ -18,7 +20,8 @@ namespace BepInEx.Bootstrap
         /// <summary>
         /// The Host's entry: roots <see cref="Paths"/> in <paramref name="dataFolder"/> (the loader's folder is
         /// &lt;dataFolder&gt;/BepInEx, settings in its "config" folder), then finds every non-abstract
-        /// <see cref="BaseUnityPlugin"/> class marked [BepInPlugin] in <paramref name="assemblies"/> and loads
+        /// <see cref="BaseUnityPlugin"/> class marked [BepInPlugin] in <paramref name="assemblies"/> and in the
+        /// .dll files under its "plugins" folder (one that does not load is logged and skipped), and loads
         /// them, each after the plug-ins it names in [BepInDependency]: a GameObject named after the GUID, kept
         /// across scenes, with the plug-in added as a component (so its Awake runs). A plug-in whose
         /// dependency is missing, whose GUID is already taken, or that stands in a dependency cycle is not
@@ -28,9 +31,18 @@ namespace BepInEx.Bootstrap
         public static List<PluginInfo> LoadPlugins(string dataFolder, params Assembly[] assemblies)
         {
             Paths.SetDataFolder(dataFolder);
+            var all = new List<Assembly>(assemblies);
+            if (Directory.Exists(Paths.PluginPath))
+            {
+                foreach (string path in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
+                {
+                    try { all.Add(System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(path)); }
+                    catch (Exception error) { s_log.LogError($"Could not load {path}: {error.Message}"); }
+                }
+            }
 
             var found = new Dictionary<string, (Type Type, BepInPlugin Metadata, string[] Dependencies)>();
-            foreach (Assembly assembly in assemblies.Where(a => a != null).Distinct())
+            foreach (Assembly assembly in all.Where(a => a != null).Distinct())
             {
                 Type[] types;
                 try { types = assembly.GetTypes(); }

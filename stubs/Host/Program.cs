@@ -16,7 +16,7 @@ namespace Host
             catch (Exception e)
             {
                 System.Console.Error.WriteLine("Host: " + e.Message);
-                System.Console.Error.WriteLine("usage: Host [world name] [--data DIR] [--server PORT] [--connect 127.0.0.1:PORT] [--plugin PATH] [--no-plugin] [--seed SEED]");
+                System.Console.Error.WriteLine("usage: Host [world name] [--data DIR] [--server PORT] [--connect 127.0.0.1:PORT] [--plugin PATH] [--no-plugin] [--seed SEED] [--new-world-pick LABEL=OPTION]");
                 return 2;
             }
             Session session = Session.Start(options, System.Console.WriteLine);

@@ -1,6 +1,7 @@
 // Stand-in start program: one game session (engine, plug-ins, world) driven by lines of input; tests use it too.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -134,6 +135,11 @@ namespace Host
             startup.m_newWorldName.text = m_options.WorldName;
             if (!string.IsNullOrEmpty(m_options.Seed)) startup.m_newWorldSeed.text = m_options.Seed;
             EngineLoop.RunFrame(m_options.FrameTime);
+            foreach (string pick in m_options.NewWorldPicks)
+            {
+                string[] parts = pick.Split('=', 2);
+                if (parts.Length < 2 || !Pick(parts[0], parts[1])) throw new InvalidOperationException("the new-world dialog has no drop-down offering '" + pick + "'");
+            }
             m_options.NewWorldDialog?.Invoke(startup);
             startup.OnNewWorldDone(false);
             World world = startup.m_world;
@@ -183,26 +189,93 @@ namespace Host
         }
 
         /// <summary>Clicks the visible button with this label; false when there is none.</summary>
-        public bool Button(string label)
+        public bool Button(string label) => Work<Button>(label, button => button.onClick.Invoke);
+
+        /// <summary>Clicks the visible toggle with this label, flipping it; false when there is none.</summary>
+        public bool Toggle(string label) => Work<Toggle>(label, toggle => () => toggle.isOn = !toggle.isOn);
+
+        /// <summary>Drags the visible slider with this label to the value (kept in its range); false when there is none.</summary>
+        public bool Slider(string label, float value) => Work<Slider>(label, slider => () => slider.value = value);
+
+        /// <summary>Types the text into the visible text field with this label and ends the edit; false when there is none.</summary>
+        public bool Type(string label, string text) => Work<InputField>(label, field => () =>
         {
-            foreach (Button button in UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.InstanceID))
-            {
-                if (!button.isActiveAndEnabled || !button.interactable) continue;
-                if (!string.Equals(LabelOf(button.gameObject), label.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
-                // The click is handled during the next frame, as the engine's event system does.
-                UiClicks.Queue(button);
-                Frames(1);
-                return true;
-            }
-            return false;
+            field.text = text;
+            field.onEndEdit.Invoke(field.text);
+        });
+
+        /// <summary>Picks the option with this text in the visible drop-down with this label; false when there is none.</summary>
+        public bool Pick(string label, string option)
+        {
+            int Index(IEnumerable<string> options) => options.ToList().FindIndex(o => string.Equals(o, option.Trim(), StringComparison.OrdinalIgnoreCase));
+            return Work<Dropdown>(label, d => Index(d.options.Select(o => o.text)) is int i && i >= 0 ? () => d.value = i : null)
+                || Work<TMP_Dropdown>(label, d => Index(d.options.Select(o => o.text)) is int i && i >= 0 ? () => d.value = i : null);
         }
 
-        /// <summary>What the screen shows, as text: the UI texts and buttons, then the renderers and their meshes.</summary>
+        /// <summary>Drags the open colour picker's R, G, B (and A) sliders to these values (0–255); false when none is open.</summary>
+        public bool Colour(float[] values)
+        {
+            bool open = false;
+            if (Ended) return false;
+            UiInput.Queue(() =>
+            {
+                foreach (Slider slider in UnityEngine.Object.FindObjectsByType<Slider>(FindObjectsSortMode.InstanceID))
+                {
+                    int channel = Array.IndexOf(new[] { "R", "G", "B", "A" }, ControlLabel(slider));
+                    if (slider.transform.parent == null || slider.transform.parent.name != "ColorPicker" || channel < 0 || channel >= values.Length) continue;
+                    slider.value = values[channel] / 255f;
+                    open = true;
+                }
+            });
+            Frames(1);
+            return open;
+        }
+
+        /// <summary>Works the visible, interactable control of this kind with this label that can take the input (not
+        /// null); false when there is none. It is looked up and worked during the next frame's update, as the engine's
+        /// event system does.</summary>
+        private bool Work<T>(string label, Func<T, Action> input) where T : Selectable
+        {
+            bool worked = false;
+            if (Ended) return false;
+            UiInput.Queue(() =>
+            {
+                foreach (T control in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.InstanceID))
+                {
+                    if (!control.isActiveAndEnabled || !control.interactable) continue;
+                    if (!string.Equals(ControlLabel(control), label.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
+                    Action action = input(control);
+                    if (action == null) continue;
+                    action();
+                    worked = true;
+                    return;
+                }
+            });
+            Frames(1);
+            return worked;
+        }
+
+        /// <summary>What the screen shows, as text: the UI buttons, controls (label = value) and texts, then the renderers
+        /// and their meshes, the player, the clutter near it and the birds.</summary>
         public string Screen()
         {
             var text = new StringBuilder();
             foreach (Button button in UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.InstanceID))
                 if (button.isActiveAndEnabled) text.Append("button: ").Append(LabelOf(button.gameObject)).Append('\n');
+            foreach (Selectable control in UnityEngine.Object.FindObjectsByType<Selectable>(FindObjectsSortMode.InstanceID))
+            {
+                (string kind, string value) = control switch
+                {
+                    Toggle t => ("toggle", t.isOn ? "on" : "off"),
+                    Slider s => ("slider", string.Format(CultureInfo.InvariantCulture, "{0:0.###} ({1:0.###} to {2:0.###})", s.value, s.minValue, s.maxValue)),
+                    InputField f => ("field", f.text),
+                    Dropdown d => ("dropdown", d.captionText?.text + " [" + string.Join(", ", d.options.Select(o => o.text)) + "]"),
+                    TMP_Dropdown d => ("dropdown", d.captionText?.text + " [" + string.Join(", ", d.options.Select(o => o.text)) + "]"),
+                    _ => (null, null),
+                };
+                if (kind != null && control.isActiveAndEnabled)
+                    text.Append(kind).Append(": ").Append(ControlLabel(control)).Append(" = ").Append(value).Append(control.interactable ? "\n" : " (greyed out)\n");
+            }
             foreach (Text label in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.InstanceID))
                 if (label.isActiveAndEnabled && label.text.Length > 0 && !InButton(label.transform))
                     text.Append("text: ").Append(label.text.Replace("\n", " | ")).Append('\n');
@@ -227,6 +300,18 @@ namespace Host
             {
                 Vector3 p = player.transform.position;
                 text.Append(string.Format("player: {0:0.0}, {1:0.0}, {2:0.0}\n", p.x, p.y, p.z));
+                // The grass and other clutter drawn within 20 m of the player, by the clutter system's kind (or, for
+                // copies it did not roll, by name).
+                var near = UnityEngine.Object.FindObjectsByType<InstanceRenderer>(FindObjectsSortMode.None).Where(patch => patch.enabled)
+                    .GroupBy(patch => ClutterSystem.instance?.m_clutter.FirstOrDefault(kind => kind.m_prefab != null && kind.m_prefab.name == patch.name)?.m_name ?? patch.name)
+                    .Select(kind => kind.Key + " x" + kind.Sum(patch => patch.m_positions.Count(blade => new Vector2(blade.x - p.x, blade.z - p.z).magnitude <= 20f)))
+                    .OrderBy(kind => kind, StringComparer.Ordinal);
+                text.Append("clutter within 20 m of the player: ").Append(string.Join(", ", near)).Append('\n');
+            }
+            foreach (RandomFlyingBird bird in UnityEngine.Object.FindObjectsByType<RandomFlyingBird>(FindObjectsSortMode.InstanceID))
+            {
+                Vector3 b = bird.transform.position;
+                text.Append(string.Format("bird: {0:0.0}, {1:0.0}, {2:0.0}\n", b.x, b.y, b.z));
             }
             return text.ToString().TrimEnd('\n');
         }
@@ -279,6 +364,22 @@ namespace Host
                     case "button":
                         if (!Button(rest)) output.Add("Host: no visible button '" + rest + "'");
                         break;
+                    case "toggle":
+                        if (!Toggle(rest)) output.Add("Host: no visible toggle '" + rest + "'");
+                        break;
+                    case "slider":
+                        if (!Slider(Label(rest), float.Parse(Value(rest), CultureInfo.InvariantCulture))) output.Add("Host: no visible slider '" + Label(rest) + "'");
+                        break;
+                    case "type":
+                        if (!Type(Label(rest), Value(rest))) output.Add("Host: no visible text field '" + Label(rest) + "'");
+                        break;
+                    case "pick":
+                        if (!Pick(Label(rest), Value(rest))) output.Add("Host: no visible drop-down '" + Label(rest) + "' with the option '" + Value(rest) + "'");
+                        break;
+                    case "colour":
+                        float[] channels = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                        if (!Colour(channels)) output.Add("Host: no colour picker is open");
+                        break;
                     case "screen": output.Add(Screen()); break;
                     case "save":
                         Save();
@@ -297,26 +398,56 @@ namespace Host
 
         // ---- helpers -----------------------------------------------------------------------------
 
-        /// <summary>Clicks the queued buttons at the frame's update, as the engine's event system does.</summary>
-        private sealed class UiClicks : MonoBehaviour
-        {
-            private static readonly Queue<Button> s_queued = new Queue<Button>();
-            private static UiClicks s_instance;
+        /// <summary>"LABEL = VALUE": the label, and the value (empty when there is no '=').</summary>
+        private static string Label(string rest) => rest.Split('=', 2)[0].Trim();
 
-            public static void Queue(Button button)
+        private static string Value(string rest) => rest.Contains('=') ? rest.Split('=', 2)[1].Trim() : "";
+
+        /// <summary>Runs the queued input at the frame's update.</summary>
+        private sealed class UiInput : MonoBehaviour
+        {
+            private static readonly Queue<Action> s_queued = new Queue<Action>();
+            private static UiInput s_instance;
+
+            public static void Queue(Action input)
             {
-                if (s_instance == null) s_instance = new GameObject("HostUiClicks").AddComponent<UiClicks>();
-                s_queued.Enqueue(button);
+                if (s_instance == null) s_instance = new GameObject("HostUiInput").AddComponent<UiInput>();
+                s_queued.Enqueue(input);
             }
 
             private void Update()
             {
-                while (s_queued.Count > 0)
-                {
-                    Button button = s_queued.Dequeue();
-                    if (button != null && button.isActiveAndEnabled && button.interactable) button.onClick.Invoke();
-                }
+                while (s_queued.Count > 0) s_queued.Dequeue()();
             }
+        }
+
+        /// <summary>A control's label: a button's as <see cref="LabelOf"/>; else its own text (not the value it shows),
+        /// else the text of the row just before it, else of the row just after it (rows holding no other control), else
+        /// its name.</summary>
+        private static string ControlLabel(Selectable control)
+        {
+            if (control is Button) return LabelOf(control.gameObject);
+            Component shown = control is Dropdown d ? d.captionText : control is TMP_Dropdown t ? t.captionText : control is InputField f ? f.textComponent : null;
+            string own = FirstText(control.transform, shown);
+            if (own != null) return own;
+            Transform parent = control.transform.parent;
+            int index = control.transform.GetSiblingIndex();
+            foreach (int i in new[] { index - 1, index + 1 })
+            {
+                if (parent == null || i < 0 || i >= parent.childCount) continue;
+                Transform row = parent.GetChild(i);
+                if (row.GetComponentInChildren<Selectable>() == null && FirstText(row, null) is string text) return text;
+            }
+            return control.name;
+        }
+
+        private static string FirstText(Transform t, Component skip)
+        {
+            foreach (Text text in t.GetComponentsInChildren<Text>())
+                if (text != skip && text.text.Length > 0) return text.text;
+            foreach (TMP_Text text in t.GetComponentsInChildren<TMP_Text>())
+                if (text != skip && !string.IsNullOrEmpty(text.text)) return text.text;
+            return null;
         }
 
         private static bool InButton(Transform t)

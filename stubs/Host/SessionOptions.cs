@@ -1,5 +1,6 @@
 // Stand-in start program: the options a session starts with (from the command line or a test).
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Host
@@ -20,6 +21,9 @@ namespace Host
         public string PluginPath;
         /// <summary>Start with no plug-in.</summary>
         public bool NoPlugin;
+        /// <summary>Options picked on the new-world dialog before it is confirmed, each "LABEL=OPTION": the option
+        /// with that text in the drop-down with that label (--new-world-pick).</summary>
+        public List<string> NewWorldPicks = new List<string>();
         /// <summary>Called with the open new-world dialog (name and seed already filled) before it is confirmed,
         /// when the world is created; a test can set the dialog's other fields here.</summary>
         public Action<FejdStartup> NewWorldDialog;
@@ -27,7 +31,7 @@ namespace Host
         public float FrameTime = 1f / 30f;
 
         /// <summary>Reads: [world name] [--data DIR] [--server PORT] [--connect 127.0.0.1:PORT] [--plugin PATH]
-        /// [--no-plugin] [--seed SEED].</summary>
+        /// [--no-plugin] [--seed SEED] [--new-world-pick LABEL=OPTION]...</summary>
         public static SessionOptions Parse(string[] args)
         {
             var options = new SessionOptions();
@@ -43,6 +47,7 @@ namespace Host
                     case "--plugin": options.PluginPath = Path.GetFullPath(Next()); break;
                     case "--no-plugin": options.NoPlugin = true; break;
                     case "--seed": options.Seed = Next(); break;
+                    case "--new-world-pick": options.NewWorldPicks.Add(Next()); break;
                     default:
                         if (arg.StartsWith("--")) throw new ArgumentException("unknown option " + arg);
                         options.WorldName = arg;

@@ -318,10 +318,15 @@ namespace RiversAndLakes.Tests
                 Run(session, "!hold ctrl", "!key z", "!hold shift", "!key z", "!release shift", "!release ctrl", "!frames 1");
                 Assert.Equal(RiversAndLakes.Core.FlowDirection.EndToStart, Workspace.Selected.Draft.FlowDirection);
                 Assert.Contains("Redone", session.Screen());
+                // The name, fish, width, look and deep colour, worked as a player does.
+                Run(session, "!type River = Mill race", "!toggle Fish", "!slider Width = 6", "!pick Appearance = Custom", "!button Deep", "!colour 200 10 30", "!button OK");
 
                 Run(session, "!button Apply  (Enter)");
                 Assert.True(Until(session, () => PlanNetwork.Registry.Find(river.PlanId).Revision == 2));
-                Assert.Equal(RiversAndLakes.Core.FlowDirection.EndToStart, PlanNetwork.Registry.Find(river.PlanId).FlowDirection);
+                RiversAndLakes.Core.PlanDocument applied = PlanNetwork.Registry.Find(river.PlanId);
+                Assert.Equal(RiversAndLakes.Core.FlowDirection.EndToStart, applied.FlowDirection);
+                Assert.Equal(("Mill race", !river.Fish, 3f, RiversAndLakes.Core.WaterLookPreset.Custom, (byte)200),
+                    (applied.Name, applied.Fish, applied.HalfWidth, applied.Look.Preset, applied.Look.DeepR));
             }
             finally
             {
@@ -427,20 +432,18 @@ namespace RiversAndLakes.Tests
         public void TheNewWorldDialogsGeneratorChoiceIsWrittenForTheWorldsFirstLoad()
         {
             string data = NewFolder();
-            List<string> offered = null;
             var options = new SessionOptions
             {
                 WorldName = "choosing",
                 Seed = "planmode",
                 DataDir = data,
                 PluginPath = typeof(Plugin).Assembly.Location,
-                // The player leaves the drop-down on the generator it opens on.
-                NewWorldDialog = startup => offered = startup.m_newWorldPanel.GetComponentsInChildren<TMP_Dropdown>().Single().options.Select(o => o.text).ToList(),
+                // The player picks None, then changes their mind.
+                NewWorldPicks = { "Rivers and Lakes=None", "Rivers and Lakes=Default Generator" },
             };
             Session session = Session.Start(options);
             try
             {
-                Assert.Equal("None", offered.Last());
                 string choice = Directory.GetFiles(Path.Combine(data, "BepInEx", "RiversAndLakes", "worldgen", "pending"), "choosing-*.choice").Single();
                 string[] lines = File.ReadAllLines(choice);
                 Assert.Equal(new[] { "Generated", "planmode", "default" }, lines);
@@ -465,7 +468,7 @@ namespace RiversAndLakes.Tests
                 foreach (string row in new[] { "Water quality", "Reflections", "Wave detail", "Simulation", "Simulation area", "Caustics", "Surface detail" })
                     Assert.Contains("text: " + row + "\n", screen);
                 // The player drags Caustics to Off: the preset turns Custom, and Ok stores both.
-                GameObject.FindObjectsByType<UnityEngine.UI.Slider>(FindObjectsSortMode.None).Single(slider => slider.name == "RiversAndLakes Caustics").value = 0;
+                Run(session, "!slider Caustics = 0");
                 Assert.Contains("text: Custom", session.Screen());
                 Run(session, "!button Ok");
                 Assert.Equal(RiversAndLakes.Rendering.WaterQualityPreset.Custom, RiversAndLakes.Rendering.WaterQuality.Preset.Value);

@@ -280,9 +280,19 @@ namespace RiversAndLakes.Tests
             Session session = Start("lava", NewFolder());
             try
             {
-                LakeSpec lava = Square(0f, 0f, 30f);
-                lava.Liquid = BodyLiquid.Lava;
-                Assert.True(Place(session, lava)[0].Placed);
+                LakeSpec pond = Square(0f, 0f, 30f);
+                pond.Name = "Crater";
+                Assert.True(Place(session, pond)[0].Placed);
+                // The player turns the lake to lava with the inspector's look drop-down; a host with AllowLava off refuses it.
+                foreach (string line in new[] { "riversandlakes", "!frames 2", "!button Crater", "!pick Appearance = Lava" })
+                    Assert.DoesNotContain(session.Execute(line), text => text.StartsWith("Host:"));
+                ServerSettings.AllowLava.Value = false;
+                session.Execute("!button Apply  (Enter)");
+                Assert.True(Until(session, () => session.Screen().Contains("Apply refused: lava is turned off on this server")));
+                ServerSettings.AllowLava.Value = true;
+                session.Execute("!button Apply  (Enter)");
+                Assert.True(Until(session, () => PlanNetwork.Registry.Documents.Single().Liquid == Liquid.Lava && PlanSurfaces.Instance.Current));
+                session.Execute("riversandlakes");
 
                 Player player = Player.m_localPlayer;
                 player.transform.position = new Vector3(0f, 60f, 0f);
@@ -295,6 +305,7 @@ namespace RiversAndLakes.Tests
             }
             finally
             {
+                ServerSettings.AllowLava.Value = true;
                 Quit(session);
             }
         }

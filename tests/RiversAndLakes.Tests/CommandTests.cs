@@ -301,10 +301,11 @@ namespace RiversAndLakes.Tests
                 Text(session, "riversandlakes_watershader mirror 0");
                 session.Frames(1);
                 Assert.Contains("lake mirror: off", Text(session, "riversandlakes_watershader mirror"));
+                Assert.Matches(@"_FlowChop = 0\.7 on [1-9]\d* surface", Text(session, "riversandlakes_watershader set _FlowChop 0.7"));
             }
             finally
             {
-                foreach (string line in new[] { "visibility 5 1", "caustics 1", "mirror 150" }) Text(session, "riversandlakes_watershader " + line);
+                foreach (string line in new[] { "visibility 5 1", "caustics 1", "mirror 150", "set _FlowChop 1" }) Text(session, "riversandlakes_watershader " + line);
                 session.Quit();
             }
         }
@@ -346,6 +347,7 @@ namespace RiversAndLakes.Tests
                 string json = File.ReadAllText(path);
                 Assert.Contains("\"flow_texture\"", json);
                 Assert.Contains("\"plans\"", json);
+                Assert.NotEmpty(Directory.GetFiles(Path.GetDirectoryName(path), "lake_*.png"));
             }
             finally
             {

@@ -115,9 +115,9 @@ namespace RiversAndLakes.Gameplay
         /// <summary>The root every zone group hangs under; null before the first group.</summary>
         public static GameObject Root => s_root;
 
-        /// <summary>The shared custom water material, or null when the shader bundle is unavailable.</summary>
+        /// <summary>The shared custom water material, or null when the shader bundle is unavailable or the sea is not there yet.</summary>
         public static Material CustomWaterMaterial =>
-            WaterShaderBundle.Available ? WaterShaderBundle.AcquireMaterial(VanillaTemplate()) : null;
+            WaterShaderBundle.Available && VanillaTemplate() is Material template ? WaterShaderBundle.AcquireMaterial(template) : null;
 
         /// <summary>The tessellated twin of the custom water material, or null without tessellation.</summary>
         public static Material CustomTessMaterial
@@ -230,11 +230,21 @@ namespace RiversAndLakes.Gameplay
         }
 
         /// <summary>
-        /// Writes a float to the custom water materials. -1 when the custom material is not in use
-        /// or its shader lacks the property, else the number of plan surfaces that draw with it.
+        /// Writes a float to the custom water materials (a _Lava* one to the lava materials). -1 when the
+        /// material is not in use or its shader lacks the property, else the number of plan surfaces that draw with it.
         /// </summary>
         public static int SetSurfaceFloat(string property, float value)
         {
+            if (property.StartsWith("_Lava", StringComparison.Ordinal))
+            {
+                // The lava shaders' properties go to the lava and lava fall materials; the count is of lava surfaces.
+                if (WaterShaderBundle.SetLavaFloat(property, value) + WaterShaderBundle.SetLavaFallFloat(property, value) == 0) return -1;
+                int lava = 0;
+                foreach (Group group in s_groups.Values)
+                    foreach (Surface surface in group.Surfaces)
+                        if (surface.Renderer != null && surface.Lava) lava++;
+                return lava;
+            }
             Material water = CustomWaterMaterial;
             if (water == null || !water.HasProperty(property)) return -1;
             water.SetFloat(property, value);

@@ -258,7 +258,9 @@ public static class GameScene
         plane.RecalculateNormals();
         plane.RecalculateBounds();
         surface.AddComponent<MeshFilter>().sharedMesh = plane;
-        surface.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Water")) { name = "Water" };
+        Material water = new Material(Shader.Find("Custom/Water")) { name = "Water" };
+        water.SetTexture("_NormalFine", new Texture2D(4, 4) { name = "WaterNormalFine" });
+        surface.AddComponent<MeshRenderer>().sharedMaterial = water;
 
         GameObject camera = Add("_GameMainCamera");
         camera.tag = "MainCamera";

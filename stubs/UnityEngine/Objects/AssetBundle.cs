@@ -1,8 +1,10 @@
 // Stand-in for the engine: an asset bundle hands out plain named assets listed in a text manifest.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -10,6 +12,8 @@ namespace UnityEngine
     /// The stand-in reads a bundle as UTF-8 text: a first line "StandInAssetBundle", then one asset a line,
     /// "&lt;type&gt; &lt;name&gt;" with type Shader, Texture2D or AudioClip (name may contain spaces).
     /// Each listed asset is a plain object of that name (blank 4x4 texture, silent one-second clip).
+    /// Below a Shader line, "Property &lt;name&gt; &lt;type&gt; &lt;default&gt;" declares one of its properties (type as
+    /// ShaderPropertyType; the default a number, or for a texture a name that is not read) and "Passes &lt;name&gt; ..." its passes.
     /// Anything else is not a readable bundle (null), as for a damaged file.
     /// </summary>
     public sealed class AssetBundle : Object
@@ -36,6 +40,7 @@ namespace UnityEngine
             string[] lines = text.Replace("\r", "").Split('\n');
             if (lines.Length == 0 || lines[0].Trim() != Header) return null;
             AssetBundle bundle = new AssetBundle();
+            Shader shader = null;
             for (int i = 1; i < lines.Length; i++)
             {
                 string line = lines[i].Trim();
@@ -47,8 +52,16 @@ namespace UnityEngine
                 switch (type)
                 {
                     case "Shader":
-                        asset = Shader.Find(assetName);
+                        asset = shader = Shader.Find(assetName);
                         break;
+                    case "Property":
+                        string[] p = assetName.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        if (shader != null && p.Length == 3 && Enum.TryParse(p[1], out ShaderPropertyType propertyType))
+                            shader.Declare(p[0], propertyType, float.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float d) ? d : 0f);
+                        continue;
+                    case "Passes":
+                        shader?.DeclarePasses(assetName.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                        continue;
                     case "Texture2D":
                         asset = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = assetName };
                         break;

@@ -1,4 +1,4 @@
-// Stand-in for the engine: Shader (ids, globals, declared properties), Material and MaterialPropertyBlock keep their values.
+// Stand-in for the engine: Shader (ids, globals, declared properties and passes), Material and MaterialPropertyBlock keep their values.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -12,7 +12,8 @@ namespace UnityEngine
         private static readonly Dictionary<int, object> s_globals = new Dictionary<int, object>();
         private static readonly Dictionary<string, Shader> s_found = new Dictionary<string, Shader>();
 
-        private readonly List<(string Name, ShaderPropertyType Type)> m_properties = new List<(string, ShaderPropertyType)>();
+        private readonly List<(string Name, ShaderPropertyType Type, float Default)> m_properties = new List<(string, ShaderPropertyType, float)>();
+        private readonly List<string> m_passes = new List<string>();
 
         internal Shader(string name)
         {
@@ -71,8 +72,30 @@ namespace UnityEngine
         internal void Declare(int id, ShaderPropertyType type)
         {
             string n = IdToName(id);
-            if (n != null && !m_properties.Exists(p => p.Name == n)) m_properties.Add((n, type));
+            if (n != null && !m_properties.Exists(p => p.Name == n)) m_properties.Add((n, type, 0f));
         }
+
+        /// <summary>A property the shader's source declares (read from a bundle), with its default.</summary>
+        internal void Declare(string name, ShaderPropertyType type, float defaultValue)
+        {
+            m_properties.RemoveAll(p => p.Name == name);
+            m_properties.Add((name, type, defaultValue));
+        }
+
+        internal float DefaultFloat(int id)
+        {
+            string n = IdToName(id);
+            return m_properties.Find(p => p.Name == n).Default;
+        }
+
+        /// <summary>The shader's passes by name, in order (read from a bundle).</summary>
+        internal void DeclarePasses(IEnumerable<string> names)
+        {
+            m_passes.Clear();
+            m_passes.AddRange(names);
+        }
+
+        internal int PassIndex(string name) => m_passes.IndexOf(name);
 
         public static void SetGlobalVector(int nameID, Vector4 value) => s_globals[nameID] = value;
         public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
@@ -217,7 +240,7 @@ namespace UnityEngine
         public void SetVectorArray(int nameID, Vector4[] values) => Set(nameID, (Vector4[])values.Clone(), ShaderPropertyType.Vector);
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
 
-        public float GetFloat(int nameID) => m_values.GetFloat(nameID);
+        public float GetFloat(int nameID) => m_values.Values.ContainsKey(nameID) || m_shader == null ? m_values.GetFloat(nameID) : m_shader.DefaultFloat(nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public Vector4 GetVector(int nameID) => m_values.GetVector(nameID);
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
@@ -230,8 +253,8 @@ namespace UnityEngine
         public Vector2 GetTextureScale(int nameID) => m_scales.TryGetValue(nameID, out Vector2 v) ? v : Vector2.one;
         public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
 
-        /// <summary>Index of the pass with that LightMode tag; the stand-in's shaders have no passes, so -1.</summary>
-        public int FindPass(string passName) => -1;
+        /// <summary>Index of the shader's pass of that name; -1 when it has none.</summary>
+        public int FindPass(string passName) => m_shader != null ? m_shader.PassIndex(passName) : -1;
 
         public void SetShaderPassEnabled(string passName, bool enabled) => m_passEnabled[passName] = enabled;
         private readonly HashSet<string> m_keywords = new HashSet<string>();

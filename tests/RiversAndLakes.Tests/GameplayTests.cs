@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
-using BepInEx.Configuration;
+using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using Host;
 using RiversAndLakes.Core;
 using RiversAndLakes.Gameplay;
 using RiversAndLakes.Networking;
@@ -83,32 +82,34 @@ namespace RiversAndLakes.Tests
         [Fact]
         public void ABankEditNearPlanWaterIsRefusedWithoutAccessAndAllowedWithIt()
         {
-            Publish(Lake(0f, 0f, 40f, 40f, hideGrass: true));
-            string folder = Path.Combine(Path.GetTempPath(), "rl-tests-" + Guid.NewGuid().ToString("N"));
-            ServerSettings.BindConfig(new ConfigFile(Path.Combine(folder, "test.cfg"), true));
+            Session host = MultiplayerTests.StartHost("");
+            MultiplayerTests.Client client = null;
+            // The plug-in's own settings, which the server sends to its clients.
+            ServerSettings.BindConfig(Chainloader.PluginInfos[Plugin.PluginGuid].Instance.Config);
             ServerSettings.Access.Value = AccessMode.AdminsOnly;
-            // A client of a host that has not released the tool yet.
-            var host = new TcpListener(IPAddress.Loopback, 0);
-            host.Start();
-            ZNet.s_server = false;
-            ZNet.s_connectAddress = "localhost:" + ((IPEndPoint)host.LocalEndpoint).Port;
-            var client = new GameObject("client").AddComponent<ZNet>();
             try
             {
-                PlanAccess.Reset();
-                Assert.True(TerrainGuard.Refuses(new Vector3(42f, 40f, 20f), 1f));
-                // Far from the water nothing is refused.
-                Assert.False(TerrainGuard.Refuses(new Vector3(80f, 40f, 20f), 1f));
+                // A lake just in front of where the players start, on the host before the client joins.
+                Vector3 start = Player.m_localPlayer.transform.position;
+                Publish(Lake(start.x - 5f, start.z + 1f, 9f, start.y + 0.5f, hideGrass: true));
+                client = new MultiplayerTests.Client(host.Options.ServerPort);
+                client.Await(host, line => line.Contains("map water:"));
+                // The client levels the bank in front of it with the hoe.
+                client.Type("!frames 5", "!click left", "!frames 2", "!screen");
+                client.Await(host, line => line == "text: " + TerrainGuard.RefusedMessage);
+                client.Await(host, line => line.StartsWith("player: "));
 
-                PlanAccess.HandleVerdict(PlanTransport.ServerPeerId, true);
-                Assert.False(TerrainGuard.Refuses(new Vector3(42f, 40f, 20f), 1f));
+                ServerSettings.Access.Value = AccessMode.Everyone;
+                client.Await(host, line => line.Contains("Took 1 admin-only setting(s) from the server."));
+                // Once the refusal has faded, the same edit goes through.
+                client.Type("!frames 150", "!click left", "!frames 2", "!screen");
+                Assert.StartsWith("player: ", client.Await(host, line => line == "text: " + TerrainGuard.RefusedMessage || line.StartsWith("player: ")));
             }
             finally
             {
-                UnityEngine.Object.DestroyImmediate(client.gameObject);
-                ZNet.s_server = true;
-                PlanAccess.Reset();
-                host.Stop();
+                ServerSettings.Access.Value = AccessMode.Everyone;
+                client?.Dispose();
+                host.Quit();
             }
         }
 

@@ -21,7 +21,7 @@ namespace RiversAndLakes.Tests
     public class MultiplayerTests
     {
         /// <summary>A Host started as a client of the given port, with what it printed so far.</summary>
-        private sealed class Client : IDisposable
+        internal sealed class Client : IDisposable
         {
             private readonly Process m_process;
             private readonly List<string> m_lines = new List<string>();
@@ -100,7 +100,7 @@ namespace RiversAndLakes.Tests
 
         /// <summary>Opens a new world (no generator) that listens on a free loopback port; the admin list names
         /// <paramref name="admins"/>.</summary>
-        private static Session StartHost(string admins)
+        internal static Session StartHost(string admins)
         {
             string data = Path.Combine(Path.GetTempPath(), "rl-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(data, "worlds"));

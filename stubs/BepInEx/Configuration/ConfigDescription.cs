@@ -15,7 +15,7 @@ namespace BepInEx.Configuration
         /// <summary>Null when any value of the setting's type is accepted.</summary>
         internal AcceptableValueBase AcceptableValues { get; }
 
-        /// <summary>Extra objects for whoever shows the settings (kept, not interpreted here).</summary>
-        internal object[] Tags { get; }
+        /// <summary>Extra objects for whoever shows or syncs the settings (kept, not interpreted here).</summary>
+        public object[] Tags { get; }
     }
 }

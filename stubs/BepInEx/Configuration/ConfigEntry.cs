@@ -21,9 +21,9 @@ namespace BepInEx.Configuration
 
         internal ConfigFile ConfigFile { get; }
 
-        internal ConfigDefinition Definition { get; }
+        public ConfigDefinition Definition { get; }
 
-        internal ConfigDescription Description { get; }
+        public ConfigDescription Description { get; }
 
         internal Type SettingType { get; }
 
@@ -39,10 +39,10 @@ namespace BepInEx.Configuration
             return Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
         }
 
-        internal string GetSerializedValue() => TomlConverter.Serialize(BoxedValue, SettingType);
+        public string GetSerializedValue() => TomlConverter.Serialize(BoxedValue, SettingType);
 
         /// <summary>Takes a value written in the file; text that does not parse leaves the value as it is.</summary>
-        internal bool TrySetSerializedValue(string text)
+        public bool TrySetSerializedValue(string text)
         {
             object value;
             try
@@ -81,7 +81,7 @@ namespace BepInEx.Configuration
                 if (TomlConverter.Serialize(clamped, typeof(T)) == TomlConverter.Serialize(_value, typeof(T)))
                     return;
                 _value = clamped;
-                ConfigFile.OnEntryChanged();
+                ConfigFile.OnEntryChanged(this);
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }

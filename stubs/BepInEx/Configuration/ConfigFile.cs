@@ -89,13 +89,17 @@ namespace BepInEx.Configuration
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        internal void OnEntryChanged()
+        /// <summary>Raised after any setting of this file has changed to a different value.</summary>
+        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+
+        internal void OnEntryChanged(ConfigEntryBase entry)
         {
             lock (_lock)
             {
                 if (_quiet == 0)
                     Save();
             }
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         }
 
         private void Read()
@@ -175,5 +179,13 @@ namespace BepInEx.Configuration
                 sections.Add(name, list = new List<string>());
             return list;
         }
+    }
+
+    /// <summary>The setting that changed, for <see cref="ConfigFile.SettingChanged"/>.</summary>
+    public sealed class SettingChangedEventArgs : EventArgs
+    {
+        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
+
+        public ConfigEntryBase ChangedSetting { get; }
     }
 }

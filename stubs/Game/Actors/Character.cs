@@ -82,7 +82,8 @@ public class Character : MonoBehaviour, IWaterInteractable, IMonoUpdater
         if (m_body == null) return;
         UpdateShip();
         float depth = InLiquidDepth();
-        m_swimming = m_waterLevel > -9999f && depth > m_swimDepth;
+        // A character on a ship's deck stands on it, whatever the water around the hull.
+        m_swimming = m_waterLevel > -9999f && depth > m_swimDepth && m_standingOnShip == null;
         if (m_swimming) UpdateSwimming(fixedDeltaTime);
         else UpdateWalking(fixedDeltaTime);
         UpdateLava(fixedDeltaTime);
@@ -107,6 +108,8 @@ public class Character : MonoBehaviour, IWaterInteractable, IMonoUpdater
         Vector3 position = transform.position;
         Vector3 velocity = m_body.linearVelocity;
         Vector3 wish = m_moveDir * (m_run ? m_runSpeed : m_speed);
+        // On a deck the character walks relative to the ship and moves with it.
+        if (m_standingOnShip != null && m_standingOnShip.m_body != null) wish += m_standingOnShip.m_body.GetPointVelocity(position);
         velocity.x = wish.x;
         velocity.z = wish.z;
         float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(position) : position.y;

@@ -73,7 +73,7 @@ public class Ship : MonoBehaviour, IMonoUpdater
 
     public float GetDeckHeight() => transform.position.y + 0.5f;
 
-    /// <summary>Buoyancy at the hull, sail and rudder forces, and the crew list.</summary>
+    /// <summary>Buoyancy at the hull, sail and rudder forces, and the crew list; <see cref="Update"/> moves the hull.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
@@ -105,7 +105,17 @@ public class Ship : MonoBehaviour, IMonoUpdater
         {
             velocity.y -= 9.81f * fixedDeltaTime;
         }
-        position += velocity * fixedDeltaTime;
+        m_body.linearVelocity = velocity;
+    }
+
+    /// <summary>The engine's physics step for the hull: after the fixed update (and whatever runs around it), the
+    /// hull moves and turns by its body's velocities, and rests on the ground.</summary>
+    private void Update()
+    {
+        if (m_body == null || (m_nview != null && !m_nview.IsOwner())) return;
+        float dt = Time.deltaTime;
+        Vector3 velocity = m_body.linearVelocity;
+        Vector3 position = transform.position + velocity * dt;
         float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(position) : position.y;
         if (position.y < ground)
         {
@@ -114,6 +124,6 @@ public class Ship : MonoBehaviour, IMonoUpdater
         }
         m_body.linearVelocity = velocity;
         transform.position = position;
-        transform.rotation = Quaternion.Euler(0f, m_body.angularVelocity.y * Mathf.Rad2Deg * fixedDeltaTime, 0f) * transform.rotation;
+        transform.rotation = Quaternion.Euler(0f, m_body.angularVelocity.y * Mathf.Rad2Deg * dt, 0f) * transform.rotation;
     }
 }

@@ -131,6 +131,13 @@ public static class GameScene
         fish.AddComponent<ItemDrop>();
         AddShape(fish, new Vector3(0.2f, 0.15f, 0.5f));
 
+        // A plain creature: it walks and swims like any character, with no mind of its own.
+        GameObject boar = NewPrefab("Boar", "character", true);
+        Net<Rigidbody>(boar, true);
+        boar.AddComponent<CapsuleCollider>();
+        boar.AddComponent<Character>();
+        AddShape(boar, new Vector3(0.8f, 0.9f, 1.4f));
+
         GameObject boat = NewPrefab("Boat", "vehicle", true);
         Ship ship = Net<Ship>(boat, true);
         boat.AddComponent<Rigidbody>().mass = 1000f;

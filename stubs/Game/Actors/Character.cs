@@ -25,6 +25,7 @@ public class Character : MonoBehaviour, IWaterInteractable, IMonoUpdater
     protected bool m_jump;
     protected bool m_onGround;
     private bool m_swimming;
+    private Vector3 m_moveVelocity;
     private int m_liquidCount;
     private Ship m_standingOnShip;
     private Ship m_attachedShip;
@@ -84,8 +85,17 @@ public class Character : MonoBehaviour, IWaterInteractable, IMonoUpdater
         float depth = InLiquidDepth();
         // A character on a ship's deck stands on it, whatever the water around the hull.
         m_swimming = m_waterLevel > -9999f && depth > m_swimDepth && m_standingOnShip == null;
-        if (m_swimming) UpdateSwimming(fixedDeltaTime);
-        else UpdateWalking(fixedDeltaTime);
+        if (m_swimming)
+        {
+            UpdateSwimming(fixedDeltaTime);
+            // The body moves by its velocity after the swim update: a push added to it on top lasts this step.
+            StepSwimming(fixedDeltaTime);
+        }
+        else
+        {
+            UpdateWalking(fixedDeltaTime);
+            m_moveVelocity = m_body.linearVelocity;
+        }
         UpdateLava(fixedDeltaTime);
         // The liquid level is pushed afresh every tick; a body out of every volume reads none.
         if (m_liquidCount <= 0)
@@ -138,17 +148,22 @@ public class Character : MonoBehaviour, IWaterInteractable, IMonoUpdater
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UpdateSwimming(float dt)
     {
-        Vector3 position = transform.position;
-        Vector3 velocity = m_body.linearVelocity;
+        // The swim velocity eases from the character's own last one, not from whatever pushed the body.
+        Vector3 velocity = m_moveVelocity;
         Vector3 wish = m_moveDir * m_swimSpeed;
         velocity.x = Mathf.MoveTowards(velocity.x, wish.x, 4f * dt);
         velocity.z = Mathf.MoveTowards(velocity.z, wish.z, 4f * dt);
         float target = m_waterLevel - m_swimDepth;
-        velocity.y = Mathf.Clamp((target - position.y) * 2f, -3f, 3f);
-        position += velocity * dt;
+        velocity.y = Mathf.Clamp((target - transform.position.y) * 2f, -3f, 3f);
+        m_moveVelocity = velocity;
+        m_body.linearVelocity = velocity;
+    }
+
+    private void StepSwimming(float dt)
+    {
+        Vector3 position = transform.position + m_body.linearVelocity * dt;
         float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(position) : position.y;
         if (position.y < ground) position.y = ground;
-        m_body.linearVelocity = velocity;
         transform.position = position;
     }
 

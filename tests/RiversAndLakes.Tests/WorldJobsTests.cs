@@ -275,6 +275,33 @@ namespace RiversAndLakes.Tests
         }
 
         [Fact]
+        public void AnItemLeftInARiverDriftsDownstreamOnceThePlayerHasGone()
+        {
+            Session session = Start("drift", NewFolder());
+            try
+            {
+                var river = new RiverSpec { HalfWidth = 3f, FlowScale = 2f };
+                for (int z = 80; z >= -80; z -= 20)
+                    river.Knots.Add(new RiverKnotSpec(new Vector3(-70f, ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, z)) + 0.5f, z)));
+                Assert.True(Place(session, river)[0].Placed);
+                GameObject wood = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wood"), new Vector3(-70f, 70f, 30f), Quaternion.identity);
+                session.Frames(90);
+                ZDO item = wood.GetComponent<ZNetView>().GetZDO();
+                float left = item.GetPosition().z;
+
+                // The player walks off beyond the near simulation distance; the host moves the unloaded item.
+                Player.m_localPlayer.transform.position = new Vector3(-70f, ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, 600f)) + 1f, 600f);
+                session.Frames(300);
+                Assert.True(wood == null, "the wood stayed loaded");
+                Assert.True(item.GetPosition().z < left - 1f, $"the wood stayed at z {item.GetPosition().z} (from {left})");
+            }
+            finally
+            {
+                Quit(session);
+            }
+        }
+
+        [Fact]
         public void PlanLavaBubblesAndBurnsThePlayerStandingInIt()
         {
             Session session = Start("lava", NewFolder());

@@ -9,6 +9,8 @@ public class WaterVolume : MonoBehaviour
     public static float s_waterTime;
     /// <summary>The sea around the start area.</summary>
     public static WaterVolume s_ocean;
+    /// <summary>How far above its level the ocean still holds a point: past its wave crests.</summary>
+    private const float OceanHeadroom = 1f;
 
     public float m_level = WorldGenerator.WaterLevel;
     public float m_size = 64f;
@@ -34,10 +36,10 @@ public class WaterVolume : MonoBehaviour
 
     public LiquidType GetLiquidType() => m_liquidType;
 
-    /// <summary>True when a point lies within the volume's square (the ocean reaches everywhere).</summary>
+    /// <summary>True when a point lies within the volume's square (the ocean: anywhere up to a little above its surface).</summary>
     public bool Contains(Vector3 point)
     {
-        if (this == s_ocean) return true;
+        if (this == s_ocean) return point.y <= m_level + OceanHeadroom;
         Vector3 center = transform.position;
         float half = m_size * 0.5f;
         return point.x >= center.x - half && point.x <= center.x + half && point.z >= center.z - half && point.z <= center.z + half;

@@ -236,6 +236,7 @@ public static class GameScene
         GameObject sun = Add("_Sun");
         Light light = sun.AddComponent<Light>();
         light.type = LightType.Directional;
+        light.shadows = LightShadows.Soft;
         EnvMan env = Add("_EnvMan").AddComponent<EnvMan>();
         env.m_dirLight = light;
         Add("_AudioMan").AddComponent<AudioMan>();

@@ -100,7 +100,8 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
-    /// <summary>Removes the live objects whose ZDO is no longer near; the ZDOs themselves stay.</summary>
+    /// <summary>Removes the live objects whose ZDO is no longer near; the ZDOs themselves stay, and those this side
+    /// owned are let go.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
@@ -116,7 +117,9 @@ public class ZNetScene : MonoBehaviour
         {
             if (view != null)
             {
-                m_instances.Remove(view.GetZDO());
+                ZDO zdo = view.GetZDO();
+                m_instances.Remove(zdo);
+                if (zdo != null && zdo.IsOwner()) zdo.SetOwner(0L);
                 view.ResetZDO();
                 Destroy(view.gameObject);
             }

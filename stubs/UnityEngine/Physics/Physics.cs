@@ -217,8 +217,7 @@ namespace UnityEngine
             float world = best * scale;
             if (world > maxDistance) return false;
             distance = world;
-            Vector3 n = transform.TransformDirection(bestNormal).normalized;
-            normal = Vector3.Dot(n, ray.direction) > 0f ? -n : n;
+            normal = transform.TransformDirection(bestNormal).normalized;
             return true;
         }
 
@@ -327,7 +326,8 @@ namespace UnityEngine
                 Vector3 e1 = b - a, e2 = c - a;
                 Vector3 p = Vector3.Cross(d, e2);
                 float det = Vector3.Dot(e1, p);
-                if (Math.Abs(det) < 1e-12f) return;
+                // One-sided, as the engine's default: a ray meets only faces wound towards it.
+                if (det < 1e-12f) return;
                 float inv = 1f / det;
                 Vector3 s = o - a;
                 float u = Vector3.Dot(s, p) * inv;

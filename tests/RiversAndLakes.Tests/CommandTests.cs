@@ -326,7 +326,8 @@ namespace RiversAndLakes.Tests
                 Text(session, "riversandlakes_waves on");
                 Assert.Contains("usage", Text(session, "riversandlakes_waves gameplay maybe"));
                 Assert.Contains("wave debug view 2", Text(session, "riversandlakes_waves debug 2"));
-                Assert.Contains("local waves: running", Text(session, "riversandlakes_waves local"));
+                // The sim runs once its env, built on a worker, is taken.
+                Wait(session, () => Text(session, "riversandlakes_waves local").Contains("local waves: running"));
                 Assert.Matches(@"plan [0-9a-f]{32}: static level", Text(session, "riversandlakes_waves probe"));
             }
             finally

@@ -229,7 +229,8 @@ namespace RiversAndLakes.Tests
                 Assert.True(Place(session, Square(0f, 0f, 30f))[0].Placed);
                 float level = Assert.IsType<LakeInfo>(Assert.Single(RiversAndLakesApi.GetBodies())).Level;
 
-                // The loaded ground under the water is cut down into a bed, and the water stands over it.
+                // The loaded ground under the water is cut down into a bed (carved on a worker), and the water stands over it.
+                Until(session, () => ZoneSystem.instance.GetGroundHeight(Vector3.zero) < before - 1f);
                 float bed = ZoneSystem.instance.GetGroundHeight(Vector3.zero);
                 Assert.True(bed < before - 1f && bed < level - 1f, $"ground {before} -> {bed}, level {level}");
                 Assert.Contains("surface [plan water]", session.Screen());
@@ -258,7 +259,10 @@ namespace RiversAndLakes.Tests
                 var river = new RiverSpec { HalfWidth = 3f, FlowScale = 2f };
                 for (int z = 80; z >= -80; z -= 20)
                     river.Knots.Add(new RiverKnotSpec(new Vector3(-70f, ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, z)) + 0.5f, z)));
+                float ground = ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, 30f));
                 Assert.True(Place(session, river)[0].Placed);
+                // The wood falls into the river's bed, carved on a worker.
+                Until(session, () => ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, 30f)) < ground - 1f);
 
                 GameObject wood = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wood"), new Vector3(-70f, 70f, 30f), Quaternion.identity);
                 session.Frames(90);
@@ -317,7 +321,10 @@ namespace RiversAndLakes.Tests
             {
                 LakeSpec lake = Square(0f, 0f, 30f);
                 lake.HideGrass = true;
+                float ground = ZoneSystem.instance.GetGroundHeight(Vector3.zero);
                 Assert.True(Place(session, lake)[0].Placed);
+                // The grass grows again on the bed, carved on a worker.
+                Until(session, () => ZoneSystem.instance.GetGroundHeight(Vector3.zero) < ground - 1f);
                 // The grass is rolled around the camera, which stands at the east shore.
                 Player.m_localPlayer.transform.position = new Vector3(40f, 60f, 0f);
                 session.Frames(60);

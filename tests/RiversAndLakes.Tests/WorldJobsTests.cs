@@ -89,6 +89,15 @@ namespace RiversAndLakes.Tests
             return results;
         }
 
+        /// <summary>A river down the slope west of the start, from z = 80 to z = -80.</summary>
+        private static RiverSpec SlopeRiver()
+        {
+            var river = new RiverSpec { HalfWidth = 3f, FlowScale = 2f };
+            for (int z = 80; z >= -80; z -= 20)
+                river.Knots.Add(new RiverKnotSpec(new Vector3(-70f, ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, z)) + 0.5f, z)));
+            return river;
+        }
+
         private static LakeSpec Square(float x, float z, float half)
         {
             var lake = new LakeSpec();
@@ -255,12 +264,8 @@ namespace RiversAndLakes.Tests
             Session session = Start("river", NewFolder());
             try
             {
-                // Down the slope west of the start, from z = 80 to z = -80.
-                var river = new RiverSpec { HalfWidth = 3f, FlowScale = 2f };
-                for (int z = 80; z >= -80; z -= 20)
-                    river.Knots.Add(new RiverKnotSpec(new Vector3(-70f, ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, z)) + 0.5f, z)));
                 float ground = ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, 30f));
-                Assert.True(Place(session, river)[0].Placed);
+                Assert.True(Place(session, SlopeRiver())[0].Placed);
                 // The wood falls into the river's bed, carved on a worker.
                 Until(session, () => ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, 30f)) < ground - 1f);
 
@@ -284,10 +289,7 @@ namespace RiversAndLakes.Tests
             Session session = Start("drift", NewFolder());
             try
             {
-                var river = new RiverSpec { HalfWidth = 3f, FlowScale = 2f };
-                for (int z = 80; z >= -80; z -= 20)
-                    river.Knots.Add(new RiverKnotSpec(new Vector3(-70f, ZoneSystem.instance.GetGroundHeight(new Vector3(-70f, 0f, z)) + 0.5f, z)));
-                Assert.True(Place(session, river)[0].Placed);
+                Assert.True(Place(session, SlopeRiver())[0].Placed);
                 GameObject wood = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wood"), new Vector3(-70f, 70f, 30f), Quaternion.identity);
                 session.Frames(90);
                 ZDO item = wood.GetComponent<ZNetView>().GetZDO();

@@ -104,38 +104,12 @@ namespace RiversAndLakes.Rendering
         {
             if (samples == null) throw new ArgumentNullException(nameof(samples));
 
-            var bins = new Dictionary<long, Bin>();
-            foreach (var s in samples)
-            {
-                if (!IsFinite(s.X) || !IsFinite(s.Y) || !IsFinite(s.Z))
-                    continue;
-                long key = Key((int)Math.Floor(s.X / PatchSize), (int)Math.Floor(s.Z / PatchSize),
-                    (int)Math.Floor(s.Y / PatchSize));
-                Bin bin;
-                if (!bins.TryGetValue(key, out bin))
-                {
-                    bin = new Bin { Key = key };
-                    bins.Add(key, bin);
-                }
-                float heat = Clamp01(s.Heat);
-                bin.Count++;
-                bin.Heat += heat;
-                bin.Sx += s.X; bin.Sy += s.Y; bin.Sz += s.Z;
-                bin.Wx += heat * (double)s.X; bin.Wy += heat * (double)s.Y; bin.Wz += heat * (double)s.Z;
-            }
-
-            // Ordered by their own key so the cards are the same on every machine.
-            var order = new List<Bin>(bins.Values);
-            order.Sort((a, b) => a.Key.CompareTo(b.Key));
-            var result = new List<LavaHazeSite>(order.Count + (falls != null ? falls.Count : 0));
+            var patches = LavaLightPlacement.Patches(samples, PatchSize);
+            var result = new List<LavaHazeSite>(patches.Count + (falls != null ? falls.Count : 0));
             float full = FullCover * PatchSize * PatchSize;
-            foreach (var b in order)
+            foreach (var (at, heat, count) in patches)
             {
-                Float3 at = b.Heat > 1e-4
-                    ? new Float3((float)(b.Wx / b.Heat), (float)(b.Wy / b.Heat), (float)(b.Wz / b.Heat))
-                    : new Float3((float)(b.Sx / b.Count), (float)(b.Sy / b.Count), (float)(b.Sz / b.Count));
-                float heat = (float)(b.Heat / b.Count);
-                float strength = heat * Clamp01(b.Count / full);
+                float strength = heat * Clamp01(count / full);
                 if (strength < MinStrength) continue;
                 // The card is pulled towards the eye by half its patch, so it covers the patch's
                 // near half too.
@@ -174,25 +148,8 @@ namespace RiversAndLakes.Rendering
             }
         }
 
-        private static long Key(int i, int j, int band)
-        {
-            // 21 bits a field, each offset by 2^20, as LavaEffectSites keys its bins.
-            return ((long)(band + (1 << 20)) << 42)
-                | ((long)(j + (1 << 20)) << 21)
-                | (long)(i + (1 << 20));
-        }
-
         private static float Clamp01(float v) => v > 0f ? (v < 1f ? v : 1f) : 0f;
 
         private static bool IsFinite(float v) => !float.IsNaN(v) && !float.IsInfinity(v);
-
-        private sealed class Bin
-        {
-            public long Key;
-            public int Count;
-            public double Heat;
-            public double Sx, Sy, Sz;
-            public double Wx, Wy, Wz;
-        }
     }
 }

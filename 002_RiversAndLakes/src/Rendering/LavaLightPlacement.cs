@@ -77,13 +77,38 @@ namespace RiversAndLakes.Rendering
                         result.Add(new LavaLightSite(f, 1f, true));
             int fallCount = result.Count;
 
+            float full = FullCover * spacing * spacing;
+            float clear = 0.25f * spacing * spacing;
+            foreach (var (at, heat, count) in Patches(samples, spacing))
+            {
+                float power = heat * Clamp01(count / full);
+                if (power < MinPower) continue;
+                bool taken = false;
+                for (int i = 0; i < fallCount && !taken; i++)
+                {
+                    float dx = result[i].Surface.X - at.X, dz = result[i].Surface.Z - at.Z;
+                    taken = dx * dx + dz * dz < clear;
+                }
+                if (!taken) result.Add(new LavaLightSite(at, power, false));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The samples binned into <paramref name="size"/>-sided patches and vertical bands of the
+        /// same size, ordered by their key so the result is the same on every machine: each
+        /// patch's centre, leaning towards its hottest lava (a patch with no heat at all stands at
+        /// its plain centre), its mean heat and its number of samples.
+        /// </summary>
+        internal static List<(Float3 At, float Heat, int Count)> Patches(IReadOnlyList<LavaLightSample> samples, float size)
+        {
             var bins = new Dictionary<long, Bin>();
             foreach (var s in samples)
             {
                 if (!IsFinite(s.X) || !IsFinite(s.Y) || !IsFinite(s.Z))
                     continue;
-                long key = Key((int)Math.Floor(s.X / spacing), (int)Math.Floor(s.Z / spacing),
-                    (int)Math.Floor(s.Y / spacing));
+                long key = Key((int)Math.Floor(s.X / size), (int)Math.Floor(s.Z / size),
+                    (int)Math.Floor(s.Y / size));
                 Bin bin;
                 if (!bins.TryGetValue(key, out bin))
                 {
@@ -97,29 +122,17 @@ namespace RiversAndLakes.Rendering
                 bin.Wx += heat * (double)s.X; bin.Wy += heat * (double)s.Y; bin.Wz += heat * (double)s.Z;
             }
 
-            // Ordered by their own key so the lights are the same on every machine.
             var order = new List<Bin>(bins.Values);
             order.Sort((a, b) => a.Key.CompareTo(b.Key));
-            float full = FullCover * spacing * spacing;
-            float clear = 0.25f * spacing * spacing;
+            var patches = new List<(Float3, float, int)>(order.Count);
             foreach (var b in order)
             {
-                // The light leans towards the hottest lava of the patch; a patch with no heat at
-                // all stands at its plain centre.
                 Float3 at = b.Heat > 1e-4
                     ? new Float3((float)(b.Wx / b.Heat), (float)(b.Wy / b.Heat), (float)(b.Wz / b.Heat))
                     : new Float3((float)(b.Sx / b.Count), (float)(b.Sy / b.Count), (float)(b.Sz / b.Count));
-                float power = (float)(b.Heat / b.Count) * Clamp01(b.Count / full);
-                if (power < MinPower) continue;
-                bool taken = false;
-                for (int i = 0; i < fallCount && !taken; i++)
-                {
-                    float dx = result[i].Surface.X - at.X, dz = result[i].Surface.Z - at.Z;
-                    taken = dx * dx + dz * dz < clear;
-                }
-                if (!taken) result.Add(new LavaLightSite(at, power, false));
+                patches.Add((at, (float)(b.Heat / b.Count), b.Count));
             }
-            return result;
+            return patches;
         }
 
         private static long Key(int i, int j, int band)

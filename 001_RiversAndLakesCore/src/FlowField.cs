@@ -716,9 +716,9 @@ namespace RiversAndLakes.Core
             }
 
             var drops = new List<Drop>();
-            // If no span is flat or disabled, then every span is steep and there is nothing to cut
-            // at. The loop below depends on this, because it needs a non-steep span to stop at.
-            if (!any) return drops; // short circuit if nothing to find
+            // On a ring where no span is flat or disabled, every span is steep and there is nothing to cut
+            // at. The seam search below depends on this, because it needs a non-steep span to stop at.
+            if (!any && chain.Closed) return drops; // short circuit if nothing to find
 
             // On a closed ring start just past a span that is not steep, so no streak is split across the seam.
             int firstStep = 0;

@@ -643,7 +643,7 @@ public static class FlowTransport
             // A vent is a landing cell, a cell with a source above zero, or a cell with a face of
             // the inlet kind.
             bool plug = landing[c] || graph.Source[c] > 0f;
-            for (int s = 0; s < 4 && !plug; s++) plug = graph.FaceKind[graph.CellFaces[(c * 4) + s]] == FaceInlet;
+            for (int s = 0; s < 4 && !plug; s++) plug = graph.CellFaces[(c * 4) + s] >= 0 && graph.FaceKind[graph.CellFaces[(c * 4) + s]] == FaceInlet;
             vent[c] = plug;
         }
         return vent;

@@ -204,9 +204,9 @@ namespace RiversAndLakes.Core
                 kw.WriteFloatIfNot(KnotField.X, knot.Pos.X, 0f);
                 kw.WriteFloatIfNot(KnotField.Y, knot.Pos.Y, 0f);
                 kw.WriteFloatIfNot(KnotField.Z, knot.Pos.Z, 0f);
-                // Width and tension are optional, so they are written whenever set, even at zero,
-                // to keep "set to zero" distinct from "unset".
-                if (knot.Width.HasValue) kw.WriteFloat(KnotField.Width, knot.Width.Value);
+                // Tension is optional and written whenever set, even at zero, to keep "set to zero"
+                // distinct from "unset"; an optional width is written only when positive, as the reader requires.
+                if (knot.Width.HasValue && knot.Width.Value > 0f) kw.WriteFloat(KnotField.Width, knot.Width.Value);
                 if (knot.Tension.HasValue) kw.WriteFloat(KnotField.Tension, knot.Tension.Value);
                 kw.WriteBoolIfNot(KnotField.PassFlow, knot.PassFlow, false);
                 // An out-of-range enum value is written as Auto, i.e. omitted, so a reader never

@@ -67,7 +67,7 @@ namespace RiversAndLakes.Core
             // When the crop window succeeds, only the windowed slices are filled. Otherwise all
             // slices are used.
             bool cropWanted = crop.HasValue && FlowTexture.Window(slices, crop.Value, out croppedSlices);
-            bool cropped = cropWanted && FlowTexture.CheckInputs(slices);
+            bool cropped = cropWanted && FlowTexture.CheckInputs(croppedSlices);
             IReadOnlyList<FlowTexture.SliceInput> taken =
                 cropWanted ? (IReadOnlyList<FlowTexture.SliceInput>)croppedSlices : slices;
             // The texture's origin, size and chart slices come from the first slice taken, so

@@ -261,7 +261,7 @@ namespace RiversAndLakes.Core
 
                         // The bank is set against the higher corner of the edge, not the height at
                         // the piece.
-                        HoldPiece(Float3.Lerp(a, b, 0.5f * (v0 + v1)), Math.Max(a.Y, b.Y), columnAt,
+                        HoldPiece(new Float3(px, m.Y, pz), Math.Max(a.Y, b.Y), columnAt,
                                   raise, x0 - 1, z0 - 1, width + 2, height + 2);
                     }
                 }

@@ -127,7 +127,7 @@ namespace RiversAndLakes.Core
                     // too, so it is not retried until the next call.
                     if (lattice == null && !fresh.TryGetValue(key, out lattice))
                     {
-                        if (!built.TryGetValue(key, out lattice))
+                        if (!built.TryGetValue(key, out lattice) || lattice == null)
                         {
                             try
                             {

@@ -226,7 +226,7 @@ namespace RiversAndLakes.Core {
                         if (scatterIndex < scatterList.Count && (carveIndex >= carveList.Length ||
                          CompareFold (scatterList[scatterIndex], carveList[carveIndex].Body) < 0)) {
                             var body = scatterList[scatterIndex++];
-                            var window = WindowComponents (body, zone, byZone, seamed);
+                            var window = WindowComponents (body.Body, zone, byZone, seamed);
                             list[i] = new ShoreFoldEntry (body, zone, TileKey (body, zone,
                                 window, world.Hill != null), window);
                         } else {

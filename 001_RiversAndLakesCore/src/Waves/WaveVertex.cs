@@ -69,6 +69,7 @@ namespace RiversAndLakes.Core.Waves
                 Turbulence = turbulence, Fall = fall,
                 TauStep = spacing > 0f ? spacing * shore.TauSlope : 0f,
                 Plunge = plunge,
+                Spacing = spacing,
                 Lateral = lateral,
             };
 

@@ -273,6 +273,11 @@ namespace RiversAndLakes.Audio
                     swellTarget = Level + 0.45f * (float)rng.NextDouble();
                 if (n % flutterPeriod == 0)
                     flutterTarget = 0.75f + 0.25f * (float)rng.NextDouble();
+                if (n == 0)
+                {
+                    swell = swellTarget;
+                    flutter = flutterTarget;
+                }
                 // Swell and flutter move a quarter of the gap per sample scaled by 1/period, so
                 // each reaches most of its target within one period.
                 swell += (swellTarget - swell) * (4f / swellPeriod);

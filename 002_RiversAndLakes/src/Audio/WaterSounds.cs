@@ -444,7 +444,13 @@ namespace RiversAndLakes.Audio
             // change how falls share the bus. Two falls at target 1 give bus √2 ≈ 1.41, and each
             // is scaled to ≈ 0.71, which keeps their root-sum-square at 1.
             float ceiling = bus > 1f ? 1f / bus : 1f;
-            foreach (var voice in s_falls) if (voice?.Fall != null) voice.Target *= ceiling * master * Multiplier(voice.Fall.Lava ? LavaVolume : FallVolume);
+            foreach (var voice in s_falls) if (voice?.Fall != null)
+                {
+                    voice.Target *= ceiling * master * Multiplier(voice.Fall.Lava ? LavaVolume : FallVolume);
+                    // A held voice that Settle stopped while its target sat below the floor plays again once it rises.
+                    if (voice.Target >= SilentVolume && voice.Source != null && !voice.Source.isPlaying)
+                        Start(voice, FallClip(voice.Fall), voice.Source.pitch);
+                }
         }
 
         // `WaterSoundMix.FallBusCeiling`'s ruling quantity.

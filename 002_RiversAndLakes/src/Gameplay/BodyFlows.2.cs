@@ -565,7 +565,7 @@ internal static class BodyFlows
         PerfBudget.SampleMs("body flow solve", result.ComputeMs, SolveMs);
         // The previous field belonged to the body's earlier shape, so every zone it covered is
         // marked rather than diffed against the new field.
-        if (body.StalePlans != null) MarkChanged(job.Result, null);
+        if (body.StalePlans != null && body.Field != null) MarkChanged(body.Field, null);
         body.Field = job.Result;
         body.StalePlans = null;
         body.SolvedDomain = job.Domain;

@@ -120,8 +120,7 @@ namespace RiversAndLakes.PlanMode
                 // geometry and are never listed twice.
                 foreach (var owner in s_jointNew)
                 {
-                    var chain = s_jointChains[owner];
-                    if (owner == excluded || chain == null || chain.Liquid != liquid)
+                    if (!s_jointChains.TryGetValue(owner, out var chain) || owner == excluded || chain == null || chain.Liquid != liquid)
                         continue;
                     s_filtered.Chains.Add(chain);
                     s_filtered.Owners.Add(owner);

@@ -156,6 +156,10 @@ internal static class WorkspaceFold
             // a pending component from the old ocean look current and suppress the
             // new job.
             s_components.Clear();
+            foreach (Guid id in s_requested.Keys)
+            {
+                PreviewDerivations.Cancel(id);
+            }
             s_requested.Clear();
         }
         // A changed base registry is invisible to ids and authored intents, so
@@ -656,6 +660,11 @@ internal static class WorkspaceFold
 
     private static void Deliver(DeriveJob job)
     {
+        // A job derived at another ocean level is not current and never enters the cache.
+        if (!job.Ocean.Equals(s_ocean))
+        {
+            return;
+        }
         // The job's own error wins over the first component failure; a repeat of the last message
         // is not logged again.
         string failure = job.Error?.Message ?? job.Failure;

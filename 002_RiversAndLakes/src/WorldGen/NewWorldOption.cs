@@ -78,7 +78,7 @@ internal static class NewWorldOption
             // text is skipped as another mod's.
             if (awake != null)
             {
-                harmony.Patch(awake, null, new HarmonyMethod(typeof(NewWorldOption), nameof(AfterAwake)) { priority = Priority.Last });
+                harmony.Patch(awake, null, new HarmonyMethod(typeof(NewWorldOption), nameof(AfterAwake)) { priority = Priority.First });
             }
             harmony.Patch(onOpen, postfix: new HarmonyMethod(typeof(NewWorldOption), nameof(AfterOpen)));
             harmony.Patch(onDone, new HarmonyMethod(typeof(NewWorldOption), nameof(BeforeDone)), new HarmonyMethod(typeof(NewWorldOption), nameof(AfterDone)));

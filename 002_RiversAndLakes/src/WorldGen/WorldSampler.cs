@@ -74,7 +74,7 @@ namespace RiversAndLakes.WorldGen
                 // A second request joins the running dump: its reply gets that run's result, and
                 // nothing new starts.
                 if (reply != null) { s_job.Replies.Add(reply); }
-                if (onGrid != null) { return null; } // the caller waits on this run's grid
+                if (onGrid != null) { s_job.OnGrid += onGrid; return null; } // the caller waits on this run's grid
                 return "[riversandlakes] worldgen: a dump is already running (" + Progress(s_job) + "); you will get its result";
             }
             // Written negated so that NaN fails the check too.

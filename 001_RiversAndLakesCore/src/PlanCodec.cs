@@ -370,9 +370,9 @@ namespace RiversAndLakes.Core
                 record.WriteFloatIfNot(KnotField.X, knot.Pos.X, 0.0f);
                 record.WriteFloatIfNot(KnotField.Y, knot.Pos.Y, 0.0f);
                 record.WriteFloatIfNot(KnotField.Z, knot.Pos.Z, 0.0f);
-                // Width and tension have no default: a present value is always written, even 0.
-                // The reader, however, refuses a width at or below 0.
-                if (knot.Width.HasValue)
+                // Tension has no default: a present value is always written, even 0. A width is
+                // written only when positive, as the reader refuses one at or below 0.
+                if (knot.Width.HasValue && knot.Width.Value > 0.0f)
                     record.WriteFloat(KnotField.Width, knot.Width.Value);
                 if (knot.Tension.HasValue)
                     record.WriteFloat(KnotField.Tension, knot.Tension.Value);

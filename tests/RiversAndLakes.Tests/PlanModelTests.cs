@@ -151,5 +151,17 @@ namespace RiversAndLakes.Tests
             Assert.True(follower.NeedsFull);
             Assert.Equal(FollowOutcome.Malformed, follower.Receive(new byte[] { 87, 87, 80, 68, 1 }, out _));
         }
+
+        [Fact]
+        public void AKnotWidthSetToZeroIsWrittenAsUnsetSoTheBatchDecodesAgain()
+        {
+            var document = new PlanDocument { PlanId = Guid.NewGuid(), Kind = PlanKind.River, HalfWidth = 3f };
+            document.Knots.Add(new PlanKnot(new Float3(0f, 12f, 0f), 0f));
+            document.Knots.Add(new PlanKnot(new Float3(20f, 12f, 0f), 4f));
+
+            Assert.True(PlanCodec.TryDecodeBatch(PlanCodec.EncodeBatch(new List<PlanDocument> { document }), out List<PlanDocument> read));
+            Assert.Null(read[0].Knots[0].Width);
+            Assert.Equal(4f, read[0].Knots[1].Width.Value);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RiversAndLakes.Core;
+using RiversAndLakes.Core.Waves;
 using Xunit;
 
 namespace RiversAndLakes.Tests
@@ -40,6 +41,16 @@ namespace RiversAndLakes.Tests
                 }
             Assert.True(step < 1f, "steepest step " + step);
             Assert.All(delta, d => Assert.True(d <= 0f));
+        }
+
+        [Fact]
+        public void AWaveVertexBuiltFromAShoreSampleKeepsItsSpacing()
+        {
+            var shore = new ShoreSample { TauSlope = 0.5f };
+            WaveVertex vertex = WaveVertex.FromSample(new Float3(1f, 2f, 3f), 1f, in shore, 0f, 0f, 0f, 0f, 0f, 0f, 2f, 0f, 0f);
+
+            Assert.Equal(2f, vertex.Spacing);
+            Assert.Equal(1f, vertex.TauStep);
         }
     }
 }

@@ -138,6 +138,48 @@ namespace RiversAndLakes.Tests
             }
         }
 
+        [Fact]
+        public void AFallSilencedByTheWaterfallVolumeIsHeardAgainWhenItReturns()
+        {
+            Plugin.Log ??= new ManualLogSource("tests");
+            if (WaterSounds.FallVolume == null)
+                WaterSounds.BindConfig(new ConfigFile(Path.Combine(Path.GetTempPath(), "rl-tests-" + Guid.NewGuid().ToString("N"), "test.cfg"), true));
+            float before = WaterSounds.FallVolume.Value;
+            var group = new GameObject("sound group");
+            var listener = new GameObject("listener") { tag = "MainCamera" };
+            listener.AddComponent<Camera>();
+            var fall = new PlanVolumes.FallEmitter(new PlanChunks.ZoneKey(7, 7), new Float3(500f, 30f, 500f),
+                new Float3(496f, 36f, 500f), Float3.UnitX, 3f, 6f);
+            void Frames(int count)
+            {
+                for (int i = 0; i < count; i++) { UnityEngine.StandIn.EngineLoop.RunFrame(0.2f); WaterSounds.LateTick(); }
+            }
+            try
+            {
+                WaterSounds.AddFall(group, fall, fall.Foot, 3f, 5f);
+                listener.transform.position = new Vector3(510f, 31f, 500f);
+                Frames(1);
+                Assert.Contains("fall drop", WaterSounds.Status());
+
+                // At volume 0 the voice fades out and stops, while the fall keeps it.
+                WaterSounds.FallVolume.Value = 0f;
+                Frames(30);
+                Assert.DoesNotContain("fall drop", WaterSounds.Status());
+
+                WaterSounds.FallVolume.Value = 1f;
+                Frames(2);
+                Assert.Contains("fall drop", WaterSounds.Status());
+            }
+            finally
+            {
+                WaterSounds.FallVolume.Value = before;
+                WaterSounds.Release(group);
+                WaterSounds.ReleaseAll();
+                UnityEngine.Object.DestroyImmediate(group);
+                UnityEngine.Object.DestroyImmediate(listener);
+            }
+        }
+
         private static Texture2D Filled(int size, float value)
         {
             var texture = new Texture2D(size, size, TextureFormat.RGBA32, false);

@@ -466,6 +466,56 @@ namespace RiversAndLakes.Tests
         }
 
         [Fact]
+        public void TheNewWorldOptionMovesClearOfABarAnotherModAddsInItsOwnAwakePostfix()
+        {
+            var other = new HarmonyLib.Harmony("tests.othermod");
+            other.Patch(HarmonyLib.AccessTools.Method(typeof(FejdStartup), "Awake"),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(PlanModeJobsTests), nameof(AddOtherModsBar)));
+            Rect row = default, bar = default;
+            try
+            {
+                Session session = Session.Start(new SessionOptions
+                {
+                    WorldName = "crowded",
+                    Seed = "planmode",
+                    DataDir = NewFolder(),
+                    PluginPath = typeof(Plugin).Assembly.Location,
+                    NewWorldDialog = startup =>
+                    {
+                        row = WorldRect(startup.m_newWorldPanel.Find("RiversAndLakesGenerator"));
+                        bar = WorldRect(startup.m_newWorldPanel.Find("OtherModBar"));
+                        TMP_Dropdown generator = startup.m_newWorldPanel.GetComponentsInChildren<TMP_Dropdown>().Single();
+                        generator.value = generator.options.Count - 1;
+                    },
+                });
+                session.Quit();
+            }
+            finally
+            {
+                other.UnpatchAll(other.Id);
+            }
+            Assert.True(row.width > 0f && bar.width > 0f);
+            Assert.False(row.Overlaps(bar), $"the option's row {row} overlaps the other mod's bar {bar}");
+        }
+
+        /// <summary>Another mod's postfix: a bar right below the seed field, where the option's row would go.</summary>
+        private static void AddOtherModsBar(FejdStartup __instance)
+        {
+            var bar = (RectTransform)new GameObject("OtherModBar", typeof(RectTransform)).transform;
+            bar.SetParent(__instance.m_newWorldPanel, false);
+            bar.sizeDelta = new Vector2(300f, 30f);
+            bar.anchoredPosition = new Vector2(0f, -40f);
+            bar.gameObject.AddComponent<UnityEngine.UI.Image>();
+        }
+
+        private static Rect WorldRect(Transform rect)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)rect).GetWorldCorners(corners);
+            return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
+        }
+
+        [Fact]
         public void TheGraphicsPageShowsTheWaterRowsAndOkStoresThem()
         {
             Session session = Start("graphics");

@@ -46,7 +46,7 @@ namespace RiversAndLakes.Core
     }
 
     /// <summary>
-    /// Picks the basin lakes of a world before its rivers (constraints §1.1): the flattest areas
+    /// Picks the basin lakes of a world before its rivers: the flattest areas
     /// of at least the minimum area, whose ground lies within the allowed relief, high enough over
     /// the sea, clear of locations (but those that may stand as islands), built ground and water,
     /// and the spacing apart. Each is held at a level just over its highest ground. The burned grid

@@ -6,23 +6,23 @@ namespace RiversAndLakes.Core
     /// <summary>
     /// The geometry a falls emitter meets where it lands or drapes: the landing band's discretization,
     /// the foot of the drape, the pool level, and the column layout that go into the kernel's force
-    /// bounds (§6.2) — so a falls-crossing or falls-running agent's bound covers all three shapes and
+    /// bounds — so a falls-crossing or falls-running agent's bound covers all three shapes and
     /// stays true to them. A bound is a performance aid, never load-bearing; this class only ever
     /// describes where the water actually is, reading the emitter through <see cref="PlanVolumes.FallEmitter.Merged"/>
     /// when two falls have met so their continued span — across the seam, against the outer wall of
     /// the pair — takes the bound instead of the one it would keep standing alone.
     /// </summary>
-    /// <remarks>§7.3 · the bound at a falls crossing or run</remarks>
+    /// <remarks>The bound at a falls crossing or run</remarks>
     public sealed class FallLanding
     {
         /// <summary>The bound's along-run extent of the landing band, in ticks — effectively constant
-        /// across steps, which is what keeps the implementation stable (§6.2).</summary>
+        /// across steps, which is what keeps the implementation stable.</summary>
         public const float Band = 1f;
 
         /// <summary>
         /// Half a column's spacing — a quarter of the emitter's width split by its columns — plus
         /// this, across the run: the ceiling that keeps the agent from sitting above the corner;
-        /// both walls are strong past it (§6.2's cap discipline).
+        /// both walls are strong past it.
         /// </summary>
         public const float SideSlack = 0.5f;
 
@@ -33,20 +33,20 @@ namespace RiversAndLakes.Core
         public const float ImpactSpeedShare = 0.5f;
 
         /// <summary>The bound's lower standing above the drape's water level at a column — the drape
-        /// is standing water, so the bound gets the water's own communication with it (§5.4, §6.2).</summary>
+        /// is standing water, so the bound gets the water's own communication with it.</summary>
         public const float DrapeReach = 1f;
 
         /// <summary>The fall share under which a column counts as off the drape — the plan's own
-        /// mask is what carries the wash and crest (§3.2), so the column's own fall mask decides.</summary>
+        /// mask is what carries the wash and crest, so the column's own fall mask decides.</summary>
         public const float DrapeMask = 0.5f;
 
         /// <summary>How far outside the pool's deepest deposit a landing column is still the fall's
-        /// (§6.5) — half a tick, the pool's own communication margin (§5.4, §6.2), so the pooled
+        /// — half a tick, the pool's own communication margin, so the pooled
         /// bound's lower matches the one the water's own contact widens to where that is lower.</summary>
         public const float PoolTolerance = 0.5f;
 
         /// <summary>How far past a landing column a reading on its own plane runs on the column's
-        /// own flow in the lower bound (§6.2) — a column of where the fall runs after landing, out
+        /// own flow in the lower bound — a column of where the fall runs after landing, out
         /// of the column's own plane so the walls stand where they would at the landing.</summary>
         public const float FlowRun = 0.5f;
 
@@ -77,14 +77,14 @@ namespace RiversAndLakes.Core
             HalfWidth = sheet.LandingHalfWidth;
             int n = sheet.Columns;
             // The span the bound reads its line, pool, and drape off — the emitter this one grew
-            // into by meeting another, or the emitter itself standing alone (§7.3): the seam flank
+            // into by meeting another, or the emitter itself standing alone: the seam flank
             // offsets stand outside both, off the sheet's own grid and out of this check.
             Span = emitter.Merged ?? emitter;
             // Drop is the lip row's height over the landing, clamped at zero so a landing above
             // the lip gives no drop rather than a negative one.
             Drop = Math.Max(0f, sheet.RowCentres[sheet.LipRow].Y - Centre.Y);
             // The landing's own speed: the sheet's lip speed grown by its drop (vf² = vl² + 2gh),
-            // halved — the bound's speed must not beat the kernel step's landing clamp (5, §7.3).
+            // halved — the bound's speed must not beat the kernel step's landing clamp (5).
             float lipSpeed = Math.Max(0f, sheet.LipSpeed);
             // The landing speed is the lip speed raised by free fall over Drop, with 19.62
             // standing for 2g. It is then halved, kept no lower than the lip speed, and capped at
@@ -94,11 +94,11 @@ namespace RiversAndLakes.Core
                 + 19.62f * Math.Max(0f, Drop));
             Speed = Math.Min(5f, Math.Max(lipSpeed, 0.5f * dropSpeed));
             // The drape reach reads the span's own axis at the foot's offset along it — the
-            // span's own ground truth (§7.3), a tangent to it where the foot is curved: straight
+            // span's own ground truth, a tangent to it where the foot is curved: straight
             // across it where the whole span is run square onto a wall. A pooling drape and one
             // elsewhere can run different reaches, so the in-pool check captures the span per
             // column rather than reading these scalars. The foot's own column is the one its
-            // curve rides the line through (§9.12) — falling back to the crosswise midpoint
+            // curve rides the line through — falling back to the crosswise midpoint
             // where no column is bannered at the foot's line.
             float spanX = Span.Foot.X - Span.Lip.X;
             float spanZ = Span.Foot.Z - Span.Lip.Z;
@@ -127,7 +127,7 @@ namespace RiversAndLakes.Core
                 Float3 footMid = (columns & 1) == 1
                     ? drape[footStart + mid]
                     : Float3.Lerp(drape[footStart + mid], drape[footStart + mid + 1], 0.5f);
-                // The foot's centre as the curve rides through the foot's line (§9.12).
+                // The foot's centre as the curve rides through the foot's line.
                 footAlong = (footMid.X - Span.Lip.X) * drapeAxis.X
                     + (footMid.Z - Span.Lip.Z) * drapeAxis.Z;
             }
@@ -176,10 +176,10 @@ namespace RiversAndLakes.Core
 
         /// <summary>
         /// The fall's own run across its landing band — each bannered column's reading from the
-        /// sheet's own geometry, no batch or render step added (§7.1): the direction across the
+        /// sheet's own geometry, no batch or render step added: the direction across the
         /// column's own descending sheet column — top row down to its landing — from that column's
         /// own positions. Columns read in turn and summed firm where the landing was. Never wrong
-        /// enough to leave typical (§7.3).
+        /// enough to leave typical.
         /// </summary>
         private static Float3 LandingFlow(FallSheet.Result sheet)
         {
@@ -203,7 +203,7 @@ namespace RiversAndLakes.Core
                 // would point every such column at the pocket between the bowls instead of at
                 // its own, and direct the sheet's own flare the same wrong way at the runway it
                 // leads along. No rows above the column's own run means none: the next column
-                // reads the wall the landing already turned (§7.1).
+                // reads the wall the landing already turned.
                 for (int r = sheet.Rows - 1; r >= sheet.LipRow; r--)
                 {
                     // Positions is read row-major with n entries per row, so row r of column c
@@ -225,8 +225,8 @@ namespace RiversAndLakes.Core
                         fz += dz / dLen;
                         break;
                     }
-                    // A row too close above the landing carries no run of its own to read (§7.5),
-                    // so the run is read off the next row up (§7.1).
+                    // A row too close above the landing carries no run of its own to read,
+                    // so the run is read off the next row up.
                 }
             }
             // If no column contributed, or the unit vectors cancel, the sum is shorter than 0.001
@@ -306,13 +306,13 @@ namespace RiversAndLakes.Core
         public PlanVolumes.FallEmitter Emitter { get; }
 
         /// <summary>The span the bound reads its line off — <see cref="Emitter"/>'s own, or
-        /// the emitter a meeting of two falls has joined it with (§7.3).</summary>
+        /// the emitter a meeting of two falls has joined it with.</summary>
         public PlanVolumes.FallEmitter Span { get; }
         public Float3 Centre { get; }
         public Float3 Direction { get; }
 
         /// <summary>
-        /// Where the fall runs off the opening — the sheet's own flare over its top rows (§6.2):
+        /// Where the fall runs off the opening — the sheet's own flare over its top rows:
         /// widened or narrowed on purpose, the riverbank turning it its own way, the support kick
         /// from a seeker already past it. <see cref="Direction"/> when the sheet runs square its
         /// line.
@@ -324,10 +324,10 @@ namespace RiversAndLakes.Core
         public float Speed { get; }
 
         /// <summary>The falls emitter's bound over a falls crossing or a falls run — the emitter,
-        /// its sheet is built with each side's settings (§9.11), and nothing else: the bound's
+        /// its sheet is built with each side's settings, and nothing else: the bound's
         /// resolution to the sheet — the curved run, the pool's seam, the line across it — is
         /// the same settings the crossing and the run ran against, so the two meet at the same
-        /// curve (§7.6).</summary>
+        /// curve.</summary>
         public static FallLanding Of(PlanVolumes.FallEmitter emitter, bool inLake = false)
         {
             if (emitter == null)
@@ -341,8 +341,8 @@ namespace RiversAndLakes.Core
 
         /// <summary>The bound over the falls emitter's sheet built with the stated settings —
         /// the played world's run reshaping, the bounds' resolution to the sheet the crossing
-        /// steps against instead of the start (§7.2): the curve variation turns the planar walls
-        /// of the start's sheet off ligatures nothing crosses (§9.9).</summary>
+        /// steps against instead of the start: the curve variation turns the planar walls
+        /// of the start's sheet off ligatures nothing crosses.</summary>
         public static FallLanding Of(
             PlanVolumes.FallEmitter emitter, FallSheet.Settings settings, bool inLake = false)
         {
@@ -356,10 +356,10 @@ namespace RiversAndLakes.Core
         /// <summary>Null when the sheet runs no column from the emitter — and off every side
         /// of it then, which is all a bound reading the emitter's land needs to know.
         /// <para><paramref name="inLake"/> is true where the emitter's land runs in standing
-        /// water above its own pool — a falls meeting a falls lake (§9.8): resolved at the run
+        /// water above its own pool — a falls meeting a falls lake: resolved at the run
         /// the side ran standing, the selection measures against the water there, and the
         /// kernel's run to the wall follows the drift flow the lake carries instead of the
-        /// fall's own reach (§7.2). A crossing standing in deep water otherwise runs the full
+        /// fall's own reach. A crossing standing in deep water otherwise runs the full
         /// flow speed's reach into the far bank below the surface; in shallow water with a
         /// heavier slowdown the crossing drowns off its line and the side keeps the pocket.</para></summary>
         public static FallLanding Of(
@@ -429,7 +429,7 @@ namespace RiversAndLakes.Core
         /// True where (x, z) with an agent above the water level <paramref name="level"/> reads
         /// <paramref name="column"/>'s own landing: the column's level meeting the band's own,
         /// the footprint along its level, the standing slack across it. The bound's rider reads
-        /// the band through the carrying column only (§7.3) — folding the agent's feet into
+        /// the band through the carrying column only — folding the agent's feet into
         /// another column's reach lets a side ride up through its column away from where it sits.
         /// </summary>
         public bool ColumnLands(int column, float x, float z, float level)
@@ -453,7 +453,7 @@ namespace RiversAndLakes.Core
         /// band's plane, the band's own run across the line, any column's half-spacing to either
         /// side of it plus the side slack — the agent's feet stand where the column lands. Where
         /// the whisker barely touched the terrain the centre stands in both — the sides' bound
-        /// never bounds away from the landing's own reach of it (§7.3).</summary>
+        /// never bounds away from the landing's own reach of it.</summary>
         public void BandBounds(
             out float minX, out float minZ, out float maxX, out float maxZ)
         {
@@ -489,14 +489,14 @@ namespace RiversAndLakes.Core
         /// True where (x, <paramref name="level"/>, z) stands on the fall's own water: the span's
         /// foot run to a point a margin past its edge — it carries communication past those edges,
         /// so a side jut off the span supports an agent exactly as the drape does, and the curve's
-        /// foot stands where it rides through the foot's line (§9.12) — or, within the column's
+        /// foot stands where it rides through the foot's line — or, within the column's
         /// fall share, over the floor under its whisker: the column nearest the body stands over
-        /// (§7.5) — its own run where the column sheets, the floor between centres where it has
+        /// — its own run where the column sheets, the floor between centres where it has
         /// gapped — any level, shore included, since the swollen pour swallows the bank around
         /// its chute, whisker included — the fullness of that column, standing or pasted — the
         /// bound serves every fall-active column the nearest-body input selects, so a side on a
         /// filling-out pour's or another band's column reads the bound the column's own mask
-        /// raised (§7.3).
+        /// raised.
         /// </summary>
         public bool IsDrape(float x, float level, float z, float fallMask)
         {
@@ -504,8 +504,7 @@ namespace RiversAndLakes.Core
             // DrapeReach before the along check is made.
             if (fallMask >= DrapeMask && Span.IsOnDrape(new Float3(x, level, z), DrapeReach))
             {
-                // Relative to the foot's centre, the lip's own terms the span was built in
-                // (§7.3).
+                // Relative to the foot's centre, the lip's own terms the span was built in.
                 float aheadOfFoot = (x - Span.Lip.X) * drapeAxis.X
                     + (z - Span.Lip.Z) * drapeAxis.Z;
                 // Both ends are exclusive: a point at the lip, or at or beyond the foot's offset,
@@ -517,7 +516,7 @@ namespace RiversAndLakes.Core
 
         /// <summary>
         /// True where an agent above the band's standing level stands past the edge of the fall's
-        /// water a lateral step across — over what only it rests on (§7.3): downhill of the band,
+        /// water a lateral step across — over what only it rests on: downhill of the band,
         /// short of the run's own reach onto the floor beside it, and within the sides past the
         /// lip's footprint just the same. Reaching there means stepping clear the fall's bound
         /// at a station bare floor stood under — the ladders the wall places back on the whole
@@ -564,7 +563,7 @@ namespace RiversAndLakes.Core
         /// stations run on off the line the terrain found the fall its own way through — is not
         /// the pool's water: those agents stand on their own ground, already settled, and the
         /// bound's scale with the bound's field says where a drifter headed for the pool —
-        /// already settled there (§7.2).
+        /// already settled there.
         /// </summary>
         public bool IsPool(float level)
         {

@@ -16,7 +16,7 @@ namespace RiversAndLakes.Core {
         /// <paramref name="epsilon"/> metres. Samples at or below <paramref name="level"/> are "wet";
         /// samples whose ground sits within epsilon of the level are ambiguous and treated as wet.</summary>
         public static List<Span> Detect(IReadOnlyList<float> samples, float level, float epsilon = 0.01f) =>
-            Detect(samples, (IReadOnlyList<float>)LevelProfile.ConstantLevels(level, samples?.Count ?? 0), epsilon);
+            Detect(samples, LevelProfile.ConstantLevels(level, samples?.Count ?? 0), epsilon);
 
         /// <summary>Per-sample water level: "dry" here is "ground above where the water will be" at that
         /// sample. <c>levelPerSample</c> must be the same length as <c>samples</c>.</summary>

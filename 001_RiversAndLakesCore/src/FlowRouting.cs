@@ -1126,15 +1126,15 @@ namespace RiversAndLakes.Core
                     continue;
                 }
                 bool[] flipped = new bool[state.N - 1];
-                // Only a ring with no still step must keep a pit. Pours counts its pits, and on
-                // any other river pours never limits turning.
+                // Only a ring with no still step must keep a pit. Pits counts its pits, and on
+                // any other river pits never limits turning.
                 bool reachesEnd = state.Ring && System.Array.IndexOf(state.Step, (sbyte)0) < 0;
-                int pours = reachesEnd ? 0 : int.MaxValue;
+                int pits = reachesEnd ? 0 : int.MaxValue;
                 for (int r = 0; reachesEnd && r + 1 < state.Runs.Count; r++)
                 {
                     if (state.Runs[r].Direction > 0 && state.Runs[r + 1].Direction < 0)
                     {
-                        pours++;
+                        pits++;
                     }
                 }
                 for (int r = 0; r + 1 < state.Runs.Count; r++)
@@ -1148,7 +1148,7 @@ namespace RiversAndLakes.Core
                     }
                     int middle = pour.To;
                     // A piece already turned in this pass stays as it stands.
-                    if (pours <= 1 || FlowRouting.AnyFlipped(flipped, pour.From, rear.To))
+                    if (pits <= 1 || FlowRouting.AnyFlipped(flipped, pour.From, rear.To))
                     {
                         continue;
                     }
@@ -1208,7 +1208,7 @@ namespace RiversAndLakes.Core
                     {
                         flipped[s] = true;
                     }
-                    pours--;
+                    pits--;
                     any = true;
                 }
             }
@@ -1270,60 +1270,60 @@ namespace RiversAndLakes.Core
             // longer. For example, half-width 5 gives 20.
             float reach = System.Math.Max(FlowRouting.ApproachLength, 4f * halfWidths[pit]);
             // Walks from the pit back upstream, against the run's direction.
-            int harmonium = -run.Direction;
-            int dug = pit;
-            float underway = 0f;
+            int upstreamStep = -run.Direction;
+            int sample = pit;
+            float walked = 0f;
             float width = 2f * halfWidths[pit];
-            int narrow = 1;
-            float fellTo = 0f;
-            while (dug != run.Upstream && underway < reach)
+            int widthCount = 1;
+            float fallDrop = 0f;
+            while (sample != run.Upstream && walked < reach)
             {
-                int next = dug + harmonium;
-                int leg = System.Math.Min(dug, next);
+                int next = sample + upstreamStep;
+                int leg = System.Math.Min(sample, next);
                 // A fall on the approach ends the walk. Its drop is measured from the top of the
                 // whole fall down to where the walk reached.
                 if (river.FallStep[leg])
                 {
-                    int at = dug;
-                    while (at != run.Upstream && river.FallStep[System.Math.Min(at, at + harmonium)])
+                    int at = sample;
+                    while (at != run.Upstream && river.FallStep[System.Math.Min(at, at + upstreamStep)])
                     {
-                        at += harmonium;
+                        at += upstreamStep;
                     }
-                    fellTo = levels[at] - levels[dug];
+                    fallDrop = levels[at] - levels[sample];
                     break;
                 }
-                float dx = samples[next].X - samples[dug].X;
-                float dz = samples[next].Z - samples[dug].Z;
-                underway += (float)System.Math.Sqrt(dx * dx + dz * dz);
-                dug = next;
-                width += 2f * halfWidths[dug];
-                narrow++;
+                float dx = samples[next].X - samples[sample].X;
+                float dz = samples[next].Z - samples[sample].Z;
+                walked += (float)System.Math.Sqrt(dx * dx + dz * dz);
+                sample = next;
+                width += 2f * halfWidths[sample];
+                widthCount++;
             }
-            float run2 = 0f;
+            float head = 0f;
             // Approaches shorter than 0.5 in plan count as flat.
-            float slope = underway > 0.5f ? (levels[dug] - levels[pit]) / underway : 0f;
-            float meanWidth = width / narrow;
+            float slope = walked > 0.5f ? (levels[sample] - levels[pit]) / walked : 0f;
+            float meanWidth = width / widthCount;
             LiquidFlow liquid = LiquidFlow.Of(river.Document.Liquid);
             if (meanWidth > 0f && slope > StepEpsilon)
             {
                 // Discharge over mean width gives discharge per unit width.
-                float depthAt = run.EndQ / meanWidth;
-                float normal = ShallowFlow.NormalDepth(depthAt, slope, liquid.ManningN);
+                float unitDischarge = run.EndQ / meanWidth;
+                float normal = ShallowFlow.NormalDepth(unitDischarge, slope, liquid.ManningN);
                 if (normal > 0f && !float.IsInfinity(normal))
                 {
-                    float speed = System.Math.Min(depthAt / normal, liquid.MaxFlowSpeed);
+                    float speed = System.Math.Min(unitDischarge / normal, liquid.MaxFlowSpeed);
                     // 19.62 is 2g, so this turns a speed into a head, capped through MaxFlowSpeed.
-                    run2 = (speed * speed) / 19.62f;
+                    head = (speed * speed) / 19.62f;
                 }
             }
             // A fall counts only when it lies within one full width of the pit. Its free-fall
             // speed is sqrt(2g·drop), and the larger of the two heads is kept.
-            if (fellTo > 0f && underway <= 2f * halfWidths[pit])
+            if (fallDrop > 0f && walked <= 2f * halfWidths[pit])
             {
-                float speed = System.Math.Min((float)System.Math.Sqrt((double)(19.62f * fellTo)), liquid.MaxFlowSpeed);
-                run2 = System.Math.Max(run2, (speed * speed) / 19.62f);
+                float speed = System.Math.Min((float)System.Math.Sqrt((double)(19.62f * fallDrop)), liquid.MaxFlowSpeed);
+                head = System.Math.Max(head, (speed * speed) / 19.62f);
             }
-            return run2;
+            return head;
         }
 
         /// <summary>

@@ -624,7 +624,7 @@ namespace RiversAndLakes.Core
                                           IReadOnlyList<sbyte> routed)
         {
             int n = chain.Count;
-            var slopped = new int[n];
+            var sloped = new int[n];
             bool sloping = false;
 
             for (int i = 0; i < n; i++)
@@ -635,7 +635,7 @@ namespace RiversAndLakes.Core
                 // that sample.
                 if (routed != null && routed[i] != 0)
                 {
-                    slopped[i] = routed[i];
+                    sloped[i] = routed[i];
                     sloping = true;
                     continue;
                 }
@@ -646,8 +646,8 @@ namespace RiversAndLakes.Core
 
                 // A fall in level towards higher indices means flow along the chain. A change
                 // smaller than FlatEpsilon across the window leaves the sample flat.
-                if (dh < -FlatEpsilon) { slopped[i] = 1; sloping = true; }
-                else if (dh > FlatEpsilon) { slopped[i] = -1; sloping = true; }
+                if (dh < -FlatEpsilon) { sloped[i] = 1; sloping = true; }
+                else if (dh > FlatEpsilon) { sloped[i] = -1; sloping = true; }
             }
 
             var orientation = new int[n];
@@ -655,7 +655,7 @@ namespace RiversAndLakes.Core
             {
                 // If no enabled sample slopes, every sample is given +1. Disabled samples are
                 // never sloping, so they inherit from their neighbours too.
-                if (slopped[i] != 0 || !sloping) { orientation[i] = slopped[i] != 0 ? slopped[i] : 1; continue; }
+                if (sloped[i] != 0 || !sloping) { orientation[i] = sloped[i] != 0 ? sloped[i] : 1; continue; }
 
                 // Nearest sloping sample either way, looking forward first at each distance.
                 int direction = 1;
@@ -664,9 +664,9 @@ namespace RiversAndLakes.Core
                 for (int d = 1; d < n; d++)
                 {
                     int up = chain.Step(i, d);
-                    if (up >= 0 && slopped[up] != 0) { direction = slopped[up]; break; }
+                    if (up >= 0 && sloped[up] != 0) { direction = sloped[up]; break; }
                     int down = chain.Step(i, -d);
-                    if (down >= 0 && slopped[down] != 0) { direction = slopped[down]; break; }
+                    if (down >= 0 && sloped[down] != 0) { direction = sloped[down]; break; }
                     // On an open chain the search stops once both ends are passed. On a ring it
                     // stops at the distance limit.
                     if (up < 0 && down < 0) break;
@@ -882,11 +882,11 @@ namespace RiversAndLakes.Core
                 float fallen = Math.Max(0f, topLevel - levels[at]);
 
                 // v = sqrt(v0^2 + 2 * g * h)
-                float faced = Math.Min((float)Math.Sqrt(topSpeed * topSpeed + 2f * Gravity * fallen), MaxFallSpeed);
+                float faceSpeed = Math.Min((float)Math.Sqrt(topSpeed * topSpeed + 2f * Gravity * fallen), MaxFallSpeed);
 
                 // A fall only ever raises the speeds along it. Samples already faster keep their
                 // speed.
-                speeds[at] = Math.Max(speeds[at], faced);
+                speeds[at] = Math.Max(speeds[at], faceSpeed);
                 turbulence[at] = 1f; // Water on the face of a fall is fully broken
             }
 
@@ -915,8 +915,8 @@ namespace RiversAndLakes.Core
 
                 // The turbulence falls off linearly. One unit upstream it is 0.45 × 2/3 = 0.3, and
                 // it stops before reaching 3 units.
-                float look = LipTurbulence * (1f - reached / LipLength);
-                turbulence[next] = Math.Max(turbulence[next], look);
+                float approach = LipTurbulence * (1f - reached / LipLength);
+                turbulence[next] = Math.Max(turbulence[next], approach);
                 at = next;
             }
         }

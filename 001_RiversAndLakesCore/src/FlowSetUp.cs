@@ -89,14 +89,14 @@ namespace RiversAndLakes.Core
                 // Skips cells with no smoothed weight nearby. Dividing by a near-zero low would
                 // blow the mean head up.
                 if (quiet <= 0f || low[c] <= 1e-6f) continue;
-                float lowForm = (potentialHead[c] - lowEnergy[c] / low[c]) * quiet;
+                float rawSetUp = (potentialHead[c] - lowEnergy[c] / low[c]) * quiet;
                 float depth = Math.Min(MaxSetUp,
                     DepthShare * Math.Max(graph.Depth[c], 0.05f));
                 // Soft cap x / sqrt(1 + (x/d)^2): small values pass almost unchanged and large
                 // ones approach ±d. With d = min(0.3, 0.3·depth) and depth 0.5, d is 0.15, so a
                 // raw 0.15 becomes about 0.106.
-                float scaled = lowForm / depth;
-                setUp[c] = lowForm / (float)Math.Sqrt(1f + scaled * scaled);
+                float scaled = rawSetUp / depth;
+                setUp[c] = rawSetUp / (float)Math.Sqrt(1f + scaled * scaled);
             }
 
             return setUp;

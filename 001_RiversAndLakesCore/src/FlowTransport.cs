@@ -191,8 +191,8 @@ public static class FlowTransport
         bool aerates = rule.Aerates;
         bool hasCrust = rule.CrustTime > 0f;
 
-        float[] A = new float[cellCount];
-        float[] L = new float[cellCount];
+        float[] turbulenceFloor = new float[cellCount];
+        float[] plungeFloor = new float[cellCount];
         float[] bed = new float[cellCount];
         for (int c = 0; c < cellCount; c++)
         {
@@ -206,15 +206,15 @@ public static class FlowTransport
                 p = Math.Max(p, LandingPlunge);
             }
 
-            // A and L are the floors for the carried turbulence and plunge, so the transport can
-            // raise these values but never lower them.
-            A[c] = t;
-            L[c] = p;
+            // turbulenceFloor and plungeFloor are the floors for the carried turbulence and plunge,
+            // so the transport can raise these values but never lower them.
+            turbulenceFloor[c] = t;
+            plungeFloor[c] = p;
             // Without aeration there is no turbulence or plunge to carry.
             if (!aerates)
             {
-                A[c] = 0f;
-                L[c] = 0f;
+                turbulenceFloor[c] = 0f;
+                plungeFloor[c] = 0f;
                 t = 0f;
                 p = 0f;
             }
@@ -303,14 +303,14 @@ public static class FlowTransport
 
         float[] turb = new float[cellCount];
         float[] plu = new float[cellCount];
-        float[] lab = new float[cellCount];
+        float[] plungeSource = new float[cellCount];
 
         int[] sweeps = new int[3];
         bool[] converged = new bool[3];
         // The three fields are foam, turbulence and plunge. Turbulence is fed by the breaking and
-        // plunge by lab, which is all zero, so plunge holds only what its floor gives it. The
-        // extra decay is shared by turbulence and plunge.
-        Carry(nb, step, orders, new float[][] { foamSource, bed, lab }, new float[] { decayTime, TurbulenceTime, PlungeTime }, new float[][] { hold, spread, spread }, new float[][] { null, A, L }, new float[][] { result.Coverage, turb, plu }, sweeps, converged);
+        // plunge by plungeSource, which is all zero, so plunge holds only what its floor gives it.
+        // The extra decay is shared by turbulence and plunge.
+        Carry(nb, step, orders, new float[][] { foamSource, bed, plungeSource }, new float[] { decayTime, TurbulenceTime, PlungeTime }, new float[][] { hold, spread, spread }, new float[][] { null, turbulenceFloor, plungeFloor }, new float[][] { result.Coverage, turb, plu }, sweeps, converged);
         // Sweeps and Converged report only the foam field; the turbulence and plunge counts are
         // not returned.
         result.Sweeps = sweeps[0];

@@ -62,17 +62,17 @@ public static class DistantTerrain {
 		}
 		// Half the vertex spacing, capped at 16 metres: each tile vertex looks at whole-metre
 		// vertices this far around it. Example: scale 8 gives ±4 metres.
-		float press=Math.Min(scale*0.5f,16f);
-		float[] turn=null;
+		float reach=Math.Min(scale*0.5f,16f);
+		float[] tile=null;
 		for(int ay=0;ay<verts;ay++){
 			float fz=VertexCoordinate(centreZ,width,scale,ay);
-			// This range can be empty (a0 > a1) when press is under half a metre. The vertex then
+			// This range can be empty (a0 > a1) when reach is under half a metre. The vertex then
 			// takes the nearest whole-metre delta.
-			int a0=(int)Math.Ceiling(fz-press),a1=(int)Math.Floor(fz+press);
+			int a0=(int)Math.Ceiling(fz-reach),a1=(int)Math.Floor(fz+reach);
 			for(int ax=0;ax<verts;ax++){
 				float fx=VertexCoordinate(centreX,width,scale,ax);
-				int b0=(int)Math.Ceiling(fx-press),b1=(int)Math.Floor(fx+press);
-				float rest=0;bool any=false;
+				int b0=(int)Math.Ceiling(fx-reach),b1=(int)Math.Floor(fx+reach);
+				float deepest=0;bool any=false;
 				for(int tz=ZoneOf(a0);tz<=ZoneOf(a1);tz++)for(int tx=ZoneOf(b0);tx<=ZoneOf(b1);tx++){
 					var zone=new ShoreZone(tx,tz);
 					var d=DeltaOf(zone);if(d==null)continue;
@@ -86,21 +86,21 @@ public static class DistantTerrain {
 						int o=w*65;
 						for(int x=x0;x<=x1;x++){
 							float e=d[o+x];
-							if(e<rest)rest=e;
+							if(e<deepest)deepest=e;
 						}
 					}
 				}
 				if(!any)continue;
 				// A negative delta wins. Otherwise the delta at the nearest whole-metre vertex is
 				// used, with halves rounding up, and it may be positive.
-				float value=rest<0?rest:At((int)Math.Floor(fx+0.5f),(int)Math.Floor(fz+0.5f));
+				float value=deepest<0?deepest:At((int)Math.Floor(fx+0.5f),(int)Math.Floor(fz+0.5f));
 				if(value!=0){
-					turn=turn??new float[verts*verts];
-					turn[ay*verts+ax]=value;
+					tile=tile??new float[verts*verts];
+					tile[ay*verts+ax]=value;
 				}
 			}
 		}
-		return turn;}
+		return tile;}
 /// <summary>
 /// Zone k holds whole-metre vertices 64k-32 to 64k+31. Example: 31 is in zone 0, 32 in zone 1, and
 /// -33 in zone -1.

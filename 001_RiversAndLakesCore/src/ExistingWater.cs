@@ -347,10 +347,10 @@ namespace RiversAndLakes.Core
             {
                 var a = body.Outline[s];
                 var b = body.Outline[(s + 1) % body.Outline.Length];
-                float unused;
-                float d = SegmentDistance(p, a, b, out unused);
-                // Despite its name, this parameter places the nearest rim point.
-                at = a + (b - a) * unused;
+                float along;
+                float d = SegmentDistance(p, a, b, out along);
+                // This parameter places the nearest rim point.
+                at = a + (b - a) * along;
                 level = body.Level;
                 open = body.Linkable;
                 return d;

@@ -1489,11 +1489,11 @@ namespace RiversAndLakes.Core
                 state.FUX = keepX;
                 state.FUZ = keepZ;
             }
-            bool hidden = ScanRun(lane, state, tuning, lane.FootY);
+            bool foundStraight = ScanRun(lane, state, tuning, lane.FootY);
             // A run found straight on is taken when it is at least MinRun long.
-            if (hidden && state.RunEnd - state.RunStart >= MinRun) return;
+            if (foundStraight && state.RunEnd - state.RunStart >= MinRun) return;
             // A short run is kept in case the search from the foot's end finds nothing longer.
-            ColumnState hiddenRun = hidden ? state.Clone() : null;
+            ColumnState straightRun = foundStraight ? state.Clone() : null;
             // Next, the course runs from the foot point to the strip's last point and then along
             // its downstream direction. BendX − FootX is that plan distance, which keeps
             // CourseDirection a unit vector.
@@ -1505,11 +1505,11 @@ namespace RiversAndLakes.Core
             state.FUZ = lane.LZ[last];
             if (ScanRun(lane, state, tuning, lane.FootY))
             {
-                if (hiddenRun != null && hiddenRun.RunEnd - hiddenRun.RunStart > state.RunEnd - state.RunStart)
-                    TakeRun(state, hiddenRun);
+                if (straightRun != null && straightRun.RunEnd - straightRun.RunStart > state.RunEnd - state.RunStart)
+                    TakeRun(state, straightRun);
                 return;
             }
-            if (hiddenRun != null) { TakeRun(state, hiddenRun); return; }
+            if (straightRun != null) { TakeRun(state, straightRun); return; }
             // The nearest-water search is cached on the strip lane. The first search for a column,
             // trial or retrace alike, fixes the result for every later trace of it, whatever its
             // target.

@@ -479,7 +479,7 @@ namespace RiversAndLakes.Core
             // merged into pieces later, after the river ends have been judged.
             for (int face = 0; face < graph.FaceCount; face++)
             {
-                if (graph.FaceKind[face] == 0)
+                if (graph.FaceKind[face] == FlowGraph.FaceInterior)
                 {
                     Union(parent, graph.FaceLow[face], graph.FaceHigh[face]);
                 }

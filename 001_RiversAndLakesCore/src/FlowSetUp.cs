@@ -63,13 +63,13 @@ namespace RiversAndLakes.Core
                 float depth = Math.Max(graph.Depth[c], 0.05f);
                 float flowDepth = Math.Max(flow.FlowDepth[c], 0.05f);
                 float froude = flow.Speed[c]
-                    / (float)Math.Sqrt(9.81f * flowDepth);
+                    / (float)Math.Sqrt(ShallowFlow.Gravity * flowDepth);
                 // Quiet is 1 when Froude is at or below 0.8 and the flow fills at least 95% of the
                 // depth. It is 0 when Froude is at or above 1.2, or the fill is at or below 60%.
                 // Fast or thin water drops out of the smoothed level.
                 float quiet = (1f - Smoothstep(FroudeFull, FroudeNone, froude))
                     * Smoothstep(ClosureNone, ClosureFull, flowDepth / depth);
-                potentialHead[c] = flow.Potential[c] / 9.81f;
+                potentialHead[c] = flow.Potential[c] / ShallowFlow.Gravity;
                 weight[c] = quiet;
                 // Energy holds weight times head, so the smoothed energy divided by the smoothed
                 // weight later gives a weighted mean head.
@@ -178,9 +178,9 @@ namespace RiversAndLakes.Core
                 bool atEdge = graph.Source[c] > 0f;
                 for (int f = 0; f < 4 && !atEdge; f++) {
                     byte kind = graph.FaceKind[graph.CellFaces[c * 4 + f]];
-                    atEdge = kind == 3
-                        || kind == 2
-                        || kind == 4;
+                    atEdge = kind == FlowGraph.FaceInflow
+                        || kind == FlowGraph.FaceOutflow
+                        || kind == FlowGraph.FaceLip;
                 }
                 if (atEdge) { distance[c] = 0; front.Add(c); }
             }

@@ -250,7 +250,7 @@ public static class FlowTransport
         // Without a crust the foam decay is tied to the divergence, so spreading water loses foam
         // faster and converging water keeps it. Carry keeps the rate at least half the base rate.
         float[] hold = divergence;
-        float decayTime = 6f;
+        float decayTime = TimeConstant;
         bool[] vent = null;
 
         // With a crust, CrustSources overwrites the foam source computed above, and the crust time

@@ -63,13 +63,13 @@ namespace RiversAndLakes.Core
                 float depth = Math.Max(graph.Depth[c], 0.05f);
                 float flowDepth = Math.Max(flow.FlowDepth[c], 0.05f);
                 float froude = flow.Speed[c]
-                    / (float)Math.Sqrt(9.81f * flowDepth);
+                    / (float)Math.Sqrt(ShallowFlow.Gravity * flowDepth);
                 // Quiet is 1 when Froude is at or below 0.8 and the flow fills at least 95% of the
                 // depth. It is 0 when Froude is at or above 1.2, or the fill is at or below 60%.
                 // Fast or thin water drops out of the smoothed level.
                 float quiet = (1f - Smoothstep(FroudeFull, FroudeNone, froude))
                     * Smoothstep(ClosureNone, ClosureFull, flowDepth / depth);
-                potentialHead[c] = flow.Potential[c] / 9.81f;
+                potentialHead[c] = flow.Potential[c] / ShallowFlow.Gravity;
                 weight[c] = quiet;
                 // Energy holds weight times head, so the smoothed energy divided by the smoothed
                 // weight later gives a weighted mean head.
@@ -89,14 +89,14 @@ namespace RiversAndLakes.Core
                 // Skips cells with no smoothed weight nearby. Dividing by a near-zero low would
                 // blow the mean head up.
                 if (quiet <= 0f || low[c] <= 1e-6f) continue;
-                float lowForm = (potentialHead[c] - lowEnergy[c] / low[c]) * quiet;
+                float rawSetUp = (potentialHead[c] - lowEnergy[c] / low[c]) * quiet;
                 float depth = Math.Min(MaxSetUp,
                     DepthShare * Math.Max(graph.Depth[c], 0.05f));
                 // Soft cap x / sqrt(1 + (x/d)^2): small values pass almost unchanged and large
                 // ones approach ±d. With d = min(0.3, 0.3·depth) and depth 0.5, d is 0.15, so a
                 // raw 0.15 becomes about 0.106.
-                float scaled = lowForm / depth;
-                setUp[c] = lowForm / (float)Math.Sqrt(1f + scaled * scaled);
+                float scaled = rawSetUp / depth;
+                setUp[c] = rawSetUp / (float)Math.Sqrt(1f + scaled * scaled);
             }
 
             return setUp;
@@ -178,9 +178,9 @@ namespace RiversAndLakes.Core
                 bool atEdge = graph.Source[c] > 0f;
                 for (int f = 0; f < 4 && !atEdge; f++) {
                     byte kind = graph.FaceKind[graph.CellFaces[c * 4 + f]];
-                    atEdge = kind == 3
-                        || kind == 2
-                        || kind == 4;
+                    atEdge = kind == FlowGraph.FaceInflow
+                        || kind == FlowGraph.FaceOutflow
+                        || kind == FlowGraph.FaceLip;
                 }
                 if (atEdge) { distance[c] = 0; front.Add(c); }
             }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace RiversAndLakes.Core;
 
-/// <summary>One extracted river: an ordered course from its source to its end (Hydrology.md
-/// §6-§7). Index 0 is the end the water came from (the source), the last index is the water's
+/// <summary>One extracted river: an ordered course from its source to its end.
+/// Index 0 is the end the water came from (the source), the last index is the water's
 /// destination (the river's end). <see cref="Level"/> always descends in space; <see cref="Width"/>
 /// grows downstream and <see cref="Discharge"/> is the accumulated area in plan space (world*world)
 /// of all upstream drainage, including any upstream lakes. A head-traced closed river (a pond ring)
@@ -76,7 +76,7 @@ public sealed class NetworkRiver
     public int EndLake { get; internal set; } = -1;
 
     /// <summary>Index of the other network river whose course this river's own course rejoins: the
-    /// mother channel a terminal tributary's mouth returns to (Hydrology.md §7.3), the river that
+    /// mother channel a terminal tributary's mouth returns to, the river that
     /// feeds the depression lake it flows into, or the mother a second outlet splits off. -1 for
     /// every other kind of end (lake outlet, sea, headwater pond, cut off by a higher-order tie, a
     /// still spring, ...).</summary>
@@ -254,7 +254,7 @@ public readonly struct NetworkFork
     }
 }
 
-/// <summary>The assembler's tallies, for the validation matching Hydrology.md §6-§12.</summary>
+/// <summary>The assembler's tallies, for validation.</summary>
 public sealed class NetworkStats
 {
     /// <summary>Cells drawn as channel after the bifurcation guard.</summary>
@@ -321,8 +321,7 @@ public sealed class NetworkStats
     /// <summary>Bodies whose water falls to a strictly lower sill a descent drew.</summary>
     public int LoweredLakes;
 
-    /// <summary>Downhill basins discovered with no channel, matching the port's singleton components
-    /// (Hydrology.md §9.11, check 4).</summary>
+    /// <summary>Downhill basins discovered with no channel, matching the port's singleton components.</summary>
     public int SinkDepressions;
 
     /// <summary>Natural depressions refusing every outlet that were filled so water flows over them.</summary>
@@ -331,10 +330,10 @@ public sealed class NetworkStats
     /// <summary>Obstacles cleared for a lake's body on channel so water can reach it.</summary>
     public int ClearedLakes;
 
-    /// <summary>Existing waters too close to another lake to get an outlet of their own (§9.13).</summary>
+    /// <summary>Existing waters too close to another lake to get an outlet of their own.</summary>
     public int LakesTooClose;
 
-    /// <summary>Outlets skipped because they would cross their own upstream river (§7.5).</summary>
+    /// <summary>Outlets skipped because they would cross their own upstream river.</summary>
     public int SelfOverlaps;
 
     /// <summary>Outlets skipped because another river already owns the same surface cell.</summary>
@@ -349,7 +348,7 @@ public sealed class NetworkStats
     /// <summary>Cell deltas carved into the base after the topology pass.</summary>
     public double CutVolume;
 
-    /// <summary>Cascade steps threaded along carved, water-filled runs (Hydrology.md §9.10).</summary>
+    /// <summary>Cascade steps threaded along carved, water-filled runs.</summary>
     public int CascadeFalls;
 
     /// <summary>Longest run threaded with cascade steps (plan metres).</summary>
@@ -369,16 +368,16 @@ public sealed class NetworkStats
 
     public int HeadwaterPonds;
 
-    /// <summary>Shore-less sources dropped under the §6.9c rules (no land rise, a shore rise that
+    /// <summary>Shore-less sources dropped (no land rise, a shore rise that
     /// recorded no height, or no contiguous islet in the global map either).</summary>
     public int SourcelessDropped;
 
     /// <summary>Shore-less sources whose islet turned out partly or mostly ocean, trimmed to their
-    /// dry half with the source moved to its new peak (§6.9c).</summary>
+    /// dry half with the source moved to its new peak.</summary>
     public int SourcelessTrimmed;
 
     /// <summary>Seeds past the hilltop rule that found no climb ground and fell to the gradient
-    /// (§6.9d) instead of the ocean; "hill falls". Counts land and shore-less seeds both.</summary>
+    /// instead of the ocean; "hill falls". Counts land and shore-less seeds both.</summary>
     public int HillFalls;
 
     /// <summary>Flat no-water tops seen during a pass, whether or not they could become a hill fall.</summary>
@@ -388,7 +387,7 @@ public sealed class NetworkStats
     /// range, or no course of nothing but good rivers could be found.</summary>
     public int HillFallsDropped;
 
-    /// <summary>Deep enclosed depressions that regulated lakes at their own natural level (§9.11).</summary>
+    /// <summary>Deep enclosed depressions that regulated lakes at their own natural level.</summary>
     public int BasinLakes;
 
     /// <summary>Land cells entombed inside those basins.</summary>

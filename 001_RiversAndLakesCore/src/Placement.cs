@@ -256,7 +256,7 @@ namespace RiversAndLakes.Core
             }
             if (spec.Level.HasValue && !IsFinite(spec.Level.Value)) return "the level is not finite";
             if (spec.Liquid.HasValue && spec.Liquid.Value != Liquid.Water && spec.Liquid.Value != Liquid.Lava) return "unknown liquid";
-            // GBL-017: 0-6 are the preset palettes in order; everything above is unknown.
+            // 0-6 are the preset palettes in order; everything above is unknown.
             if (spec.Look.HasValue && (byte)spec.Look.Value > 6) return "unknown look";
             if (spec.FlowDirection.HasValue && (lake || (byte)spec.FlowDirection.Value > 2)) return lake ? "a lake has no flow direction" : "unknown flow direction";
             return null;

@@ -3,27 +3,27 @@ using System.Collections.Generic;
 
 namespace RiversAndLakes.Core
 {
-    // Ribbon sweeping (design.md §19.24): the single derivation every consumer reuses, the
+    // Ribbon sweeping: the single derivation every consumer reuses, the
     // world-space mesh builder, the renderer's ribbon pass and the output probe, so a band is
     // computed exactly once and nothing about a ribbon is baked. Two edge points at every
     // centreline sample, left then right, offset along one shared section direction per sample,
     // with consecutive sections joined into up-facing triangles.
     public static class RiverRibbon
     {
-        // The MVP planning fallback when a course has no assigned width yet (metres), for sweeps
+        // The planning fallback when a course has no assigned width yet (metres), for sweeps
         // over in-memory centrelines.
         public const float DefaultHalfWidth = 4f;
 
-        // Design.md §19.24.2: how far a ribbon edge may pull inward from either edge location
+        // How far a ribbon edge may pull inward from either edge location
         // before that edge's sample is clamped to its surroundings. Keeps acute bends from folding
         // their corners into spikes.
         private const float MiterLimitCosHalf = 0.25f;
 
-        // Design.md §19.24.2: consecutive sample pairs whose point sets are nearly coincident
+        // Consecutive sample pairs whose point sets are nearly coincident
         // yield degenerate wall quads; culled before winding normalization.
         private const float MinTriangleAreaCull = 1e-06f;
 
-        // Design.md §19.24.11's post-fit: a small safety margin off each miter room, so strict
+        // Post-fit: a small safety margin off each miter room, so strict
         // adjacent banks cannot touch numerically after the scale fit.
         private const float WidthFitMargin = 0.85f;
 
@@ -52,7 +52,7 @@ namespace RiversAndLakes.Core
             return Sweep(centerline, halfWidths, closed, null);
         }
 
-        // sectionRights: one per sample, the natural-channel contract (§19.24.16): where non-zero
+        // sectionRights: one per sample, the natural-channel contract: where non-zero
         // this IS the sample's section direction, locked for any width assignment, the miter
         // bisector replaced by the locked direction, and the shared-edge width fit's miter room
         // replaced by a box fit along the locked direction. Zero means unlocked.
@@ -72,7 +72,7 @@ namespace RiversAndLakes.Core
             if (sectionRights != null && sectionRights.Count != centerline.Count)
                 throw new ArgumentException("section directions must match the centerline sample count", "sectionRights");
 
-            // Design.md §19.24.11: shared-edge disjointness. The widths are fit so consecutive
+            // Shared-edge disjointness. The widths are fit so consecutive
             // edge points do not overlap and hairpins taper instead of folding over themselves.
             var fitted = FitWidths(centerline, halfWidths, closed, sectionRights);
 
@@ -130,7 +130,7 @@ namespace RiversAndLakes.Core
             return new RibbonMesh { Vertices = verts, Triangles = tris };
         }
 
-        // Per-sample widths from knot widths (Spec.md §13.2): each sample takes the width
+        // Per-sample widths from knot widths: each sample takes the width
         // interpolated at its closest point on the knot polyline. Non-positive, infinite or NaN
         // knot widths resolve to planDefaultHalfWidth, the same fallback the shipping path uses
         // for unassigned knots.
@@ -255,7 +255,7 @@ namespace RiversAndLakes.Core
             return FitWidths(centerline, widths, closed, null);
         }
 
-        // The locked-direction variant (§19.24.16): a locked sample's room is measured along its
+        // The locked-direction variant: a locked sample's room is measured along its
         // locked right instead of the miter bisector; pair caps still apply.
         public static List<float> FitWidths(IReadOnlyList<Float3> centerline,
             IReadOnlyList<float> widths, bool closed, IReadOnlyList<Float3> sectionRights)
@@ -311,7 +311,7 @@ namespace RiversAndLakes.Core
                         fitted[i] = allow;
                         changed = true;
                     }
-                    // Pair caps (§19.24.11 second pass): samples at least four apart whose bands
+                    // Pair caps (second pass): samples at least four apart whose bands
                     // overlap and whose sections face opposite ways (a centreline folding back on
                     // itself) are both capped to half their gap; sections facing the same way are
                     // left alone.
@@ -490,8 +490,7 @@ namespace RiversAndLakes.Core
             return new Float3(r.X * inv, 0f, r.Z * inv);
         }
 
-        // A knot's width, or the plan fallback when the knot carried no usable width (Spec.md
-        // §16.3).
+        // A knot's width, or the plan fallback when the knot carried no usable width.
         private static float ResolveWidth(float knotWidth, float planDefault)
         {
             return IsPositiveFinite(knotWidth) ? knotWidth : planDefault;

@@ -90,7 +90,7 @@ namespace RiversAndLakes.Core
                 // used.
                 foreach (Float3 knot in spec.Knots) knots.Add(new Float3(knot.X, level, knot.Z));
                 PlanDraft draft = DraftOf(spec, knots, 0, knots.Count - 1);
-                if (!Fits(draft)) return new PlacementVerdict(PlacementStatus.TooLarge, string.Format("the lake spans more than {0:0} m", 512f), null);
+                if (!Fits(draft)) return new PlacementVerdict(PlacementStatus.TooLarge, string.Format("the lake spans more than {0:0} m", PlanCanonicalizer.DefaultMaxSpanMeters), null);
                 drafts.Add(draft);
             }
             else
@@ -102,7 +102,7 @@ namespace RiversAndLakes.Core
                 // A river without a half-width is split as if it were 4 m wide, the same default
                 // DraftOf gives its pieces.
                 List<int> indices = Split(knots, spec.KnotHalfWidths, spec.HalfWidth ?? 4.0f, spec.Liquid.GetValueOrDefault(), oceanLevel, out oversized);
-                if (indices == null) return new PlacementVerdict(PlacementStatus.TooLarge, string.Format("segment {0} (knot {0} to {1}) alone spans more than ", oversized, oversized + 1) + string.Format("{0:0} m", 512f), null);
+                if (indices == null) return new PlacementVerdict(PlacementStatus.TooLarge, string.Format("segment {0} (knot {0} to {1}) alone spans more than ", oversized, oversized + 1) + string.Format("{0:0} m", PlanCanonicalizer.DefaultMaxSpanMeters), null);
                 // Neighbouring pieces share their cut knot: indices 0, 5, 9 give pieces over knots
                 // 0 to 5 and 5 to 9.
                 for (int i = 0; i + 1 < indices.Count; i++) drafts.Add(DraftOf(spec, knots, indices[i], indices[i + 1]));
@@ -210,10 +210,10 @@ namespace RiversAndLakes.Core
             int minimum = lake ? 3 : 2;
             if (spec.Knots.Count < minimum) return string.Format("needs at least {0} knots", minimum);
             // A lake with too many knots is too large rather than invalid.
-            if (lake && spec.Knots.Count > 1024)
+            if (lake && spec.Knots.Count > PlanCanonicalizer.MaxKnots)
             {
                 status = PlacementStatus.TooLarge;
-                return string.Format("a lake has at most {0} knots", 1024);
+                return string.Format("a lake has at most {0} knots", PlanCanonicalizer.MaxKnots);
             }
             // Each per-knot list is either empty or holds one entry per knot, and a lake must
             // leave them all empty.
@@ -228,9 +228,9 @@ namespace RiversAndLakes.Core
                 float? value = spec.KnotGatheredWater[i];
                 if (value.HasValue && (!IsFinite(value.Value) || value.Value < 0f)) return string.Format("knot {0}'s gathered water must be finite and at least 0", i);
             }
-            if (spec.CarveKeepOuts.Count > 4096) return string.Format("at most {0} carve keep-outs", 4096);
+            if (spec.CarveKeepOuts.Count > CarveKeepOut.MaxCount) return string.Format("at most {0} carve keep-outs", CarveKeepOut.MaxCount);
             for (int i = 0; i < spec.CarveKeepOuts.Count; i++)
-                if (!spec.CarveKeepOuts[i].IsValid) return string.Format("carve keep-out {0} needs a finite centre and a radius in (0, {1}]", i, 512f);
+                if (!spec.CarveKeepOuts[i].IsValid) return string.Format("carve keep-out {0} needs a finite centre and a radius in (0, {1}]", i, CarveKeepOut.MaxRadius);
             if (spec.FlowScale != null && !IsFinite(spec.FlowScale.Value)) return "the flow scale is not finite";
             if (spec.ShoreDepth != null && !IsFinite(spec.ShoreDepth.Value)) return "the shore depth is not finite";
 
@@ -273,7 +273,7 @@ namespace RiversAndLakes.Core
         public static bool Fits(PlanDraft draft)
         {
             // The 512 m here matches the bound named in PlaceOne's TooLarge messages.
-            return draft.Knots.Count <= 1024 && PlanCanonicalizer.WithinBounds(draft, 512f);
+            return draft.Knots.Count <= PlanCanonicalizer.MaxKnots && PlanCanonicalizer.WithinBounds(draft, PlanCanonicalizer.DefaultMaxSpanMeters);
         }
 
         /// <summary>
@@ -398,7 +398,7 @@ namespace RiversAndLakes.Core
                     return null;
                 }
                 // The farthest knot a piece starting at i can reach while it still fits.
-                int low = i + 1, high = Math.Min(n - 1, i + 1024 - 1);
+                int low = i + 1, high = Math.Min(n - 1, i + PlanCanonicalizer.MaxKnots - 1);
                 while (low < high)
                 {
                     // Rounding the midpoint up makes low move whenever the span fits, so the loop

@@ -635,7 +635,7 @@ namespace RiversAndLakes.Core
                     case PlanField.CarveKeepOut:
                         // The count is checked before the add, so at most 4096 keep-outs are
                         // accepted.
-                        if (document.CarveKeepOuts.Count >= 4096)
+                        if (document.CarveKeepOuts.Count >= CarveKeepOut.MaxCount)
                             throw new InvalidOperationException("too many carve keep-outs");
                         var keepOut = ReadKeepOut(r.ReadRecord());
                         // Keep-outs must arrive strictly ascending by CompareTo, the order

@@ -10,7 +10,7 @@ namespace RiversAndLakes.Core
         public float OceanLevel { get; set; }
         public float ConnectRadius { get; set; } = 2.0f;
         public float OverlapRadius { get; set; } = 4.0f;
-        public float MaxSpanMeters { get; set; } = 512.0f;
+        public float MaxSpanMeters { get; set; } = PlanCanonicalizer.DefaultMaxSpanMeters;
         public Guid? ProposeId { get; set; }
     }
 

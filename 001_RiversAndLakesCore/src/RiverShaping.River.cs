@@ -81,7 +81,7 @@ namespace RiversAndLakes.Core
             float run = sp[n - 1];
             // About half the rivers take a small skew of the other sign. The choice repeats for
             // one seed.
-            float skew = Hash01(w.Seed, 0x51000 + nr.Id, 0) < 0.5f ? -0.03125f : MeanderSkew;
+            float skew = Hash01(w.Seed, 0x51000 + nr.Id, 0) < 0.5f ? -MeanderSkew : MeanderSkew;
             List<float> gx = new List<float>(), gy = new List<float>();
             double regime = 0, here = 0, theta = 0;
             int at = 0;

@@ -163,7 +163,7 @@ namespace RiversAndLakes.Core
             for (int i = 0; i < 16; i++)
             {
                 System.Collections.Generic.List<int> list = PruneRim(loop, SimplifyLoop(loop, num), num);
-                if (list.Count > 1024)
+                if (list.Count > PlanCanonicalizer.MaxKnots)
                 {
                     num *= 1.4f;
                     continue;

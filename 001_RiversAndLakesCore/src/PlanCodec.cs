@@ -540,7 +540,7 @@ namespace RiversAndLakes.Core
                     case PlanField.Revision:
                         // The cap at int.MaxValue keeps the cast from going negative. Revision 0
                         // is the omitted default.
-                        document.Revision = (int)r.ReadUInt(int.MaxValue);
+                        document.Revision = r.ReadUInt(int.MaxValue);
                         NotDefault(document.Revision == 0, "revision");
                         break;
                     case PlanField.Kind:
@@ -565,7 +565,7 @@ namespace RiversAndLakes.Core
                         // so it is refused.
                         NotDefault(fallsReader.AtEnd, "falls");
                         while (!fallsReader.AtEnd)
-                            document.Falls.Add((int)fallsReader.ReadRawUInt(int.MaxValue));
+                            document.Falls.Add(fallsReader.ReadRawUInt(int.MaxValue));
                         break;
                     case PlanField.Levels:
                     {

@@ -1775,10 +1775,10 @@ namespace RiversAndLakes.Core
                                         Plan = index,
                                         MinY = minY,
                                         MaxY = maxY,
-                                        MinX = Math.Max(minX, bx * (float)TriggerBlock),
-                                        MaxX = Math.Min(maxX, (bx + 1) * (float)TriggerBlock),
-                                        MinZ = Math.Max(minZ, bz * (float)TriggerBlock),
-                                        MaxZ = Math.Min(maxZ, (bz + 1) * (float)TriggerBlock)
+                                        MinX = Math.Max(minX, bx * TriggerBlock),
+                                        MaxX = Math.Min(maxX, (bx + 1) * TriggerBlock),
+                                        MinZ = Math.Max(minZ, bz * TriggerBlock),
+                                        MaxZ = Math.Min(maxZ, (bz + 1) * TriggerBlock)
                                     });
                                 }
                             }

@@ -103,8 +103,7 @@ namespace RiversAndLakes.Core
                 writer.Write(changed);
                 writer.Flush();
 
-                byte[] bytes = stream.ToArray();
-                return bytes;
+                return stream.ToArray();
             }
         }
 

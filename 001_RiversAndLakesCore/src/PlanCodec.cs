@@ -33,13 +33,13 @@ namespace RiversAndLakes.Core
 
         const float DefaultFlowScale = 1.0f;
         /// <summary>
-        /// Colours pack as red, green and blue bytes in one integer. GuidByteCount is 16 and serves
-        /// here only as the red shift, so 32, 64, 76 gives (32 &lt;&lt; 16) | (64 &lt;&lt; 8) | 76
+        /// Colours pack as red, green and blue bytes in one integer, so 32, 64, 76 gives
+        /// (32 &lt;&lt; 16) | (64 &lt;&lt; 8) | 76
         /// = 2113612 = 0x20404C. These must match the bytes in DefaultLook, or a default look would
         /// be written out explicitly and then refused on read.
         /// </summary>
-        const int DefaultDeep = (32 << GuidByteCount) | (64 << 8) | 76;
-        const int DefaultShallow = (59 << GuidByteCount) | (89 << 8) | 87;
+        const int DefaultDeep = (32 << 16) | (64 << 8) | 76;
+        const int DefaultShallow = (59 << 16) | (89 << 8) | 87;
         const float DefaultClarity = 5.0f;
         const float DefaultMultiplier = 1.0f;
         const float DefaultSpray = 0f;
@@ -405,9 +405,9 @@ namespace RiversAndLakes.Core
             var lookWriter = new PlanWireWriter();
             lookWriter.WriteUIntIfNot(LookField.Preset, (byte)sanitizedLook.Preset, 0);
             lookWriter.WriteUIntIfNot(LookField.Deep,
-                (sanitizedLook.DeepR << GuidByteCount) | (sanitizedLook.DeepG << 8) | sanitizedLook.DeepB, DefaultDeep);
+                (sanitizedLook.DeepR << 16) | (sanitizedLook.DeepG << 8) | sanitizedLook.DeepB, DefaultDeep);
             lookWriter.WriteUIntIfNot(LookField.Shallow,
-                (sanitizedLook.ShallowR << GuidByteCount) | (sanitizedLook.ShallowG << 8) | sanitizedLook.ShallowB, DefaultShallow);
+                (sanitizedLook.ShallowR << 16) | (sanitizedLook.ShallowG << 8) | sanitizedLook.ShallowB, DefaultShallow);
             lookWriter.WriteFloatIfNot(LookField.Clarity, sanitizedLook.Clarity, DefaultClarity);
             lookWriter.WriteFloatIfNot(LookField.Foam, sanitizedLook.Foam, DefaultMultiplier);
             lookWriter.WriteFloatIfNot(LookField.Ripples, sanitizedLook.Ripples, DefaultMultiplier);
@@ -880,8 +880,8 @@ namespace RiversAndLakes.Core
             }
             // This unpacks the colour integer back into bytes, e.g. 0x20404C gives 32, 64, 76.
             var look = new WaterLook((WaterLookPreset)(byte)preset,
-                (byte)(deep >> GuidByteCount), (byte)(deep >> 8), (byte)deep,
-                (byte)(shallow >> GuidByteCount), (byte)(shallow >> 8), (byte)shallow,
+                (byte)(deep >> 16), (byte)(deep >> 8), (byte)deep,
+                (byte)(shallow >> 16), (byte)(shallow >> 8), (byte)shallow,
                 clarity, foam, ripples, mist, murk, spray);
             // Each field is checked on its own as it is read; InRange then checks the assembled
             // look as a whole.
@@ -1025,13 +1025,13 @@ namespace RiversAndLakes.Core
         }
 
         /// <summary>
-        /// Little-endian byte order. GuidByteCount (16) is the shift for the third byte.
+        /// Little-endian byte order.
         /// </summary>
         static void WriteInt32(byte[] bytes, int at, int value)
         {
             bytes[at] = (byte)value;
             bytes[at + 1] = (byte)(value >> 8);
-            bytes[at + 2] = (byte)(value >> GuidByteCount);
+            bytes[at + 2] = (byte)(value >> 16);
             bytes[at + 3] = (byte)(value >> 24);
         }
 
@@ -1043,7 +1043,7 @@ namespace RiversAndLakes.Core
         {
             return bytes[at]
                 | (bytes[at + 1] << 8)
-                | (bytes[at + 2] << GuidByteCount)
+                | (bytes[at + 2] << 16)
                 | (bytes[at + 3] << 24);
         }
     }

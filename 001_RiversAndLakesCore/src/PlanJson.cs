@@ -550,14 +550,14 @@ namespace RiversAndLakes.Core
             string trimmed = name.Trim();
             for (int i = 0; i < trimmed.Length; i++)
             {
-                char c = trimmed[i]; int cHytaleBytes; int chars = 1;
+                char c = trimmed[i]; int cUtf8Bytes; int chars = 1;
                 if (char.IsHighSurrogate(c))
                 {
                     // An unpaired high surrogate is dropped and not counted.
                     if (i + 1 >= trimmed.Length || !char.IsLowSurrogate(trimmed[i + 1])) continue;
                     // A pair encodes as 4 UTF-8 bytes and is appended whole, so the limit never
                     // splits it.
-                    cHytaleBytes = 4; chars = 2;
+                    cUtf8Bytes = 4; chars = 2;
                 }
                 else
                 {
@@ -567,14 +567,14 @@ namespace RiversAndLakes.Core
                     // This is the UTF-8 length of one BMP char. 'é' (0xE9) takes 2 bytes, so 32 of
                     // them fill exactly 64 bytes. 21 three-byte chars take 63 bytes, and a 22nd
                     // would pass the limit.
-                    cHytaleBytes = c < 0x80 ? 1 : c < 0x800 ? 2 : 3;
+                    cUtf8Bytes = c < 0x80 ? 1 : c < 0x800 ? 2 : 3;
                 }
                 // Stops at the first char that doesn't fit instead of skipping it, so the result
                 // is always a prefix of the cleaned text.
-                if (sb.Length + chars > MaxNameChars || bytes + cHytaleBytes > MaxNameBytes) break;
+                if (sb.Length + chars > MaxNameChars || bytes + cUtf8Bytes > MaxNameBytes) break;
                 sb.Append(c);
                 if (chars == 2) sb.Append(trimmed[++i]);
-                bytes += cHytaleBytes;
+                bytes += cUtf8Bytes;
             }
             return sb.ToString().Trim();
         }

@@ -255,9 +255,9 @@ namespace RiversAndLakes.Core
             {
                 List<Float3> docKnots =
                     new List<Float3>(document.Knots.Count);
-                foreach (PlanKnot karma in document.Knots)
+                foreach (PlanKnot knot in document.Knots)
                 {
-                    docKnots.Add(karma.Pos);
+                    docKnots.Add(knot.Pos);
                 }
 
                 segments = LevelProfile.SampleSegmentsAlong(

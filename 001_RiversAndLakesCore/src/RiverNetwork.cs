@@ -4226,14 +4226,14 @@ namespace RiversAndLakes.Core
                 // does, right before this, with no other stamping in between. The one-cell pad
                 // around the box keeps every traced loop closed.
                 Box(cells, out int minI, out int minJ, out int maxI, out int maxJ);
-                const int one = 1;
-                int w = maxI - minI + 1 + 2 * one, d = maxJ - minJ + 1 + 2 * one;
+                const int pad = 1;
+                int w = maxI - minI + 1 + 2 * pad, d = maxJ - minJ + 1 + 2 * pad;
                 float beyond = -0.1f * cs;
                 var f = new float[w * d];
                 for (var j = 0; j < d; j++)
                     for (var i = 0; i < w; i++)
                     {
-                        int x = minI - one + i, z = minJ - one + j;
+                        int x = minI - pad + i, z = minJ - pad + j;
                         // Cells outside the region read at most 0.1 cs below zero, even where the
                         // terrain dips under the surface there. The zero crossing therefore stays
                         // on the region's own boundary and never wanders into a neighbouring
@@ -4307,7 +4307,7 @@ namespace RiversAndLakes.Core
                     for (var steps = 0; steps <= tails.Count && vertex >= 0 && !walked[vertex]; steps++)
                     {
                         walked[vertex] = true;
-                        loop.Add(EdgePoint(f, w, minI - one, minJ - one, tails[vertex]));
+                        loop.Add(EdgePoint(f, w, minI - pad, minJ - pad, tails[vertex]));
                         vertex = headOf[heads[vertex]];
                     }
                     // Only the loop with the largest positive signed area is kept. Loops of the

@@ -12,54 +12,54 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static System.Collections.Generic.List<Float2> OuterContour(RiverShaping.Raster r, float[] f)
         {
-            int num = r.W;
-            int num2 = r.D;
-            System.Collections.Generic.List<int> list = new System.Collections.Generic.List<int>();
-            System.Collections.Generic.List<int> list2 = new System.Collections.Generic.List<int>();
+            int w = r.W;
+            int d = r.D;
+            System.Collections.Generic.List<int> starts = new System.Collections.Generic.List<int>();
+            System.Collections.Generic.List<int> ends = new System.Collections.Generic.List<int>();
             // One slot per edge id. A node's index times two names the edge to its +x neighbour,
             // and that plus one names the edge to its +z neighbour. Each slot holds the segment
             // that starts on that edge, or -1.
-            int[] array = new int[num * num2 * 2];
-            for (int i = 0; i < array.Length; i++)
+            int[] startingOn = new int[w * d * 2];
+            for (int i = 0; i < startingOn.Length; i++)
             {
-                array[i] = -1;
+                startingOn[i] = -1;
             }
-            bool[] array2 = new bool[4];
-            int[] array3 = new int[4];
-            for (int j = 0; j < num2 - 1; j++)
+            bool[] inside = new bool[4];
+            int[] edges = new int[4];
+            for (int j = 0; j < d - 1; j++)
             {
-                for (int k = 0; k < num - 1; k++)
+                for (int k = 0; k < w - 1; k++)
                 {
                     // Corners go round the cell in the order 0 (j,k), 1 (j,k+1), 2 (j+1,k+1), 3
                     // (j+1,k), and edge l joins corner l to corner l + 1.
-                    array2[0] = f[j * num + k] > 0f;
-                    array2[1] = f[j * num + k + 1] > 0f;
-                    array2[2] = f[(j + 1) * num + k + 1] > 0f;
-                    array2[3] = f[(j + 1) * num + k] > 0f;
-                    if (!(array2[0] == array2[1] && array2[1] == array2[2] && array2[2] == array2[3]))
+                    inside[0] = f[j * w + k] > 0f;
+                    inside[1] = f[j * w + k + 1] > 0f;
+                    inside[2] = f[(j + 1) * w + k + 1] > 0f;
+                    inside[3] = f[(j + 1) * w + k] > 0f;
+                    if (!(inside[0] == inside[1] && inside[1] == inside[2] && inside[2] == inside[3]))
                     {
-                        array3[0] = (j * num + k) * 2;
-                        array3[1] = (j * num + k + 1) * 2 + 1;
-                        array3[2] = ((j + 1) * num + k) * 2;
-                        array3[3] = (j * num + k) * 2 + 1;
+                        edges[0] = (j * w + k) * 2;
+                        edges[1] = (j * w + k + 1) * 2 + 1;
+                        edges[2] = ((j + 1) * w + k) * 2;
+                        edges[3] = (j * w + k) * 2 + 1;
                         for (int l = 0; l < 4; l++)
                         {
                             // A segment starts on an edge where the shape is left, going from
                             // inside to outside. It ends on the next edge round the cell where the
                             // shape is entered again. In a saddle cell each of the two starting
                             // edges pairs with its own end, so that cell gives two segments.
-                            if (!array2[l] || array2[(l + 1) & 3])
+                            if (!inside[l] || inside[(l + 1) & 3])
                             {
                                 continue;
                             }
                             for (int m = 1; m < 4; m++)
                             {
-                                int num3 = (l + m) & 3;
-                                if (!array2[num3] && array2[(num3 + 1) & 3])
+                                int entry = (l + m) & 3;
+                                if (!inside[entry] && inside[(entry + 1) & 3])
                                 {
-                                    array[array3[l]] = list.Count;
-                                    list.Add(array3[l]);
-                                    list2.Add(array3[num3]);
+                                    startingOn[edges[l]] = starts.Count;
+                                    starts.Add(edges[l]);
+                                    ends.Add(edges[entry]);
                                     break;
                                 }
                             }
@@ -67,44 +67,44 @@ namespace RiversAndLakes.Core
                     }
                 }
             }
-            bool[] array4 = new bool[list.Count];
+            bool[] used = new bool[starts.Count];
             System.Collections.Generic.List<Float2> result = null;
-            double num4 = 0.0;
-            for (int n = 0; n < list.Count; n++)
+            double bestArea = 0.0;
+            for (int n = 0; n < starts.Count; n++)
             {
-                if (array4[n])
+                if (used[n])
                 {
                     continue;
                 }
                 System.Collections.Generic.List<Float2> points;
-                int num3;
+                int segment;
                 // Follows each segment to the one that starts on its end edge. A chain stops at -1
                 // when it runs off the raster, and SignedArea then closes it with a straight
                 // chord.
-                for (num3 = n, points = new System.Collections.Generic.List<Float2>(); num3 >= 0 && !array4[num3]; num3 = array[list2[num3]])
+                for (segment = n, points = new System.Collections.Generic.List<Float2>(); segment >= 0 && !used[segment]; segment = startingOn[ends[segment]])
                 {
-                    array4[num3] = true;
-                    int num5 = list[num3];
-                    int num6 = num5 >> 1;
-                    int num7 = num6 % num;
-                    int num8 = num6 / num;
-                    int num9 = (((num5 & 1) == 0) ? (num6 + 1) : (num6 + num));
-                    float num10 = f[num6];
-                    float num11 = f[num9];
+                    used[segment] = true;
+                    int edge = starts[segment];
+                    int node = edge >> 1;
+                    int column = node % w;
+                    int row = node / w;
+                    int other = (((edge & 1) == 0) ? (node + 1) : (node + w));
+                    float f0 = f[node];
+                    float f1 = f[other];
                     // One end is above zero and the other is not, so the divisor is never zero and
                     // the fraction lies between 0 and 1.
-                    float num12 = num10 / (num10 - num11);
-                    float x = r.X(num7);
-                    float z = r.Z(num8);
+                    float t = f0 / (f0 - f1);
+                    float x = r.X(column);
+                    float z = r.Z(row);
                     // The offset is scaled by 2, so the point lands on the crossing only when
                     // neighbouring samples are 2 apart. Example: f values of 0.3 and -0.1 give
                     // 0.75, which places the point 1.5 past the lower node.
-                    points.Add(((num5 & 1) == 0) ? new Float2(x + num12 * 2f, z) : new Float2(x, z + num12 * 2f));
+                    points.Add(((edge & 1) == 0) ? new Float2(x + t * 2f, z) : new Float2(x, z + t * 2f));
                 }
-                double num13 = SignedArea(points);
-                if (num13 > num4)
+                double area = SignedArea(points);
+                if (area > bestArea)
                 {
-                    num4 = num13;
+                    bestArea = area;
                     result = points;
                 }
             }
@@ -118,14 +118,14 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static double SignedArea(IReadOnlyList<Float2> loop)
         {
-            double num = 0.0;
+            double sum = 0.0;
             for (int i = 0; i < loop.Count; i++)
             {
-                Float2 vector = loop[i];
-                Float2 vector2 = loop[(i + 1) % loop.Count];
-                num += (double)vector.X * (double)vector2.Y - (double)vector2.X * (double)vector.Y;
+                Float2 a = loop[i];
+                Float2 b = loop[(i + 1) % loop.Count];
+                sum += (double)a.X * (double)b.Y - (double)b.X * (double)a.Y;
             }
-            return num * 0.5;
+            return sum * 0.5;
         }
         /// <summary>
         /// Positions of the three kept knots on either side of a candidate, skipping the candidate
@@ -159,30 +159,30 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static Float2[] SimplifyRim(System.Collections.Generic.List<Float2> loop, float level)
         {
-            float num = 0.5f;
+            float tolerance = 0.5f;
             for (int i = 0; i < 16; i++)
             {
-                System.Collections.Generic.List<int> list = PruneRim(loop, SimplifyLoop(loop, num), num);
-                if (list.Count > PlanCanonicalizer.MaxKnots)
+                System.Collections.Generic.List<int> kept = PruneRim(loop, SimplifyLoop(loop, tolerance), tolerance);
+                if (kept.Count > PlanCanonicalizer.MaxKnots)
                 {
-                    num *= 1.4f;
+                    tolerance *= 1.4f;
                     continue;
                 }
-                System.Collections.Generic.List<Float2> list2 = new System.Collections.Generic.List<Float2>(list.Count);
-                foreach (int item in list)
+                System.Collections.Generic.List<Float2> rim = new System.Collections.Generic.List<Float2>(kept.Count);
+                foreach (int index in kept)
                 {
-                    list2.Add(loop[item]);
+                    rim.Add(loop[index]);
                 }
-                if (list2.Count < 3 || !RimValid(list2, level))
+                if (rim.Count < 3 || !RimValid(rim, level))
                 {
-                    num *= 0.5f;
-                    if (num < 0.02f)
+                    tolerance *= 0.5f;
+                    if (tolerance < 0.02f)
                     {
                         break;
                     }
                     continue;
                 }
-                return list2.ToArray();
+                return rim.ToArray();
             }
             return null;
         }
@@ -193,25 +193,25 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static bool RimValid(System.Collections.Generic.List<Float2> rim, float level)
         {
-            PlanDraft planDraft = new PlanDraft
+            PlanDraft draft = new PlanDraft
             {
                 Kind = PlanKind.Lake
             };
-            foreach (Float2 item in rim)
+            foreach (Float2 point in rim)
             {
-                planDraft.Knots.Add(new PlanKnot(new Float3(item.X, level, item.Y), null));
+                draft.Knots.Add(new PlanKnot(new Float3(point.X, level, point.Y), null));
             }
-            if (!Placement.Fits(planDraft))
+            if (!Placement.Fits(draft))
             {
                 return false;
             }
-            System.Collections.Generic.List<Float2> list = LakePolygon.Rim(rim);
-            System.Collections.Generic.List<Float3> list2 = new System.Collections.Generic.List<Float3>(list.Count);
-            foreach (Float2 item2 in list)
+            System.Collections.Generic.List<Float2> outline = LakePolygon.Rim(rim);
+            System.Collections.Generic.List<Float3> flat = new System.Collections.Generic.List<Float3>(outline.Count);
+            foreach (Float2 point in outline)
             {
-                list2.Add(new Float3(item2.X, 0f, item2.Y));
+                flat.Add(new Float3(point.X, 0f, point.Y));
             }
-            return !SplineValidation.HasSelfIntersection(list2, closed: true);
+            return !SplineValidation.HasSelfIntersection(flat, closed: true);
         }
         /// <summary>
         /// Returns ascending indices into loop. The point farthest from loop[0] splits the closed
@@ -219,51 +219,51 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static System.Collections.Generic.List<int> SimplifyLoop(System.Collections.Generic.List<Float2> loop, float tolerance)
         {
-            System.Collections.Generic.List<int> list = new System.Collections.Generic.List<int>();
+            System.Collections.Generic.List<int> kept = new System.Collections.Generic.List<int>();
             // Fewer than four points come back whole.
             if (loop.Count < 4)
             {
                 for (int i = 0; i < loop.Count; i++)
                 {
-                    list.Add(i);
+                    kept.Add(i);
                 }
-                return list;
+                return kept;
             }
-            int num = 0;
-            float num2 = -1f;
+            int far = 0;
+            float farSq = -1f;
             for (int j = 1; j < loop.Count; j++)
             {
-                float num3 = Float2.DistanceSquared(loop[0], loop[j]);
-                if (num3 > num2)
+                float dSq = Float2.DistanceSquared(loop[0], loop[j]);
+                if (dSq > farSq)
                 {
-                    num2 = num3;
-                    num = j;
+                    farSq = dSq;
+                    far = j;
                 }
             }
-            bool[] array = new bool[loop.Count + 1];
-            array[0] = true;
-            array[num] = true;
+            bool[] keep = new bool[loop.Count + 1];
+            keep[0] = true;
+            keep[far] = true;
             // Repeats loop[0] at the end so the second chain closes back to the start. keep has
             // one extra slot for that copy, and the copy is never emitted.
             System.Collections.Generic.List<Float2> points = new System.Collections.Generic.List<Float2>(loop) { loop[0] };
-            MarkDouglasPeucker(points, 0, num, tolerance, array);
-            MarkDouglasPeucker(points, num, points.Count - 1, tolerance, array);
-            float num4 = 0.6f;
+            MarkDouglasPeucker(points, 0, far, tolerance, keep);
+            MarkDouglasPeucker(points, far, points.Count - 1, tolerance, keep);
+            float minGap = 0.6f;
             // A marked point closer than 0.6 to the previous kept point is dropped.
             for (int k = 0; k < loop.Count; k++)
             {
-                if (array[k] && (list.Count == 0 || Float2.Distance(loop[list[list.Count - 1]], loop[k]) >= num4))
+                if (keep[k] && (kept.Count == 0 || Float2.Distance(loop[kept[kept.Count - 1]], loop[k]) >= minGap))
                 {
-                    list.Add(k);
+                    kept.Add(k);
                 }
             }
             // Trims the tail while it lies within 0.6 of the first kept point, never going below
             // three points.
-            while (list.Count > 3 && Float2.Distance(loop[list[list.Count - 1]], loop[list[0]]) < num4)
+            while (kept.Count > 3 && Float2.Distance(loop[kept[kept.Count - 1]], loop[kept[0]]) < minGap)
             {
-                list.RemoveAt(list.Count - 1);
+                kept.RemoveAt(kept.Count - 1);
             }
-            return list;
+            return kept;
         }
         /// <summary>
         /// Drops knots from the kept set while a spline through the remaining knots still follows
@@ -277,94 +277,94 @@ namespace RiversAndLakes.Core
             {
                 return kept;
             }
-            // Prefix arc lengths: array[i] is the distance along the loop from point 0 to point i,
-            // and array[count] is the full perimeter.
-            float[] array = new float[count + 1];
+            // Prefix arc lengths: arc[i] is the distance along the loop from point 0 to point i,
+            // and arc[count] is the full perimeter.
+            float[] arc = new float[count + 1];
             for (int i = 0; i < count; i++)
             {
-                array[i + 1] = array[i] + Float2.Distance(loop[i], loop[(i + 1) % count]);
+                arc[i + 1] = arc[i] + Float2.Distance(loop[i], loop[(i + 1) % count]);
             }
-            System.Collections.Generic.List<int> list = new System.Collections.Generic.List<int>(kept);
-            System.Collections.Generic.List<Float3> list2 = new System.Collections.Generic.List<Float3>(RimWindow.Length);
-            System.Collections.Generic.List<Float2> list3 = new System.Collections.Generic.List<Float2>();
-            System.Collections.Generic.List<Float2> list4 = new System.Collections.Generic.List<Float2>();
+            System.Collections.Generic.List<int> pruned = new System.Collections.Generic.List<int>(kept);
+            System.Collections.Generic.List<Float3> window = new System.Collections.Generic.List<Float3>(RimWindow.Length);
+            System.Collections.Generic.List<Float2> curve = new System.Collections.Generic.List<Float2>();
+            System.Collections.Generic.List<Float2> piece = new System.Collections.Generic.List<Float2>();
             // At most four passes, ending early after a pass that removes nothing.
             for (int i = 0; i < 4; i++)
             {
-                bool flag = false;
-                for (int j = 0; j < list.Count && list.Count > 8; j++)
+                bool removed = false;
+                for (int j = 0; j < pruned.Count && pruned.Count > 8; j++)
                 {
-                    int num18 = list.Count;
-                    int num14 = list[(j - 1 + num18) % num18];
-                    int num15 = list[(j + 1) % num18];
+                    int keptCount = pruned.Count;
+                    int previous = pruned[(j - 1 + keptCount) % keptCount];
+                    int next = pruned[(j + 1) % keptCount];
                     // Loop length between the two neighbours, passing through point 0 when the
                     // next index is the lower one.
-                    float num = ((num15 > num14) ? (array[num15] - array[num14]) : (array[count] - array[num14] + array[num15]));
+                    float span = ((next > previous) ? (arc[next] - arc[previous]) : (arc[count] - arc[previous] + arc[next]));
                     // Only knots whose neighbours are at most 40 apart along the loop are
                     // candidates.
-                    if (num > 40f)
+                    if (span > 40f)
                     {
                         continue;
                     }
-                    list2.Clear();
+                    window.Clear();
                     // The six knots are taken with the candidate left out, so the spline below is
                     // the one that would remain after removing it.
-                    foreach (int index2 in RimWindow)
+                    foreach (int offset in RimWindow)
                     {
-                        Float2 vector = loop[list[(j + index2 + num18) % num18]];
-                        list2.Add(new Float3(vector.X, 0f, vector.Y));
+                        Float2 knot = loop[pruned[(j + offset + keptCount) % keptCount]];
+                        window.Add(new Float3(knot.X, 0f, knot.Y));
                     }
-                    bool flag2 = true;
+                    bool fits = true;
                     // Segments 1 to 3 of that spline span from two knots before the candidate to
                     // two knots after. Each segment must stay within tolerance of the loop piece
                     // it replaces, and that piece must stay within tolerance of the segment. End
                     // points are excluded from both checks.
-                    for (int k = 1; k <= 3 && flag2; k++)
+                    for (int k = 1; k <= 3 && fits; k++)
                     {
-                        int num16 = list[(j + RimWindow[k] + num18) % num18];
-                        int num17 = list[(j + RimWindow[k + 1] + num18) % num18];
-                        list4.Clear();
-                        int num19 = num16;
+                        int from = pruned[(j + RimWindow[k] + keptCount) % keptCount];
+                        int to = pruned[(j + RimWindow[k + 1] + keptCount) % keptCount];
+                        piece.Clear();
+                        int at = from;
                         while (true)
                         {
-                            list4.Add(loop[num19]);
-                            if (num19 == num17)
+                            piece.Add(loop[at]);
+                            if (at == to)
                             {
                                 break;
                             }
-                            num19 = (num19 + 1) % count;
+                            at = (at + 1) % count;
                         }
                         // Samples lie at most 0.5 apart along the chord, with never fewer than
                         // four steps.
-                        int num20 = Math.Max(4, (int)Math.Ceiling(Float2.Distance(loop[num16], loop[num17]) / 0.5f));
-                        list3.Clear();
-                        for (int l = 0; l <= num20; l++)
+                        int steps = Math.Max(4, (int)Math.Ceiling(Float2.Distance(loop[from], loop[to]) / 0.5f));
+                        curve.Clear();
+                        for (int l = 0; l <= steps; l++)
                         {
-                            Float3 vector2 = SplineEval.EvaluateSegment(list2, k, (float)l / (float)num20, false, SplineEval.DefaultTension);
-                            list3.Add(new Float2(vector2.X, vector2.Z));
+                            Float3 sample = SplineEval.EvaluateSegment(window, k, (float)l / (float)steps, false, SplineEval.DefaultTension);
+                            curve.Add(new Float2(sample.X, sample.Z));
                         }
-                        for (int m = 1; m + 1 < list4.Count && flag2; m++)
+                        for (int m = 1; m + 1 < piece.Count && fits; m++)
                         {
-                            flag2 = DistanceToLine(list4[m], list3) <= tolerance;
+                            fits = DistanceToLine(piece[m], curve) <= tolerance;
                         }
-                        for (int n = 1; n + 1 < list3.Count && flag2; n++)
+                        for (int n = 1; n + 1 < curve.Count && fits; n++)
                         {
-                            flag2 = DistanceToLine(list3[n], list4) <= tolerance;
+                            fits = DistanceToLine(curve[n], piece) <= tolerance;
                         }
                     }
-                    if (flag2)
+                    if (fits)
                     {
                         // The index steps back so the knot that moves into slot j is checked next.
-                        list.RemoveAt(j--);
-                        flag = true;
+                        pruned.RemoveAt(j--);
+                        removed = true;
                     }
                 }
-                if (!flag)
+                if (!removed)
                 {
                     break;
                 }
             }
-            return list;
+            return pruned;
         }
         /// <summary>
         /// Distance to the nearest segment of a polyline. Fewer than two points give positive
@@ -372,13 +372,13 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static float DistanceToLine(Float2 q, System.Collections.Generic.List<Float2> line)
         {
-            float num = float.PositiveInfinity;
+            float best = float.PositiveInfinity;
             for (int i = 0; i + 1 < line.Count; i++)
             {
                 float t;
-                num = Math.Min(num, SegmentDistance(q, line[i], line[i + 1], out t));
+                best = Math.Min(best, SegmentDistance(q, line[i], line[i + 1], out t));
             }
-            return num;
+            return best;
         }
         /// <summary>
         /// Marks, between first and last, every point the Douglas-Peucker test keeps. That is the
@@ -392,30 +392,30 @@ namespace RiversAndLakes.Core
             stack.Push(new System.Collections.Generic.KeyValuePair<int, int>(first, last));
             while (stack.Count > 0)
             {
-                System.Collections.Generic.KeyValuePair<int, int> keyValuePair = stack.Pop();
-                int key = keyValuePair.Key;
-                int value = keyValuePair.Value;
-                if (value - key < 2)
+                System.Collections.Generic.KeyValuePair<int, int> span = stack.Pop();
+                int from = span.Key;
+                int to = span.Value;
+                if (to - from < 2)
                 {
                     continue;
                 }
-                int num = -1;
-                float num2 = tolerance;
-                for (int i = key + 1; i < value; i++)
+                int farthest = -1;
+                float farDistance = tolerance;
+                for (int i = from + 1; i < to; i++)
                 {
                     float t;
-                    float num3 = SegmentDistance(points[i], points[key], points[value], out t);
-                    if (num3 > num2)
+                    float distance = SegmentDistance(points[i], points[from], points[to], out t);
+                    if (distance > farDistance)
                     {
-                        num2 = num3;
-                        num = i;
+                        farDistance = distance;
+                        farthest = i;
                     }
                 }
-                if (num >= 0)
+                if (farthest >= 0)
                 {
-                    keep[num] = true;
-                    stack.Push(new System.Collections.Generic.KeyValuePair<int, int>(key, num));
-                    stack.Push(new System.Collections.Generic.KeyValuePair<int, int>(num, value));
+                    keep[farthest] = true;
+                    stack.Push(new System.Collections.Generic.KeyValuePair<int, int>(from, farthest));
+                    stack.Push(new System.Collections.Generic.KeyValuePair<int, int>(farthest, to));
                 }
             }
         }
@@ -426,78 +426,78 @@ namespace RiversAndLakes.Core
         /// </summary>
         public static float[] Isotonic(float[] v, int[] wl, int[] wr)
         {
-            int num = v.Length;
+            int n = v.Length;
             // A binary max-heap of negated values, so its root is the smallest value held. It
             // starts with four slots per sample, at least 16, and doubles when full.
-            float[] array = new float[Math.Max(16, num * 4)];
-            int num2 = 0;
-            float[] array2 = new float[num];
-            for (int i = 0; i < num; i++)
+            float[] heap = new float[Math.Max(16, n * 4)];
+            int size = 0;
+            float[] recorded = new float[n];
+            for (int i = 0; i < n; i++)
             {
                 // Each sample enters wl[i] + wr[i] times, and the wr[i] smallest values held are
                 // then taken out.
-                float num3 = 0f - v[i];
-                int num4 = wl[i] + wr[i];
-                for (int j = 0; j < num4; j++)
+                float negated = 0f - v[i];
+                int copies = wl[i] + wr[i];
+                for (int j = 0; j < copies; j++)
                 {
-                    if (num2 == array.Length)
+                    if (size == heap.Length)
                     {
-                        Array.Resize(ref array, num2 * 2);
+                        Array.Resize(ref heap, size * 2);
                     }
-                    int num5 = num2++;
-                    while (num5 > 0)
+                    int hole = size++;
+                    while (hole > 0)
                     {
-                        int num6 = (num5 - 1) >> 1;
-                        if (array[num6] >= num3)
+                        int parent = (hole - 1) >> 1;
+                        if (heap[parent] >= negated)
                         {
                             break;
                         }
-                        array[num5] = array[num6];
-                        num5 = num6;
+                        heap[hole] = heap[parent];
+                        hole = parent;
                     }
-                    array[num5] = num3;
+                    heap[hole] = negated;
                 }
                 for (int j = 0; j < wr[i]; j++)
                 {
                     // Removes the root: the last element is sifted down from the top, and it is
                     // not written back when the heap has just emptied.
-                    float num7 = array[--num2];
-                    int num8 = 0;
+                    float last = heap[--size];
+                    int hole = 0;
                     while (true)
                     {
-                        int num9 = 2 * num8 + 1;
-                        if (num9 >= num2)
+                        int child = 2 * hole + 1;
+                        if (child >= size)
                         {
                             break;
                         }
-                        if (num9 + 1 < num2 && array[num9 + 1] > array[num9])
+                        if (child + 1 < size && heap[child + 1] > heap[child])
                         {
-                            num9++;
+                            child++;
                         }
-                        if (array[num9] <= num7)
+                        if (heap[child] <= last)
                         {
                             break;
                         }
-                        array[num8] = array[num9];
-                        num8 = num9;
+                        heap[hole] = heap[child];
+                        hole = child;
                     }
-                    if (num2 > 0)
+                    if (size > 0)
                     {
-                        array[num8] = num7;
+                        heap[hole] = last;
                     }
                 }
                 // Records the negated smallest value still held after sample i.
-                array2[i] = array[0];
+                recorded[i] = heap[0];
             }
-            float[] result = new float[num];
-            float num10 = array2[num - 1];
+            float[] result = new float[n];
+            float running = recorded[n - 1];
             // Takes a running minimum from the end and negates it, so result[i] is the largest
             // recorded smallest value from i onward. Example: recorded values 2, 5, 3 give 5, 5,
             // 3.
-            for (int num11 = num - 1; num11 >= 0; num11--)
+            for (int i = n - 1; i >= 0; i--)
             {
-                num10 = Math.Min(num10, array2[num11]);
-                result[num11] = 0f - num10;
+                running = Math.Min(running, recorded[i]);
+                result[i] = 0f - running;
             }
             return result;
         }
@@ -517,37 +517,37 @@ namespace RiversAndLakes.Core
             }
             // Mean slope along the path. The floor on length keeps a zero-length stretch from
             // dividing by zero.
-            float num = height / Math.Max(0.001f, arcLength);
+            float slope = height / Math.Max(0.001f, arcLength);
             fall = new System.Collections.Generic.KeyValuePair<int, int>(lip, end);
-            if (num >= 0.9f)
+            if (slope >= 0.9f)
             {
                 return true;
             }
             // Example: a height of 10 over a length of 40 gives a slope of 0.25 and a drop of
             // about 2.59.
-            float drop = ((num < 1.1f) ? (2f / (1f - num / 1.1f)) : height);
-            float num2 = Math.Min(height, drop);
-            if (num2 < 1f)
+            float drop = ((slope < 1.1f) ? (2f / (1f - slope / 1.1f)) : height);
+            float cut = Math.Min(height, drop);
+            if (cut < 1f)
             {
                 return false;
             }
-            float num3 = level[lip];
-            float num4 = num3 - num2;
+            float top = level[lip];
+            float bottom = top - cut;
             // Continuing the example, 2.59 / 1.1 truncates to 2 knots. level[lip + 1] then sits
             // about 1.29 below the lip, and level[lip + 2] is brought down to the full drop.
-            int num5 = Math.Max(1, (int)(num2 / 1.1f));
-            int num6 = Math.Min(end, lip + num5);
-            for (int i = lip + 1; i < num6; i++)
+            int steps = Math.Max(1, (int)(cut / 1.1f));
+            int foot = Math.Min(end, lip + steps);
+            for (int i = lip + 1; i < foot; i++)
             {
-                level[i] = num3 + (num4 - num3) * (float)(i - lip) / (float)(num6 - lip);
+                level[i] = top + (bottom - top) * (float)(i - lip) / (float)(foot - lip);
             }
-            // This second arm only ever lowers a level at or beyond num6, so it never
+            // This second arm only ever lowers a level at or beyond foot, so it never
             // changes the cut just reached or the delivered length.
-            for (int i = num6; i < level.Length && level[i] > num4; i++)
+            for (int i = foot; i < level.Length && level[i] > bottom; i++)
             {
-                level[i] = num4;
+                level[i] = bottom;
             }
-            fall = new System.Collections.Generic.KeyValuePair<int, int>(lip, num6);
+            fall = new System.Collections.Generic.KeyValuePair<int, int>(lip, foot);
             return true;
         }
         /// <summary>
@@ -559,32 +559,32 @@ namespace RiversAndLakes.Core
         private static void Smooth(RiverShaping.Profile p, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, int>> falls)
         {
             float[] level = p.Level;
-            int num = (int)Math.Round(6.0);
-            int num2 = Math.Max(0, p.Lead - 1);
-            int num3 = Math.Min(level.Length - 1, p.Trail);
+            int radius = (int)Math.Round(6.0);
+            int start = Math.Max(0, p.Lead - 1);
+            int last = Math.Min(level.Length - 1, p.Trail);
             // Reads from a copy, so levels already smoothed never feed the ones after them.
-            float[] array = (float[])level.Clone();
+            float[] source = (float[])level.Clone();
             for (int i = 0; i <= falls.Count; i++)
             {
-                int num4 = ((i < falls.Count) ? falls[i].Key : num3);
-                for (int j = num2; j <= num4; j++)
+                int end = ((i < falls.Count) ? falls[i].Key : last);
+                for (int j = start; j <= end; j++)
                 {
                     // The window never extends past the far side of the drawn step, so one
                     // step can never put its level on the other.
-                    int num5 = Math.Min(num, Math.Min(j - num2, num4 - j));
-                    double num6 = 0.0;
-                    for (int k = j - num5; k <= j + num5; k++)
+                    int window = Math.Min(radius, Math.Min(j - start, end - j));
+                    double sum = 0.0;
+                    for (int k = j - window; k <= j + window; k++)
                     {
-                        num6 += array[k];
+                        sum += source[k];
                     }
                     // Example: two knots from a stretch's start the window has radius 2 and
                     // averages five values. The first and last knot of each stretch keep their
                     // level.
-                    level[j] = (float)(num6 / (double)(num5 * 2 + 1));
+                    level[j] = (float)(sum / (double)(window * 2 + 1));
                 }
                 if (i < falls.Count)
                 {
-                    num2 = falls[i].Value;
+                    start = falls[i].Value;
                 }
             }
         }
@@ -597,61 +597,61 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static System.Collections.Generic.List<Float2> Build(System.Collections.Generic.List<Float2> valley, Float2[] frame, float[] frameArc, Float2[] normal, float[] beta, float[] scale, int[] bendOf, float[] drift, System.Collections.Generic.List<float> cx, System.Collections.Generic.List<float> cy, System.Collections.Generic.List<int> near)
         {
-            int num = valley.Count;
-            float num2 = frameArc[num - 1];
-            System.Collections.Generic.List<Float2> list = new System.Collections.Generic.List<Float2>(cx.Count);
-            System.Collections.Generic.List<int> list2 = new System.Collections.Generic.List<int>(cx.Count);
+            int n = valley.Count;
+            float length = frameArc[n - 1];
+            System.Collections.Generic.List<Float2> placed = new System.Collections.Generic.List<Float2>(cx.Count);
+            System.Collections.Generic.List<int> nearer = new System.Collections.Generic.List<int>(cx.Count);
             // cx is increasing, so the walk over frameArc runs through it once.
             int cursor = 0;
             for (int i = 0; i < cx.Count; i++)
             {
-                float value = Math.Min(num2, cx[i]);
-                while (cursor + 1 < num - 1 && frameArc[cursor + 1] < value)
+                float along = Math.Min(length, cx[i]);
+                while (cursor + 1 < n - 1 && frameArc[cursor + 1] < along)
                 {
                     cursor++;
                 }
-                float num5 = frameArc[cursor + 1] - frameArc[cursor];
-                float num6 = ((num5 > 0f) ? Math.Max(0f, Math.Min(1f, (value - frameArc[cursor]) / num5)) : 0f);
-                int num7 = ((num6 >= 0.5f) ? (cursor + 1) : cursor);
-                Float2 a = valley[cursor] + (valley[cursor + 1] - valley[cursor]) * num6;
-                Float2 a2 = frame[cursor] + (frame[cursor + 1] - frame[cursor]) * num6;
-                Float2 a3 = normal[cursor] + (normal[cursor + 1] - normal[cursor]) * num6;
-                float num8 = (float)Math.Sqrt(a3.LengthSquared());
+                float span = frameArc[cursor + 1] - frameArc[cursor];
+                float t = ((span > 0f) ? Math.Max(0f, Math.Min(1f, (along - frameArc[cursor]) / span)) : 0f);
+                int knot = ((t >= 0.5f) ? (cursor + 1) : cursor);
+                Float2 onValley = valley[cursor] + (valley[cursor + 1] - valley[cursor]) * t;
+                Float2 onFrame = frame[cursor] + (frame[cursor + 1] - frame[cursor]) * t;
+                Float2 across = normal[cursor] + (normal[cursor + 1] - normal[cursor]) * t;
+                float acrossLength = (float)Math.Sqrt(across.LengthSquared());
                 // A normal that cancels out to zero length falls back to the one at the segment
                 // start.
-                a3 = ((num8 > 0f) ? (a3 * (1f / num8)) : normal[cursor]);
-                float num9 = beta[cursor] + (beta[cursor + 1] - beta[cursor]) * num6;
-                float num10 = drift[cursor] + (drift[cursor + 1] - drift[cursor]) * num6;
+                across = ((acrossLength > 0f) ? (across * (1f / acrossLength)) : normal[cursor]);
+                float blend = beta[cursor] + (beta[cursor + 1] - beta[cursor]) * t;
+                float offset = drift[cursor] + (drift[cursor + 1] - drift[cursor]) * t;
                 // The offset is measured from drift and scaled by the bend of the nearer knot.
-                Float2 a4 = a2 + a3 * (scale[bendOf[num7]] * (cy[i] - num10));
-                list.Add(a * (1f - num9) + a4 * num9);
-                list2.Add(num7);
+                Float2 offFrame = onFrame + across * (scale[bendOf[knot]] * (cy[i] - offset));
+                placed.Add(onValley * (1f - blend) + offFrame * blend);
+                nearer.Add(knot);
                 // Stops after the first sample at or past the frame's end.
-                if (cx[i] >= num2)
+                if (cx[i] >= length)
                 {
                     break;
                 }
             }
             // Both ends are pinned to the valley ends, even when cx stops short of the full
             // length.
-            list[0] = valley[0];
-            list[list.Count - 1] = valley[num - 1];
-            list2[list2.Count - 1] = num - 1;
+            placed[0] = valley[0];
+            placed[placed.Count - 1] = valley[n - 1];
+            nearer[nearer.Count - 1] = n - 1;
             float min = BasinClamp;
-            System.Collections.Generic.List<Float2> list3 = new System.Collections.Generic.List<Float2>(list.Count) { list[0] };
+            System.Collections.Generic.List<Float2> kept = new System.Collections.Generic.List<Float2>(placed.Count) { placed[0] };
             near.Clear();
-            near.Add(list2[0]);
+            near.Add(nearer[0]);
             // Points closer than BasinClamp to the last kept point are dropped, but the final
             // point is always kept.
-            for (int i = 1; i < list.Count; i++)
+            for (int i = 1; i < placed.Count; i++)
             {
-                if (Float2.Distance(list[i], list3[list3.Count - 1]) >= min || i == list.Count - 1)
+                if (Float2.Distance(placed[i], kept[kept.Count - 1]) >= min || i == placed.Count - 1)
                 {
-                    list3.Add(list[i]);
-                    near.Add(list2[i]);
+                    kept.Add(placed[i]);
+                    near.Add(nearer[i]);
                 }
             }
-            return list3;
+            return kept;
         }
         /// <summary>
         /// Averages v over every sample within half of arc[i] along the arc, in both directions,
@@ -660,25 +660,25 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static float[] BoxAverage(float[] v, float[] arc, float half)
         {
-            int num = v.Length;
-            float[] array = new float[num];
-            int num2 = 0;
-            int num3 = 0;
-            double num4 = 0.0;
-            for (int i = 0; i < num; i++)
+            int n = v.Length;
+            float[] result = new float[n];
+            int lo = 0;
+            int hi = 0;
+            double sum = 0.0;
+            for (int i = 0; i < n; i++)
             {
-                while (num3 < num && arc[num3] - arc[i] <= half)
+                while (hi < n && arc[hi] - arc[i] <= half)
                 {
-                    num4 += v[num3];
-                    num3++;
+                    sum += v[hi];
+                    hi++;
                 }
-                for (; arc[i] - arc[num2] > half; num2++)
+                for (; arc[i] - arc[lo] > half; lo++)
                 {
-                    num4 -= v[num2];
+                    sum -= v[lo];
                 }
-                array[i] = (float)(num4 / (double)(num3 - num2));
+                result[i] = (float)(sum / (double)(hi - lo));
             }
-            return array;
+            return result;
         }
         /// <summary>
         /// Index-window average that shrinks near the ends to stay symmetric, so the first and last
@@ -686,21 +686,21 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static Float2[] Average(Float2[] p, int radius)
         {
-            int num = p.Length;
-            Float2[] array = new Float2[num];
-            for (int i = 0; i < num; i++)
+            int n = p.Length;
+            Float2[] result = new Float2[n];
+            for (int i = 0; i < n; i++)
             {
-                int num2 = Math.Min(radius, Math.Min(i, num - 1 - i));
-                double num3 = 0.0;
-                double num4 = 0.0;
-                for (int j = i - num2; j <= i + num2; j++)
+                int r = Math.Min(radius, Math.Min(i, n - 1 - i));
+                double sumX = 0.0;
+                double sumY = 0.0;
+                for (int j = i - r; j <= i + r; j++)
                 {
-                    num3 += p[j].X;
-                    num4 += p[j].Y;
+                    sumX += p[j].X;
+                    sumY += p[j].Y;
                 }
-                array[i] = new Float2((float)(num3 / (double)(num2 * 2 + 1)), (float)(num4 / (double)(num2 * 2 + 1)));
+                result[i] = new Float2((float)(sumX / (double)(r * 2 + 1)), (float)(sumY / (double)(r * 2 + 1)));
             }
-            return array;
+            return result;
         }
         private static float Lerp(float a, float b, float t)
         {
@@ -713,23 +713,23 @@ namespace RiversAndLakes.Core
         private static Float2 NearestOn(ShapedRiver river, Float2 p, out float half)
         {
             Float3[] knots = river.Centreline;
-            float num = float.PositiveInfinity;
+            float best = float.PositiveInfinity;
             Float2 result = new Float2(knots[0].X, knots[0].Z);
-            int num2 = 0;
+            int nearest = 0;
             for (int i = 0; i + 1 < knots.Length; i++)
             {
                 Float2 a = new Float2(knots[i].X, knots[i].Z);
                 Float2 b = new Float2(knots[i + 1].X, knots[i + 1].Z);
                 float t;
-                float num3 = SegmentDistance(p, a, b, out t);
-                if (num3 < num)
+                float d = SegmentDistance(p, a, b, out t);
+                if (d < best)
                 {
-                    num = num3;
+                    best = d;
                     result = a + (b - a) * t;
-                    num2 = ((t < 0.5f) ? i : (i + 1));
+                    nearest = ((t < 0.5f) ? i : (i + 1));
                 }
             }
-            half = HalfWidthNear(river, knots[num2]);
+            half = HalfWidthNear(river, knots[nearest]);
             return result;
         }
 
@@ -758,13 +758,13 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static float DistanceToPieces(Float2 p, System.Collections.Generic.List<Float2> pieces)
         {
-            float num = float.PositiveInfinity;
+            float best = float.PositiveInfinity;
             for (int i = 0; i + 1 < pieces.Count; i += 2)
             {
                 float t;
-                num = Math.Min(num, SegmentDistance(p, pieces[i], pieces[i + 1], out t));
+                best = Math.Min(best, SegmentDistance(p, pieces[i], pieces[i + 1], out t));
             }
-            return num;
+            return best;
         }
         /// <summary>
         /// Half width of the river knot nearest in plan, with Knots and HalfWidths running in
@@ -772,16 +772,16 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static float HalfWidthNear(ShapedRiver river, Float3 p)
         {
-            float num = float.PositiveInfinity;
+            float best = float.PositiveInfinity;
             float result = river.HalfWidths[0];
             for (int i = 0; i < river.Knots.Length; i++)
             {
-                float num2 = river.Knots[i].X - p.X;
-                float num3 = river.Knots[i].Z - p.Z;
-                float num4 = num2 * num2 + num3 * num3;
-                if (num4 < num)
+                float dx = river.Knots[i].X - p.X;
+                float dz = river.Knots[i].Z - p.Z;
+                float dSq = dx * dx + dz * dz;
+                if (dSq < best)
                 {
-                    num = num4;
+                    best = dSq;
                     result = river.HalfWidths[i];
                 }
             }
@@ -796,17 +796,17 @@ namespace RiversAndLakes.Core
         private static float KnotLevel(ShapedRiver river, Float2 p, bool below)
         {
             Float3[] knots = river.Knots;
-            float num = float.PositiveInfinity;
+            float best = float.PositiveInfinity;
             float result = knots[0].Y;
             for (int i = 0; i + 1 < knots.Length; i++)
             {
                 Float2 a = new Float2(knots[i].X, knots[i].Z);
                 Float2 b = new Float2(knots[i + 1].X, knots[i + 1].Z);
                 float t;
-                float num2 = SegmentDistance(p, a, b, out t);
-                if (num2 < num)
+                float d = SegmentDistance(p, a, b, out t);
+                if (d < best)
                 {
-                    num = num2;
+                    best = d;
                     result = (FallDetector.IsFreeFall(FallDetector.ChordRun(knots[i], knots[i + 1]), knots[i].Y - knots[i + 1].Y) ? (below ? Math.Min(knots[i].Y, knots[i + 1].Y) : Math.Max(knots[i].Y, knots[i + 1].Y)) : (knots[i].Y + (knots[i + 1].Y - knots[i].Y) * t));
                 }
             }
@@ -819,32 +819,32 @@ namespace RiversAndLakes.Core
         /// </summary>
         private static System.Collections.Generic.List<Float2> Resample(System.Collections.Generic.List<Float2> points, float step)
         {
-            float num = 0f;
+            float length = 0f;
             for (int i = 1; i < points.Count; i++)
             {
-                num += Float2.Distance(points[i - 1], points[i]);
+                length += Float2.Distance(points[i - 1], points[i]);
             }
-            int num2 = Math.Max(1, (int)Math.Round(num / step));
-            float num3 = num / (float)num2;
-            System.Collections.Generic.List<Float2> list = new System.Collections.Generic.List<Float2>(num2 + 1) { points[0] };
-            int num4 = 0;
-            float num5 = 0f;
-            float num6 = ((points.Count > 1) ? Float2.Distance(points[0], points[1]) : 0f);
-            for (int i = 1; i < num2; i++)
+            int steps = Math.Max(1, (int)Math.Round(length / step));
+            float spacing = length / (float)steps;
+            System.Collections.Generic.List<Float2> result = new System.Collections.Generic.List<Float2>(steps + 1) { points[0] };
+            int segment = 0;
+            float segmentStart = 0f;
+            float segmentLength = ((points.Count > 1) ? Float2.Distance(points[0], points[1]) : 0f);
+            for (int i = 1; i < steps; i++)
             {
-                float num7 = (float)i * num3;
-                // num4 stops at Count - 2 so that num4 + 1 is always a valid index.
-                while (num4 < points.Count - 2 && num7 > num5 + num6)
+                float target = (float)i * spacing;
+                // segment stops at Count - 2 so that segment + 1 is always a valid index.
+                while (segment < points.Count - 2 && target > segmentStart + segmentLength)
                 {
-                    num5 += num6;
-                    num4++;
-                    num6 = Float2.Distance(points[num4], points[num4 + 1]);
+                    segmentStart += segmentLength;
+                    segment++;
+                    segmentLength = Float2.Distance(points[segment], points[segment + 1]);
                 }
-                float num8 = ((num6 > 0f) ? Math.Max(0f, Math.Min(1f, (num7 - num5) / num6)) : 0f);
-                list.Add(points[num4] + (points[num4 + 1] - points[num4]) * num8);
+                float t = ((segmentLength > 0f) ? Math.Max(0f, Math.Min(1f, (target - segmentStart) / segmentLength)) : 0f);
+                result.Add(points[segment] + (points[segment + 1] - points[segment]) * t);
             }
-            list.Add(points[points.Count - 1]);
-            return list;
+            result.Add(points[points.Count - 1]);
+            return result;
         }
         // Pulls each vertex of a tight corner halfway towards the midpoint of its neighbours.
         private static System.Collections.Generic.List<Float2> RelaxCorners(System.Collections.Generic.List<Float2> path, Corridor c, float widths)
@@ -856,11 +856,11 @@ namespace RiversAndLakes.Core
             {
                 return path;
             }
-            Float2[] array = path.ToArray();
-            float[] array2 = new float[count];
+            Float2[] points = path.ToArray();
+            float[] halves = new float[count];
             for (int i = 0; i < count; i++)
             {
-                array2[i] = c.HalfAt(c.StationAt(array[i]));
+                halves[i] = c.HalfAt(c.StationAt(points[i]));
             }
             // The passes stop as soon as nothing moved.
             for (int pass = 0; pass < 200; pass++)
@@ -871,21 +871,21 @@ namespace RiversAndLakes.Core
                 for (int i = 1; i + 1 < count; i++)
                 {
                     // A corner is relaxed over a neighbourhood on the scale of the water it bends.
-                    int num8 = Math.Max(2, Math.Min(8, (int)Math.Round(array2[i])));
-                    Float2 vector = array[Math.Max(0, i - num8)];
-                    Float2 vector2 = array[i];
-                    Float2 vector3 = array[Math.Min(count - 1, i + num8)];
-                    float num = Float2.Distance(vector, vector2);
-                    float num2 = Float2.Distance(vector2, vector3);
-                    float num3 = Float2.Distance(vector, vector3);
-                    float num4 = Math.Abs((vector2.X - vector.X) * (vector3.Y - vector.Y) - (vector2.Y - vector.Y) * (vector3.X - vector.X));
-                    // num4 is twice the triangle's area, so this tests the circumradius: a corner
+                    int span = Math.Max(2, Math.Min(8, (int)Math.Round(halves[i])));
+                    Float2 p0 = points[Math.Max(0, i - span)];
+                    Float2 p1 = points[i];
+                    Float2 p2 = points[Math.Min(count - 1, i + span)];
+                    float d01 = Float2.Distance(p0, p1);
+                    float d12 = Float2.Distance(p1, p2);
+                    float d02 = Float2.Distance(p0, p2);
+                    float twiceArea = Math.Abs((p1.X - p0.X) * (p2.Y - p0.Y) - (p1.Y - p0.Y) * (p2.X - p0.X));
+                    // twiceArea is twice the triangle's area, so this tests the circumradius: a corner
                     // is tight when it is under widths half widths plus 2. Collinear points are
                     // never moved. Example: half width 3.4 and widths 2 give a span of 3 knots and
                     // a limit of 8.8.
-                    if (num4 > 1E-06f && num * num2 * num3 / (2f * num4) < widths * array2[i] + 2f)
+                    if (twiceArea > 1E-06f && d01 * d12 * d02 / (2f * twiceArea) < widths * halves[i] + 2f)
                     {
-                        array[i] = vector2 * 0.5f + (vector + vector3) * 0.25f;
+                        points[i] = p1 * 0.5f + (p0 + p2) * 0.25f;
                         moved = true;
                     }
                 }
@@ -894,7 +894,7 @@ namespace RiversAndLakes.Core
                     break;
                 }
             }
-            return Resample(new System.Collections.Generic.List<Float2>(array), 1f);
+            return Resample(new System.Collections.Generic.List<Float2>(points), 1f);
         }
 
         /// <summary>
@@ -907,7 +907,7 @@ namespace RiversAndLakes.Core
             // Cell x goes in the high 32 bits and cell y in the low ones. The cast to uint keeps a
             // negative y from spilling sign bits into x, and the lookup below builds the same key.
             long Key(Float2 q) => (long)Math.Floor(q.X / reach) << 32 ^ (uint)(int)Math.Floor(q.Y / reach);
-            System.Collections.Generic.List<Float2> list = new System.Collections.Generic.List<Float2>(points.Count);
+            System.Collections.Generic.List<Float2> kept = new System.Collections.Generic.List<Float2>(points.Count);
             // Each point is found among the ones in the nine cells around it, which are
             // exactly the ones within reach of it, so the search is over a handful rather
             // than over everything kept before.
@@ -928,7 +928,7 @@ namespace RiversAndLakes.Core
                         {
                             // The last four kept points never count, so neighbours spaced under
                             // reach do not cut themselves.
-                            if (index < list.Count - 4 && Float2.Distance(list[index], q) < reach)
+                            if (index < kept.Count - 4 && Float2.Distance(kept[index], q) < reach)
                             {
                                 if (hit < 0 || index < hit)
                                 {
@@ -941,10 +941,10 @@ namespace RiversAndLakes.Core
                 if (hit >= 0)
                 {
                     // Removing from the end keeps the bucket indices of earlier points valid.
-                    for (int k = list.Count - 1; k > hit; k--)
+                    for (int k = kept.Count - 1; k > hit; k--)
                     {
-                        by[Key(list[k])].Remove(k);
-                        list.RemoveAt(k);
+                        by[Key(kept[k])].Remove(k);
+                        kept.RemoveAt(k);
                     }
                 }
                 long key = Key(q);
@@ -952,19 +952,19 @@ namespace RiversAndLakes.Core
                 {
                     by[key] = bucket = new System.Collections.Generic.List<int>();
                 }
-                bucket.Add(list.Count);
-                list.Add(q);
+                bucket.Add(kept.Count);
+                kept.Add(q);
             }
-            return list;
+            return kept;
         }
         private static float Length(System.Collections.Generic.List<Float2> points)
         {
-            float num = 0f;
+            float length = 0f;
             for (int i = 1; i < points.Count; i++)
             {
-                num += Float2.Distance(points[i - 1], points[i]);
+                length += Float2.Distance(points[i - 1], points[i]);
             }
-            return num;
+            return length;
         }
         public System.Collections.Generic.List<ShapedLake> Lakes { get; } = new System.Collections.Generic.List<ShapedLake>();
 

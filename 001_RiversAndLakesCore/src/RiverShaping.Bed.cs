@@ -27,9 +27,9 @@ namespace RiversAndLakes.Core
                 {
                     return false;
                 }
-                float num = keep.Radius + keep.Water + w.Grid.CellSize;
+                float reach = keep.Radius + keep.Water + w.Grid.CellSize;
                 Float2 point = new Float2(keep.X, keep.Z);
-                return (river.EndExisting == keep.Body && Float2.Distance(point, river.EndExistingAt) <= num) || (river.SourceExisting == keep.Body && Float2.Distance(point, river.SourceExistingAt) <= num);
+                return (river.EndExisting == keep.Body && Float2.Distance(point, river.EndExistingAt) <= reach) || (river.SourceExisting == keep.Body && Float2.Distance(point, river.SourceExistingAt) <= reach);
             }
 
             private void MarkKeepOuts(RiverShaping.Raster r, bool[] barred)
@@ -44,15 +44,15 @@ namespace RiversAndLakes.Core
                     }
                     // A cell is barred when its sample point lies within radius plus water of the
                     // centre.
-                    float num = keepOut.Radius + keepOut.Water;
-                    r.Range(keepOut.X - num, keepOut.Z - num, keepOut.X + num, keepOut.Z + num, out var c0, out var r0, out var c1, out var r1);
+                    float reach = keepOut.Radius + keepOut.Water;
+                    r.Range(keepOut.X - reach, keepOut.Z - reach, keepOut.X + reach, keepOut.Z + reach, out var c0, out var r0, out var c1, out var r1);
                     for (int j = r0; j <= r1; j++)
                     {
                         for (int i = c0; i <= c1; i++)
                         {
-                            float num2 = r.X(i) - keepOut.X;
-                            float num3 = r.Z(j) - keepOut.Z;
-                            if (num2 * num2 + num3 * num3 <= num * num)
+                            float dx = r.X(i) - keepOut.X;
+                            float dz = r.Z(j) - keepOut.Z;
+                            if (dx * dx + dz * dz <= reach * reach)
                             {
                                 barred[j * r.W + i] = true;
                             }
@@ -68,7 +68,7 @@ namespace RiversAndLakes.Core
             /// </summary>
             internal System.Collections.Generic.List<CarveKeepOut> KeepOutsNear(PlacementSpec spec, float minX, float minZ, float maxX, float maxZ, ShapedRiver river = null)
             {
-                System.Collections.Generic.List<CarveKeepOut> list = new System.Collections.Generic.List<CarveKeepOut>();
+                System.Collections.Generic.List<CarveKeepOut> found = new System.Collections.Generic.List<CarveKeepOut>();
                 foreach (int index in w.KeepOutsIn(minX - 60f, minZ - 60f, maxX + 60f, maxZ + 60f))
                 {
                     RiverShaping.KeepOut keepOut = w.KeepOuts[index];
@@ -78,16 +78,16 @@ namespace RiversAndLakes.Core
                     }
                     if (NearWater(spec, keepOut))
                     {
-                        list.Add(new CarveKeepOut(keepOut.X, keepOut.Z, Math.Min(WindowSpan, keepOut.Radius)));
+                        found.Add(new CarveKeepOut(keepOut.X, keepOut.Z, Math.Min(WindowSpan, keepOut.Radius)));
                     }
                 }
-                CarveKeepOut.Canonical(list, list);
-                if (list.Count > 0)
+                CarveKeepOut.Canonical(found, found);
+                if (found.Count > 0)
                 {
                     Stats.KeepOutBodies++;
-                    Stats.KeepOutDiscs += list.Count;
+                    Stats.KeepOutDiscs += found.Count;
                 }
-                return list;
+                return found;
             }
 
             /// <summary>

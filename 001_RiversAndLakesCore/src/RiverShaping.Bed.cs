@@ -147,8 +147,7 @@ namespace RiversAndLakes.Core
                 float minZ = float.PositiveInfinity;
                 float maxX = float.NegativeInfinity;
                 float maxZ = float.NegativeInfinity;
-                Float2[] array = line;
-                foreach (Float2 pt in array)
+                foreach (Float2 pt in line)
                 {
                     Grow(pt.X, pt.Y, 0f, ref minX, ref minZ, ref maxX, ref maxZ);
                 }

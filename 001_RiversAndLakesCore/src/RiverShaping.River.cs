@@ -99,11 +99,11 @@ namespace RiversAndLakes.Core
                 float spread = Lerp(Jitter(nr.Id, wd, 2), Jitter(nr.Id, wd + 1, 2), f);
                 double kappa = Math.Min(MeanderAngle, MeanderAngle * bedSlope[at] * (1f + 0.2f * wobble));
                 float width = halfTide[at] * (1f + 0.15f * spread);
-                double calm = kappa * kappa * kappa;
+                double cubic = kappa * kappa * kappa;
                 // The bearing swings by kappa·sin θ. The cubic term stays weak while kappa is
                 // small; it adds a third harmonic whose cosine part leans each bend by the sign of
                 // skew.
-                double bearing = kappa * Sin(theta) + calm * (skew * Cos(3 * theta) - 1f / 192f * Sin(3 * theta));
+                double bearing = kappa * Sin(theta) + cubic * (skew * Cos(3 * theta) - 1f / 192f * Sin(3 * theta));
                 regime += Cos(bearing) * 0.25;
                 here += Sin(bearing) * 0.25;
                 // Theta gains 2π over each width of curve length, so one left-right wave spans
@@ -139,25 +139,25 @@ namespace RiversAndLakes.Core
             for (int i = 0; i <= bends; i++) limit[i] = amplitude;
             for (int i = 0; i < n; i++)
             {
-                float slope = Math.Abs(residual[i]) * mask[i];
-                if (slope < 0.25f) continue;
+                float swing = Math.Abs(residual[i]) * mask[i];
+                if (swing < 0.25f) continue;
                 // A positive residual bends towards dir, the left normal.
-                float speed = residual[i] >= 0 ? toLeft[i] : toRight[i];
+                float room = residual[i] >= 0 ? toLeft[i] : toRight[i];
                 // This keeps limit·|residual|·mask inside the room on the bend's side. With room
                 // 30, residual 6 and mask 1, the bend's limit is at most 5. Products under 0.25
                 // would give near-unbounded caps, so they are skipped.
-                limit[bend[i]] = Math.Min(limit[bend[i]], speed / slope);
+                limit[bend[i]] = Math.Min(limit[bend[i]], room / swing);
             }
 
             // Bends whose path leaves the room are scaled down, then flattened, then cut out.
             List<Float2> path = null;
             List<int> hit = new List<int>();
-            bool[] clBank = new bool[bends + 1];
+            bool[] cut = new bool[bends + 1];
             float[] keep = mask;
             // After eight rounds the last built path is used even if points still fail.
-            for (int body = 0; body < 8; body++)
+            for (int round = 0; round < 8; round++)
             {
-                bool[] came = new bool[bends + 1];
+                bool[] failed = new bool[bends + 1];
                 path = Build(valley, p, sp, dir, keep, limit, bend, lateral, gx, gy, hit);
                 bool clear = true;
                 for (int h = 0; h < path.Count; h++)
@@ -167,17 +167,17 @@ namespace RiversAndLakes.Core
                     int i = hit[h];
                     // Points with no keep follow the valley and are not tested.
                     if (keep[i] <= 0 || MeanderOk(c, path[h], vp.Half[i], vp.Level[i])) continue;
-                    came[bend[i]] = true; clear = false;
+                    failed[bend[i]] = true; clear = false;
                 }
                 if (clear) break;
                 bool any = false;
                 for (int k = 0; k <= bends; k++)
                 {
-                    if (!came[k]) continue;
+                    if (!failed[k]) continue;
                     // A bend that still fails is shrunk by SteepSlope on rounds 0 to 2 and zeroed
                     // from round 3. Once it is already zero it is marked for cutting. Limits never
                     // rise again.
-                    if (limit[k] > 0) limit[k] = body >= 3 ? 0 : limit[k] * SteepSlope; else clBank[k] = true;
+                    if (limit[k] > 0) limit[k] = round >= 3 ? 0 : limit[k] * SteepSlope; else cut[k] = true;
                     any = true;
                 }
                 if (!any) break;
@@ -185,9 +185,9 @@ namespace RiversAndLakes.Core
                 // 0.5 or more is fully flattened.
                 keep = (float[])mask.Clone();
                 float[] off = new float[n];
-                for (int i = 0; i < n; i++) off[i] = clBank[bend[i]] ? 1f : 0;
+                for (int i = 0; i < n; i++) off[i] = cut[bend[i]] ? 1f : 0;
                 off = BoxAverage(off, sp, 0.25f * tideMean);
-                for (int i = 0; i < n; i++) if (clBank[bend[i]] || off[i] > 0) keep[i] = clBank[bend[i]] ? 0f : mask[i] * (1f - Math.Min(1f, 2f * off[i]));
+                for (int i = 0; i < n; i++) if (cut[bend[i]] || off[i] > 0) keep[i] = cut[bend[i]] ? 0f : mask[i] * (1f - Math.Min(1f, 2f * off[i]));
             }
 
             // What landed -- and, if the bends were cut down, what they would have wanted.
@@ -196,7 +196,7 @@ namespace RiversAndLakes.Core
             // zero.
             for (int k = 0; k <= bends; k++) { wants += limit[k]; lands += 1; }
             path = Resample(path, 1f);
-            for (int pasa = 0; pasa < 2; pasa++)
+            for (int pass = 0; pass < 2; pass++)
             {
                 List<Float2> s = new List<Float2>(path);
                 // The ends are never rewritten, so both end points stay in place.

@@ -38,7 +38,7 @@ namespace RiversAndLakes.Core
         private const double MeanderAngle = 1.5;
 
         /// <summary>Share a bend's amplitude keeps each time its path leaves the room.</summary>
-        private const float SteepSlope = 0.6f;
+        private const float BendShrink = 0.6f;
 
         /// <summary>The widest corridor half a river is searched in.</summary>
         private const float MaxCorridor = 120f;
@@ -60,7 +60,7 @@ namespace RiversAndLakes.Core
         private const float WideSearch = 80f;
 
         /// <summary>Channel points closer than this to the last kept one are dropped.</summary>
-        private const float BasinClamp = 0.5f;
+        private const float MinPointGap = 0.5f;
 
         /// <summary>How far (metres) a fitted knot chain may stray from the profile in plan.</summary>
         private const float KnotPlanTolerance = 0.5f;

@@ -174,10 +174,10 @@ namespace RiversAndLakes.Core
                 for (int k = 0; k <= bends; k++)
                 {
                     if (!failed[k]) continue;
-                    // A bend that still fails is shrunk by SteepSlope on rounds 0 to 2 and zeroed
+                    // A bend that still fails is shrunk by BendShrink on rounds 0 to 2 and zeroed
                     // from round 3. Once it is already zero it is marked for cutting. Limits never
                     // rise again.
-                    if (limit[k] > 0) limit[k] = round >= 3 ? 0 : limit[k] * SteepSlope; else cut[k] = true;
+                    if (limit[k] > 0) limit[k] = round >= 3 ? 0 : limit[k] * BendShrink; else cut[k] = true;
                     any = true;
                 }
                 if (!any) break;

@@ -637,11 +637,11 @@ namespace RiversAndLakes.Core
             placed[0] = valley[0];
             placed[placed.Count - 1] = valley[n - 1];
             nearer[nearer.Count - 1] = n - 1;
-            float min = BasinClamp;
+            float min = MinPointGap;
             System.Collections.Generic.List<Float2> kept = new System.Collections.Generic.List<Float2>(placed.Count) { placed[0] };
             near.Clear();
             near.Add(nearer[0]);
-            // Points closer than BasinClamp to the last kept point are dropped, but the final
+            // Points closer than MinPointGap to the last kept point are dropped, but the final
             // point is always kept.
             for (int i = 1; i < placed.Count; i++)
             {

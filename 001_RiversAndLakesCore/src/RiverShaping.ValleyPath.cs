@@ -792,10 +792,10 @@ namespace RiversAndLakes.Core
                 if (n < 2)
                     return;
                 var step = line[n - 1] - line[n - 2];
-                var biggest = (float)Math.Sqrt(step.LengthSquared());
-                if (biggest <= 0)
+                var length = (float)Math.Sqrt(step.LengthSquared());
+                if (length <= 0)
                     return;
-                step *= 1 / biggest;
+                step *= 1 / length;
                 var points = new List<Float2>(line);
                 var heights = new List<float>(level);
                 var widths = new List<float>(half);

@@ -62,7 +62,7 @@ namespace RiversAndLakes.Core
 		///
 		/// The tangents at both ends are built from the segment's four
 		/// neighbouring knots, with divided differences over knot intervals that
-		/// are the fourth root of the horizontal chord length (at least
+		/// are the square root of the horizontal chord length (at least
 		/// <see cref="MinKnotInterval" />), and scaled by the clamped
 		/// <paramref name="tension"/>: zero tension gives zero tangents. The
 		/// vertical part of each tangent is the tension times half the height
@@ -117,7 +117,7 @@ namespace RiversAndLakes.Core
 			}
 
 			float s = ClampTension(tension);
-			// Only X and Z count. A 16 m horizontal chord gives an interval of 2; coincident knots
+			// Only X and Z count. A 16 m horizontal chord gives an interval of 4; coincident knots
 			// give MinKnotInterval.
 			float h0 = KnotInterval(p0, p1), h1 = KnotInterval(p1, p2), h2 = KnotInterval(p2, p3);
 			float c = s * h1;
@@ -352,7 +352,7 @@ namespace RiversAndLakes.Core
 
 		/// <summary>
 		/// Divided-difference denominator between knots <paramref name="a" /> and
-		/// <paramref name="b" />: the fourth root of their horizontal distance,
+		/// <paramref name="b" />: the square root of their horizontal distance,
 		/// clamped below by <see cref="MinKnotInterval" /> (also where it is NaN).
 		/// </summary>
 		private static float KnotInterval(Float3 a, Float3 b)

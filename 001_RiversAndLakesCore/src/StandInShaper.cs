@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace RiversAndLakes.Core
 {
     /// <summary>Stand-in for the water shaper behind the world generator's seam. Turns the coarse hydrology network into plans without content names or terrain access:
-    /// lakes become closed knot rings at surface level, with rim samples closer than 0.5 units dropped (constraints §2);
-    /// rivers become open courses with per-knot half widths and per-segment gathered water (constraints §3.4).</summary>
+    /// lakes become closed knot rings at surface level, with rim samples closer than 0.5 units dropped;
+    /// rivers become open courses with per-knot half widths and per-segment gathered water.</summary>
     public sealed class StandInShaper : IWorldShaper
     {
         public string Name { get { return "stand-in (coarse network)"; } }
@@ -34,7 +34,7 @@ namespace RiversAndLakes.Core
                     // Every rim knot takes the lake level as its height, so the ring lies flat at
                     // the surface.
                     var knot = new Float3(p.X, lake.Level, p.Y);
-                    // Rim samples closer than 0.5 to the previous knot are dropped (constraints §2).
+                    // Rim samples closer than 0.5 to the previous knot are dropped.
                     if (body.Knots.Count == 0 || DistanceXZ(body.Knots[body.Knots.Count - 1], knot) >= 0.5f)
                     {
                         body.Knots.Add(knot);
@@ -91,7 +91,7 @@ namespace RiversAndLakes.Core
                 float[] gain = network.GainAlong(river);
                 for (int k = 0; k < vertex.Count; k++)
                 {
-                    // Gain over the interval from this knot to the next one (constraints §3.4).
+                    // Gain over the interval from this knot to the next one.
                     double water = 0;
                     // Sums the gain of the nodes after this knot's node, up to and including the
                     // next knot's node. The last knot has no next one, so its entry stays 0.
@@ -118,7 +118,7 @@ namespace RiversAndLakes.Core
                 AddAfter(body, river.Source == NetworkSource.Distributary && river.SourceRiver >= 0 ? GeneratedBody.RiverKey(river.SourceRiver) : -1);
                 AddAfter(body, river.End == NetworkEnd.Join && river.EndRiver >= 0 ? GeneratedBody.RiverKey(river.EndRiver) : -1);
                 spec.Add(body);
-                // An island arm splits into upper and lower piece (constraints §6.4, GeneratedBody.SplitIslandArm): the lower is its own generated body.
+                // An island arm splits into upper and lower piece (GeneratedBody.SplitIslandArm): the lower is its own generated body.
                 if (river.IsIslandArm)
                 {
                     GeneratedBody lower = GeneratedBody.SplitIslandArm(body, GeneratedBody.LowerPieceKey(network.Rivers.Count, river.Id));

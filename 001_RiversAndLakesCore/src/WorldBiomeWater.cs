@@ -3,7 +3,7 @@ using System;
 namespace RiversAndLakes.Core
 {
     /// <summary>A biome's procedural-water parameters.
-    /// <see cref="Runoff"/> scales the biome's runoff; <see cref="LakeMinDepth"/> and <see cref="LakeMinArea"/> are the smallest lake the biome makes ([constraints §2]).
+    /// <see cref="Runoff"/> scales the biome's runoff; <see cref="LakeMinDepth"/> and <see cref="LakeMinArea"/> are the smallest lake the biome makes.
     /// <see cref="SpringPonds"/> allows rain-independent small ponds.
     /// <see cref="Dry"/>: no water at all — neither generated lakes nor rivers run here.
     /// <see cref="HeadFactor"/> scales the head exhaustion (<c>RiverNetwork.MaximumLift</c>) of every system arm passing the cell; 1 is neutral.

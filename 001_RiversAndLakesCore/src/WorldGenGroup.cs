@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace RiversAndLakes.Core
 {
     /// <summary>One connected plan group of spec water bodies: lakes and rivers that are connected through <c>After</c> references
-    /// belong together; separate groups are separate worlds with a gap in between (roadmap §3.3). Groups are the unit of an Apply run (constraints §8.5.1):
+    /// belong together; separate groups are separate worlds with a gap in between. Groups are the unit of an Apply run:
     /// each group is placed completely before the next one, in ascending <c>Distance</c> and then <c>Key</c>.</summary>
     public sealed class WorldGenGroup
     {

@@ -3,12 +3,12 @@ using System.Diagnostics;
 
 namespace RiversAndLakes.Core
 {
-    /// <summary>Plans a whole world before anything is applied: network extraction, then shaping, then grouping into Apply runs (constraints §2–§5,
-    /// roadmap Phase 2). Pure: no game API, no terrain.</summary>
+    /// <summary>Plans a whole world before anything is applied: network extraction, then shaping, then grouping into Apply runs.
+    /// Pure: no game API, no terrain.</summary>
     public static class WorldGenPlanner
     {
         /// <summary>The result of a full plan: the basin lakes, the coarse hydrology network, the counts of the shaped plan
-        /// bodies, their grouping and the effort measures (roadmap §2.3).</summary>
+        /// bodies, their grouping and the effort measures.</summary>
         public sealed class Result
         {
             public RiverNetwork Network { get; set; }
@@ -63,8 +63,8 @@ namespace RiversAndLakes.Core
             return network;
         }
 
-        /// <summary>Network extraction [constraints §2]: settings with BasinLakes add the basin lakes first, whose burned grid
-        /// is the basis of the hydrology; roadmap §2.7 step 1.</summary>
+        /// <summary>Network extraction: settings with BasinLakes add the basin lakes first, whose burned grid
+        /// is the basis of the hydrology.</summary>
         public static RiverNetwork Network(WorldGrid grid, WorldGenSettings settings, out WorldHydrology hydrology, out BasinLakes.Result basins)
         {
             return Network(grid, settings, out hydrology, out basins, null);
@@ -76,7 +76,7 @@ namespace RiversAndLakes.Core
             return Network(grid, settings, out hydrology, out basins);
         }
 
-        /// <summary>Full plan: network → <paramref name="shaper"/> → groups (roadmap §2.7 steps 1–3).</summary>
+        /// <summary>Full plan: network → <paramref name="shaper"/> → groups.</summary>
         public static Result Plan(WorldGrid grid, WorldGenSettings settings, IWorldShaper shaper)
         {
             if (grid == null) throw new System.ArgumentNullException("grid");
@@ -105,7 +105,7 @@ namespace RiversAndLakes.Core
             return result;
         }
 
-        /// <summary>Groups spec bodies into plan groups (roadmap §3.3, constraints §8.5.1): lakes and rivers that are connected through
+        /// <summary>Groups spec bodies into plan groups: lakes and rivers that are connected through
         /// <c>After</c> references form one group; within a group, lakes go first (ascending key), then rivers by descending
         /// discharge, skipping bodies whose dependencies have not been placed yet and falling back to the first remaining river if none is placeable.
         /// Groups are ordered by distance from the spawn point, then by key.</summary>
@@ -214,7 +214,7 @@ namespace RiversAndLakes.Core
             return groups;
         }
 
-        /// <summary>Removes bodies with any <c>After</c> reference outside the spec [constraints §8.5].
+        /// <summary>Removes bodies with any <c>After</c> reference outside the spec.
         /// Iterated: removing one body can orphan its dependents.</summary>
         public static List<GeneratedBody> WithoutOrphans(IReadOnlyList<GeneratedBody> bodies)
         {

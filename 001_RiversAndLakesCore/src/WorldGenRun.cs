@@ -5,7 +5,7 @@ namespace RiversAndLakes.Core
     /// <summary>One placed piece of a world run: the plan and revision it belongs to and the index of its body in the group's spec order.</summary>
     public readonly struct WorldGenPlaced
     {
-        /// <summary>Plan the piece belongs to (constraints §7.3).</summary>
+        /// <summary>Plan the piece belongs to.</summary>
         public readonly System.Guid PlanId;
         public readonly int Revision;
         /// <summary>Index of the body in the group's spec order (PlacementSpec.Bodies).</summary>
@@ -17,22 +17,22 @@ namespace RiversAndLakes.Core
         }
     }
 
-    /// <summary>The state of one plan group that is being placed or removed (constraints §8.5.1).</summary>
+    /// <summary>The state of one plan group that is being placed or removed.</summary>
     public sealed class WorldGenGroupState
     {
-        /// <summary>Key of the group (constraints §8.5.1).</summary>
+        /// <summary>Key of the group.</summary>
         public int Key { get; set; }
 
-        /// <summary>The group's apply phase (constraints §8.5.1).</summary>
+        /// <summary>The group's apply phase.</summary>
         public WorldGenGroupPhase Phase { get; set; }
 
-        /// <summary>The placement specs of this group's bodies in spec order [constraints §7.3.1].</summary>
+        /// <summary>The placement specs of this group's bodies in spec order.</summary>
         public List<PlacementSpec> Bodies { get; private set; }
 
-        /// <summary>The pieces placed for this group [constraints §7.3.1].</summary>
+        /// <summary>The pieces placed for this group.</summary>
         public List<WorldGenPlaced> Placed { get; private set; }
 
-        /// <summary>The group's status census by bit, eight entries [constraints §7.3.1].</summary>
+        /// <summary>The group's status census by bit, eight entries.</summary>
         public int[] Statuses { get; private set; }
 
         public WorldGenGroupState()
@@ -43,7 +43,7 @@ namespace RiversAndLakes.Core
         }
     }
 
-    /// <summary>The placed status of one world run: which plan pieces went onto the terrain, group by group [constraints §8.5.3].</summary>
+    /// <summary>The placed status of one world run: which plan pieces went onto the terrain, group by group.</summary>
     public sealed class WorldGenRun
     {
         /// <summary>All placed pieces of every group in the run.</summary>
@@ -62,7 +62,7 @@ namespace RiversAndLakes.Core
             }
         }
 
-        /// <summary>Number of already applied plan groups in the run (constraints §8.5.1).</summary>
+        /// <summary>Number of already applied plan groups in the run.</summary>
         public int GroupsDone
         {
             get
@@ -95,7 +95,7 @@ namespace RiversAndLakes.Core
         public string Generator { get; set; }
         public int GeneratorVersion { get; set; }
 
-        /// <summary>The plan groups of this run [constraints §8.5.1].</summary>
+        /// <summary>The plan groups of this run.</summary>
         public List<WorldGenGroupState> Groups { get; private set; }
 
         public string Summary { get; set; }

@@ -6,27 +6,27 @@ namespace RiversAndLakes.Core
     /// <summary>Tunable switches of world generation.</summary>
     public sealed class WorldGenSettings
     {
-        /// <summary>Water exclusion zone (constraints §1.5): biomes in which no lakes, ponds or rivers are generated, default empty.</summary>
+        /// <summary>Water exclusion zone: biomes in which no lakes, ponds or rivers are generated, default empty.</summary>
         public WorldBiome ExcludedBiomes { get; set; }
 
-        /// <summary>The water exclusion test (constraints §1.5.2): whether the biome falls into <see cref="ExcludedBiomes"/>.</summary>
+        /// <summary>The water exclusion test: whether the biome falls into <see cref="ExcludedBiomes"/>.</summary>
         public bool Excludes(WorldBiome biome) { return (biome & ExcludedBiomes) != 0; }
 
         public bool KeepOutOfGenerated { get; set; }
 
-        /// <summary>Density level [constraints §7.5]; default 1.</summary>
+        /// <summary>Density level; default 1.</summary>
         public float Density { get; set; } = 1f;
 
-        /// <summary>Maximum ridge cut in metres [constraints §1.1]; default 8.</summary>
+        /// <summary>Maximum ridge cut in metres; default 8.</summary>
         public float MaxRidgeCut { get; set; } = 8f;
 
-        /// <summary>Clamped density level [constraints §7.5.2].</summary>
+        /// <summary>Clamped density level.</summary>
         public float ClampedDensity { get { return float.IsNaN(Density) ? 1f : Math.Max(0.25f, Math.Min(4f, Density)); } }
 
-        /// <summary>Clamped ridge cut [constraints §1.1].</summary>
+        /// <summary>Clamped ridge cut.</summary>
         public float ClampedMaxRidgeCut { get { return float.IsNaN(MaxRidgeCut) ? 0f : Math.Max(0f, Math.Min(40f, MaxRidgeCut)); } }
 
-        /// <summary>Overrides the water parameters of every biome bit in <paramref name="biome"/> [constraints §1.3].</summary>
+        /// <summary>Overrides the water parameters of every biome bit in <paramref name="biome"/>.</summary>
         public void SetWater(WorldBiome biome, WorldBiomeWater water)
         {
             // Each set bit gets the same override, and WorldBiome.None changes nothing. A later
@@ -55,7 +55,7 @@ namespace RiversAndLakes.Core
             return Excludes(biome) || WaterOf(biome).Dry;
         }
 
-        /// <summary>Default water parameters of a single biome [constraints §1.3.1]; AshLands are dry, unmapped biomes get <see cref="WorldBiomeWater.Unknown"/>.</summary>
+        /// <summary>Default water parameters of a single biome; AshLands are dry, unmapped biomes get <see cref="WorldBiomeWater.Unknown"/>.</summary>
         public static WorldBiomeWater DefaultWater(WorldBiome biome)
         {
             // The cases match single biome values, and WaterOf only ever passes single bits.
@@ -92,7 +92,7 @@ namespace RiversAndLakes.Core
             new System.Collections.Generic.KeyValuePair<string, WorldBiome>("mistlands", WorldBiome.Mistlands),
         };
 
-        /// <summary>Parses biome names or numeric bitmasks [constraints §1.5.2]; unknown names are collected in <paramref name="unknown"/> for warnings.</summary>
+        /// <summary>Parses biome names or numeric bitmasks; unknown names are collected in <paramref name="unknown"/> for warnings.</summary>
         public static WorldBiome ParseBiomes(string list, System.Collections.Generic.List<string> unknown = null)
         {
             WorldBiome result = WorldBiome.None;
@@ -105,7 +105,7 @@ namespace RiversAndLakes.Core
                 // A token made only of spaces, underscores or hyphens squeezes to nothing and is
                 // skipped without a warning.
                 if (key.Length == 0) continue;
-                // Numeric token = raw biome bitmask [constraints §1.5.2].
+                // Numeric token = raw biome bitmask.
                 uint numeric;
                 // Numeric bits are OR'd in unchecked, so bits outside the known biomes are kept:
                 // "3" sets the two lowest bits.
@@ -139,31 +139,31 @@ namespace RiversAndLakes.Core
         // Per-bit water overrides set through SetWater; null means the biome's default.
         private readonly System.Nullable<WorldBiomeWater>[] waterOverrides = new System.Nullable<WorldBiomeWater>[32];
 
-        /// <summary>Margin around a vanilla location in metres [constraints §1.5.3]; default 12 m.</summary>
+        /// <summary>Margin around a vanilla location in metres; default 12 m.</summary>
         public float LocationMargin { get; set; } = 12f;
 
-        /// <summary>Margin around the main infrastructure in metres [constraints §1.5.3]; default 40 m.</summary>
+        /// <summary>Margin around the main infrastructure in metres; default 40 m.</summary>
         public float BuiltMargin { get; set; } = 40f;
 
-        /// <summary>Water margin in metres [constraints §1.5.3]; default 32 m.</summary>
+        /// <summary>Water margin in metres; default 32 m.</summary>
         public float WaterMargin { get; set; } = 32f;
 
-        /// <summary>Safety belt around the spawn point [constraints §1.5.3]; default 120 m.</summary>
+        /// <summary>Safety belt around the spawn point; default 120 m.</summary>
         public float SpawnRadius { get; set; } = 120f;
 
-        /// <summary>Name of the spawn location [constraints §1.5.3]; default "StartTemple".</summary>
+        /// <summary>Name of the spawn location; default "StartTemple".</summary>
         public string SpawnLocationName { get; set; } = "StartTemple";
 
-        /// <summary>Location name prefixes that never count as island locations [§1.5.3]; default <see cref="DefaultIslandExcludeLocations"/>.</summary>
+        /// <summary>Location name prefixes that never count as island locations; default <see cref="DefaultIslandExcludeLocations"/>.</summary>
         public string[] IslandExcludeLocations { get; set; } = (string[])DefaultIslandExcludeLocations.Clone();
 
-        /// <summary>Safety margin around generated points in metres [constraints §1.5.3]; default 32 m.</summary>
+        /// <summary>Safety margin around generated points in metres; default 32 m.</summary>
         public float GeneratedMargin { get; set; } = 32f;
 
-        /// <summary>The default of IslandExcludeLocations [§1.5.3].</summary>
+        /// <summary>The default of IslandExcludeLocations.</summary>
         public static readonly string[] DefaultIslandExcludeLocations = new[] { "StartTemple", "Eikthyrnir", "GDKing", "Bonemass", "Dragonqueen", "GoblinKing", "Mistlands_DvergrBossEntrance", "FaderLocation", "Vendor_BlackForest", "Hildir_camp", "BogWitch_Camp" };
 
-        /// <summary>Whether the location counts as an island location [constraints §1.5.3]: named, radius at most 24 m, not the spawn location and not matching any prefix of <see cref="IslandExcludeLocations"/>.</summary>
+        /// <summary>Whether the location counts as an island location: named, radius at most 24 m, not the spawn location and not matching any prefix of <see cref="IslandExcludeLocations"/>.</summary>
         public bool IsIslandLocation(WorldLocation location)
         {
             // The negated test also rejects a NaN radius. A location with a null name never
@@ -185,7 +185,7 @@ namespace RiversAndLakes.Core
             return true;
         }
 
-        /// <summary>Splits a name list [constraints §1.5.3] at commas, semicolons and whitespace; names are trimmed and empty parts fall away.</summary>
+        /// <summary>Splits a name list at commas, semicolons and whitespace; names are trimmed and empty parts fall away.</summary>
         public static string[] ParseNames(string list)
         {
             // Null or empty input gives an empty array, never null.
@@ -202,19 +202,19 @@ namespace RiversAndLakes.Core
             return names.ToArray();
         }
 
-        /// <summary>Clamped maximum relief of the basins' bottom fills in metres [constraints §1.1].</summary>
+        /// <summary>Clamped maximum relief of the basins' bottom fills in metres.</summary>
         public float ClampedBasinMaxRelief { get { return float.IsNaN(BasinMaxRelief) ? 8f : Math.Max(2f, Math.Min(25f, BasinMaxRelief)); } }
 
-        /// <summary>Clamped minimum size of a basin lake in cells [constraints §1.1].</summary>
+        /// <summary>Clamped minimum size of a basin lake in cells.</summary>
         public float ClampedBasinMinArea { get { return float.IsNaN(BasinMinArea) ? 10000f : Math.Max(2500f, Math.Min(100000f, BasinMinArea)); } }
 
-        /// <summary>Clamped safety distance between basin lakes in cells [constraints §1.1].</summary>
+        /// <summary>Clamped safety distance between basin lakes in cells.</summary>
         public float ClampedBasinSpacing { get { return float.IsNaN(BasinSpacing) ? 250f : Math.Max(0f, Math.Min(2000f, BasinSpacing)); } }
 
-        /// <summary>Clamped lowest rim of a basin in metres [constraints §1.1].</summary>
+        /// <summary>Clamped lowest rim of a basin in metres.</summary>
         public float ClampedBasinMinHeight { get { return float.IsNaN(BasinMinHeight) ? 6f : Math.Max(1.5f, Math.Min(100f, BasinMinHeight)); } }
 
-        /// <summary>River islands [constraints §6.4]; default on.</summary>
+        /// <summary>River islands; default on.</summary>
         public bool RiverIslands { get; set; } = true;
 
         /// <summary>Drop creeks without a source; default on.</summary>
@@ -223,11 +223,11 @@ namespace RiversAndLakes.Core
         /// <summary>Allow lakes with two outlets; default on.</summary>
         public bool TwoOutletLakes { get; set; } = true;
 
-        /// <summary>River systems [constraints §1.5.3]; default 1.</summary>
+        /// <summary>River systems; default 1.</summary>
         public float RiverSystems { get; set; } = 1f;
 
-        /// <summary>Enclosed basin lakes [constraints §1.1]; default on.
-        /// BasinMaxRelief caps the relief of the bottom fill (2..25 m), BasinMinArea the size threshold (2500..100000), BasinSpacing the safety distance between finds (0..2000), BasinMinHeight the lowest rim (1.5..100 m) [constraints §1.1].</summary>
+        /// <summary>Enclosed basin lakes; default on.
+        /// BasinMaxRelief caps the relief of the bottom fill (2..25 m), BasinMinArea the size threshold (2500..100000), BasinSpacing the safety distance between finds (0..2000), BasinMinHeight the lowest rim (1.5..100 m).</summary>
         public bool BasinLakes { get; set; } = true;
         /// <summary>
         /// Raw basin inputs. Readers use the clamped getters above, where NaN falls back to 8,
@@ -238,19 +238,19 @@ namespace RiversAndLakes.Core
         public float BasinSpacing { get; set; } = 250f;
         public float BasinMinHeight { get; set; } = 6f;
 
-        /// <summary>River system width [constraints §3.2.2]; default 2.</summary>
+        /// <summary>River system width; default 2.</summary>
         public float RiverSystemWidth { get; set; } = 2f;
 
-        /// <summary>Multiplier of every system arm's flow [constraints §3.2.2]; default 2.5.</summary>
+        /// <summary>Multiplier of every system arm's flow; default 2.5.</summary>
         public float RiverSystemFlow { get; set; } = 2.5f;
 
-        /// <summary>Hill falls [constraints §3.2.1]: 0 off; default 3.</summary>
+        /// <summary>Hill falls: 0 off; default 3.</summary>
         public int HillFalls { get; set; } = 3;
 
-        /// <summary>Clamped value (1..4) [constraints §3.2.2].</summary>
+        /// <summary>Clamped value (1..4).</summary>
         public float ClampedRiverSystemWidth { get { return float.IsNaN(RiverSystemWidth) ? 1f : Math.Max(1f, Math.Min(4f, RiverSystemWidth)); } }
 
-        /// <summary>Clamped value (0..20) [constraints §3.2.1].</summary>
+        /// <summary>Clamped value (0..20).</summary>
         public int ClampedHillFalls { get { return Math.Max(0, Math.Min(20, HillFalls)); } }
 
         /// <summary>
@@ -258,13 +258,13 @@ namespace RiversAndLakes.Core
         /// </summary>
         public float ClampedRiverSystemFlow { get { return float.IsNaN(RiverSystemFlow) ? 1f : Math.Max(1f, Math.Min(4f, RiverSystemFlow)); } }
 
-        /// <summary>Clamped value (0..4) [constraints §3.2.2].</summary>
+        /// <summary>Clamped value (0..4).</summary>
         public float ClampedRiverSystems { get { return float.IsNaN(RiverSystems) ? 0f : Math.Max(0f, Math.Min(4f, RiverSystems)); } }
 
-        /// <summary>The waterfall tier of river and lake connections [constraints §3.1.2], default Few.</summary>
+        /// <summary>The waterfall tier of river and lake connections, default Few.</summary>
         public WorldGenWaterfalls Waterfalls { get; set; } = WorldGenWaterfalls.Few;
 
-        /// <summary>Minimum river width [constraints §1.2], clamped to at most 40; 0 or less turns it off.</summary>
+        /// <summary>Minimum river width, clamped to at most 40; 0 or less turns it off.</summary>
         public float ClampedMinRiverWidth { get { return MinRiverWidth > 0f ? Math.Min(40f, MinRiverWidth) : 0f; } }
         /// <summary>
         /// The default 0 leaves the minimum off. Through ClampedMinRiverWidth, NaN also reads as 0

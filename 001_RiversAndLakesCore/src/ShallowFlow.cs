@@ -1542,7 +1542,7 @@ namespace RiversAndLakes.Core {
                     if (nearQ > 0) {
                         // The critical depth is cbrt(q^2 / g), and the brink depth is 0.715 of it.
                         // For q = 1 this is 0.715 * 0.467, about 0.33.
-                        float nearWant = ShallowFlow.BrinkDepthRatio * (float)ShallowFlow.Cbrt(nearQ * nearQ / (double)ShallowFlow.Gravity);
+                        float nearWant = ShallowFlow.BrinkDepthRatio * (float)ShallowFlow.Cbrt(nearQ * nearQ / ShallowFlow.Gravity);
                         if (nearWant < plan) {
                             // The drawdown is brink depth at the lip and eases back to plan depth
                             // at the lip's reach. Cells outside any reach have no near lip and

@@ -146,7 +146,7 @@ namespace RiversAndLakes.Core
                     (islands ?? (islands = new List<CarveKeepOut>())).Add(keep);
                 }
             }
-            return islands == null ? (IReadOnlyList<CarveKeepOut>)Array.Empty<CarveKeepOut>() : islands.ToArray();
+            return islands == null ? Array.Empty<CarveKeepOut>() : islands.ToArray();
         }
 
         private static bool NearPolygon(Float2 p, IReadOnlyList<Float2> polygon, float distance)

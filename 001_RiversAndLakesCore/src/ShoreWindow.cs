@@ -208,7 +208,7 @@ namespace RiversAndLakes.Core
                 // plans' water can count as buried, and with no hill nothing is buried.
                 bool owned = body.PlanIndex < set[l].Plans.Count && set[l].Plans[body.PlanIndex].PlanId == body.PlanId;
                 Func<float, float, float, bool> buried = owned ? null
-                    : (Func<float, float, float, bool>)((x, z, water) => hill != null && hill(x, z) - water >= BuriedDepth);
+                    : (x, z, water) => hill != null && hill(x, z) - water >= BuriedDepth;
                 // Without a block source the lattice is sampled over the whole frame; otherwise each zone of the
                 // frame the lattice reaches is fetched as a block.
                 if (blocks == null)

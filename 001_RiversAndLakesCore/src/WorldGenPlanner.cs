@@ -52,7 +52,7 @@ namespace RiversAndLakes.Core
             basins = settings.BasinLakes ? BasinLakes.Pick(grid, settings) : null;
             double basinMs = timer.Elapsed.TotalMilliseconds;
             timer.Restart();
-            hydrology = WorldHydrology.Compute(basins != null ? (WorldGrid)basins.Burned : grid, settings);
+            hydrology = WorldHydrology.Compute(basins != null ? basins.Burned : grid, settings);
             double hydrologyMs = timer.Elapsed.TotalMilliseconds;
             timer.Restart();
             // The network gets the basin lakes only when they were picked; otherwise it gets null.

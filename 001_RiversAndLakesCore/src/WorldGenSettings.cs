@@ -43,10 +43,10 @@ namespace RiversAndLakes.Core
             // A mask with no bit set gets the unmapped default.
             if (bits == 0) return WorldBiomeWater.Unknown;
             int index = 0;
-            while (((uint)bits & (1u << index)) == 0) index++;
+            while ((bits & (1u << index)) == 0) index++;
             WorldBiomeWater? water = waterOverrides[index];
             // An override wins. Otherwise the default of that single bit applies.
-            return water.HasValue ? water.GetValueOrDefault() : DefaultWater((WorldBiome)((uint)(1u << index)));
+            return water.HasValue ? water.GetValueOrDefault() : DefaultWater((WorldBiome)(1u << index));
         }
 
         public bool IsDry(WorldBiome biome)

@@ -603,7 +603,6 @@ namespace RiversAndLakes.Core {
                     }
                 }
             }
-            bool[] has = new bool[m * 4];
             bool[] closed = new bool[m * 4];
             int[] fallAt = new int[m * 4];
             double[] fallOut = new double[m * 4];
@@ -2159,7 +2158,6 @@ namespace RiversAndLakes.Core {
                 float maxSpeed = 0f;
                 double inflow = 0;
                 double outflow = 0;
-                double source = 0;
                 for (int f = 0; f < this.nf; f++) {
                     // Inflow faces report their fixed discharge.
                     if (this.kind[f] == FlowGraph.FaceInflow) {

@@ -43,7 +43,7 @@ namespace RiversAndLakes.Core.Waves {
             // Impact speed is sqrt(v² + 2·9.81·drop). For example, lip 2 m/s and drop 3 m give
             // sqrt(62.86) ≈ 7.93, a strength of 0.793 times the clear share. A 5.1 m drop from
             // rest already reaches 1.
-            return Sat((float)Math.Sqrt(speed * speed + 2f * 9.81f * Math.Max(0f, drop)) / FullImpactSpeed) * Sat(clearShare);
+            return Sat((float)Math.Sqrt(speed * speed + 2f * WaveConstants.WW_G * Math.Max(0f, drop)) / FullImpactSpeed) * Sat(clearShare);
         }
 
         /// <summary>How far a point sits ahead of the foot along the plunge direction (metres, clamped at 0).</summary>

@@ -214,7 +214,7 @@ namespace RiversAndLakes.Core.Waves
         {
             // The square root keeps spawn points uniform over the disc area rather than bunched at
             // its centre.
-            float a = Next() * 6.2831855f, d = radius * (float)Math.Sqrt(Next());
+            float a = Next() * WaveConstants.WW_TAU, d = radius * (float)Math.Sqrt(Next());
             float x = cx + d * (float)Math.Cos(a), z = cz + d * (float)Math.Sin(a);
             if ((spawnWhere != null && !spawnWhere(x, z)) || !surface.Sample(x, z, out float level, out float sx, out float sz)) return;
 

@@ -1,4 +1,5 @@
 using System;
+using static RiversAndLakes.Core.Waves.WaveConstants;
 
 namespace RiversAndLakes.Core.Waves
 {
@@ -107,14 +108,14 @@ namespace RiversAndLakes.Core.Waves
             float g = -0.24f * scale;
             // Frac keeps each product small before scaling by 2π, which limits float precision
             // loss at large coordinates.
-            float p1 = 6.2831855f * Frac(qx * a) + 6.2831855f * Frac(qz * b) + 0f;
-            float p2 = 6.2831855f * Frac(qx * c) + 6.2831855f * Frac(qz * d) + 1.3f;
-            float p3 = 6.2831855f * Frac(qx * e) + 6.2831855f * Frac(qz * g) + 2.9f;
+            float p1 = WW_TAU * Frac(qx * a) + WW_TAU * Frac(qz * b) + 0f;
+            float p2 = WW_TAU * Frac(qx * c) + WW_TAU * Frac(qz * d) + 1.3f;
+            float p3 = WW_TAU * Frac(qx * e) + WW_TAU * Frac(qz * g) + 2.9f;
             float c1 = Cos(p1), c2 = Cos(p2), c3 = Cos(p3);
-            // 0.57735 is 1/√3, so the sum of three unit sines keeps unit variance.
-            n = (Sin(p1) + Sin(p2) + Sin(p3)) * 0.57735026f;
-            gx = (c1 * a + c2 * c + c3 * e) * 6.2831855f * 0.57735026f;
-            gz = (c1 * b + c2 * d + c3 * g) * 6.2831855f * 0.57735026f;
+            // WW_INV_SQRT3 is 1/√3, so the sum of three unit sines keeps unit variance.
+            n = (Sin(p1) + Sin(p2) + Sin(p3)) * WW_INV_SQRT3;
+            gx = (c1 * a + c2 * c + c3 * e) * WW_TAU * WW_INV_SQRT3;
+            gz = (c1 * b + c2 * d + c3 * g) * WW_TAU * WW_INV_SQRT3;
         }
 
         // ── Lakes: shore-bound wave trains ──────────────────────────────────
@@ -137,7 +138,7 @@ namespace RiversAndLakes.Core.Waves
             // or take a root of a negative.
             float depth = Math.Max(H, u.Lake1.Z);
             // Shallow-water celerity √(g·h), capped; with depth 1 it is about 3.13 before the cap.
-            float fcr = Math.Min(Sqrt(9.81f * depth), u.Lake1.W);
+            float fcr = Math.Min(Sqrt(WW_G * depth), u.Lake1.W);
             // Shoaling gain, a fourth root of a reference depth over depth, kept between 1 and
             // Lake1.Y.
             float desc = Clamp(Sqrt(Sqrt(u.Lake1.X / depth)), 1f, u.Lake1.Y);
@@ -183,25 +184,25 @@ namespace RiversAndLakes.Core.Waves
             // Projecting the vertex onto the shore line makes the shore modulation constant along
             // each crest normal.
             float shoreX = v.X - d * crestX, shoreZ = v.Z - d * crestZ;
-            float shoreP01 = 6.2831855f * Frac(u.LakeShore.X * shoreX + 0.31f);
-            float shoreP02 = 6.2831855f * Frac(u.LakeShore.X * shoreX);
-            float shoreM01 = 6.2831855f * Frac(u.LakeShore.Y * shoreZ + 0.17f + 0.53f);
-            float shoreM02 = 6.2831855f * Frac(u.LakeShore.Y * shoreZ + 0.17f);
-            float shoreT = 6.2831855f * Frac(u.LakeShore.Z * (shoreX + shoreZ));
+            float shoreP01 = WW_TAU * Frac(u.LakeShore.X * shoreX + 0.31f);
+            float shoreP02 = WW_TAU * Frac(u.LakeShore.X * shoreX);
+            float shoreM01 = WW_TAU * Frac(u.LakeShore.Y * shoreZ + 0.17f + 0.53f);
+            float shoreM02 = WW_TAU * Frac(u.LakeShore.Y * shoreZ + 0.17f);
+            float shoreT = WW_TAU * Frac(u.LakeShore.Z * (shoreX + shoreZ));
             float shoreAmpX = u.LakeShoreAmp.X * Sin(shoreP02) + u.LakeShoreAmp.Y * Sin(shoreM02) + u.LakeShoreAmp.Z * Sin(shoreT);
             float shoreAmpZ = u.LakeShoreAmp.X * Sin(shoreP01) + u.LakeShoreAmp.Y * Sin(shoreM01) + u.LakeShoreAmp.Z * Sin(shoreT);
-            float shoreTauTerm = u.LakeShoreAmp.Z * Cos(shoreT) * 6.2831855f * u.LakeShore.Z;
-            float shoreGradX = u.LakeShoreAmp.X * Cos(shoreP02) * 6.2831855f * u.LakeShore.X + shoreTauTerm;
-            float shoreGradZ = u.LakeShoreAmp.Y * Cos(shoreM02) * 6.2831855f * u.LakeShore.Y + shoreTauTerm;
+            float shoreTauTerm = u.LakeShoreAmp.Z * Cos(shoreT) * WW_TAU * u.LakeShore.Z;
+            float shoreGradX = u.LakeShoreAmp.X * Cos(shoreP02) * WW_TAU * u.LakeShore.X + shoreTauTerm;
+            float shoreGradZ = u.LakeShoreAmp.Y * Cos(shoreM02) * WW_TAU * u.LakeShore.Y + shoreTauTerm;
             // The offset P01/M01 phases drive the second carrier; their gradients pair with it in
             // Tp2 below.
-            float shoreFalseTauGradX = u.LakeShoreAmp.X * Cos(shoreP01) * 6.2831855f * u.LakeShore.X + shoreTauTerm;
-            float shoreFalseTauGradZ = u.LakeShoreAmp.Y * Cos(shoreM01) * 6.2831855f * u.LakeShore.Y + shoreTauTerm;
+            float shoreFalseTauGradX = u.LakeShoreAmp.X * Cos(shoreP01) * WW_TAU * u.LakeShore.X + shoreTauTerm;
+            float shoreFalseTauGradZ = u.LakeShoreAmp.Y * Cos(shoreM01) * WW_TAU * u.LakeShore.Y + shoreTauTerm;
 
             // The two carriers, each with its own steepening and skew.
-            float p1 = 6.2831855f * Frac(f.Phase.X
+            float p1 = WW_TAU * Frac(f.Phase.X
                 + u.Lake2.X * tau + shoreAmpX);
-            float p2 = 6.2831855f * Frac(f.Phase.Y + u.Lake2.W
+            float p2 = WW_TAU * Frac(f.Phase.Y + u.Lake2.W
                 + u.Lake2.Y * tau + shoreAmpZ);
             float profile1, dpdt1, gamma1;
             WwProfile(p1, qm1, jump1, out profile1, out dpdt1, out gamma1);
@@ -214,10 +215,10 @@ namespace RiversAndLakes.Core.Waves
             float gn2 = shoreFalseTauGradX * crestX + shoreFalseTauGradZ * crestZ;
             // Phase gradient: the crest-normal travel term plus the shore modulation with its
             // crest-normal part removed, so the projection in gn is not counted twice.
-            float Tp1 = 6.2831855f * (u.Lake2.X * crestX * fSafe1 + shoreGradX - crestX * gn);
-            float Tp1z = 6.2831855f * (u.Lake2.X * crestZ * fSafe1 + shoreGradZ - crestZ * gn);
-            float Tp2 = 6.2831855f * (u.Lake2.Y * crestX * fSafe1 + shoreFalseTauGradX - crestX * gn2);
-            float Tp2z = 6.2831855f * (u.Lake2.Y * crestZ * fSafe1 + shoreFalseTauGradZ - crestZ * gn2);
+            float Tp1 = WW_TAU * (u.Lake2.X * crestX * fSafe1 + shoreGradX - crestX * gn);
+            float Tp1z = WW_TAU * (u.Lake2.X * crestZ * fSafe1 + shoreGradZ - crestZ * gn);
+            float Tp2 = WW_TAU * (u.Lake2.Y * crestX * fSafe1 + shoreFalseTauGradX - crestX * gn2);
+            float Tp2z = WW_TAU * (u.Lake2.Y * crestZ * fSafe1 + shoreFalseTauGradZ - crestZ * gn2);
             float kwNorm = k1Eff * profile1 + k2Eff * profile2;
             float omega1 = kf1 * (k1Eff * dpdt1 * Tp1 + k2Eff * dpdt2 * Tp2) + kfGd_k * kwNorm * crestX;
             float omega2 = kf1 * (k1Eff * dpdt1 * Tp1z + k2Eff * dpdt2 * Tp2z) + kfGd_k * kwNorm * crestZ;
@@ -390,12 +391,12 @@ namespace RiversAndLakes.Core.Waves
             float A = Math.Min(u.River0.X * vmag + u.River0.Y * turbulence, u.River0.Z) * vShape;
 
             // Eseam: flow path handoffs.
-            float fr = vmag / Sqrt(9.81f * Math.Max(v.H, 0.1f));
+            float fr = vmag / Sqrt(WW_G * Math.Max(v.H, 0.1f));
             float seamSmooth = Ss(0.5f, 0.9f, fr);
             float Wseam = Ss(u.River1.Y, u.River1.Z, vmag) * seamWidth * seamSmooth;
 
             // Hydraulic jump height.
-            float xc = vmag / Sqrt(9.81f * Math.Max(v.H, 1f));
+            float xc = vmag / Sqrt(WW_G * Math.Max(v.H, 1f));
             float Wt = Ss(1f, 1.3f, xc);
             A *= 1f - 0.4f * Wt;
             // The jump height is capped at 35% of the water depth.
@@ -422,11 +423,11 @@ namespace RiversAndLakes.Core.Waves
                 float velN = velX * crestX + velZ * crestZ;
                 // Only the velocity along the shore advects the transition noise.
                 float tangX = velX - velN * crestX, tangZ = velZ - velN * crestZ;
-                float trU = 6.2831855f * Frac(0.021f * transform_px);
-                float trV = 6.2831855f * Frac(0.017f * transform_pz);
+                float trU = WW_TAU * Frac(0.021f * transform_px);
+                float trV = WW_TAU * Frac(0.017f * transform_pz);
                 float trO = 2f * (0.5f + 0.25f * Sin(trU) + 0.25f * Sin(trV)) + 0.25f;
-                float trCx = 0.5f * Cos(trU) * 6.2831855f * 0.021f;
-                float trCz = 0.5f * Cos(trV) * 6.2831855f * 0.017f;
+                float trCx = 0.5f * Cos(trU) * WW_TAU * 0.021f;
+                float trCz = 0.5f * Cos(trV) * WW_TAU * 0.017f;
                 WwDualNoise(transform_px, transform_pz, tangX, tangZ, trO, trCx, trCz, f.Phase2.X, u.River2.Y, f.Jump.Z, f.Jump.W, u.River1.W, 0.8f, out float tn, out float tgx, out float tgz);
                 float tgn = tgx * crestX + tgz * crestZ;
                 float shape = tn + 0.3f * (tn * tn - 0.5f);
@@ -460,11 +461,11 @@ namespace RiversAndLakes.Core.Waves
             // NaN or zero sums also exit, keeping the shore transition already written.
             if (!(cliff > 0f) || !(A + Hj + Arol + Brol > 0f)) return;
 
-            float rU = 6.2831855f * Frac(0.021f * v.X);
-            float rV = 6.2831855f * Frac(0.017f * v.Z);
+            float rU = WW_TAU * Frac(0.021f * v.X);
+            float rV = WW_TAU * Frac(0.017f * v.Z);
             float riffleO = 2f * (0.5f + 0.25f * Sin(rU) + 0.25f * Sin(rV));
-            float riffleCx = 0.5f * Cos(rU) * 6.2831855f * 0.021f;
-            float riffleCy = 0.5f * Cos(rV) * 6.2831855f * 0.017f;
+            float riffleCx = 0.5f * Cos(rU) * WW_TAU * 0.021f;
+            float riffleCy = 0.5f * Cos(rV) * WW_TAU * 0.017f;
             WwDualNoise(v.X, v.Z, velX, velZ, riffleO, riffleCx, riffleCy, f.Phase.Z, u.River0.W, f.Jump.X, f.Jump.Y, u.River1.W, 0.7f, out float fburn, out float fbpx, out float fbpz);
             float fineN = 0f, fbpGx = 0f, fbpGz = 0f;
             if (Brol > 0f)
@@ -472,12 +473,12 @@ namespace RiversAndLakes.Core.Waves
 
             // The jump's standing wave, its wavelength from the flow speed
             // clamped to [2, 9].
-            float cpw = Clamp(6.2831855f * vmag * vmag / 9.81f, 2f, 9f);
-            float cwp = psi + 0.1f * Sin(6.2831855f * Frac(f.Phase.W + 0.05f * psi));
+            float cpw = Clamp(WW_TAU * vmag * vmag / WW_G, 2f, 9f);
+            float cwp = psi + 0.1f * Sin(WW_TAU * Frac(f.Phase.W + 0.05f * psi));
             float cpv = 0.8f * cpw;
-            float cpx = 6.2831855f * Frac(depth / cpv);
+            float cpx = WW_TAU * Frac(depth / cpv);
             float cph = 0.65f + 0.35f * Cos(cpx);
-            float cpTh = 6.2831855f * Frac(cwp);
+            float cpTh = WW_TAU * Frac(cwp);
             float spacingAdj = v.Spacing > 0f ? cpw / v.Spacing : 0f;
             float spreadGradm = 0.6f * Ss(0.5f, 1.2f, fr) * Sat((spacingAdj - 10f) / 14f);
             // Steepening needs 10 to 24 spacings per wavelength and a Froude ratio over 0.5, so
@@ -507,12 +508,12 @@ namespace RiversAndLakes.Core.Waves
             float th2 = 2f * cwp + dcd * lateral / dcw + 0.15f * sn2;
             float obliqueSpacing = v.Spacing > 0f ? dcw / Sqrt(1f + dcx) / v.Spacing : 0f;
             float obliqueKap = 0.85f * Ss(0.5f, 1.2f, fr) * Sat((obliqueSpacing - 10f) / 14f);
-            WwProfile(6.2831855f * Frac(th1) + 1.5707964f, obliqueKap, 0f, out float dph1n, out float dpr1, out float dm1);
-            WwProfile(6.2831855f * Frac(th2) + 1.5707964f, obliqueKap, 0f, out float dph2n, out float dpr2, out float dm2);
+            WwProfile(WW_TAU * Frac(th1) + 1.5707964f, obliqueKap, 0f, out float dph1n, out float dpr1, out float dm1);
+            WwProfile(WW_TAU * Frac(th2) + 1.5707964f, obliqueKap, 0f, out float dph2n, out float dpr2, out float dm2);
             // Golden-ratio hashing of the crest index switches single crests on or off, so the
             // pattern breaks up.
-            float riv = Sat(0.5f + 0.8f * Sin(6.2831855f * Frac((float)Math.Floor(th1 + 0.5f) * 0.618034f)));
-            float riv2 = Sat(0.5f + 0.8f * Sin(6.2831855f * Frac((float)Math.Floor(th2 + 0.5f) * 0.618034f + 0.5f)));
+            float riv = Sat(0.5f + 0.8f * Sin(WW_TAU * Frac((float)Math.Floor(th1 + 0.5f) * 0.618034f)));
+            float riv2 = Sat(0.5f + 0.8f * Sin(WW_TAU * Frac((float)Math.Floor(th2 + 0.5f) * 0.618034f + 0.5f)));
             dph1n = riv * (dph1n + 1f + dm1) - 0.5f * (1f + dm1);
             dph2n = riv2 * (dph2n + 1f + dm2) - 0.5f * (1f + dm2);
             dpr1 = riv * dpr1;
@@ -522,8 +523,8 @@ namespace RiversAndLakes.Core.Waves
             float jumpFoam = Sat(crn * cph) * (1f - Wt) + Sat(dph1n) * Sat(dph2n) * lobe1S * lobe2S * Wt;
             // The along-flow slope is divided by the speed because it is spread along velX, velZ,
             // not along a unit vector.
-            float alongV = (dprn * 6.2831855f * cph / cpw * (1f - Wt) + 0.5f * (dpr1 * lobe1S + dpr2 * lobe2S) * 6.2831855f / dcw * Wt) / Math.Max(vmag, 0.0001f);
-            float alongN = -crn * 0.35f * Sin(cpx) * 6.2831855f / cpv * (1f - Wt) + 0.5f * (dpr1 * lobe1S - dpr2 * lobe2S) * 6.2831855f * dcd / dcw * Wt;
+            float alongV = (dprn * WW_TAU * cph / cpw * (1f - Wt) + 0.5f * (dpr1 * lobe1S + dpr2 * lobe2S) * WW_TAU / dcw * Wt) / Math.Max(vmag, 0.0001f);
+            float alongN = -crn * 0.35f * Sin(cpx) * WW_TAU / cpv * (1f - Wt) + 0.5f * (dpr1 * lobe1S - dpr2 * lobe2S) * WW_TAU * dcd / dcw * Wt;
             const float noisePhase = 0.9424779f;
             float np1 = 0.5f * Wt * (dpr1 * lobe1S * noisePhase);
             float np2 = 0.5f * Wt * (dpr2 * lobe2S * noisePhase);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace RiversAndLakes.Core
 {
     /// <summary>
-    /// One basin's shaped water - see ShapedNetwork.cs.
+    /// One basin's shaped water - see RiverShaping.Basins.
     /// </summary>
     public sealed class ShapedBasin
     {

@@ -3,7 +3,7 @@ using System.Linq;
 namespace RiversAndLakes.Core
 {
     /// <summary>
-    /// Shaping effort accumulated over every basin - see Shape and ShapeSpatial.
+    /// Shaping effort accumulated over every basin - see RiverShaping.Shape.
     /// </summary>
     public sealed class ShapingStats
     {

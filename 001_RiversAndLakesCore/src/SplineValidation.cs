@@ -97,7 +97,7 @@ namespace RiversAndLakes.Core
         /// frame axis — without it the banks sit square to the centreline
         /// while the solid runs along the turning parallel, and a valid
         /// winding tests as crossed (or a true crossing as clear). Pass the
-        /// runtime's frame axis (<c>RiverSplineBuilder.LastPlanSectionRights</c>).
+        /// runtime's frame axis (<c>RiverShape.SectionRights</c>).
         /// <para>A plane crossing under one level is an overpass: panels
         /// whose knot-level ranges <see cref="StackRules.RangesStack">stack</see>
         /// do not count — pass the river's sampled heights.</para>

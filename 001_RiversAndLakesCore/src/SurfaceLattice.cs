@@ -1333,14 +1333,14 @@ namespace RiversAndLakes.Core
         {
             // Counts are snapshotted because MirrorFold adds folds to other charts; only the
             // original folds drive mirroring.
-            int[] closers = new int[charts.Count];
+            int[] foldCounts = new int[charts.Count];
             for (int id = 0; id < charts.Count; id++)
-                closers[id] = charts[id].Folds.Count;
+                foldCounts[id] = charts[id].Folds.Count;
 
             for (int id = 0; id < charts.Count; id++)
             {
                 Chart chart = charts[id];
-                for (int f = 0; f < closers[id]; f++)
+                for (int f = 0; f < foldCounts[id]; f++)
                 {
                     int at = chart.Folds[f];
                     int i = chart.MinI + at % chart.Width;

@@ -176,8 +176,8 @@ namespace RiversAndLakes.Core
                 // Cells are matched by column and a tight 0.05 level tolerance, so a level shift
                 // counts as a new cell.
                 int p = previous != null ? previous.Graph.CellAt(i, j, Graph.Level[c], 0.05f) : -1;
-                bool carca = Carried.Age != null;
-                bool carcaP = previous != null && previous.Carried.Age != null;
+                bool hasAge = Carried.Age != null;
+                bool previousHasAge = previous != null && previous.Carried.Age != null;
                 if (p < 0 || Math.Abs(VelocityX[c] - previous.VelocityX[p]) > tolerance
                     || Math.Abs(VelocityZ[c] - previous.VelocityZ[p]) > tolerance
                     || Math.Abs(Carried.Foam[c] - previous.Carried.Foam[p]) > tolerance
@@ -187,8 +187,8 @@ namespace RiversAndLakes.Core
                     || Math.Abs(SetUp[c] - previous.SetUp[p]) > tolerance
                     || KnownGround(c) != previous.KnownGround(p)
                     || (KnownGround(c) && Math.Abs((Graph.Level[c] - Graph.Depth[c]) - (previous.Graph.Level[p] - previous.Graph.Depth[p])) > BedTolerance)
-                    || carca != carcaP
-                    || (carca && (Math.Abs(Carried.Divergence[c] - previous.Carried.Divergence[p]) > 2 * tolerance
+                    || hasAge != previousHasAge
+                    || (hasAge && (Math.Abs(Carried.Divergence[c] - previous.Carried.Divergence[p]) > 2 * tolerance
                                   || Math.Abs(Carried.Age[c] - previous.Carried.Age[p]) > LavaAgeTolerance
                                   || Math.Abs(Carried.Label[c] - previous.Carried.Label[p]) > LavaLabelTolerance)))
                 {
@@ -319,7 +319,7 @@ namespace RiversAndLakes.Core
                 if (m.Flow == null || m.Samples == null || m.HalfWidths == null || m.Levels == null) continue;
                 int count = m.Samples.Count;
                 var speeds = new float[count];
-                var mvx = new float[count];
+                var alongSpeeds = new float[count];
                 // speed keeps its last value, so a sample that misses the grid inherits the
                 // previous sample's speed.
                 float speed = 0;
@@ -333,7 +333,7 @@ namespace RiversAndLakes.Core
                     Stencil st = overlay.Probe(sample.X, m.Levels[s], sample.Z);
                     // NaN marks samples whose along-channel speed is undefined. NaN fails every
                     // comparison, so Against never reports them.
-                    mvx[s] = float.NaN;
+                    alongSpeeds[s] = float.NaN;
                     if (st.Found)
                     {
                         float u = st.Of(velocityX);
@@ -342,13 +342,13 @@ namespace RiversAndLakes.Core
                         sampled = true;
                         if (directions != null && directions.Length == count && Directed(m, directions, s) && OwnWater(graph, st, mi))
                         {
-                            mvx[s] = u * directions[s].X + v * directions[s].Z;
+                            alongSpeeds[s] = u * directions[s].X + v * directions[s].Z;
                         }
                     }
                     speeds[s] = speed;
                 }
                 if (!sampled) continue;
-                along[m.PlanId] = mvx;
+                along[m.PlanId] = alongSpeeds;
                 if (still != null) stillRuns[m.PlanId] = still;
                 FlowSource old = previous != null ? previous.SourceOf(m.PlanId) : null;
                 // Speeds within RefreshTolerance of the previous solve are held at their old

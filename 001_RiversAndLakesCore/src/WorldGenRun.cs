@@ -57,7 +57,7 @@ namespace RiversAndLakes.Core
                 // enumerator throw.
                 foreach (WorldGenGroupState group in Groups)
                 {
-                    foreach (WorldGenPlaced punch in group.Placed) yield return punch;
+                    foreach (WorldGenPlaced piece in group.Placed) yield return piece;
                 }
             }
         }

@@ -496,8 +496,8 @@ namespace RiversAndLakes.Core {
                     // flat assigned earlier, so the chains end on routed cells without cycles.
                     Direction[nb] = (sbyte)(d + 4 & 7); // back to the cell touched from
                     // On equal terrain, cells farther from higher ground pop first.
-                    long trie = dist[nb] < 0 ? 1L << 30 : Math.Max(0L, (1L << 30) - dist[nb]);
-                    rough.Push(Grid.Heights[nb], trie << 32 | Permute((uint)nb, seed), nb);
+                    long tieBreak = dist[nb] < 0 ? 1L << 30 : Math.Max(0L, (1L << 30) - dist[nb]);
+                    rough.Push(Grid.Heights[nb], tieBreak << 32 | Permute((uint)nb, seed), nb);
                 }
             }
             // Flats the walk never reached stay unrouted.

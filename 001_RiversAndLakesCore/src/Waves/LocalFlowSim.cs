@@ -760,10 +760,10 @@ namespace RiversAndLakes.Core.Waves
             float slow = LocalWaveSim.ValueNoise(x / BoilScale, z / BoilScale, t / BoilPeriod, seed);
             float fast = LocalWaveSim.ValueNoise(x * 2f / BoilScale, z * 2f / BoilScale,
                 t * 2f / BoilPeriod, seed + 1u);
-            float fertile = swirl ? SwirlStrength : BoilHead;
+            float strength = swirl ? SwirlStrength : BoilHead;
             // The second octave has half the weight. Dividing by 1.5 keeps the sum in the first
             // octave's range.
-            return share * fertile * ((slow + 0.5f * fast) * (2f / 3f));
+            return share * strength * ((slow + 0.5f * fast) * (2f / 3f));
         }
 
         /// <summary>The boil field's change over the step (Boil).</summary>

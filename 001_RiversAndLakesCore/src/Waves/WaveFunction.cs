@@ -141,8 +141,8 @@ namespace RiversAndLakes.Core.Waves
             float fcr = Math.Min(Sqrt(WW_G * depth), u.Lake1.W);
             // Shoaling gain, a fourth root of a reference depth over depth, kept between 1 and
             // Lake1.Y.
-            float desc = Clamp(Sqrt(Sqrt(u.Lake1.X / depth)), 1f, u.Lake1.Y);
-            float A0 = env * desc;
+            float shoaling = Clamp(Sqrt(Sqrt(u.Lake1.X / depth)), 1f, u.Lake1.Y);
+            float A0 = env * shoaling;
 
             float Ap = u.Lake0.W * Math.Max(H, 0f);
             float A04 = A0 * A0 * A0 * A0;

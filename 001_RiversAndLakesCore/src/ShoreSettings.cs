@@ -99,11 +99,11 @@ namespace RiversAndLakes.Core
         public ShoreSettings Clamped()
         {
             // Every fallback lies inside its range, so the result always satisfies InRange.
-            return new ShoreSettings(Clamp(Depth, MinDepth, MaxDepth, 2f), Clamp(Jitter, 0f, 1f, 0.4f), Clamp(Slope, MinSlope, MaxSlope, 0.35f), Clamp(BankHeight, 0f, MaxBankHeight, 0f), Clamp(BankVariation, 0f, MaxBankVariation, 0f), Clamp(Bends, 0f, 1f, DefaultBends), Clamp(PaintWidth, 0.5f, 1.5f, 1f), Clamp(Reeds, 0f, 2f, 1f), Clamp(Pebbles, 0f, 2f, 1f), Seed);
+            return new ShoreSettings(Clamp(Depth, MinDepth, MaxDepth, 2f), Clamp(Jitter, 0f, 1f, 0.4f), Clamp(Slope, MinSlope, MaxSlope, 0.35f), Clamp(BankHeight, 0f, MaxBankHeight, 0f), Clamp(BankVariation, 0f, MaxBankVariation, 0f), Clamp(Bends, 0f, 1f, DefaultBends), Clamp(PaintWidth, MinPaintWidth, MaxPaintWidth, 1f), Clamp(Reeds, 0f, MaxScatter, 1f), Clamp(Pebbles, 0f, MaxScatter, 1f), Seed);
         }
 
         /// <summary>True when every value is within its documented range.</summary>
-        public bool InRange => Depth >= MinDepth && Depth <= MaxDepth && Jitter >= 0f && Jitter <= 1f && Slope >= MinSlope && Slope <= MaxSlope && BankHeight >= 0f && BankHeight <= MaxBankHeight && BankVariation >= 0f && BankVariation <= MaxBankVariation && Bends >= 0f && Bends <= 1f && PaintWidth >= 0.5f && PaintWidth <= 1.5f && Reeds >= 0f && Reeds <= 2f && Pebbles >= 0f && Pebbles <= 2f;
+        public bool InRange => Depth >= MinDepth && Depth <= MaxDepth && Jitter >= 0f && Jitter <= 1f && Slope >= MinSlope && Slope <= MaxSlope && BankHeight >= 0f && BankHeight <= MaxBankHeight && BankVariation >= 0f && BankVariation <= MaxBankVariation && Bends >= 0f && Bends <= 1f && PaintWidth >= MinPaintWidth && PaintWidth <= MaxPaintWidth && Reeds >= 0f && Reeds <= MaxScatter && Pebbles >= 0f && Pebbles <= MaxScatter;
 
         public ShoreSettings WithDepth(float depth) { return new ShoreSettings(depth, Jitter, Slope, BankHeight, BankVariation, Bends, PaintWidth, Reeds, Pebbles, Seed); }
         public ShoreSettings WithJitter(float jitter) { return new ShoreSettings(Depth, jitter, Slope, BankHeight, BankVariation, Bends, PaintWidth, Reeds, Pebbles, Seed); }

@@ -334,7 +334,7 @@ namespace RiversAndLakes.Core.Waves
                     float sa = 0f, sb = 0f, sc = 0f, sw = 0f, w = 0f;
                     // A 19-tap kernel of the form (1−u²)². For t = ±9, u = 0.9 gives a weight of
                     // about 0.036. Taps outside the grid are clamped to the edge.
-                    for (int t = -9; t <= 9; t++)
+                    for (int t = -LowPassRadius; t <= LowPassRadius; t++)
                     {
                         float u = t / 10f;
                         float g = (1f - u * u) * (1f - u * u);
@@ -378,7 +378,7 @@ namespace RiversAndLakes.Core.Waves
             float weight = LowLerp(low, lowSize, 3, x0, x1, z0, z1, fx, fz);
             // Channels are divided by the blurred coverage, which undoes the mask weighting.
             // Near-empty coverage would blow up, so it is reported as uncovered.
-            if (!(weight > 0.001f)) { a = 0f; b = 0f; c = 0f; return false; }
+            if (!(weight > LowWeightMin)) { a = 0f; b = 0f; c = 0f; return false; }
             a = LowLerp(low, lowSize, 0, x0, x1, z0, z1, fx, fz) / weight;
             b = LowLerp(low, lowSize, 1, x0, x1, z0, z1, fx, fz) / weight;
             c = LowLerp(low, lowSize, 2, x0, x1, z0, z1, fx, fz) / weight;

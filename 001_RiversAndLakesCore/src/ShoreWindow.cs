@@ -527,7 +527,7 @@ namespace RiversAndLakes.Core
                     float water = field.Water[k];
                     // The negated test also skips points whose signed distance is NaN, along with
                     // those at or below -3.
-                    if (field.Foreign[k] || float.IsNaN(water) || !(field.Signed[k] > -3f))
+                    if (field.Foreign[k] || float.IsNaN(water) || !(field.Signed[k] > -RoomReach))
                     {
                         continue;
                     }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace RiversAndLakes.Core
 {
     /// <summary>
-    /// The pure shared half of colonies 12–13's scatter: the reed / pebble density
+    /// The pure shared half of the shore scatter: the reed / pebble density
     /// tables, the bank-point readers and the deterministic candidate hash.
     /// </summary>
     public static class ShoreScatter
@@ -66,7 +66,7 @@ namespace RiversAndLakes.Core
         /// <summary>The clump noise's 1 − smoothstep aperture: a clump's size in cells.</summary>
         public const float ReedClumpCell = 9f;
 
-        /// <summary>The avalanche surface's lower edge (its stand floor).</summary>
+        /// <summary>The lowest ground normal Y on which reeds stand.</summary>
         public const float ReedMinNormalY = 0.87f;
 
         /// <summary>The pebble layer's deep edge in metres under the projection.</summary>
@@ -102,7 +102,7 @@ namespace RiversAndLakes.Core
         /// <summary>The clump noise's 1 − smoothstep aperture: a clump's size in cells.</summary>
         public const float PebbleClumpCell = 4f;
 
-        public const float PebbleMinNormalY = 0.85f;    // the base dune's surface: deliberate pebbling above the fine noise field's own topple stand (colony 12)
+        public const float PebbleMinNormalY = 0.85f;    // the lowest ground normal Y on which pebbles stand
 
         /// <summary>The clump noise's seed offset from the density key (a reserved range).</summary>
         public const int ClumpSeedOffset = 9467;
@@ -201,7 +201,7 @@ namespace RiversAndLakes.Core
             return site;
         }
 
-        /// <summary>ApplyOne's count gate: layer 0 the reed-sane wedge, layer 1 the dry riffles.</summary>
+        /// <summary>PlanScatter's count gate: layer 0 the reed-sane wedge, layer 1 the dry riffles.</summary>
         public static bool MayHold(ScatterLayer layer, ScatterSite site)
         {
             // A NaN or non-positive amount holds nothing.
@@ -211,7 +211,7 @@ namespace RiversAndLakes.Core
                 : !site.Lake && site.Riffle > PebbleRiffleFrom && site.SEff >= PebbleLandmost;
         }
 
-        /// <summary>ApplyOne's composed density at one spot between the bank and the water.</summary>
+        /// <summary>PlanScatter's composed density at one spot between the bank and the water.</summary>
         public static float Density(ScatterLayer layer, ScatterSite site,
             float groundY, float normalY)
         {
@@ -294,7 +294,7 @@ namespace RiversAndLakes.Core
             scale01 = Unit(h, 5u);
         }
 
-        /// <summary>Rule 3's fixed-order prefix shuffle (ApplyOne's, layer salted), keyed by the home generation-cell.</summary>
+        /// <summary>The fixed-order prefix shuffle (PlanScatter's, layer salted), keyed by the home generation-cell.</summary>
         public static void Shuffle<T>(IList<T> items, int count, int keyX, int keyZ,
             ScatterLayer layer)
         {
@@ -344,7 +344,7 @@ namespace RiversAndLakes.Core
             r = carved ? ShoreCarve.Riffle(tile, k, s) : 0f;
         }
 
-        /// <summary>|∇Level| through ApplyOne's neighbour substitutions, with the blurred Water field's O(1) reads.</summary>
+        /// <summary>|∇Level| through the neighbour substitutions, with the blurred Water field's O(1) reads.</summary>
         static float LevelSlope(ShoreCarveField tile, int i, int j)
         {
             int width = tile.Width;

@@ -188,7 +188,7 @@ namespace RiversAndLakes.Core
         private const float FoldEdge = 0.5f;
 
         /// <summary>
-        /// Unused in the shown code.
+        /// Unused.
         /// </summary>
         public const int ChartWindow = 4;
 

@@ -499,10 +499,10 @@ namespace RiversAndLakes.Core.Waves
             // Churn: the swirl's change over the step
             if (churn != null) qx2 += Swirl(churn, fx, fz, axisX, Dx, clock, dt);
             // The pull toward the low grid's target where both are covered
-            float bedA, flux, cxv, cz2, fw2;
-            if (SampleLow(low, s.LowSize, OriginX, OriginZ, fx, fz, out fw2, out flux, out cxv)
-                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, fx, fz, out fw2, out cz2, out bedA))
-                qx2 -= dt * 2f * (axisX ? flux - cz2 : cxv - bedA);
+            float targetZ, lowX, lowZ, targetX;
+            if (SampleLow(low, s.LowSize, OriginX, OriginZ, fx, fz, out _, out lowX, out lowZ)
+                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, fx, fz, out _, out targetX, out targetZ))
+                qx2 -= dt * 2f * (axisX ? lowX - targetX : lowZ - targetZ);
             float rf = Math.Max(s.Relax[k], s.Relax[k1]);
             if (churn != null) rf = PlungeRelax(churn, rf, fx, fz);
             float u0 = axisX ? s.Ux[k] : s.Uz[k];
@@ -598,11 +598,11 @@ namespace RiversAndLakes.Core.Waves
             // Boil applies only to cells that still hold water.
             if (churn != null && v > 0f)
                 v = Math.Max(v + Boil(churn, CellX(i), CellZ(j), clock, dt), 0f);
-            float bedA, flux, cxv, cz2, fw2;
+            float targetLevel, lowLevel;
             if (s.Mask[k] > 0f
-                && SampleLow(low, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out fw2, out flux, out cxv)
-                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out bedA, out cz2, out cxv))
-                v = Math.Max(v - dt * 2f * (fw2 - bedA), 0f);
+                && SampleLow(low, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out lowLevel, out _, out _)
+                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out targetLevel, out _, out _))
+                v = Math.Max(v - dt * 2f * (lowLevel - targetLevel), 0f);
             float r = s.Relax[k];
             if (churn != null) r = PlungeRelax(churn, r, CellX(i), CellZ(j));
             // This uses the same implicit relaxation factor as Momentum, toward the static depth.
@@ -713,14 +713,14 @@ namespace RiversAndLakes.Core.Waves
                 for (int i = 0; i < N; i++)
                 {
                     int k = j * N + i;
-                    float flux = 0f, bedA = 0f, ce, ny;
+                    float lowLevel = 0f, targetLevel = 0f;
                     bool covered = statics.Mask[k] > 0f
-                        && SampleLow(low, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out flux, out ce, out ny)
-                        && SampleLow(statics.Target, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out bedA, out ny, out ce);
+                        && SampleLow(low, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out lowLevel, out _, out _)
+                        && SampleLow(statics.Target, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out targetLevel, out _, out _);
                     if (!covered) continue;
                     // The offset of the low grid from the target and the setup detail are removed,
                     // which leaves the local detail.
-                    float v = H[k] - statics.Depth[k] - (flux - bedA) - statics.SetUpDetail[k];
+                    float v = H[k] - statics.Depth[k] - (lowLevel - targetLevel) - statics.SetUpDetail[k];
                     // The amplitude is limited to 0.4 of the static depth. Cells with no static
                     // depth show nothing.
                     float cap = Math.Min(maxAmplitude, CapPerDepth * statics.Depth[k]);

@@ -29,14 +29,14 @@ namespace RiversAndLakes.Core.Waves
             // k − n.
             if (i < 1 || j < 1 || i > n - 2 || j > n - 2) return 0f;
             int k = j * n + i;
-            float a, target, flux, ny;
+            float lowLevel, targetLevel;
             if (!(statics.Mask[k] > 0f)
-                || !LocalFlowSim.SampleLow(low, statics.LowSize, sim.OriginX, sim.OriginZ, sim.CellX(i), sim.CellZ(j), out a, out flux, out ny)
-                || !LocalFlowSim.SampleLow(statics.Target, statics.LowSize, sim.OriginX, sim.OriginZ, sim.CellX(i), sim.CellZ(j), out target, out ny, out flux))
+                || !LocalFlowSim.SampleLow(low, statics.LowSize, sim.OriginX, sim.OriginZ, sim.CellX(i), sim.CellZ(j), out lowLevel, out _, out _)
+                || !LocalFlowSim.SampleLow(statics.Target, statics.LowSize, sim.OriginX, sim.OriginZ, sim.CellX(i), sim.CellZ(j), out targetLevel, out _, out _))
                 return 0f;
             // Spray starts at a pile of 0.1 m and reaches full strength at 0.4 m. The same
             // low-grid and setup removal as Output is applied.
-            float v = Smooth((sim.H[k] - statics.Depth[k] - (a - target) - statics.SetUpDetail[k] - PileMin) / (PileFull - PileMin))
+            float v = Smooth((sim.H[k] - statics.Depth[k] - (lowLevel - targetLevel) - statics.SetUpDetail[k] - PileMin) / (PileFull - PileMin))
                 * Smooth((StaticSpeed(statics, k) - SpeedMin) / (SpeedFull - SpeedMin))
                 * Ahead(sim, statics, i, j);
             float wet = Sat(sim.H[k] / LocalFlowSim.WetDepth);

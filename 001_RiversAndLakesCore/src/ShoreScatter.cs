@@ -42,7 +42,7 @@ namespace RiversAndLakes.Core
         /// <summary>The paint shader's neutral bend weight (bend 0 paints narrowest).</summary>
         public const float ReedNeutral = 0.4f;
 
-        /// <summary>The paint shader's fully werbewide bend weight.</summary>
+        /// <summary>The paint shader's fully widened bend weight.</summary>
         public const float ReedBarFull = 0.6f;
 
         /// <summary>The bias never cuts the census below its uniform minimum.</summary>

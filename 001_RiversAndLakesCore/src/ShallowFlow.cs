@@ -603,7 +603,6 @@ namespace RiversAndLakes.Core {
                     }
                 }
             }
-            bool[] has = new bool[m * 4];
             bool[] closed = new bool[m * 4];
             int[] fallAt = new int[m * 4];
             double[] fallOut = new double[m * 4];
@@ -1542,7 +1541,7 @@ namespace RiversAndLakes.Core {
                     if (nearQ > 0) {
                         // The critical depth is cbrt(q^2 / g), and the brink depth is 0.715 of it.
                         // For q = 1 this is 0.715 * 0.467, about 0.33.
-                        float nearWant = ShallowFlow.BrinkDepthRatio * (float)ShallowFlow.Cbrt(nearQ * nearQ / (double)ShallowFlow.Gravity);
+                        float nearWant = ShallowFlow.BrinkDepthRatio * (float)ShallowFlow.Cbrt(nearQ * nearQ / ShallowFlow.Gravity);
                         if (nearWant < plan) {
                             // The drawdown is brink depth at the lip and eases back to plan depth
                             // at the lip's reach. Cells outside any reach have no near lip and
@@ -2159,7 +2158,6 @@ namespace RiversAndLakes.Core {
                 float maxSpeed = 0f;
                 double inflow = 0;
                 double outflow = 0;
-                double source = 0;
                 for (int f = 0; f < this.nf; f++) {
                     // Inflow faces report their fixed discharge.
                     if (this.kind[f] == FlowGraph.FaceInflow) {

@@ -208,7 +208,7 @@ namespace RiversAndLakes.Core
                 // plans' water can count as buried, and with no hill nothing is buried.
                 bool owned = body.PlanIndex < set[l].Plans.Count && set[l].Plans[body.PlanIndex].PlanId == body.PlanId;
                 Func<float, float, float, bool> buried = owned ? null
-                    : (Func<float, float, float, bool>)((x, z, water) => hill != null && hill(x, z) - water >= BuriedDepth);
+                    : (x, z, water) => hill != null && hill(x, z) - water >= BuriedDepth;
                 // Without a block source the lattice is sampled over the whole frame; otherwise each zone of the
                 // frame the lattice reaches is fetched as a block.
                 if (blocks == null)
@@ -527,7 +527,7 @@ namespace RiversAndLakes.Core
                     float water = field.Water[k];
                     // The negated test also skips points whose signed distance is NaN, along with
                     // those at or below -3.
-                    if (field.Foreign[k] || float.IsNaN(water) || !(field.Signed[k] > -3f))
+                    if (field.Foreign[k] || float.IsNaN(water) || !(field.Signed[k] > -RoomReach))
                     {
                         continue;
                     }

@@ -334,7 +334,7 @@ namespace RiversAndLakes.Core.Waves
                     float sa = 0f, sb = 0f, sc = 0f, sw = 0f, w = 0f;
                     // A 19-tap kernel of the form (1−u²)². For t = ±9, u = 0.9 gives a weight of
                     // about 0.036. Taps outside the grid are clamped to the edge.
-                    for (int t = -9; t <= 9; t++)
+                    for (int t = -LowPassRadius; t <= LowPassRadius; t++)
                     {
                         float u = t / 10f;
                         float g = (1f - u * u) * (1f - u * u);
@@ -378,7 +378,7 @@ namespace RiversAndLakes.Core.Waves
             float weight = LowLerp(low, lowSize, 3, x0, x1, z0, z1, fx, fz);
             // Channels are divided by the blurred coverage, which undoes the mask weighting.
             // Near-empty coverage would blow up, so it is reported as uncovered.
-            if (!(weight > 0.001f)) { a = 0f; b = 0f; c = 0f; return false; }
+            if (!(weight > LowWeightMin)) { a = 0f; b = 0f; c = 0f; return false; }
             a = LowLerp(low, lowSize, 0, x0, x1, z0, z1, fx, fz) / weight;
             b = LowLerp(low, lowSize, 1, x0, x1, z0, z1, fx, fz) / weight;
             c = LowLerp(low, lowSize, 2, x0, x1, z0, z1, fx, fz) / weight;
@@ -499,10 +499,10 @@ namespace RiversAndLakes.Core.Waves
             // Churn: the swirl's change over the step
             if (churn != null) qx2 += Swirl(churn, fx, fz, axisX, Dx, clock, dt);
             // The pull toward the low grid's target where both are covered
-            float bedA, flux, cxv, cz2, fw2;
-            if (SampleLow(low, s.LowSize, OriginX, OriginZ, fx, fz, out fw2, out flux, out cxv)
-                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, fx, fz, out fw2, out cz2, out bedA))
-                qx2 -= dt * 2f * (axisX ? flux - cz2 : cxv - bedA);
+            float targetZ, lowX, lowZ, targetX;
+            if (SampleLow(low, s.LowSize, OriginX, OriginZ, fx, fz, out _, out lowX, out lowZ)
+                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, fx, fz, out _, out targetX, out targetZ))
+                qx2 -= dt * 2f * (axisX ? lowX - targetX : lowZ - targetZ);
             float rf = Math.Max(s.Relax[k], s.Relax[k1]);
             if (churn != null) rf = PlungeRelax(churn, rf, fx, fz);
             float u0 = axisX ? s.Ux[k] : s.Uz[k];
@@ -598,11 +598,11 @@ namespace RiversAndLakes.Core.Waves
             // Boil applies only to cells that still hold water.
             if (churn != null && v > 0f)
                 v = Math.Max(v + Boil(churn, CellX(i), CellZ(j), clock, dt), 0f);
-            float bedA, flux, cxv, cz2, fw2;
+            float targetLevel, lowLevel;
             if (s.Mask[k] > 0f
-                && SampleLow(low, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out fw2, out flux, out cxv)
-                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out bedA, out cz2, out cxv))
-                v = Math.Max(v - dt * 2f * (fw2 - bedA), 0f);
+                && SampleLow(low, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out lowLevel, out _, out _)
+                && SampleLow(s.Target, s.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out targetLevel, out _, out _))
+                v = Math.Max(v - dt * 2f * (lowLevel - targetLevel), 0f);
             float r = s.Relax[k];
             if (churn != null) r = PlungeRelax(churn, r, CellX(i), CellZ(j));
             // This uses the same implicit relaxation factor as Momentum, toward the static depth.
@@ -713,14 +713,14 @@ namespace RiversAndLakes.Core.Waves
                 for (int i = 0; i < N; i++)
                 {
                     int k = j * N + i;
-                    float flux = 0f, bedA = 0f, ce, ny;
+                    float lowLevel = 0f, targetLevel = 0f;
                     bool covered = statics.Mask[k] > 0f
-                        && SampleLow(low, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out flux, out ce, out ny)
-                        && SampleLow(statics.Target, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out bedA, out ny, out ce);
+                        && SampleLow(low, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out lowLevel, out _, out _)
+                        && SampleLow(statics.Target, statics.LowSize, OriginX, OriginZ, CellX(i), CellZ(j), out targetLevel, out _, out _);
                     if (!covered) continue;
                     // The offset of the low grid from the target and the setup detail are removed,
                     // which leaves the local detail.
-                    float v = H[k] - statics.Depth[k] - (flux - bedA) - statics.SetUpDetail[k];
+                    float v = H[k] - statics.Depth[k] - (lowLevel - targetLevel) - statics.SetUpDetail[k];
                     // The amplitude is limited to 0.4 of the static depth. Cells with no static
                     // depth show nothing.
                     float cap = Math.Min(maxAmplitude, CapPerDepth * statics.Depth[k]);
@@ -760,10 +760,10 @@ namespace RiversAndLakes.Core.Waves
             float slow = LocalWaveSim.ValueNoise(x / BoilScale, z / BoilScale, t / BoilPeriod, seed);
             float fast = LocalWaveSim.ValueNoise(x * 2f / BoilScale, z * 2f / BoilScale,
                 t * 2f / BoilPeriod, seed + 1u);
-            float fertile = swirl ? SwirlStrength : BoilHead;
+            float strength = swirl ? SwirlStrength : BoilHead;
             // The second octave has half the weight. Dividing by 1.5 keeps the sum in the first
             // octave's range.
-            return share * fertile * ((slow + 0.5f * fast) * (2f / 3f));
+            return share * strength * ((slow + 0.5f * fast) * (2f / 3f));
         }
 
         /// <summary>The boil field's change over the step (Boil).</summary>

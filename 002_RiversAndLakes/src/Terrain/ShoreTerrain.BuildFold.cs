@@ -462,7 +462,7 @@ namespace RiversAndLakes.Terrain
                 + string.Format("{0} failure(s), {1} component(s) underived here (their zones unsettled)\n",
                     world.Failures.Count, world.PendingComponents));
             text.Append(string.Format("  tiles cached: {0} (soft bound {1}); worker: {2} queued, ",
-                    Tiles.Count, AuthoringFoldBound, CarveWorker.Pending)
+                    Tiles.Count, ShoreTileCache.SoftBound, CarveWorker.Pending)
                 + string.Format("{0} run, {1} dropped\n", CarveWorker.Ran, CarveWorker.Dropped));
             text.Append(string.Format("  core cache: {0} layer blocks, {1} components, {2} bodies\n",
                 s_cache.BlockCount, s_cache.ComponentCount, s_cache.BodyCount));

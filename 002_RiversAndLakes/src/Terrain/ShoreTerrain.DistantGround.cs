@@ -188,9 +188,9 @@ namespace RiversAndLakes.Terrain
         {
             // Squared distance from the eye to the zone centre, skipping the square root without
             // changing the ordering. With the eye at the origin, zone (1, 2) gives 5 times
-            // PickMaxReach squared.
-            float dx = zone.X * PickMaxReach - eye.x;
-            float dz = zone.Z * PickMaxReach - eye.z;
+            // 64 squared.
+            float dx = zone.X * ShoreTiles.ZoneSize - eye.x;
+            float dz = zone.Z * ShoreTiles.ZoneSize - eye.z;
             return dx * dx + dz * dz;
         }
 
@@ -365,10 +365,10 @@ namespace RiversAndLakes.Terrain
             for (int i = 0; i < settled.Count; ++i)
             {
                 ShoreZone zone = settled[i];
-                // MaxNatureEditsPerFrame is taken as the zone's extent from its minimum corner.
+                // A zone extends ShoreTiles.ZoneSize from its minimum corner.
                 // Both ends are inclusive, so a zone touching the box counts.
-                if (zone.MinX + MaxNatureEditsPerFrame >= minX && zone.MinX <= maxX
-                    && zone.MinZ + MaxNatureEditsPerFrame >= minZ && zone.MinZ <= maxZ)
+                if (zone.MinX + ShoreTiles.ZoneSize >= minX && zone.MinX <= maxX
+                    && zone.MinZ + ShoreTiles.ZoneSize >= minZ && zone.MinZ <= maxZ)
                 {
                     zones.Add(zone);
                 }
@@ -390,7 +390,7 @@ namespace RiversAndLakes.Terrain
             {
                 // Casting through uint keeps a negative coordinate from sign-extending into the
                 // other packed field. The hash depends on zone order, which follows world.Zones.
-                Mix(unchecked(((ulong)(uint)zone.X << MaxClearingGrounds) | (uint)zone.Z));
+                Mix(unchecked(((ulong)(uint)zone.X << 32) | (uint)zone.Z));
                 Mix(world.ZoneKey(zone));
             }
             return hash;
@@ -445,14 +445,14 @@ namespace RiversAndLakes.Terrain
             Dictionary<ShoreZone, Heightmap> found = new Dictionary<ShoreZone, Heightmap>();
             foreach (Heightmap map in Heightmap.GetAllHeightmaps())
             {
-                if (map == null || map.IsDistantLod || map.m_width != MaxNatureEditsPerFrame || map.m_scale != 1f)
+                if (map == null || map.IsDistantLod || map.m_width != ShoreTiles.ZoneSize || map.m_scale != 1f)
                 {
                     continue;
                 }
                 Vector3 centre = map.transform.position;
                 ShoreZone zone = ShoreZone.Of(centre.x, centre.z);
                 // Only maps centred exactly on a zone centre count as that zone's build.
-                if (centre.x == zone.X * PickMaxReach && centre.z == zone.Z * PickMaxReach)
+                if (centre.x == zone.X * ShoreTiles.ZoneSize && centre.z == zone.Z * ShoreTiles.ZoneSize)
                 {
                     found[zone] = map;
                 }

@@ -98,9 +98,9 @@ namespace RiversAndLakes.Terrain
             float[] heights = PreviewHeights(map);
             if (heights == null) return;
             Vector3 pos = map.transform.position;
-            // Offsets move from the map's centre to its corner, with GrassResetRadius as the
+            // Offsets move from the map's centre to its corner, with ShoreTiles.HalfZone as the
             // half-width. Grid coordinates therefore span 0 to twice that.
-            float x = point.x - pos.x + GrassResetRadius, z = point.z - pos.z + GrassResetRadius;
+            float x = point.x - pos.x + ShoreTiles.HalfZone, z = point.z - pos.z + ShoreTiles.HalfZone;
             ulong[] splits = MeshSplits(map);
             // Only a point within 0.02 m of the committed surface moves. A hit on anything above
             // or below that surface is left alone.
@@ -578,7 +578,7 @@ namespace RiversAndLakes.Terrain
                 if (at == null) return false;
                 Overlay shown = RenderedOverlay(at);
                 Vector3 pos = at.transform.position;
-                float x = point.x - pos.x + GrassResetRadius, z = point.z - pos.z + GrassResetRadius;
+                float x = point.x - pos.x + ShoreTiles.HalfZone, z = point.z - pos.z + ShoreTiles.HalfZone;
                 // Over a shown overlay the natural height is the hit less the preview delta plus
                 // what the body keeps, both sampled on the collider's triangles. Without an
                 // overlay, AuthoringOffsetAt supplies the offset.
@@ -666,7 +666,7 @@ namespace RiversAndLakes.Terrain
             float[] delta = overlay != null ? overlay.Delta : AppliedDeltas(map);
             if (heights.Count < 4225) return float.NaN;
             Vector3 pos = map.transform.position;
-            float gx = x - pos.x + GrassResetRadius, gz = z - pos.z + GrassResetRadius;
+            float gx = x - pos.x + ShoreTiles.HalfZone, gz = z - pos.z + ShoreTiles.HalfZone;
             ulong[] splits = MeshSplits(map);
             float nat = ShoreTiles.TriangleHeight(heights, gx, gz, splits) + pos.y
                 + KeptAt(map, gx, gz, s_pickBody);
@@ -685,7 +685,7 @@ namespace RiversAndLakes.Terrain
             IReadOnlyList<float> heights = overlay != null ? (IReadOnlyList<float>)overlay.Heights : map.m_heights;
             if (heights.Count < 4225) return float.NaN;
             Vector3 pos = map.transform.position;
-            return ShoreTiles.TriangleHeight(heights, x - pos.x + GrassResetRadius, z - pos.z + GrassResetRadius,
+            return ShoreTiles.TriangleHeight(heights, x - pos.x + ShoreTiles.HalfZone, z - pos.z + ShoreTiles.HalfZone,
                 MeshSplits(map)) + pos.y;
         }
 
@@ -700,7 +700,7 @@ namespace RiversAndLakes.Terrain
                 Vector3 pos = at.transform.position;
                 // Boundary points answer from the asking map, so a march along an edge does not
                 // flip between maps.
-                if (Math.Abs(x - pos.x) <= GrassResetRadius && Math.Abs(z - pos.z) <= GrassResetRadius)
+                if (Math.Abs(x - pos.x) <= ShoreTiles.HalfZone && Math.Abs(z - pos.z) <= ShoreTiles.HalfZone)
                     return at;
             }
             // The found map becomes the current one, so later samples in the same square skip the

@@ -422,7 +422,7 @@ namespace RiversAndLakes.Terrain
                 // A NaN order is replaced by the zone's distance order, computed once and only on
                 // the first miss.
                 if (queued && float.IsNaN(order))
-                    order = DistanceOrder(new Vector3(zone.X * PickMaxReach, 0f, zone.Z * PickMaxReach));
+                    order = DistanceOrder(new Vector3(zone.X * ShoreTiles.ZoneSize, 0f, zone.Z * ShoreTiles.ZoneSize));
                 queued = false;
                 QueueTile(world, fold[i], CarveWorker.Priority.Prewarm, order, 5d);
             }
@@ -748,7 +748,7 @@ namespace RiversAndLakes.Terrain
                     float[] zoneRaw;
                     raw.TryGetValue(zone, out zoneRaw);
                     QueueNature(new NatureJob { Zone = zone, Before = before, After = world, Pass = p, Raw = zoneRaw,
-                        Order = DistanceOrder(new Vector3(zone.X * PickMaxReach, 0f, zone.Z * PickMaxReach)) });
+                        Order = DistanceOrder(new Vector3(zone.X * ShoreTiles.ZoneSize, 0f, zone.Z * ShoreTiles.ZoneSize)) });
                     zonesScheduled++;
                 }
             }

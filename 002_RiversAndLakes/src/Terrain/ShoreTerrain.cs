@@ -324,10 +324,10 @@ namespace RiversAndLakes.Terrain
 
             if ((object)s_builder == null)
                 s_builder = HeightmapBuilder.instance;
-            // zone.X * 64 is the zone center as IsZoneShaped defines it. PickMaxReach is also 64.
+            // zone.X * 64 is the zone center as IsZoneShaped defines it.
             // A stamp without a raw base passes null, and the job then derives the base itself.
             QueueClearingGround(ground, stamp?.Raw, DistanceOrder(
-                new Vector3(zone.X * PickMaxReach, 0f, zone.Z * PickMaxReach)));
+                new Vector3(zone.X * ShoreTiles.ZoneSize, 0f, zone.Z * ShoreTiles.ZoneSize)));
             return false;
         }
 

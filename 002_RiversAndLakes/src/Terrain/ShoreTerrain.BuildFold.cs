@@ -152,7 +152,7 @@ namespace RiversAndLakes.Terrain
                     // Ask the worker for the tiles the build was missing.
                     var fold = world.FoldList(zone);
                     for (int q = 0; q < fold.Count; q++)
-                        if (!Tiles.Contains(fold[q].Tile)) QueueTile(world, fold[q], CarveWorker.Priority.Gate, 0f, 5d);
+                        if (!Tiles.Contains(fold[q].Tile)) QueueTile(world, fold[q], CarveWorker.Priority.Gate, 0f, GateJobSeconds);
                 }
             }
             catch (Exception e) { WarnOnce("terrain build", e); }
@@ -688,7 +688,7 @@ namespace RiversAndLakes.Terrain
                 // A zone is asked for at most once per 4 seconds of unscaled time. Past 3072
                 // entries the whole map is cleared, which bounds its size but lets zones ask again
                 // early.
-                if (!s_distantAsked.TryGetValue(zone, out float asked) || now - asked > 4f)
+                if (!s_distantAsked.TryGetValue(zone, out float asked) || now - asked > DistantAskSeconds)
                 {
                     s_distantAsked[zone] = now;
                     if (s_distantAsked.Count > 3072) s_distantAsked.Clear();

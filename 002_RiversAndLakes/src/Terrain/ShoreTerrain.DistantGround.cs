@@ -291,7 +291,7 @@ namespace RiversAndLakes.Terrain
             {
                 return;
             }
-            s_nextDistantTick = Time.unscaledTime + 0.5f;
+            s_nextDistantTick = Time.unscaledTime + DistantTickSeconds;
             ShoreWorld world = Committed;
             s_lodScratch.Clear();
             int refreshes = 0;
@@ -311,7 +311,7 @@ namespace RiversAndLakes.Terrain
                 HeightmapBuilder.HMBuildData build = map.m_buildData;
                 int corners = map.m_width + 1;
                 // At most two meshes are rebuilt per tick.
-                if (refreshes >= 2)
+                if (refreshes >= MaxLodPokesPerTick)
                 {
                     continue;
                 }
@@ -670,8 +670,8 @@ namespace RiversAndLakes.Terrain
                     X = x,
                     Z = z,
                     Radius = radius,
-                    Low = Mathf.Min(position.y, ground) - 0.3f,
-                    High = Mathf.Max(position.y, ground) + 2f
+                    Low = Mathf.Min(position.y, ground) - MarkBelow,
+                    High = Mathf.Max(position.y, ground) + MarkAbove
                 });
             }
         }
@@ -706,7 +706,7 @@ namespace RiversAndLakes.Terrain
                 z = bounds.center.z;
                 // Uses the larger horizontal extent plus 0.3, clamped. With no solid collider the
                 // mark is left unchanged.
-                radius = Mathf.Clamp(Mathf.Max(bounds.extents.x, bounds.extents.z) + 0.3f, MarkRadiusMin, MarkRadiusMax);
+                radius = Mathf.Clamp(Mathf.Max(bounds.extents.x, bounds.extents.z) + MarkMargin, MarkRadiusMin, MarkRadiusMax);
             }
         }
 
@@ -790,7 +790,7 @@ namespace RiversAndLakes.Terrain
                 ShoreZone at = ShoreZone.Of(position.x, position.z);
                 // Keeps locations within two zones on each axis, a 5 by 5 block. Each entry packs
                 // x, z and the squared exterior radius.
-                if (Math.Abs(at.X - zone.X) <= 2 && Math.Abs(at.Z - zone.Z) <= 2)
+                if (Math.Abs(at.X - zone.X) <= LocationZoneReach && Math.Abs(at.Z - zone.Z) <= LocationZoneReach)
                 {
                     float radius = location.m_exteriorRadius;
                     near.Add(new Vector4(position.x, position.z, radius * radius, 0f));

@@ -349,7 +349,7 @@ namespace RiversAndLakes.Terrain
                 }
                 // The budget is checked after each rebuild. At least one map is rebuilt per frame
                 // even when a single rebuild takes more than 4 ms.
-                if (MsSince(start) >= 4d) break;
+                if (MsSince(start) >= RenderFrameBudgetMs) break;
             }
             // Only the processed front is removed; the rest waits for the next frame and is sorted
             // again.
@@ -556,7 +556,7 @@ namespace RiversAndLakes.Terrain
             // The preview lies at most the overlay's shift from the committed ground, so the
             // march starts one reach short of the committed hit.
             float reach = Math.Min(
-                (shift + 0.5f) / Math.Max(Math.Abs(direction.y), PickMinSlope), PickMaxReach);
+                (shift + PickMargin) / Math.Max(Math.Abs(direction.y), PickMinSlope), PickMaxReach);
             var from = new Float3(origin.x, origin.y, origin.z);
             var heading = new Float3(direction.x, direction.y, direction.z);
             // With shift 2 m and |direction.y| 0.5 (above PickMinSlope), reach is 2.5 / 0.5 = 5 m.
@@ -607,7 +607,7 @@ namespace RiversAndLakes.Terrain
             if (!(rise > 0f)) return false;
             // A slack hypotenuse to project the tube's end along direction.
             float reach = Math.Min(
-                (rise + 0.5f) / Math.Max(Math.Abs(direction.y), PickMinSlope), PickMaxReach);
+                (rise + PickMargin) / Math.Max(Math.Abs(direction.y), PickMinSlope), PickMaxReach);
             var from = new Float3(origin.x, origin.y, origin.z);
             var heading = new Float3(direction.x, direction.y, direction.z);
             float near = Math.Max(shownDistance - reach, 0f);

@@ -41,14 +41,14 @@ namespace RiversAndLakes.Terrain
             // Only jobs that really changed a map count toward the four; stale or restamp-only
             // jobs are cheap and do not use up that limit, though they still count against the 6
             // ms budget.
-            while (index < s_rewriteReady.Count && applied < 4)
+            while (index < s_rewriteReady.Count && applied < MaxRewritesPerFrame)
             {
                 Rewrite job = s_rewriteReady[index++];
                 try { if (ApplyRewrite(job)) applied++; }
                 catch (Exception e) { WarnOnce("terrain rewrite apply", e); }
                 // The budget is checked after each job, so at least one job runs per call and one
                 // slow job can overrun 6 ms.
-                if (MsSince(frameStart) >= 6d) break;
+                if (MsSince(frameStart) >= RewriteFrameBudgetMs) break;
             }
             // Every job visited this frame leaves the list, whether it applied, was stale or
             // threw; none of them is retried from here.
@@ -309,7 +309,7 @@ namespace RiversAndLakes.Terrain
             if (!pass && !warm) return;
             // Both timers advance before the gate, so a refused tick still waits a full interval.
             if (pass) s_nextVoxheimPass = now + VoxheimPassSeconds;
-            if (warm) s_nextPrewarm = now + 1f;
+            if (warm) s_nextPrewarm = now + PrewarmPassSeconds;
             if (!IsServer || !VoxheimPresent() || !VoxheimReady()
                 || ZDOMan.instance == null)
             {
@@ -424,7 +424,7 @@ namespace RiversAndLakes.Terrain
                 if (queued && float.IsNaN(order))
                     order = DistanceOrder(new Vector3(zone.X * ShoreTiles.ZoneSize, 0f, zone.Z * ShoreTiles.ZoneSize));
                 queued = false;
-                QueueTile(world, fold[i], CarveWorker.Priority.Prewarm, order, 5d);
+                QueueTile(world, fold[i], CarveWorker.Priority.Prewarm, order, PrewarmJobSeconds);
             }
             return queued;
         }
@@ -586,7 +586,7 @@ namespace RiversAndLakes.Terrain
             s_naturePending = true;
             // Each carve change pushes the start 2 s past now on the real-time clock, so a burst
             // of changes yields one pass.
-            s_natureDue = Time.realtimeSinceStartup + 2f;
+            s_natureDue = Time.realtimeSinceStartup + NatureSettleSeconds;
         }
 
         /// <summary>The carve left no usable reference. Drop any comparison
@@ -851,7 +851,7 @@ namespace RiversAndLakes.Terrain
             {
                 ApplyNature(job);
                 // At least one result is applied per call; the 2 ms budget is checked after each.
-                if (MsSince(start) >= 2d) break;
+                if (MsSince(start) >= NatureFrameBudgetMs) break;
             }
         }
 

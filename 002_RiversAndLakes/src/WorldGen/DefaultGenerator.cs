@@ -34,7 +34,7 @@ namespace RiversAndLakes.WorldGen
         {
             if (!RiversAndLakesApi.RegisterGenerator(new WaterGenerator
             {
-                Id = "default", DisplayName = "Default Generator", Version = 1,
+                Id = WaterGeneratorRegistry.DefaultId, DisplayName = WaterGeneratorRegistry.DefaultName, Version = WaterGeneratorRegistry.DefaultVersion,
                 SupportsNewLandOnly = true, Generate = Generate
             }))
             {

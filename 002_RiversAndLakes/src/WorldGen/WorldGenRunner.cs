@@ -198,7 +198,7 @@ namespace RiversAndLakes.WorldGen
             }
             if (chosenBy == null) return;
             // A blank id becomes "default", and any other id is trimmed and lower-cased.
-            generatorId = string.IsNullOrWhiteSpace(generatorId) ? "default" : generatorId.Trim().ToLowerInvariant();
+            generatorId = string.IsNullOrWhiteSpace(generatorId) ? WaterGeneratorRegistry.DefaultId : generatorId.Trim().ToLowerInvariant();
             string why;
             WorldGenState state = WorldGenStore.Edit(out why);
             if (state != null)
@@ -224,7 +224,7 @@ namespace RiversAndLakes.WorldGen
             // Without an explicit id, the world's chosen generator is used, falling back to
             // "default" if that one is not installed. An explicit id must be installed itself.
             WaterGeneratorRegistry.Entry generator = generatorId == null
-                ? (WaterGeneratorRegistry.Find(ChosenId(state)) ?? WaterGeneratorRegistry.Find("default"))
+                ? (WaterGeneratorRegistry.Find(ChosenId(state)) ?? WaterGeneratorRegistry.Find(WaterGeneratorRegistry.DefaultId))
                 : WaterGeneratorRegistry.Find(generatorId);
             if (generator == null)
                 return "[riversandlakes] worldgen: " + NotInstalled(generatorId ?? ChosenId(state));
@@ -314,7 +314,7 @@ namespace RiversAndLakes.WorldGen
         /// <summary>The generator the world plans with: its own, else the default generator.</summary>
         private static string ChosenId(WorldGenState state)
         {
-            return state == null || string.IsNullOrEmpty(state.Generator) ? "default" : state.Generator;
+            return state == null || string.IsNullOrEmpty(state.Generator) ? WaterGeneratorRegistry.DefaultId : state.Generator;
         }
 
         private static string Registered()

@@ -33,7 +33,7 @@ namespace RiversAndLakes.Audio
     /// player's shoulder, then inverse-distance rolloff, a low-pass that falls with distance, and the
     /// source direction the wind uses too (`Valheim.Wind.xml:105-109` in language/ASSET_CATALOG.md). The
     /// field is globally audible, so water being *heard downstream or down a slope* arrives for free.
-    /// A source must not play at once on both ears (`language/SOURCES.md` §11), so - unlike the wind -
+    /// A source must not play at once on both ears, so - unlike the wind -
     /// the spread is kept low at bed distance for a cave or a dome, and the three voices - the bed's three
     /// of four, the fall voices' three - carry the rest of the width.
     /// </summary>
@@ -748,7 +748,7 @@ namespace RiversAndLakes.Audio
                 source.playOnAwake = false;
                 source.loop = true;
                 source.volume = 0f;
-                source.spatialBlend = 1f; // fully spatial: mind the 2D/3D rule (SOURCES.md §11)
+                source.spatialBlend = 1f; // fully spatial: mind the 2D/3D rule
                 source.dopplerLevel = 0f;
                 source.bypassReverbZones = true;
                 source.priority = 32; // fire hiss' class and above: settlement ambience, not a creature's calls

@@ -336,7 +336,7 @@ namespace RiversAndLakes.Audio
                 // treats as 1.
                 float levelFactor = BedLevel[layer] * master * Multiplier(BedVolume(layer)) * duck;
                 // The lapping shore rises and falls with the wind.
-                if (layer == 0) levelFactor *= Mathf.Lerp(UnderwaterGain, 1.25f, wind);
+                if (layer == 0) levelFactor *= Mathf.Lerp(.6f, 1.25f, wind);
                 for (int k = 0; k < 4; k++)
                 {
                     // s_beds holds four azimuth voices per layer in layer-major order: 6 × 4 = 24,
@@ -485,9 +485,8 @@ namespace RiversAndLakes.Audio
             if (source == null || clip == null) return;
             source.transform.position = at;
             source.pitch = UnityEngine.Random.Range(.8f, 1.1f) * pitch;
-            // The random scale of 0.6-1 only varies each burst; it does not depend on being
-            // underwater.
-            source.PlayOneShot(clip, level * UnityEngine.Random.Range(UnderwaterGain, 1f));
+            // The random scale of 0.6-1 only varies each burst.
+            source.PlayOneShot(clip, level * UnityEngine.Random.Range(.6f, 1f));
         }
 
         static AudioSource FreePop()
@@ -602,7 +601,7 @@ namespace RiversAndLakes.Audio
                     // A spread the shape (plus a little hearing margin) subtends: a source wider than this
                     // plays stronger on the ear closer to it, and the listener's small head can resolve
                     // the difference - which is how one fall yields an exaggerated left-right.
-                    float subtended = Mathf.Atan2(voice.Fall.HalfWidth + 1f, Mathf.Max(distance, MixInterval)) * Mathf.Rad2Deg;
+                    float subtended = Mathf.Atan2(voice.Fall.HalfWidth + 1f, Mathf.Max(distance, .1f)) * Mathf.Rad2Deg;
                     voice.Source.spread = Mathf.Clamp(2f * subtended, 0f, 180f);
                     // Each voice runs its terrain linecasts every 0.25 s, not every frame.
                     voice.OcclusionTimer -= dt;
@@ -682,10 +681,10 @@ namespace RiversAndLakes.Audio
         // hearing it from wherever along the span is closest.
         static Vector3 ClosestPoint(Fall fall, Vector3 listener)
         {
-            // The spray offset is 0.3 × drop (the value of DirectionTau), capped at 3 m. A 5 m
+            // The spray offset is 0.3 × drop, capped at 3 m. A 5 m
             // drop gives 1.5 m, and any drop of 10 m or more gives 3 m.
             var point = WaterSoundMix.ClosestOnLanding(fall.Landing, fall.Across, fall.HalfWidth,
-                Mathf.Min(DirectionTau * fall.Drop, 3f), new Float3(listener.x, listener.y, listener.z));
+                Mathf.Min(.3f * fall.Drop, 3f), new Float3(listener.x, listener.y, listener.z));
             return new Vector3(point.X, point.Y, point.Z);
         }
 
@@ -695,9 +694,9 @@ namespace RiversAndLakes.Audio
             // A mask of 0 means it is not yet resolved, or neither layer exists. In the latter
             // case the lookup repeats on every call and nothing is ever occluded.
             if (s_terrainMask == 0) s_terrainMask = LayerMask.GetMask("terrain", "static_solid");
-            // The end point is raised 1.5 m (the value of FallHysteresis), so the ground right at
+            // The end point is raised 1.5 m, so the ground right at
             // the splash point or lip does not count as blocking.
-            var target = at + Vector3.up * FallHysteresis; // just over the rail, past the lip itself
+            var target = at + Vector3.up * 1.5f; // just over the rail, past the lip itself
             // Trigger colliders never block the line.
             return s_terrainMask != 0 && Physics.Linecast(listener, target, s_terrainMask, QueryTriggerInteraction.Ignore);
         }

@@ -161,10 +161,8 @@ namespace RiversAndLakes.WorldGen
                     " most this many metres over its lowest. More gives more and larger basin lakes and more digging." +
                     " Generation runs on the host: the host's (the dedicated server's) config applies.",
                     new AcceptableValueRange<float>(2f, 10f)));
-            // The default is 10000 m² (1 ha), taken from VanillaWorldRadius because the number is
-            // the same. Changing that constant changes this default, and the fallback in
-            // Settings(), too.
-            BasinMinArea = config.Bind(Section, "BasinMinArea", WorldGenConfig.VanillaWorldRadius,
+            // The default is 10000 m² (1 ha).
+            BasinMinArea = config.Bind(Section, "BasinMinArea", 10000f,
                 new ConfigDescription("World generation: the smallest basin lake in square metres of water (10000 = 1 ha)." +
                     " Generation runs on the host: the host's (the dedicated server's) config applies.",
                     new AcceptableValueRange<float>(2500f, 100000f)));
@@ -231,7 +229,7 @@ namespace RiversAndLakes.WorldGen
                 Waterfalls = Waterfalls != null ? Waterfalls.Value : WorldGenWaterfalls.Few,
                 BasinLakes = BasinLakes == null || BasinLakes.Value,
                 BasinMaxRelief = BasinMaxRelief != null ? BasinMaxRelief.Value : 8f,
-                BasinMinArea = BasinMinArea != null ? BasinMinArea.Value : WorldGenConfig.VanillaWorldRadius,
+                BasinMinArea = BasinMinArea != null ? BasinMinArea.Value : 10000f,
                 BasinSpacing = BasinSpacing != null ? BasinSpacing.Value : 250f,
                 BasinMinHeight = BasinMinHeight != null ? BasinMinHeight.Value : 6f,
                 IslandExcludeLocations = IslandExcludeLocations != null

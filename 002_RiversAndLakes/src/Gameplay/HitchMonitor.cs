@@ -126,19 +126,19 @@ namespace RiversAndLakes.Gameplay
 
         /// <summary>
         /// s_frame, s_sessionPhase, s_sessionPhaseMax and s_window are all indexed by (int)Phase.
-        /// Their length of 24 has to match the Phase count, s_phaseNames and PhaseCount.
+        /// Their length, PhaseCount (24), has to match the Phase count and s_phaseNames.
         /// </summary>
-        private static readonly long[] s_frame = new long[24];
+        private static readonly long[] s_frame = new long[PhaseCount];
         private const int PhaseCount = 24;
         /** Stage durations of the current frame, by label. */
         private static readonly List<KeyValuePair<string, double>> s_details = new List<KeyValuePair<string, double>>();
         private static readonly float[] s_bucketEdges = { 16.7f, 33.3f, 50f, 100f, 250f };
         private static readonly int[] s_buckets = new int[6];
-        private static readonly long[] s_sessionPhase = new long[24];
-        private static readonly long[] s_sessionPhaseMax = new long[24];
+        private static readonly long[] s_sessionPhase = new long[PhaseCount];
+        private static readonly long[] s_sessionPhaseMax = new long[PhaseCount];
         private static readonly List<Hitch> s_worstFrame = new List<Hitch>();
         private static readonly List<Hitch> s_worstOurs = new List<Hitch>();
-        private static readonly long[] s_window = new long[24];
+        private static readonly long[] s_window = new long[PhaseCount];
         private static readonly List<string> s_pending = new List<string>();
 
         private sealed class Hitch { public float FrameMs; public float OursMs; public string Line; }
@@ -309,7 +309,7 @@ namespace RiversAndLakes.Gameplay
             // Enabled is set only after the tick is installed, so a failed install leaves the
             // monitor off.
             s_enabled = true;
-            Append(string.Format("on: threshold {0:0.#} ms, plugin {1}, Unity {2}, ", s_thresholdMs, "1.1.0", Application.unityVersion)
+            Append(string.Format("on: threshold {0:0.#} ms, plugin {1}, Unity {2}, ", s_thresholdMs, Plugin.PluginVersion, Application.unityVersion)
                 + string.Format("vSync {0}, target fps {1}", QualitySettings.vSyncCount, Application.targetFrameRate));
             return string.Format("[riversandlakes] hitch monitor on: frames ≥ {0:0.#} ms are recorded", s_thresholdMs)
                 + (s_path != null ? " to " + s_path : string.Empty) + ". Walk or fly the world, then riversandlakes_hitch report.";

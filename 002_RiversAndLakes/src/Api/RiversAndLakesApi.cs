@@ -321,7 +321,7 @@ namespace RiversAndLakes.Api
                 // when no knot set that field. For 3 knots where only the middle one has a
                 // half-width of 4, KnotHalfWidths is [null, 4, null]; if no knot sets Whitewater,
                 // KnotWhitewater is empty.
-                bool anyWidth = false, anyWaterfall = false, anyGather = false;
+                bool anyWidth = false, anyWhitewater = false, anyGather = false;
                 foreach (RiverKnotSpec knot in river.Knots)
                 {
                     // One knot is added per pass, so spec.Knots.Count is the null knot's index: a
@@ -332,12 +332,12 @@ namespace RiversAndLakes.Api
                     spec.KnotHalfWidths.Add(knot.HalfWidth);
                     anyWidth |= knot.HalfWidth.HasValue;
                     spec.KnotWhitewater.Add(WhitewaterOf(knot.Whitewater));
-                    anyWaterfall |= knot.Whitewater.HasValue;
+                    anyWhitewater |= knot.Whitewater.HasValue;
                     spec.KnotGatheredWater.Add(knot.GatheredWater);
                     anyGather |= knot.GatheredWater.HasValue;
                 }
                 if (!anyWidth) spec.KnotHalfWidths.Clear();
-                if (!anyWaterfall) spec.KnotWhitewater.Clear();
+                if (!anyWhitewater) spec.KnotWhitewater.Clear();
                 if (!anyGather) spec.KnotGatheredWater.Clear();
             }
             else if (body is LakeSpec lake)
@@ -398,11 +398,11 @@ namespace RiversAndLakes.Api
                     {
                         // Per-knot lists emptied by Copy are shorter than Knots, so reads past
                         // their end give null and the knot's fields come back unset.
-                        Whitewater? waterfall = i < spec.KnotWhitewater.Count ? spec.KnotWhitewater[i] : null;
+                        Whitewater? whitewater = i < spec.KnotWhitewater.Count ? spec.KnotWhitewater[i] : null;
                         river.Knots.Add(new RiverKnotSpec(new Vector3(spec.Knots[i].X, spec.Knots[i].Y, spec.Knots[i].Z))
                         {
                             HalfWidth = i < spec.KnotHalfWidths.Count ? spec.KnotHalfWidths[i] : null,
-                            Whitewater = waterfall == null ? (BodyWhitewater?)null : (BodyWhitewater)waterfall,
+                            Whitewater = whitewater == null ? (BodyWhitewater?)null : (BodyWhitewater)whitewater,
                             GatheredWater = i < spec.KnotGatheredWater.Count ? spec.KnotGatheredWater[i] : null
                         });
                     }

@@ -197,12 +197,12 @@ namespace RiversAndLakes.Gameplay
             // empty.
             if (host) BuildCourses(derived, ocean);
             // the plans this publication leaves pending
-            var drifting = new HashSet<Guid>();
+            var pending = new HashSet<Guid>();
             // The plans of every component not derived in this pass.
             foreach (DerivationScope.Component component in derived.Scope.Components)
                 if (!derived.DerivedKeys.Contains(component.Key))
                     foreach (PlanDocument member in component.Members)
-                        drifting.Add(member.PlanId);
+                        pending.Add(member.PlanId);
             Dictionary<Guid, PlanVolumes.Derivation> lookup = derived.Derivations;
             // Built on the last good world; the pending plans go in the slot where BeforeOf passes
             // its anchored ones.
@@ -211,7 +211,7 @@ namespace RiversAndLakes.Gameplay
                 {
                     PlanVolumes.Derivation derivation;
                     return lookup.TryGetValue(plan, out derivation) ? derivation.Lattice : null;
-                }, ocean, hill, derived.Contacts, builtWorld, drifting, out derived.WorldError);
+                }, ocean, hill, derived.Contacts, builtWorld, pending, out derived.WorldError);
             // a failed build is not kept as the base of the next one
             builtWorld = derived.WorldError == null ? derived.World : null;
             // Kept for the scoped passes, which use these instead of a job's.

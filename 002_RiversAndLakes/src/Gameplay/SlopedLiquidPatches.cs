@@ -64,9 +64,9 @@ namespace RiversAndLakes.Gameplay
         private static void ExactGetWaterLevel(Vector3 p, ref float __result)
         {
             // Exit sits in finally so the timing is closed even when the work throws.
-            var sw = HitchMonitor.Enter();
+            var entered = HitchMonitor.Enter();
             try { ExactGetWaterLevelWork(p, ref __result); }
-            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, sw); }
+            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, entered); }
         }
 
         private static void ExactGetWaterLevelWork(Vector3 p, ref float __result)
@@ -79,9 +79,9 @@ namespace RiversAndLakes.Gameplay
         [HarmonyPriority(Priority.First)]
         private static void ExactGetLiquidLevel(Vector3 p, float waveFactor, LiquidType type, ref float __result)
         {
-            var sw = HitchMonitor.Enter();
+            var entered = HitchMonitor.Enter();
             try { ExactGetLiquidLevelWork(p, waveFactor, type, ref __result); }
-            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, sw); }
+            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, entered); }
         }
 
         private static void ExactGetLiquidLevelWork(Vector3 p, float waveFactor, LiquidType type, ref float __result)
@@ -103,9 +103,9 @@ namespace RiversAndLakes.Gameplay
         [HarmonyPriority(Priority.First)]
         private static void ExactIsUnderWater(Vector3 p, ref bool __result)
         {
-            var sw = HitchMonitor.Enter();
+            var entered = HitchMonitor.Enter();
             try { ExactIsUnderWaterWork(p, ref __result); }
-            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, sw); }
+            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, entered); }
         }
 
         private static void ExactIsUnderWaterWork(Vector3 p, ref bool __result)
@@ -156,9 +156,9 @@ namespace RiversAndLakes.Gameplay
         [HarmonyPriority(Priority.First)]
         private static void ExactCharacterSetLiquidLevel(Character __instance, ref float level, LiquidType type, Component liquidObj)
         {
-            var sw = HitchMonitor.Enter();
+            var entered = HitchMonitor.Enter();
             try { ExactCharacterSetLiquidLevelWork(__instance, ref level, type, liquidObj); }
-            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, sw); }
+            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, entered); }
         }
 
         private static void ExactCharacterSetLiquidLevelWork(Character __instance, ref float level, LiquidType type, Component liquidObj)
@@ -171,9 +171,9 @@ namespace RiversAndLakes.Gameplay
         [HarmonyPriority(Priority.First)]
         private static void ExactFloatingSetLiquidLevel(Floating __instance, ref float level, LiquidType type, Component liquidObj)
         {
-            var sw = HitchMonitor.Enter();
+            var entered = HitchMonitor.Enter();
             try { ExactFloatingSetLiquidLevelWork(__instance, ref level, type, liquidObj); }
-            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, sw); }
+            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, entered); }
         }
 
         private static void ExactFloatingSetLiquidLevelWork(Floating __instance, ref float level, LiquidType type, Component liquidObj)
@@ -186,9 +186,9 @@ namespace RiversAndLakes.Gameplay
         [HarmonyPriority(Priority.First)]
         private static void ExactFishSetLiquidLevel(Fish __instance, ref float level, LiquidType type, Component liquidObj)
         {
-            var sw = HitchMonitor.Enter();
+            var entered = HitchMonitor.Enter();
             try { ExactFishSetLiquidLevelWork(__instance, ref level, type, liquidObj); }
-            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, sw); }
+            finally { HitchMonitor.Exit(HitchMonitor.Phase.Liquid, entered); }
         }
 
         private static void ExactFishSetLiquidLevelWork(Fish __instance, ref float level, LiquidType type, Component liquidObj)

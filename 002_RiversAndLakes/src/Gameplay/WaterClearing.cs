@@ -526,7 +526,7 @@ namespace RiversAndLakes.Gameplay
             List<RiversAndLakes.Core.ShoreZone> into)
         {
             // This becomes true once any zone is added.
-            bool first = false;
+            bool any = false;
             for (int z = min.Z; z <= max.Z; z++)
             {
                 for (int x = min.X; x <= max.X; x++)
@@ -547,10 +547,10 @@ namespace RiversAndLakes.Gameplay
                         return true;             // a generated chunk the body reaches
                     }
                     into.Add(zone);
-                    first = true;
+                    any = true;
                 }
             }
-            return first;
+            return any;
         }
 
         /// <summary>

@@ -231,8 +231,8 @@ namespace RiversAndLakes.Gameplay
             ZNet net = ZNet.instance;
             // Without a network instance the replicated time falls back to local time, so the
             // clock still advances.
-            double intel = net != null ? net.GetTimeSeconds() : local;
-            s_waveTime = s_clock.Advance(local, intel);
+            double networkTime = net != null ? net.GetTimeSeconds() : local;
+            s_waveTime = s_clock.Advance(local, networkTime);
 
             UpdateWind(local);
             s_frame = WaveFrame.At(s_waveTime, EffectiveWind, s_uniforms);

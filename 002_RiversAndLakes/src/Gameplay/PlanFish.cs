@@ -183,7 +183,7 @@ namespace RiversAndLakes.Gameplay
                 // The sampled water area is the number of deep cells times 16 m², one 4×4 m cell
                 // each. For example, 25 cells give 400 m² for the body's quota in this zone.
                 int quota = FishQuota.ZoneQuota(cells * CellSpacing * CellSpacing, FishQuota.AreaPerFishOf(entry.FootprintArea),
-                    entry.PlanId, (int)zoneId.x, (int)zoneId.y);
+                    entry.PlanId, zoneId.x, zoneId.y);
                 s_bodyFish.TryGetValue(entry.PlanId, out int present);
                 // The room can be negative when earlier spawns overshot. Such bodies lose their
                 // cells below.

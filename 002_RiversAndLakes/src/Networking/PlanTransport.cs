@@ -663,14 +663,13 @@ namespace RiversAndLakes.Networking
 
         private static byte[] ReadBoundedBytes(ZPackage package)
         {
-            const string rangeError = "plan transport payload length out of range";
             int length = package.ReadInt();
             int remaining = package.Size() - package.GetPos();
             // The length is checked before anything is allocated. A claimed 20 MiB exceeds the 16
             // MiB ceiling; a claimed 1000 bytes with 600 left in the package exceeds what remains.
             // Either throws.
             if (length < 0 || length > MaxPayloadBytes || length > remaining)
-                throw new InvalidOperationException($"{rangeError}: {length}");
+                throw new InvalidOperationException($"plan transport payload length out of range: {length}");
             // A zero length returns the shared empty array without calling ReadByteArray.
             return length == 0 ? Array.Empty<byte>() : package.ReadByteArray(length);
         }

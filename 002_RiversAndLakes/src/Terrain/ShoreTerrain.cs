@@ -272,14 +272,14 @@ namespace RiversAndLakes.Terrain
             float v = point.z - position.z + 32f;
             // While the kept fold is pending, KeptAt is 0, so the offset equals the full applied
             // delta at that point.
-            return ShoreTiles.TriangleHeight((IReadOnlyList<float>)deltas, u, v, MeshSplits(map)) - KeptAt(map, u, v, body);
+            return ShoreTiles.TriangleHeight(deltas, u, v, MeshSplits(map)) - KeptAt(map, u, v, body);
         }
 
         static float KeptAt(Heightmap map, float u, float v, Guid body)
         {
             float[] kept = KeptCarve(map, body);
             if (kept != null && kept.Length >= 4225)
-                return ShoreTiles.TriangleHeight((IReadOnlyList<float>)kept, u, v, MeshSplits(map));
+                return ShoreTiles.TriangleHeight(kept, u, v, MeshSplits(map));
             return 0f;
         }
 

@@ -120,7 +120,7 @@ namespace RiversAndLakes.Gameplay
         {
             if (WorldGenerator.IsAshlands(x, z)) return true;
             // Stays true while the heat level is above zero, even away from plan lava.
-            return PlanLava.Any && character != null && (character.m_lavaHeatLevel > 0f || PlanLava.Near(x, z, 4f));
+            return PlanLava.Any && character != null && (character.m_lavaHeatLevel > 0f || PlanLava.Near(x, z, PlanLava.NearMargin));
         }
 
         /// <summary>

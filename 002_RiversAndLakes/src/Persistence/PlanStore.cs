@@ -190,10 +190,10 @@ namespace RiversAndLakes.Persistence
             }
 
             KeyValuePair<ZDOID, byte[]> found = holders[0];
-            byte[] stringBytes;
+            byte[] batchBytes;
             List<PlanDocument> documents;
-            if (!PlanStoreCodec.TryDecode(found.Value, out stringBytes) ||
-                !PlanCodec.TryDecodeBatch(stringBytes, out documents))
+            if (!PlanStoreCodec.TryDecode(found.Value, out batchBytes) ||
+                !PlanCodec.TryDecodeBatch(batchBytes, out documents))
             {
                 // A plan we cannot read must not be overwritten by the next save.
                 s_retained.Add(found.Value);
@@ -351,9 +351,9 @@ namespace RiversAndLakes.Persistence
 
             try
             {
-                byte[] utf8 = PlanNetwork.Registry.EncodeBatch();
+                byte[] batchBytes = PlanNetwork.Registry.EncodeBatch();
                 s_lastSaveOutcome = "preparing batch (" + PlanNetwork.Registry.Count + " plan(s))";
-                batch.Plans = PlanStoreCodec.Encode(utf8);
+                batch.Plans = PlanStoreCodec.Encode(batchBytes);
             }
             catch (Exception error)
             {
@@ -447,20 +447,20 @@ namespace RiversAndLakes.Persistence
         internal static void InjectSaveBatch(ZDOMan manager, SaveBatch batch)
         {
             if (batch?.Plans == null) return;
-            byte[] utf8 = batch.Plans;
+            byte[] plans = batch.Plans;
 
             try
             {
-            Dictionary<ZDOID, BinarySearchDictionary<int, byte[]>> liveByteArrays =
+            Dictionary<ZDOID, BinarySearchDictionary<int, byte[]>> saveByteArrays =
                 SaveByteArraysField?.GetValue(null) as Dictionary<ZDOID, BinarySearchDictionary<int, byte[]>>
                 ?? throw new PlanStoreException("vanilla save byte-array store signature changed");
             // The prepared save holds the clone of every ZDO to be written; the carrier
             // must be among them.
-            List<ZDO> liveZdos = GetPreparedZdos(manager)
+            List<ZDO> preparedZdos = GetPreparedZdos(manager)
                 ?? throw new PlanStoreException("prepared ZDO clone signature changed");
             ZDOID carrierId = s_carrierId;
             bool hasCarrier = false;
-            foreach (ZDO candidate in liveZdos)
+            foreach (ZDO candidate in preparedZdos)
             {
                 if (candidate != null && candidate.Persistent && candidate.m_uid == carrierId)
                 {
@@ -478,22 +478,22 @@ namespace RiversAndLakes.Persistence
 
             var batchForZone = new BinarySearchDictionary<int, byte[]>();
             BinarySearchDictionary<int, byte[]> existing;
-            if (liveByteArrays.TryGetValue(carrierId, out existing) && existing != null)
+            if (saveByteArrays.TryGetValue(carrierId, out existing) && existing != null)
                 foreach (KeyValuePair<int, byte[]> pair in existing)
                 {
                     if (pair.Key != ContainerHash && pair.Key != WorldGenStore.ContainerHash)
                         batchForZone.Add(pair.Key, pair.Value == null ? null : (byte[])pair.Value.Clone());
                 }
             // A copy, so the dictionary the save serializes owns its bytes.
-            byte[] heldBytes = new byte[utf8.Length];
-            Array.Copy(utf8, heldBytes, utf8.Length);
+            byte[] heldBytes = new byte[plans.Length];
+            Array.Copy(plans, heldBytes, plans.Length);
 
             batchForZone.Add(ContainerHash, heldBytes);
             byte[] worldGenBytes = batch.WorldGen != null
                 ? (byte[])batch.WorldGen.Clone() : null;
             if (worldGenBytes != null)
                 batchForZone.Add(WorldGenStore.ContainerHash, worldGenBytes);
-            liveByteArrays[carrierId] = batchForZone;
+            saveByteArrays[carrierId] = batchForZone;
             VerifyInjection(carrierId, ContainerHash, heldBytes);
             if (worldGenBytes != null)
                 VerifyInjection(carrierId, WorldGenStore.ContainerHash, worldGenBytes);

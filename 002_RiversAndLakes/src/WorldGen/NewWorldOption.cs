@@ -149,7 +149,7 @@ internal static class NewWorldOption
         int current = -1;
         foreach (WaterGeneratorRegistry.Entry generator in WaterGeneratorRegistry.All)
         {
-            if (generator.Id == "default")
+            if (generator.Id == WaterGeneratorRegistry.DefaultId)
             {
                 current = s_choices.Count;
             }
@@ -213,7 +213,7 @@ internal static class NewWorldOption
     internal static bool TakePending(string world, long uid, out WorldGenMode mode, out string generator)
     {
         mode = WorldGenMode.Default;
-        generator = "default";
+        generator = WaterGeneratorRegistry.DefaultId;
         if (string.IsNullOrEmpty(world))
         {
             return false;

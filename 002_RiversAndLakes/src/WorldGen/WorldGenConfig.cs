@@ -80,7 +80,7 @@ namespace RiversAndLakes.WorldGen
                 " (single player: the new-world dialog's \"Rivers and Lakes\" option). Setting it counts as opting in for" +
                 " those worlds. Existing worlds: the console command riversandlakes_worldgen generate." +
                 " The host's (the dedicated server's) config applies.");
-            NewWorldsGenerator = config.Bind(Section, "NewWorldsGenerator", "default",
+            NewWorldsGenerator = config.Bind(Section, "NewWorldsGenerator", WaterGeneratorRegistry.DefaultId,
                 "World generation for new worlds: the water generator NewWorlds = WholeWorld uses, by its id:" +
                 " \"default\" = Rivers and Lakes' own, or the id of another mod's registered generator" +
                 " (riversandlakes_worldgen generators lists them). Empty = default. A generator that is not installed" +

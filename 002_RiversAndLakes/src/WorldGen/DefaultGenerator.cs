@@ -295,9 +295,9 @@ namespace RiversAndLakes.WorldGen
                 {
                     lake.CarveShore = false;
                 }
-                foreach (CarveKeepOut out_ in body.CarveKeepOuts)
+                foreach (CarveKeepOut keepOut in body.CarveKeepOuts)
                 {
-                    lake.CarveKeepOuts.Add(new KeepOutSpec(new Vector2(out_.X, out_.Z), out_.Radius));
+                    lake.CarveKeepOuts.Add(new KeepOutSpec(new Vector2(keepOut.X, keepOut.Z), keepOut.Radius));
                 }
                 return lake;
             }
@@ -335,9 +335,9 @@ namespace RiversAndLakes.WorldGen
             {
                 river.PaintGround = false;
             }
-            foreach (CarveKeepOut out_ in body.CarveKeepOuts)
+            foreach (CarveKeepOut keepOut in body.CarveKeepOuts)
             {
-                river.CarveKeepOuts.Add(new KeepOutSpec(new Vector2(out_.X, out_.Z), out_.Radius));
+                river.CarveKeepOuts.Add(new KeepOutSpec(new Vector2(keepOut.X, keepOut.Z), keepOut.Radius));
             }
             return river;
         }

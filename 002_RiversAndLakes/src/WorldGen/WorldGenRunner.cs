@@ -789,14 +789,14 @@ namespace RiversAndLakes.WorldGen
             foreach (WorldGenPlaced already in group.Placed) seen.Add(already.PlanId);
 
             List<int> missing = new List<int>();
-            int already2 = 0;
+            int recovered = 0;
             for (int b = 0; b < group.Bodies.Count; b++)
             {
                 // Recover returns the ids of placed bodies whose knots match this spec within
                 // RecoveryTolerance. Each matched body counts once as Placed.
                 List<Guid> ids = WorldGenState.Recover(group.Bodies[b], placed, RecoveryTolerance);
                 if (ids.Count == 0) { missing.Add(b); continue; }
-                already2++;
+                recovered++;
                 group.Statuses[(int)PlaceStatus.Placed]++;
                 // seen keeps a plan from being recorded twice when Recover runs again on the same
                 // group, once from Remove and once from PlaceNext.
@@ -808,7 +808,7 @@ namespace RiversAndLakes.WorldGen
                     }
             }
             Notify("[riversandlakes] worldgen: group " + group.Key + " was being placed when the host stopped: "
-                + already2 + " of " + group.Bodies.Count + " bodies were committed (recorded, not placed again)");
+                + recovered + " of " + group.Bodies.Count + " bodies were committed (recorded, not placed again)");
             return missing;
         }
 

@@ -137,13 +137,13 @@ namespace RiversAndLakes.WorldGen
             AddVanillaWater(grid, generator);
 
             // Without a supplied answer, only the game's generated zones count.
-            int generateds = -1;
+            int generatedCount = -1;
             if (isGeneratedZone == null)
             {
                 // The generated zones are copied once. The closure reads only this copy from the
                 // worker thread, so zones generated during the run are not counted.
                 var generated = GeneratedZones();
-                generateds = generated.Count;
+                generatedCount = generated.Count;
                 isGeneratedZone = point =>
                 {
                     var zone = ShoreZone.Of(point.x, point.y);
@@ -175,7 +175,7 @@ namespace RiversAndLakes.WorldGen
                     : sampleRadius < coverage ? "radius " + Num(sampleRadius) : "the whole world",
                 Num(worldRadius), radiusDesc, Num(grid.SeaLevel), job.Sampler.Threads,
                 grid.Locations.Count,
-                generateds >= 0 ? generateds + " generated zone(s)" : "generated zones as the run started",
+                generatedCount >= 0 ? generatedCount + " generated zone(s)" : "generated zones as the run started",
                 job.Zdos.Count, grid.Generator);
 
             if (reply != null) { job.Replies.Add(reply); }
@@ -374,14 +374,14 @@ namespace RiversAndLakes.WorldGen
             // The 3 ms budget converted to Stopwatch ticks.
             long budget = (long)(ScanBudgetMs * Stopwatch.Frequency / 1000.0);
             var zdos = job.Zdos;
-            int created = ZDOVars.s_creator;
+            int creator = ZDOVars.s_creator;
             while (job.ZdoNext < zdos.Count)
             {
                 var zdo = zdos[job.ZdoNext++];
                 // Only ZDOs of a piece prefab that carry a non-zero creator value are counted as
                 // built.
                 if (zdo != null && zdo.IsValid() && job.PiecePrefabs.Contains(zdo.GetPrefab())
-                    && zdo.GetLong(created, 0L) != 0L)
+                    && zdo.GetLong(creator, 0L) != 0L)
                 {
                     var position = zdo.GetPosition();
                     job.BuiltAt.Add(new Vector2(position.x, position.z));

@@ -449,12 +449,11 @@ namespace RiversAndLakes.WorldGen
             var list = new List<WorldLocation>();
             foreach (var instance in ZoneSystem.instance.m_locationInstances.Values)
             {
-                var data = instance;
-                var zoneLocation = data.m_location;
+                var zoneLocation = instance.m_location;
                 if (zoneLocation == null) { continue; }
                 list.Add(new WorldLocation(
                     string.IsNullOrEmpty(zoneLocation.m_prefabName) ? zoneLocation.m_name : zoneLocation.m_prefabName,
-                    data.m_position.x, data.m_position.z, zoneLocation.m_exteriorRadius));
+                    instance.m_position.x, instance.m_position.z, zoneLocation.m_exteriorRadius));
             }
             // Sorting by X, then Z, then ordinal name makes the location order in the file
             // independent of dictionary order.

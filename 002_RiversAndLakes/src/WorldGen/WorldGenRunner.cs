@@ -615,7 +615,7 @@ namespace RiversAndLakes.WorldGen
                         // A TooLarge refusal counts in slot 5 and any other refusal in slot 3.
                         // Counts later prints the slots by PlaceStatus name. The target array must
                         // have at least the 8 slots of refusedHere.
-                        refusedHere[status == PlacementStatus.TooLarge ? 5 : 3]++;
+                        refusedHere[status == PlacementStatus.TooLarge ? (int)PlaceStatus.TooLarge : (int)PlaceStatus.Invalid]++;
                         // The counter goes up for every refusal, but only the first five (refused
                         // values 0 to 4) are logged.
                         if (refused++ < LoggedProblems)

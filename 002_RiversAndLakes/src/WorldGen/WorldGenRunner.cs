@@ -198,7 +198,7 @@ namespace RiversAndLakes.WorldGen
             }
             if (chosenBy == null) return;
             // A blank id becomes "default", and any other id is trimmed and lower-cased.
-            generatorId = string.IsNullOrWhiteSpace(generatorId) ? "default" : generatorId.Trim().ToLowerInvariant();
+            generatorId = string.IsNullOrWhiteSpace(generatorId) ? WaterGeneratorRegistry.DefaultId : generatorId.Trim().ToLowerInvariant();
             string why;
             WorldGenState state = WorldGenStore.Edit(out why);
             if (state != null)
@@ -224,7 +224,7 @@ namespace RiversAndLakes.WorldGen
             // Without an explicit id, the world's chosen generator is used, falling back to
             // "default" if that one is not installed. An explicit id must be installed itself.
             WaterGeneratorRegistry.Entry generator = generatorId == null
-                ? (WaterGeneratorRegistry.Find(ChosenId(state)) ?? WaterGeneratorRegistry.Find("default"))
+                ? (WaterGeneratorRegistry.Find(ChosenId(state)) ?? WaterGeneratorRegistry.Find(WaterGeneratorRegistry.DefaultId))
                 : WaterGeneratorRegistry.Find(generatorId);
             if (generator == null)
                 return "[riversandlakes] worldgen: " + NotInstalled(generatorId ?? ChosenId(state));
@@ -314,7 +314,7 @@ namespace RiversAndLakes.WorldGen
         /// <summary>The generator the world plans with: its own, else the default generator.</summary>
         private static string ChosenId(WorldGenState state)
         {
-            return state == null || string.IsNullOrEmpty(state.Generator) ? "default" : state.Generator;
+            return state == null || string.IsNullOrEmpty(state.Generator) ? WaterGeneratorRegistry.DefaultId : state.Generator;
         }
 
         private static string Registered()
@@ -615,7 +615,7 @@ namespace RiversAndLakes.WorldGen
                         // A TooLarge refusal counts in slot 5 and any other refusal in slot 3.
                         // Counts later prints the slots by PlaceStatus name. The target array must
                         // have at least the 8 slots of refusedHere.
-                        refusedHere[status == PlacementStatus.TooLarge ? 5 : 3]++;
+                        refusedHere[status == PlacementStatus.TooLarge ? (int)PlaceStatus.TooLarge : (int)PlaceStatus.Invalid]++;
                         // The counter goes up for every refusal, but only the first five (refused
                         // values 0 to 4) are logged.
                         if (refused++ < LoggedProblems)
@@ -789,14 +789,14 @@ namespace RiversAndLakes.WorldGen
             foreach (WorldGenPlaced already in group.Placed) seen.Add(already.PlanId);
 
             List<int> missing = new List<int>();
-            int already2 = 0;
+            int recovered = 0;
             for (int b = 0; b < group.Bodies.Count; b++)
             {
                 // Recover returns the ids of placed bodies whose knots match this spec within
                 // RecoveryTolerance. Each matched body counts once as Placed.
                 List<Guid> ids = WorldGenState.Recover(group.Bodies[b], placed, RecoveryTolerance);
                 if (ids.Count == 0) { missing.Add(b); continue; }
-                already2++;
+                recovered++;
                 group.Statuses[(int)PlaceStatus.Placed]++;
                 // seen keeps a plan from being recorded twice when Recover runs again on the same
                 // group, once from Remove and once from PlaceNext.
@@ -808,7 +808,7 @@ namespace RiversAndLakes.WorldGen
                     }
             }
             Notify("[riversandlakes] worldgen: group " + group.Key + " was being placed when the host stopped: "
-                + already2 + " of " + group.Bodies.Count + " bodies were committed (recorded, not placed again)");
+                + recovered + " of " + group.Bodies.Count + " bodies were committed (recorded, not placed again)");
             return missing;
         }
 

@@ -152,7 +152,7 @@ namespace RiversAndLakes.Terrain
                     // Ask the worker for the tiles the build was missing.
                     var fold = world.FoldList(zone);
                     for (int q = 0; q < fold.Count; q++)
-                        if (!Tiles.Contains(fold[q].Tile)) QueueTile(world, fold[q], CarveWorker.Priority.Gate, 0f, 5d);
+                        if (!Tiles.Contains(fold[q].Tile)) QueueTile(world, fold[q], CarveWorker.Priority.Gate, 0f, GateJobSeconds);
                 }
             }
             catch (Exception e) { WarnOnce("terrain build", e); }
@@ -462,7 +462,7 @@ namespace RiversAndLakes.Terrain
                 + string.Format("{0} failure(s), {1} component(s) underived here (their zones unsettled)\n",
                     world.Failures.Count, world.PendingComponents));
             text.Append(string.Format("  tiles cached: {0} (soft bound {1}); worker: {2} queued, ",
-                    Tiles.Count, AuthoringFoldBound, CarveWorker.Pending)
+                    Tiles.Count, ShoreTileCache.SoftBound, CarveWorker.Pending)
                 + string.Format("{0} run, {1} dropped\n", CarveWorker.Ran, CarveWorker.Dropped));
             text.Append(string.Format("  core cache: {0} layer blocks, {1} components, {2} bodies\n",
                 s_cache.BlockCount, s_cache.ComponentCount, s_cache.BodyCount));
@@ -688,7 +688,7 @@ namespace RiversAndLakes.Terrain
                 // A zone is asked for at most once per 4 seconds of unscaled time. Past 3072
                 // entries the whole map is cleared, which bounds its size but lets zones ask again
                 // early.
-                if (!s_distantAsked.TryGetValue(zone, out float asked) || now - asked > 4f)
+                if (!s_distantAsked.TryGetValue(zone, out float asked) || now - asked > DistantAskSeconds)
                 {
                     s_distantAsked[zone] = now;
                     if (s_distantAsked.Count > 3072) s_distantAsked.Clear();

@@ -188,9 +188,9 @@ namespace RiversAndLakes.Terrain
         {
             // Squared distance from the eye to the zone centre, skipping the square root without
             // changing the ordering. With the eye at the origin, zone (1, 2) gives 5 times
-            // PickMaxReach squared.
-            float dx = zone.X * PickMaxReach - eye.x;
-            float dz = zone.Z * PickMaxReach - eye.z;
+            // 64 squared.
+            float dx = zone.X * ShoreTiles.ZoneSize - eye.x;
+            float dz = zone.Z * ShoreTiles.ZoneSize - eye.z;
             return dx * dx + dz * dz;
         }
 
@@ -291,7 +291,7 @@ namespace RiversAndLakes.Terrain
             {
                 return;
             }
-            s_nextDistantTick = Time.unscaledTime + 0.5f;
+            s_nextDistantTick = Time.unscaledTime + DistantTickSeconds;
             ShoreWorld world = Committed;
             s_lodScratch.Clear();
             int refreshes = 0;
@@ -311,7 +311,7 @@ namespace RiversAndLakes.Terrain
                 HeightmapBuilder.HMBuildData build = map.m_buildData;
                 int corners = map.m_width + 1;
                 // At most two meshes are rebuilt per tick.
-                if (refreshes >= 2)
+                if (refreshes >= MaxLodPokesPerTick)
                 {
                     continue;
                 }
@@ -365,10 +365,10 @@ namespace RiversAndLakes.Terrain
             for (int i = 0; i < settled.Count; ++i)
             {
                 ShoreZone zone = settled[i];
-                // MaxNatureEditsPerFrame is taken as the zone's extent from its minimum corner.
+                // A zone extends ShoreTiles.ZoneSize from its minimum corner.
                 // Both ends are inclusive, so a zone touching the box counts.
-                if (zone.MinX + MaxNatureEditsPerFrame >= minX && zone.MinX <= maxX
-                    && zone.MinZ + MaxNatureEditsPerFrame >= minZ && zone.MinZ <= maxZ)
+                if (zone.MinX + ShoreTiles.ZoneSize >= minX && zone.MinX <= maxX
+                    && zone.MinZ + ShoreTiles.ZoneSize >= minZ && zone.MinZ <= maxZ)
                 {
                     zones.Add(zone);
                 }
@@ -390,7 +390,7 @@ namespace RiversAndLakes.Terrain
             {
                 // Casting through uint keeps a negative coordinate from sign-extending into the
                 // other packed field. The hash depends on zone order, which follows world.Zones.
-                Mix(unchecked(((ulong)(uint)zone.X << MaxClearingGrounds) | (uint)zone.Z));
+                Mix(unchecked(((ulong)(uint)zone.X << 32) | (uint)zone.Z));
                 Mix(world.ZoneKey(zone));
             }
             return hash;
@@ -445,14 +445,14 @@ namespace RiversAndLakes.Terrain
             Dictionary<ShoreZone, Heightmap> found = new Dictionary<ShoreZone, Heightmap>();
             foreach (Heightmap map in Heightmap.GetAllHeightmaps())
             {
-                if (map == null || map.IsDistantLod || map.m_width != MaxNatureEditsPerFrame || map.m_scale != 1f)
+                if (map == null || map.IsDistantLod || map.m_width != ShoreTiles.ZoneSize || map.m_scale != 1f)
                 {
                     continue;
                 }
                 Vector3 centre = map.transform.position;
                 ShoreZone zone = ShoreZone.Of(centre.x, centre.z);
                 // Only maps centred exactly on a zone centre count as that zone's build.
-                if (centre.x == zone.X * PickMaxReach && centre.z == zone.Z * PickMaxReach)
+                if (centre.x == zone.X * ShoreTiles.ZoneSize && centre.z == zone.Z * ShoreTiles.ZoneSize)
                 {
                     found[zone] = map;
                 }
@@ -670,8 +670,8 @@ namespace RiversAndLakes.Terrain
                     X = x,
                     Z = z,
                     Radius = radius,
-                    Low = Mathf.Min(position.y, ground) - 0.3f,
-                    High = Mathf.Max(position.y, ground) + 2f
+                    Low = Mathf.Min(position.y, ground) - MarkBelow,
+                    High = Mathf.Max(position.y, ground) + MarkAbove
                 });
             }
         }
@@ -706,7 +706,7 @@ namespace RiversAndLakes.Terrain
                 z = bounds.center.z;
                 // Uses the larger horizontal extent plus 0.3, clamped. With no solid collider the
                 // mark is left unchanged.
-                radius = Mathf.Clamp(Mathf.Max(bounds.extents.x, bounds.extents.z) + 0.3f, MarkRadiusMin, MarkRadiusMax);
+                radius = Mathf.Clamp(Mathf.Max(bounds.extents.x, bounds.extents.z) + MarkMargin, MarkRadiusMin, MarkRadiusMax);
             }
         }
 
@@ -790,7 +790,7 @@ namespace RiversAndLakes.Terrain
                 ShoreZone at = ShoreZone.Of(position.x, position.z);
                 // Keeps locations within two zones on each axis, a 5 by 5 block. Each entry packs
                 // x, z and the squared exterior radius.
-                if (Math.Abs(at.X - zone.X) <= 2 && Math.Abs(at.Z - zone.Z) <= 2)
+                if (Math.Abs(at.X - zone.X) <= LocationZoneReach && Math.Abs(at.Z - zone.Z) <= LocationZoneReach)
                 {
                     float radius = location.m_exteriorRadius;
                     near.Add(new Vector4(position.x, position.z, radius * radius, 0f));

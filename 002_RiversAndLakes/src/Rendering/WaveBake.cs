@@ -353,9 +353,9 @@ namespace RiversAndLakes.Rendering
             {
                 FlowSource source = SourceOf(owner, bodies);
                 Float3 cell = new Float3(ci, level, cj);
-                float intent, start, end, turbulence, minimum, fallDistance, shelter;
-                FlowSource.Blend(sources, source, cell, 4f, out _, out _, out intent, out turbulence, out start, out end, out minimum, out fallDistance, out shelter);
-                target.SetWaveLayers(by, start, end, fallDistance, shelter);
+                float turbulence, phase, seamW, fall, plunge, lipCalm, lateral;
+                FlowSource.Blend(sources, source, cell, 4f, out _, out _, out turbulence, out fall, out phase, out seamW, out plunge, out lipCalm, out lateral);
+                target.SetWaveLayers(by, phase, seamW, lipCalm, lateral);
                 if (kind == 1)
                 {
                     FlowSample flow = bodies.Sample(ci, level, cj);
@@ -374,8 +374,8 @@ namespace RiversAndLakes.Rendering
                     target.Speed[by] = flow.Speed;
                     // Turbulence and plunge take the larger of the blended source value and the
                     // sampled body value, clamped to 0..1.
-                    target.Turbulence[by] = Mathf.Clamp01(Math.Max(intent, flow.Turbulence));
-                    target.Plunge[by] = Mathf.Clamp01(Math.Max(minimum, flow.Plunge));
+                    target.Turbulence[by] = Mathf.Clamp01(Math.Max(turbulence, flow.Turbulence));
+                    target.Plunge[by] = Mathf.Clamp01(Math.Max(plunge, flow.Plunge));
                 }
             }
             float floor = target.Ground[by];

@@ -50,8 +50,8 @@ namespace RiversAndLakes.Rendering
 
             // Bodies come from the supplied flow field, else from the live snapshot.
             WaterBodySet bodies = flow != null ? flow.Bodies : BodyFlows.Snapshot;
-            // With no source for the entry, the blend is skipped and shelf, fall, bank and
-            // junction values stay zero.
+            // With no source for the entry, the blend is skipped and lateral, fall, phase, seam and
+            // lip calm values stay zero.
             FlowSource own = WaveBake.SourceOf(entry, bodies);
             var sources = CollectSources(own, others, bodies);
             float raster = RasterMode(entry, flow, field != null);
@@ -65,41 +65,41 @@ namespace RiversAndLakes.Rendering
             for (int i = 0; i < n; i++)
             {
                 Float3 vtx = vertices[i];
-                float shelf = 0f, refVx = 0f, refVz = 0f, confluence = 0f, fall = 0f, bankCos = 0f, bankSin = 0f, plunge = 0f, junctionHeight = 0f;
+                float lateral = 0f, refVx = 0f, refVz = 0f, turbulence = 0f, fall = 0f, phase = 0f, seamW = 0f, plunge = 0f, lipCalm = 0f;
                 if (own != null)
                 {
                     FlowSource.Blend(sources, own, vtx, JunctionBlendMetres,
-                        out _, out _, out confluence, out fall, out bankCos, out bankSin, out plunge, out junctionHeight, out shelf);
+                        out _, out _, out turbulence, out fall, out phase, out seamW, out plunge, out lipCalm, out lateral);
                 }
                 FlowSample body = bodies.Sample(vtx.X, vtx.Y, vtx.Z);
                 // Reference velocity always comes from the body sample; the blend's own velocity
                 // outputs are discarded.
                 refVx = body.VelocityX; refVz = body.VelocityZ;
                 // The body's own turbulence and plunge raise the blended values.
-                confluence = Math.Max(confluence, body.Turbulence); plunge = Math.Max(plunge, body.Plunge);
+                turbulence = Math.Max(turbulence, body.Turbulence); plunge = Math.Max(plunge, body.Plunge);
                 // This runs after the max with the body sample, so a still liquid stays motionless
                 // even where the body reports turbulence or plunge.
-                if (subsurface) { refVx = 0f; refVz = 0f; confluence = 0f; plunge = 0f; }
+                if (subsurface) { refVx = 0f; refVz = 0f; turbulence = 0f; plunge = 0f; }
                 // Without a flow texture every vertex draws from slice 0.
                 int slice = tex != null ? tex.ChartSlice(lat, charts != null ? charts[i] : -1, vtx.X, vtx.Y, vtx.Z) : 0;
                 // Foam and shear come straight from the body sample, so still liquids keep them.
                 if (ch4 != null) ch4[i] = new Vector4(body.Foam, body.Shear, raster, slice);
-                float step = Mathf.Clamp01(confluence);
+                float turbulence01 = Mathf.Clamp01(turbulence);
                 if (fallMask != null) fallMask[i] = Mathf.Clamp01(fall);
                 // The fall mask is written before this zeroing, so charted vertices keep their raw
                 // fall in the mask while the rendered fall drops to zero.
                 if (charts != null && charts[i] >= 0) fall = 0f; // The lattice owns the fall on charted vertices.
                 // The rendered fall; the tessellated path passes the raw fall instead.
-                float outletShelf = FlowSource.RenderFall(fall, junctionHeight);
+                float renderedFall = FlowSource.RenderFall(fall, lipCalm);
                 // Depth is taken from the supplied delegate first, then from the cached raster
                 // when a field exists, and otherwise from the full terrain probe.
                 float depth = depthOf != null ? depthOf(vtx) : field != null ? FastDepthOf(vtx) : DepthOf(vtx);
                 if (field == null) // No field, no CPU copy; still water is a zero height at rest.
                 {
                     ch0[i] = Vector4.zero;
-                    ch1[i] = new Vector4(depth, shelf, 0f, 0f);
+                    ch1[i] = new Vector4(depth, lateral, 0f, 0f);
                     ch2[i] = new Vector4(refVx, refVz, 0f, 0f);
-                    ch3[i] = new Vector4(step, outletShelf, 0f, 0f);
+                    ch3[i] = new Vector4(turbulence01, renderedFall, 0f, 0f);
                 }
                 else
                 {
@@ -111,8 +111,8 @@ namespace RiversAndLakes.Rendering
                     // end, keeps the entry's own field.
                     if (upperFields != null && slice > 0 && slice <= upperFields.Count) f = upperFields[slice - 1];
                     ShoreSample shore = f.Sample(vtx.X, vtx.Z);
-                    WaveVertex wv = WaveVertex.FromSample(vtx, ny, ref shore, refVx, refVz, bankCos, bankSin, step,
-                        tessellated ? Mathf.Clamp01(fall) : outletShelf, spacing, Mathf.Clamp01(plunge), shelf);
+                    WaveVertex wv = WaveVertex.FromSample(vtx, ny, ref shore, refVx, refVz, phase, seamW, turbulence01,
+                        tessellated ? Mathf.Clamp01(fall) : renderedFall, spacing, Mathf.Clamp01(plunge), lateral);
                     // Tessellated meshes carry their own spacing as the step length.
                     if (tessellated) wv.TauStep = spacing;
                     wv.Slice = slice; // The kernel reads which slice the vertex draws from.

@@ -207,12 +207,12 @@ internal sealed class WaveBakeJob
             // still called with null falls.
             var falls = entry is { Derivation: not null } ? entry.Derivation.Falls : null;
             var fixedAway = PlanVolumeManager.FallFacesToOmit(vertices, triangles, mesh.Charts, falls,
-                out var droppedTriangles);
+                out var drawnTriangles);
             if (fixedAway != null)
             {
                 // Rendered holds the drawn triangle list without the omitted fall faces; Triangles
                 // keeps the full index list.
-                result.Rendered = droppedTriangles;
+                result.Rendered = drawnTriangles;
                 // Tangents are rebuilt only when the rederive reports a change, so they keep
                 // matching the normals.
                 if (PlanVolumeManager.RederiveDrawnNormals(result.Normals, vertices, triangles, fixedAway,

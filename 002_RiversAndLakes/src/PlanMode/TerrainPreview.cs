@@ -146,10 +146,10 @@ namespace RiversAndLakes.PlanMode
                 return "Terrain preview: follows when you let go.";
             if (s_schedule.Pending || Workspace.ApplyInFlight)
                 return "Terrain preview: updating…";
-            ShoreTerrain.PreviewSummary(out int bodies, out int total,
-                                        out int ready, out double digged,
+            ShoreTerrain.PreviewSummary(out int zones, out int total,
+                                        out int ready, out double dug,
                                         out double raised);
-            if (bodies == 0)
+            if (zones == 0)
                 return "Terrain: up to date.";
             if (ready < total)
                 return $"Terrain preview: updating… ({ready} of {total} zones)";
@@ -158,9 +158,9 @@ namespace RiversAndLakes.PlanMode
                 "Terrain preview: digs {0:0} m³, raises {1:0} m³; " +
                 "Apply removes {2} trees/plants in the water or on new cliffs " +
                 "(marked red), moves {3} trees/rocks/plants with the ground (loaded area).",
-                digged, raised, ShoreTerrain.NatureHighlightCount, ShoreTerrain.NatureHighlightMoved);
-            // For example, 5 bodies over 3 loaded zones appends "2 more zone(s) not loaded."
-            return bodies > total ? text + $" {bodies - total} more zone(s) not loaded." : text;
+                dug, raised, ShoreTerrain.NatureHighlightCount, ShoreTerrain.NatureHighlightMoved);
+            // For example, 5 zones with 3 loaded appends "2 more zone(s) not loaded."
+            return zones > total ? text + $" {zones - total} more zone(s) not loaded." : text;
         }
     }
 }

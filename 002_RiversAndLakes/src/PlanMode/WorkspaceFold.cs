@@ -361,8 +361,8 @@ internal static class WorkspaceFold
                 {
                     next.Document = member;
                     next.Derivation = component.Derived != null
-                        && component.Derived.TryGetValue(id, out PlanVolumes.Derivation member2)
-                        ? member2
+                        && component.Derived.TryGetValue(id, out PlanVolumes.Derivation derivation)
+                        ? derivation
                         : null;
                 }
                 else

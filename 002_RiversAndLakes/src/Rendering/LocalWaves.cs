@@ -1811,9 +1811,9 @@ namespace RiversAndLakes.Rendering
         private static void AdvanceFlow(int steps)
         {
             s_material.SetVector(GridId, s_flowGrid);
-            int subsyncs = s_flowSubsteps;
+            int substeps = s_flowSubsteps;
             // Each step is split into s_flowSubsteps equal substeps.
-            float sub = StepSeconds / subsyncs;
+            float sub = StepSeconds / substeps;
             for (int i = 0; i < steps; i++)
             {
                 // Advance has already moved s_churnClock forward by all of this frame's steps, so
@@ -1822,10 +1822,10 @@ namespace RiversAndLakes.Rendering
                 // to 1023.9867.
                 float stepStart = s_churnClock - (steps - i) * StepSeconds;
                 if (stepStart < 0f) stepStart += ChurnPeriod;
-                for (int s = 0; s < subsyncs; s++)
+                for (int s = 0; s < substeps; s++)
                 {
                     s_material.SetVector(ChurnId, new Vector4(
-                        LocalFlowSim.SubstepClock(stepStart, sub, subsyncs, s), 0f, 0f, 0f));
+                        LocalFlowSim.SubstepClock(stepStart, sub, substeps, s), 0f, 0f, 0f));
                     FlowLowPass();
                     // Same chain as the ripples, with a scale pass between momentum and
                     // continuity. The low-pass mean is rebuilt from the current state before every

@@ -385,7 +385,7 @@ namespace RiversAndLakes.Rendering
             }
 
             Dictionary<Guid, PlanSurfaces.Entry> owners = new Dictionary<Guid, PlanSurfaces.Entry>();
-            List<SurfaceLattice> latticesV = new List<SurfaceLattice>();
+            List<SurfaceLattice> lattices = new List<SurfaceLattice>();
             foreach (PlanSurfaces.Entry entry in entries)
             {
                 if (entry == null) continue;
@@ -394,24 +394,24 @@ namespace RiversAndLakes.Rendering
                 // A later entry with the same plan id replaces the earlier one as that plan's
                 // owner.
                 owners[entry.PlanId] = entry;
-                if (entry.Derivation != null && entry.Derivation.Lattice != null) latticesV.Add(entry.Derivation.Lattice);
+                if (entry.Derivation != null && entry.Derivation.Lattice != null) lattices.Add(entry.Derivation.Lattice);
             }
-            SliceAssignment.Window window = SliceAssignment.Build(latticesV, input.OriginI, input.OriginJ,
+            SliceAssignment.Window window = SliceAssignment.Build(lattices, input.OriginI, input.OriginJ,
                 input.Width, input.Height);
-            int k2 = window.SliceCount;
+            int sliceCount = window.SliceCount;
             input.ChartSlices = window.ChartSlices;
             float[][] lookTile = WaterLookRaster.Rasterize(window, linearColor);
             byte[][] liquidTile = Liquids.Rasterize(window);
-            float[][] quench = liquidTile != null ? Quench(latticesV, liquidTile, input) : null;
-            ShoreFieldInput[] layerInputs = new ShoreFieldInput[k2];
+            float[][] quench = liquidTile != null ? Quench(lattices, liquidTile, input) : null;
+            ShoreFieldInput[] layerInputs = new ShoreFieldInput[sliceCount];
             layerInputs[0] = input;
             // UpperSlices is reset, so a refill of an existing input does not keep stale slices
             // when the window now has one slice.
             input.UpperSlices = null;
-            if (k2 > 1)
+            if (sliceCount > 1)
             {
                 input.UpperSlices = new List<ShoreFieldInput>();
-                for (int l = 1; l < k2; l++)
+                for (int l = 1; l < sliceCount; l++)
                 {
                     // Upper slices use the base window's origin and size. This keeps the index
                     // arithmetic with input.Width valid for every layer, as
@@ -423,7 +423,7 @@ namespace RiversAndLakes.Rendering
                     input.UpperSlices.Add(layerInputs[l]);
                 }
             }
-            for (int l = 0; l < k2; l++)
+            for (int l = 0; l < sliceCount; l++)
             {
              layerInputs[l].RestHeight = window.Rest[l];
              layerInputs[l].Look = lookTile != null ? lookTile[l] : null;

@@ -403,15 +403,15 @@ internal static class WaveDump
             gameFov = camera.fieldOfView;
         }
         // The camera's heading, flattened to the horizontal.
-        var near2 = new Vector3(forward.x, 0f, forward.z);
+        var heading = new Vector3(forward.x, 0f, forward.z);
         // A camera looking straight up or down has no horizontal heading, so it falls back to +Z.
-        near2 = near2.sqrMagnitude > 1e-6f ? near2.normalized : Vector3.forward;
+        heading = heading.sqrMagnitude > 1e-6f ? heading.normalized : Vector3.forward;
         Key(json, "cameras").Append('{');
         Cam(json, "overview", new Vector3(cx, waterLevel + radius * 0.65f, cz - radius * 1.1f), new Vector3(cx, waterLevel, cz), 45f).Append(',');
         Cam(json, "grazing", new Vector3(near.x, waterLevel + 1.2f, near.z),
-            new Vector3(near.x, waterLevel - 0.25f, near.z) + near2 * 12f, 55f).Append(',');
-        Cam(json, "closeup", new Vector3(near.x, waterLevel + 4.5f, near.z) - near2 * 2f,
-            new Vector3(near.x, waterLevel, near.z) + near2 * 6f, 55f).Append(',');
+            new Vector3(near.x, waterLevel - 0.25f, near.z) + heading * 12f, 55f).Append(',');
+        Cam(json, "closeup", new Vector3(near.x, waterLevel + 4.5f, near.z) - heading * 2f,
+            new Vector3(near.x, waterLevel, near.z) + heading * 6f, 55f).Append(',');
         Cam(json, "game", gameEye, gameEye + forward * 20f, gameFov).Append(',');
         Key(json, "topdown").Append("{\"type\":\"ortho\",\"center\":[").Append(Num(cx)).Append(',').Append(Num(waterLevel)).Append(',').Append(Num(cz))
             .Append("],\"extent\":[").Append(Num((maxX - minX) * 1.06f + 2f)).Append(',').Append(Num((maxZ - minZ) * 1.06f + 2f)).Append("]}");

@@ -658,15 +658,15 @@ namespace RiversAndLakes.PlanMode
             List<Vector3> vertices = new List<Vector3>();
             List<Color> colors = new List<Color>();
             List<int> triangles = new List<int>();
-            float outer = PlaneMin;
-            float inner = PlaneMax;
+            float min = PlaneMin;
+            float max = PlaneMax;
             float edge = PlaneFrame;
             // The four bars are two full-width strips at the z edges and two shorter ones between
             // them, so the corners do not overlap and double the alpha.
-            Bar(vertices, triangles, outer, outer, inner, outer + edge);
-            Bar(vertices, triangles, outer, inner - edge, inner, inner);
-            Bar(vertices, triangles, outer, outer + edge, outer + edge, inner - edge);
-            Bar(vertices, triangles, inner - edge, outer + edge, inner, inner - edge);
+            Bar(vertices, triangles, min, min, max, min + edge);
+            Bar(vertices, triangles, min, max - edge, max, max);
+            Bar(vertices, triangles, min, min + edge, min + edge, max - edge);
+            Bar(vertices, triangles, max - edge, min + edge, max, max - edge);
             for (int i = 0; i < vertices.Count; i++)
             {
                 colors.Add(Color.white);

@@ -96,10 +96,10 @@ namespace RiversAndLakes.Rendering
             float minX, float minZ, float maxX, float maxZ)
         {
             // Zone cells are 64 m: zone X = 3 covers x from 192 to 256.
-            float cx0 = key.X * (float)Hysteresis;
-            float cz0 = key.Z * (float)Hysteresis;
-            float cx1 = cx0 + (float)Hysteresis;
-            float cz1 = cz0 + (float)Hysteresis;
+            float cx0 = key.X * Hysteresis;
+            float cz0 = key.Z * Hysteresis;
+            float cx1 = cx0 + Hysteresis;
+            float cz1 = cz0 + Hysteresis;
             // Partly covered cells are rejected, so water never shows over a gap in the distant
             // terrain.
             if (cx0 < minX || cz0 < minZ || cx1 > maxX || cz1 > maxZ)

@@ -140,7 +140,7 @@ internal static class WaterQuality {
     /// gives 0.35.
     /// </summary>
     internal static float TessellationEdge =>
-        (WaterWaveDetail)(WaveDetail != null ? (int)WaveDetail.Value : (int)WaterWaveDetail.Medium) switch {
+        (WaveDetail != null ? WaveDetail.Value : WaterWaveDetail.Medium) switch {
             WaterWaveDetail.Off => 0f,
             WaterWaveDetail.Low => 0.7f,
             WaterWaveDetail.High => 0.2f,
@@ -151,7 +151,7 @@ internal static class WaterQuality {
     /// go unused.
     /// </summary>
     internal static float TessellationMaxFactor =>
-        (WaterWaveDetail)(WaveDetail != null ? (int)WaveDetail.Value : (int)WaterWaveDetail.Medium) switch {
+        (WaveDetail != null ? WaveDetail.Value : WaterWaveDetail.Medium) switch {
             WaterWaveDetail.Low => 16f,
             WaterWaveDetail.High => 48f,
             _ => 32f,
@@ -159,7 +159,7 @@ internal static class WaterQuality {
     internal static bool Ripples => Simulation == null || Simulation.Value != WaterSimulation.Off;
     internal static bool Flow => Simulation == null || Simulation.Value == WaterSimulation.RipplesAndFlow;
     internal static int SimulationResolution =>
-        (WaterSimulationArea)(SimulationArea != null ? (int)SimulationArea.Value : (int)WaterSimulationArea.Medium) switch {
+        (SimulationArea != null ? SimulationArea.Value : WaterSimulationArea.Medium) switch {
             WaterSimulationArea.Small => 128,
             WaterSimulationArea.Large => 512,
             _ => 256,

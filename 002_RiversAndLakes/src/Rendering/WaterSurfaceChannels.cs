@@ -166,7 +166,7 @@ namespace RiversAndLakes.Rendering
         {
             float bed;
             if (BodyFlows.Beds.TryGetBed(vertex.X, vertex.Z, vertex.Y, out bed) && !float.IsNaN(bed))
-                return Mathf.Clamp01((float)Math.Max(0, vertex.Y - bed) / MaxDepth);
+                return Mathf.Clamp01(Math.Max(0, vertex.Y - bed) / MaxDepth);
             return RasterDepthOf(vertex, ground, caveProbe);
         }
 

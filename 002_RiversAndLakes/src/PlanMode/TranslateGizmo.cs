@@ -334,7 +334,7 @@ namespace RiversAndLakes.PlanMode
             }
             // Any ground hit within 3 scaled units of the point still grabs the plane, so a press
             // near the point but off the arrows moves it across the ground.
-            return offset.magnitude <= 3f ? DragMode.Plane : DragMode.None;
+            return offset.magnitude <= GrabPlaneReach ? DragMode.Plane : DragMode.None;
         }
 
         /// <summary>

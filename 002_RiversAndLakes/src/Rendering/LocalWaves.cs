@@ -1455,7 +1455,7 @@ namespace RiversAndLakes.Rendering
                 for (int face = 0; face < 4 && !boundary; face++)
                 {
                     byte kind = graph.FaceKind[graph.CellFaces[cell * 4 + face]];
-                    boundary = kind == 3 || kind == 2 || kind == 4;
+                    boundary = kind == FlowGraph.FaceInflow || kind == FlowGraph.FaceOutflow || kind == FlowGraph.FaceLip;
                 }
                 return new LocalWaveEnv.BodyCell { Boundary = boundary || Landings(landings, body).Contains(cell) };
             }
@@ -2201,10 +2201,10 @@ namespace RiversAndLakes.Rendering
                 float reach = 40f;
                 // 64 m zones within 40 m of the eye; the scan stops at the first raster with
                 // spray.
-                int zx0 = Mathf.FloorToInt((eye.x - reach) / 64f);
-                int zx1 = Mathf.FloorToInt((eye.x + reach) / 64f);
-                int zz0 = Mathf.FloorToInt((eye.z - reach) / 64f);
-                int zz1 = Mathf.FloorToInt((eye.z + reach) / 64f);
+                int zx0 = Mathf.FloorToInt((eye.x - reach) / ZoneSize);
+                int zx1 = Mathf.FloorToInt((eye.x + reach) / ZoneSize);
+                int zz0 = Mathf.FloorToInt((eye.z - reach) / ZoneSize);
+                int zz1 = Mathf.FloorToInt((eye.z + reach) / ZoneSize);
                 for (int zx = zx0; zx <= zx1 && !near; zx++)
                 {
                     for (int zz = zz0; zz <= zz1 && !near; zz++)
@@ -2227,7 +2227,7 @@ namespace RiversAndLakes.Rendering
 
         private static float SprayAmount(float x, float z)
         {
-            var zone = new ZoneKey(Mathf.FloorToInt(x / 64f), Mathf.FloorToInt(z / 64f));
+            var zone = new ZoneKey(Mathf.FloorToInt(x / ZoneSize), Mathf.FloorToInt(z / ZoneSize));
             // The raster is looked up once per zone and frame, because SprayHere calls this for
             // every tracer.
             if (s_amountFrame != Time.frameCount || !zone.Equals(s_amountZone))

@@ -148,7 +148,7 @@ namespace RiversAndLakes.Rendering
                 for (int c = 0; c < bank.Owner.Length && pending.Count > 0; c++)
                 {
                     // Owner 0 or a NaN water level means the cell holds no water.
-                    if (bank.Owner[c] == 0 || float.IsNaN(bank.WaterLevel[c])) continue;
+                    if (bank.Owner[c] == ShoreFieldInput.OwnerNone || float.IsNaN(bank.WaterLevel[c])) continue;
                     // A cell index splits into column k % Width and row k / Width. With Width 56,
                     // k = 113 gives column 1 and row 2.
                     ZoneKey seen = new ZoneKey(
@@ -344,19 +344,19 @@ namespace RiversAndLakes.Rendering
             {
             target.WaterLevel[by] = level;
             // Owner codes: 1 river, 2 lake, 3 ghost.
-            byte kind = ghost ? (byte)3 : owner.Kind == PlanKind.Lake ? (byte)2 : (byte)1;
+            byte kind = ghost ? ShoreFieldInput.OwnerOceanGhost : owner.Kind == PlanKind.Lake ? ShoreFieldInput.OwnerLake : ShoreFieldInput.OwnerRiver;
             target.Owner[by] = kind;
             // A lake cell always starts with zero fetch.
-            if (kind == 2) target.LakeFetch[by] = 0f;
+            if (kind == ShoreFieldInput.OwnerLake) target.LakeFetch[by] = 0f;
             // Ghost cells get a level and owner code only, with no wave layers or flow.
-            if ((kind == 1 || kind == 2) && owner.Flow != null)
+            if ((kind == ShoreFieldInput.OwnerRiver || kind == ShoreFieldInput.OwnerLake) && owner.Flow != null)
             {
                 FlowSource source = SourceOf(owner, bodies);
                 Float3 cell = new Float3(ci, level, cj);
                 float turbulence, phase, seamW, fall, plunge, lipCalm, lateral;
-                FlowSource.Blend(sources, source, cell, 4f, out _, out _, out turbulence, out fall, out phase, out seamW, out plunge, out lipCalm, out lateral);
+                FlowSource.Blend(sources, source, cell, WaterSurfaceChannels.JunctionBlendMetres, out _, out _, out turbulence, out fall, out phase, out seamW, out plunge, out lipCalm, out lateral);
                 target.SetWaveLayers(by, phase, seamW, lipCalm, lateral);
-                if (kind == 1)
+                if (kind == ShoreFieldInput.OwnerRiver)
                 {
                     FlowSample flow = bodies.Sample(ci, level, cj);
                     // The flow arrays are allocated on a slice's first river cell and sized to its
@@ -448,7 +448,7 @@ namespace RiversAndLakes.Rendering
                      float ci = input.CellCenterX(i);
                      float waterLevel = level[k];
                      // The flag bit with value 4 marks the cell as a ghost.
-                     bool ghost = ((int)latticeK.Flags(lc) & 4) != 0;
+                     bool ghost = (latticeK.Flags(lc) & SurfaceLattice.CellFlags.Ocean) != 0;
                      // Only a cell with a non-drape lake member sets a lake level; an
                      // all-drape stack, such as two touching road surfaces, is not a lake.
                      if (!ghost && HasLake(latticeK, lc)) layerInputs[l].SetLakeLevel(k, waterLevel);

@@ -303,7 +303,7 @@ internal static class WaveDump
             float g = TerrainRasterCache.SampleGround(position.x, position.z);
             // Over unloaded terrain the ground is rebuilt from ch1.x (depth01) scaled by 8 m. For
             // a vertex at y = 10 with depth01 = 0.25, the ground becomes 8.
-            if (float.IsNaN(g)) g = position.y - channels[1][k].x * 8f; // over unloaded terrain: the channel
+            if (float.IsNaN(g)) g = position.y - channels[1][k].x * WaterSurfaceChannels.MaxDepth; // over unloaded terrain: the channel
             ground[k] = g;
             // Depth is clamped at zero, so terrain above the surface reads as dry rather than
             // negative.

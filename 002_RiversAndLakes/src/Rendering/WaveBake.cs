@@ -148,7 +148,7 @@ namespace RiversAndLakes.Rendering
                 for (int c = 0; c < bank.Owner.Length && pending.Count > 0; c++)
                 {
                     // Owner 0 or a NaN water level means the cell holds no water.
-                    if (bank.Owner[c] == 0 || float.IsNaN(bank.WaterLevel[c])) continue;
+                    if (bank.Owner[c] == ShoreFieldInput.OwnerNone || float.IsNaN(bank.WaterLevel[c])) continue;
                     // A cell index splits into column k % Width and row k / Width. With Width 56,
                     // k = 113 gives column 1 and row 2.
                     ZoneKey seen = new ZoneKey(
@@ -344,19 +344,19 @@ namespace RiversAndLakes.Rendering
             {
             target.WaterLevel[by] = level;
             // Owner codes: 1 river, 2 lake, 3 ghost.
-            byte kind = ghost ? (byte)3 : owner.Kind == PlanKind.Lake ? (byte)2 : (byte)1;
+            byte kind = ghost ? ShoreFieldInput.OwnerOceanGhost : owner.Kind == PlanKind.Lake ? ShoreFieldInput.OwnerLake : ShoreFieldInput.OwnerRiver;
             target.Owner[by] = kind;
             // A lake cell always starts with zero fetch.
-            if (kind == 2) target.LakeFetch[by] = 0f;
+            if (kind == ShoreFieldInput.OwnerLake) target.LakeFetch[by] = 0f;
             // Ghost cells get a level and owner code only, with no wave layers or flow.
-            if ((kind == 1 || kind == 2) && owner.Flow != null)
+            if ((kind == ShoreFieldInput.OwnerRiver || kind == ShoreFieldInput.OwnerLake) && owner.Flow != null)
             {
                 FlowSource source = SourceOf(owner, bodies);
                 Float3 cell = new Float3(ci, level, cj);
-                float intent, start, end, turbulence, minimum, fallDistance, shelter;
-                FlowSource.Blend(sources, source, cell, 4f, out _, out _, out intent, out turbulence, out start, out end, out minimum, out fallDistance, out shelter);
-                target.SetWaveLayers(by, start, end, fallDistance, shelter);
-                if (kind == 1)
+                float turbulence, phase, seamW, fall, plunge, lipCalm, lateral;
+                FlowSource.Blend(sources, source, cell, WaterSurfaceChannels.JunctionBlendMetres, out _, out _, out turbulence, out fall, out phase, out seamW, out plunge, out lipCalm, out lateral);
+                target.SetWaveLayers(by, phase, seamW, lipCalm, lateral);
+                if (kind == ShoreFieldInput.OwnerRiver)
                 {
                     FlowSample flow = bodies.Sample(ci, level, cj);
                     // The flow arrays are allocated on a slice's first river cell and sized to its
@@ -374,8 +374,8 @@ namespace RiversAndLakes.Rendering
                     target.Speed[by] = flow.Speed;
                     // Turbulence and plunge take the larger of the blended source value and the
                     // sampled body value, clamped to 0..1.
-                    target.Turbulence[by] = Mathf.Clamp01(Math.Max(intent, flow.Turbulence));
-                    target.Plunge[by] = Mathf.Clamp01(Math.Max(minimum, flow.Plunge));
+                    target.Turbulence[by] = Mathf.Clamp01(Math.Max(turbulence, flow.Turbulence));
+                    target.Plunge[by] = Mathf.Clamp01(Math.Max(plunge, flow.Plunge));
                 }
             }
             float floor = target.Ground[by];
@@ -385,7 +385,7 @@ namespace RiversAndLakes.Rendering
             }
 
             Dictionary<Guid, PlanSurfaces.Entry> owners = new Dictionary<Guid, PlanSurfaces.Entry>();
-            List<SurfaceLattice> latticesV = new List<SurfaceLattice>();
+            List<SurfaceLattice> lattices = new List<SurfaceLattice>();
             foreach (PlanSurfaces.Entry entry in entries)
             {
                 if (entry == null) continue;
@@ -394,24 +394,24 @@ namespace RiversAndLakes.Rendering
                 // A later entry with the same plan id replaces the earlier one as that plan's
                 // owner.
                 owners[entry.PlanId] = entry;
-                if (entry.Derivation != null && entry.Derivation.Lattice != null) latticesV.Add(entry.Derivation.Lattice);
+                if (entry.Derivation != null && entry.Derivation.Lattice != null) lattices.Add(entry.Derivation.Lattice);
             }
-            SliceAssignment.Window window = SliceAssignment.Build(latticesV, input.OriginI, input.OriginJ,
+            SliceAssignment.Window window = SliceAssignment.Build(lattices, input.OriginI, input.OriginJ,
                 input.Width, input.Height);
-            int k2 = window.SliceCount;
+            int sliceCount = window.SliceCount;
             input.ChartSlices = window.ChartSlices;
             float[][] lookTile = WaterLookRaster.Rasterize(window, linearColor);
             byte[][] liquidTile = Liquids.Rasterize(window);
-            float[][] quench = liquidTile != null ? Quench(latticesV, liquidTile, input) : null;
-            ShoreFieldInput[] layerInputs = new ShoreFieldInput[k2];
+            float[][] quench = liquidTile != null ? Quench(lattices, liquidTile, input) : null;
+            ShoreFieldInput[] layerInputs = new ShoreFieldInput[sliceCount];
             layerInputs[0] = input;
             // UpperSlices is reset, so a refill of an existing input does not keep stale slices
             // when the window now has one slice.
             input.UpperSlices = null;
-            if (k2 > 1)
+            if (sliceCount > 1)
             {
                 input.UpperSlices = new List<ShoreFieldInput>();
-                for (int l = 1; l < k2; l++)
+                for (int l = 1; l < sliceCount; l++)
                 {
                     // Upper slices use the base window's origin and size. This keeps the index
                     // arithmetic with input.Width valid for every layer, as
@@ -423,7 +423,7 @@ namespace RiversAndLakes.Rendering
                     input.UpperSlices.Add(layerInputs[l]);
                 }
             }
-            for (int l = 0; l < k2; l++)
+            for (int l = 0; l < sliceCount; l++)
             {
              layerInputs[l].RestHeight = window.Rest[l];
              layerInputs[l].Look = lookTile != null ? lookTile[l] : null;
@@ -448,7 +448,7 @@ namespace RiversAndLakes.Rendering
                      float ci = input.CellCenterX(i);
                      float waterLevel = level[k];
                      // The flag bit with value 4 marks the cell as a ghost.
-                     bool ghost = ((int)latticeK.Flags(lc) & 4) != 0;
+                     bool ghost = (latticeK.Flags(lc) & SurfaceLattice.CellFlags.Ocean) != 0;
                      // Only a cell with a non-drape lake member sets a lake level; an
                      // all-drape stack, such as two touching road surfaces, is not a lake.
                      if (!ghost && HasLake(latticeK, lc)) layerInputs[l].SetLakeLevel(k, waterLevel);

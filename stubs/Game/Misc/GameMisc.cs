@@ -61,20 +61,20 @@ public class CameraEffects : MonoBehaviour
     public class BloomModel
     {
         public bool enabled { get; set; } = true;
-        public BloomSettings settings { get; set; } = new BloomSettings();
-    }
+        public Settings settings { get; set; } = new Settings();
 
-    public struct BloomSettings
-    {
-        public BloomBloom bloom;
-    }
+        public struct Settings
+        {
+            public BloomSettings bloom;
+        }
 
-    public struct BloomBloom
-    {
-        public float threshold;
-        public float softKnee;
-        /// <summary>The threshold in linear space.</summary>
-        public float thresholdLinear => Mathf.Pow(threshold, 2.2f);
+        public struct BloomSettings
+        {
+            public float threshold;
+            public float softKnee;
+            /// <summary>The threshold in linear space.</summary>
+            public float thresholdLinear => Mathf.Pow(threshold, 2.2f);
+        }
     }
 
     public class EyeAdaptationComponent

@@ -109,45 +109,13 @@ namespace RiversAndLakes.Tests
         public void ANearbyFallIsHeardOnAFallVoice()
         {
             Plugin.Log ??= new ManualLogSource("tests");
-            var group = new GameObject("sound group");
-            var listener = new GameObject("listener") { tag = "MainCamera" };
-            listener.AddComponent<Camera>();
-            // A 6 m fall landing at (500, 30, 500), carrying 5 m³/s.
-            var fall = new PlanVolumes.FallEmitter(new PlanChunks.ZoneKey(7, 7), new Float3(500f, 30f, 500f),
-                new Float3(496f, 36f, 500f), Float3.UnitX, 3f, 6f);
-            try
-            {
-                WaterSounds.AddFall(group, fall, fall.Foot, 3f, 5f);
-                listener.transform.position = new Vector3(510f, 31f, 500f);
-                UnityEngine.StandIn.EngineLoop.RunFrame(0.2f);
-                WaterSounds.LateTick();
-                Assert.Contains("fall drop", WaterSounds.Status());
-
-                // Far away the fall gives up its voice.
-                listener.transform.position = new Vector3(2000f, 31f, 2000f);
-                UnityEngine.StandIn.EngineLoop.RunFrame(0.2f);
-                WaterSounds.LateTick();
-                Assert.DoesNotContain("fall drop", WaterSounds.Status());
-            }
-            finally
-            {
-                WaterSounds.Release(group);
-                WaterSounds.ReleaseAll();
-                UnityEngine.Object.DestroyImmediate(group);
-                UnityEngine.Object.DestroyImmediate(listener);
-            }
-        }
-
-        [Fact]
-        public void AFallSilencedByTheWaterfallVolumeIsHeardAgainWhenItReturns()
-        {
-            Plugin.Log ??= new ManualLogSource("tests");
             if (WaterSounds.FallVolume == null)
                 WaterSounds.BindConfig(new ConfigFile(Path.Combine(Path.GetTempPath(), "rl-tests-" + Guid.NewGuid().ToString("N"), "test.cfg"), true));
             float before = WaterSounds.FallVolume.Value;
             var group = new GameObject("sound group");
             var listener = new GameObject("listener") { tag = "MainCamera" };
             listener.AddComponent<Camera>();
+            // A 6 m fall landing at (500, 30, 500), carrying 5 m³/s.
             var fall = new PlanVolumes.FallEmitter(new PlanChunks.ZoneKey(7, 7), new Float3(500f, 30f, 500f),
                 new Float3(496f, 36f, 500f), Float3.UnitX, 3f, 6f);
             void Frames(int count)
@@ -161,11 +129,18 @@ namespace RiversAndLakes.Tests
                 Frames(1);
                 Assert.Contains("fall drop", WaterSounds.Status());
 
-                // At volume 0 the voice fades out and stops, while the fall keeps it.
+                // Far away the fall gives up its voice.
+                listener.transform.position = new Vector3(2000f, 31f, 2000f);
+                Frames(1);
+                Assert.DoesNotContain("fall drop", WaterSounds.Status());
+
+                // Silenced by the waterfall volume, the fall keeps its voice, which stops; it is heard again
+                // when the volume returns.
+                listener.transform.position = new Vector3(510f, 31f, 500f);
+                Frames(1);
                 WaterSounds.FallVolume.Value = 0f;
                 Frames(30);
                 Assert.DoesNotContain("fall drop", WaterSounds.Status());
-
                 WaterSounds.FallVolume.Value = 1f;
                 Frames(2);
                 Assert.Contains("fall drop", WaterSounds.Status());

@@ -141,9 +141,9 @@ namespace RiversAndLakes.Rendering
         public static float RasterMode(Entry entry, RiversAndLakes.Core.RiverFlowField flow, bool refined)
         {
             if (entry == null || flow == null || flow.Texture == null) return RasterNone;
-            // Any non-river entry, or any entry with a field, selects the river mask; only a river
+            // Any non-lake entry, or any entry with a field, selects the river mask; only a lake
             // without a field selects the lake mask.
-            if (entry.Kind != PlanKind.River || refined) return RasterRiver;
+            if (entry.Kind != PlanKind.Lake || refined) return RasterRiver;
             return RasterLake;
         }
 
